@@ -14,8 +14,6 @@ using System.Security.Principal;
 using System.Web.Script.Serialization;
 using System.Globalization;
 
-using Umbrella.Utils;
-using Umbrella.Telemetry;
 
 #nullable enable
 

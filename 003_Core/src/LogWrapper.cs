@@ -11,6 +11,10 @@ namespace Core
         private readonly ILogging _logger;
         private readonly String _prefix;
 
+        public LogWrapper(ILogging logger) : this(logger, null)
+        {
+        }
+
         public LogWrapper(ILogging logger, string logLinePrefix)
         {
             _logger = logger;

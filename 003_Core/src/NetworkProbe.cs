@@ -7,9 +7,6 @@ namespace Core
     using System.Net.NetworkInformation;
     using System.Net.Sockets;
     using System.Threading;
-    using Core.Diagnostics;
-    using Core.NetworkInformation;
-    using ALDEDEX3SharedEDNS;
 
     public class NetworkProbe : INetworkProbe
     {

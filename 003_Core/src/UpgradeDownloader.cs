@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Timers;
-using Core.FlagServices;
 using ManifestHandler;
 using Timer = System.Timers.Timer;
 

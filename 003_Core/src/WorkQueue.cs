@@ -374,7 +374,7 @@ namespace Core
 				threadData.actions = null;
 
 				threadData.taskQueue = new BlockingQueue<WorkItem>(
-				  maximumCapacity: 10, logger: _logger);
+				  capacity: 10, logger: _logger);
 				if (initialTask != null)
 				{
 
@@ -478,6 +478,11 @@ namespace Core
 		/// <param name="waitForCompletion">
 		/// Whether to wait for the task to complete
 		/// </param>
+		public void ScheduleTask(System.Action task, string taskName)
+		{
+			ScheduleTask(task, taskName, false);
+		}
+
 		public void ScheduleTask(System.Action task,
 			string taskName,
 			bool waitForCompletion)
@@ -780,6 +785,11 @@ namespace Core
 		/// 
 		/// 
 		/// </summary>
+		public void ScheduleBackgroundTask(System.Action task, string taskName)
+		{
+			ScheduleBackgroundTask(task, taskName, 0);
+		}
+
 		public void ScheduleBackgroundTask(System.Action task,
 			string taskName,
 			int delayMillis)

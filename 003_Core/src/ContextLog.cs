@@ -6,12 +6,12 @@ namespace Core
     /// Meant for a using block: logs Entering when built and Leaving on Dispose. A null logger
     /// makes both silent.
     /// </summary>
-    public class TraceContext : IDisposable
+    public class ContextLog : IDisposable
     {
         private readonly string _context;
         private readonly ILogging _logger;
 
-        public TraceContext(ILogging logger, string context)
+        public ContextLog(ILogging logger, string context)
         {
             this._logger = logger;
             this._context = context;

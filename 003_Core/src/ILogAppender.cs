@@ -1,0 +1,9 @@
+using System;
+
+namespace Core
+{
+    public interface ILogAppender : IDisposable
+    {
+        void Log(LogType level, string line);
+    }
+}

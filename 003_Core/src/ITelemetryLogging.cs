@@ -1,0 +1,7 @@
+namespace Core
+{
+    public interface ITelemetryLogging
+    {
+        void Log(string probeLine);
+    }
+}
