@@ -1,0 +1,15 @@
+namespace ERCService
+{
+    using System.ServiceProcess;
+
+    public static class Program
+    {
+        public static ERCService Service { get; private set; }
+
+        public static void Main()
+        {
+            Service = new ERCService();
+            ServiceBase.Run(Service);
+        }
+    }
+}
