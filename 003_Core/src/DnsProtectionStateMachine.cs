@@ -2853,7 +2853,7 @@ namespace Core
                     // Remove any localhost address entries.
                     activeDnsServers.RemoveAll(x => _proxy.Localhost == x);
 
-                    if (Flags.GetFlags(_logger).IncludeAnyCastSiteLocalResolvers != default(Flags.AnyCastSiteLocalResolversMode))
+                    if (Flags.GetFlags(_logger).IncludeAnyCastSiteLocalResolvers == Flags.IncludeAnyCastSiteResolverEnum.IgnoreAnyCast)
                     {
                         activeDnsServers.RemoveAll(x => NicUtils.IsSiteLocalAnyCast(x));
                     }

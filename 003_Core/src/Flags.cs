@@ -72,6 +72,11 @@ namespace Core
         public string UseTestingARecordsSourceFromFile { get; private set; }
         public string UseTestingAAAARecordsSourceFromFile { get; private set; }
         public string UseDogfoodResolver { get; private set; }
+        /// <summary>
+        /// Set by resolver_candidates.flag: the cloud resolver addresses to use instead of the
+        /// built-in ones, one per line. Null when the file is absent.
+        /// </summary>
+        public List<string> ResolverCandidates { get; private set; }
         public bool SkipDownloadJitter { get; private set; }
         public bool stallOnShutdownForFifteenMinutes { get; private set; }
         public bool SkipUpgradesIsSet { get; private set; }
@@ -233,6 +238,7 @@ namespace Core
                 IgnoreTLSComputation = false;
                 IgnoreNetwork = false;
                 UseDogfoodResolver = null;
+                ResolverCandidates = null;
                 ForceIdentityIsSet = false;
                 UseLegacyBindingOrder = false;
                 OrgMigrationOverride = null;
@@ -1226,6 +1232,34 @@ namespace Core
                             if (logger != null)
                             {
                                 logger.LogInfo("UseDogfoodResolver error {0}", e.Message);
+                            }
+                        }
+                    }
+                    if (file == "resolver_candidates.flag")
+                    {
+                        try
+                        {
+                            // Each non-blank line, trimmed, is one address; lines that are not IP
+                            // addresses are skipped.
+                            ResolverCandidates = new List<string>();
+                            foreach (var line in File.ReadAllLines(Path.Combine(folder, file)))
+                            {
+                                System.Net.IPAddress address;
+                                if (System.Net.IPAddress.TryParse(line.Trim(), out address))
+                                {
+                                    ResolverCandidates.Add(address.ToString());
+                                }
+                            }
+                            if (logger != null)
+                            {
+                                logger.LogInfo("ResolverCandidates: {0}", string.Join(", ", ResolverCandidates.ToArray()));
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            if (logger != null)
+                            {
+                                logger.LogInfo("ResolverCandidates error {0}", e.Message);
                             }
                         }
                     }

@@ -4,6 +4,18 @@ using System.Net;
 namespace Core
 {
 	/// <summary>
+	/// One address family's view of the system resolvers, as the state machine uses it.
+	/// </summary>
+	public interface INetworkChecker
+	{
+		HashSet<IPAddress> GetResolversForActiveNics(out bool o_systemHasIPv4Address, out bool o_systemHasIPv6Address, bool quickProtection, bool useA, bool useTXT, bool useVettedResolvers, bool vettedResolversValid, List<IPAddress> vettedResolvers, byte[][] vettedResponsePackets, bool forceVettedFullScan, DnsRunState currentState);
+		bool VerifyResolver(string resolverAddress, ushort port, out ResolverVerificationResult aResult, out ResolverVerificationResult aaaaResult);
+		bool NetworkHasDns64(bool quickProtection, bool useVettedResolvers, bool vettedResolversValid, List<IPAddress> vettedResolvers, byte[][] vettedResponsePackets);
+		void InvalidateCache();
+		void SystemResolversAreResponding(out bool o_networkStackExists, out bool o_dualStackExists, out bool o_dualStackRequired, out IPAddress o_interfaceAddressUsed, bool quickProtection, bool useA, bool useTXT, bool useVettedResolvers, out bool vettedResolversValid, out List<IPAddress> resolvers, out byte[][] responsePackets, int vettedProbeTimeBetweenProbes, bool forceVettedFullScan, DnsRunState currentState, out bool o_has4, out bool o_has6, out bool o_hasWorkingV4Resolvers, out bool o_hasWorkingV6Resolvers);
+	}
+
+	/// <summary>
 	/// Checker for an IPv4 network: resolver checks go through the probe with
 	/// AddressFamily.InterNetwork, and the results are read from the IPv4 side.
 	/// </summary>

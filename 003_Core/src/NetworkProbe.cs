@@ -1435,7 +1435,7 @@ namespace Core
                                 {
                                     _vettedProbeLastProbeTime = DateTime.Now;
                                     Flags.VettedProbeMethod pm = Flags.GetFlags(_logger).vettedProbeMethodFlag;
-                                    if (pm == Flags.VettedProbeMethod.onAdaptorChange)
+                                    if (pm == Flags.VettedProbeMethod.full)
                                     {
                                         _logger.LogVerbose("Using Vetted Logic -  check them all every time");
                                         vippReProbeFailed = true;

@@ -19,6 +19,19 @@ namespace Core
             return text != null && text.Contains("|");
         }
 
+        /// <summary>
+        /// A record's free-text comment: null becomes empty, and text holding the field separator
+        /// is replaced whole so the record keeps its field count.
+        /// </summary>
+        protected static string CleanComments(string comments)
+        {
+            if (comments == null)
+            {
+                return string.Empty;
+            }
+            return ContainsFieldSeparator(comments) ? "{contains field separator}" : comments;
+        }
+
         protected static string FormatRecord(string tag, params object[] fields)
         {
             return string.Join(FieldSeparator, new[] { tag }.Concat(fields.Select(f => Convert.ToString(f) ?? string.Empty)));
