@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace Core
+{
+    public interface IGatewayIPAddressInformation
+    {
+        IPAddress Address { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Core
+{
+    public interface IIPv4InterfaceProperties
+    {
+        int Index { get; }
+    }
+}

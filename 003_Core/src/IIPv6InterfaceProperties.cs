@@ -1,0 +1,7 @@
+namespace Core
+{
+    public interface IIPv6InterfaceProperties
+    {
+        int Index { get; }
+    }
+}
