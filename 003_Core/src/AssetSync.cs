@@ -269,6 +269,16 @@ namespace Core
             }
         }
 
+        public bool HasOrgData()
+        {
+            return _orgInfo != null && !string.IsNullOrEmpty(_orgInfo.OrganizationId);
+        }
+
+        public bool HaveDeviceId()
+        {
+            return _config != null && !string.IsNullOrEmpty(_config.DeviceId);
+        }
+
         // SYNC-TASK
         private void workthread_Synchronize()
         {

@@ -8,7 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Timers;
-using ManifestHandler;
+using static Core.ManifestHandler;
 using Timer = System.Timers.Timer;
 
 #endregion
@@ -20,7 +20,7 @@ namespace Core
     ///     It doesn't perform the upgrades as it doesn't have upgrade capabilities outside
     ///     of the installer
     /// </summary>
-    public class UpgradeDownloader
+    public class UpgradeDownloader : IUpgradeStatsProvider
     {
         public delegate void UpgradeManifestReceived(Manifest manifest);
 
@@ -460,7 +460,7 @@ namespace Core
             _logger.LogTrace("checking for updates...");
             try
             {
-                var handler = new ManifestHandler.ManifestHandler(manifest);
+                var handler = new ManifestHandler(manifest);
                 bool downloadInstlrAlreadyExists = false;
                 bool isNewVersionAvailable = false;
                 string lowerManifestUrl = _lastSyncData.ManifestUrl.ToLower();
@@ -548,7 +548,7 @@ namespace Core
             }
         }
 
-        private bool DeployNewFilesFromManifest(ManifestHandler.ManifestHandler manifest,
+        private bool DeployNewFilesFromManifest(ManifestHandler manifest,
             string downloadPathUrl, ref string sNewPath)
         {
             try

@@ -1,0 +1,7 @@
+namespace Core
+{
+    public interface IServiceRestarter
+    {
+        void TriggerRestart(bool restart);
+    }
+}
