@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Threading;
+using Core;
+using Microsoft.Win32;
+using Xunit;
+
+namespace ERC.Tests
+{
+    /// <summary>
+    /// The NIC layer as the service builds it (NicWatcher, NicManager) on adapters described by the
+    /// test. The registry is Mono's, under MONO_REGISTRY_PATH. Needs the Windows stand-ins
+    /// (stubs/run.sh): advapi32 for NicWatcher, kernel32 for the persisted defaults, netsh.exe.
+    /// </summary>
+    public class NicLayerTests
+    {
+        private const string Interfaces = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\";
+
+        [Fact]
+        public void LocalhostRedirectionIsAppliedRememberedAndUndone()
+        {
+            string dir = TestDirs.Make();
+            Flags.FlagFolder = TestDirs.Make();
+            Flags.GetFlags(null).Refresh(null);
+            var log = new Logging("nic", dir, true, false, false);
+            var fixedDns = new FakeNic("fixed", OperationalStatus.Up, "192.0.2.99");
+            var dhcp = new FakeNic("dhcp", OperationalStatus.Up, "192.0.2.53");
+            var down = new FakeNic("down", OperationalStatus.Down, "192.0.2.53");
+            var ignored = new FakeNic("ignored", OperationalStatus.Up, "192.0.2.53");
+            SetNameServer(fixedDns.Id, "192.0.2.10,192.0.2.11");
+            var net = new FakeNetwork(fixedDns, dhcp, down, ignored);
+            using (var watcher = new NicWatcher(log, net))
+            {
+                watcher.SetIgnoreList(new[] { ignored.Id });
+                watcher.Start();
+                var manager = new NicManager(log, net, watcher, dir, true, true, 20000, 2, true);
+
+                Assert.True(manager.EnsureNicState(AddressFamily.InterNetwork, DnsRedirectionChoice.UseLocalhost, out bool weird));
+                Assert.False(weird);
+                Assert.Equal("127.0.0.1", NameServer(fixedDns.Id));
+                Assert.Equal("127.0.0.1", NameServer(dhcp.Id));
+                Assert.Null(NameServer(down.Id));
+                Assert.Null(NameServer(ignored.Id));
+                Assert.Equal(new[] { "192.0.2.10", "192.0.2.11" }, manager.GetNicDefaults(AddressFamily.InterNetwork, fixedDns.Id).dnsReg);
+                Assert.Equal(new[] { "192.0.2.53" }, manager.GetNicDefaults(AddressFamily.InterNetwork, dhcp.Id).dns);
+
+                var reloaded = new NicDefaultsStore(log, dir, net, watcher, true, true);
+                Assert.Equal(new[] { "192.0.2.10", "192.0.2.11" }, reloaded.GetNicDefaultsV4(fixedDns.Id).dnsReg);
+                Assert.Empty(reloaded.GetNicDefaultsV4(dhcp.Id).dnsReg);
+                reloaded.Dispose();
+
+                Assert.True(manager.EnsureNicState(AddressFamily.InterNetwork, DnsRedirectionChoice.UseDefault, out weird));
+                Assert.Equal("192.0.2.10,192.0.2.11", NameServer(fixedDns.Id));
+                Assert.Equal("", NameServer(dhcp.Id));
+                manager.GetNicDefaultsStore().Dispose();
+            }
+            log.MyDispose();
+        }
+
+        [Fact]
+        public void RegistryChangeOfAnAdapterRaisesAdapterChangeEvent()
+        {
+            var nic = new FakeNic("watched", OperationalStatus.Up, "192.0.2.53");
+            SetNameServer(nic.Id, "");
+            var changed = new ManualResetEvent(false);
+            using (var watcher = new NicWatcher(null, new FakeNetwork(nic)))
+            {
+                watcher.AdapterChangeEvent += () => changed.Set();
+                watcher.Start();
+                watcher.GetNics(out INetworkInterface[] ignored);
+                SetNameServer(nic.Id, "192.0.2.1");
+                Assert.True(changed.WaitOne(10000));
+            }
+        }
+
+        private static void SetNameServer(string nicId, string value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Interfaces + nicId))
+            {
+                key.SetValue("NameServer", value);
+            }
+        }
+
+        private static string NameServer(string nicId)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Interfaces + nicId))
+            {
+                return key == null ? null : key.GetValue("NameServer") as string;
+            }
+        }
+
+        /// <summary>
+        /// Delegates to NicUtils as DefaultNetworkAbstraction does, over the test's adapters.
+        /// </summary>
+        private class FakeNetwork : INetworkAbstraction
+        {
+            private readonly INetworkInterface[] _nics;
+
+            public FakeNetwork(params INetworkInterface[] nics)
+            {
+                _nics = nics;
+            }
+
+            public event NetworkAddressChangedEventHandler NetworkAddressChanged { add { } remove { } }
+            public INetworkInterface[] GetAllNetworkInterfaces() => _nics;
+            public bool SetDns4(ILogging l, string id, string name, string desc, string[] dns, char sep, bool force, out bool changed, List<string> gw) => NicUtils.SetDns4(l, id, name, desc, dns, sep, force, out changed, out _, out _, _nics);
+            public bool SetDns6(ILogging l, string id, string name, string desc, string[] dns, char sep, bool force, out bool changed, List<string> gw) => NicUtils.SetDns6(l, id, name, desc, dns, sep, force, out changed, out _, out _, _nics);
+            public bool SetNameServersInRegistry(ILogging l, string id, string[] ns, char sep, AddressFamily af) => NicUtils.SetNameServersInRegistry(l, id, ns, sep, af);
+            public void GetNameServersFromRegistry(ILogging l, string id, AddressFamily af, out string[] ns, out char sep) => NicUtils.GetNameServersFromRegistry(id, af, out ns, out sep);
+            public bool ExistsInRegistry(ILogging l, string id, AddressFamily af) => NicUtils.ExistsInRegistry(id, af);
+            public List<string> GetUnifiedDnsSuffixList(ILogging l, IEnumerable<INetworkInterface> nics, AddressFamily af) => new List<string>();
+            public void InvalidatedDNSSuffixListCache(AddressFamily af) { }
+            public bool SetPulseNameServersBackupInRegistry(ILogging l, string id, string[] ns, char sep, AddressFamily af) => NicUtils.SetPulseNameServersBackupInRegistry(l, id, ns, sep, af);
+            public void GetPulseNameServerBackupFromRegistry(ILogging l, string id, AddressFamily af, out string[] ns, out char sep) => NicUtils.GetPulseNameServerBackupFromRegistry(l, id, af, out ns, out sep);
+            public List<string> GetGatewayAddresses(ILogging l, string id, AddressFamily af, out string desc, out string name) => NicUtils.GetGatewayAddresses(l, id, _nics, af, out desc, out name);
+        }
+
+        /// <summary>
+        /// An IPv4 Ethernet adapter whose live DNS servers are, as on Windows, its NameServer value
+        /// when that holds any, else the ones DHCP gave it.
+        /// </summary>
+        private class FakeNic : INetworkInterface, IIPInterfaceProperties
+        {
+            private readonly string _dhcpDns;
+
+            public FakeNic(string name, OperationalStatus status, string dhcpDns)
+            {
+                Name = name;
+                Id = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
+                OperationalStatus = status;
+                _dhcpDns = dhcpDns;
+            }
+
+            public NetworkInterfaceType NetworkInterfaceType => NetworkInterfaceType.Ethernet;
+            public string Description => Name + " adapter";
+            public bool IsReceiveOnly => false;
+            public OperationalStatus OperationalStatus { get; }
+            public string Id { get; }
+            public string Name { get; }
+            public IIPInterfaceProperties GetIPProperties() => this;
+            public bool Supports(NetworkInterfaceComponent component) => component == NetworkInterfaceComponent.IPv4;
+            public ICollection<UnicastIPAddressInformation> UnicastAddresses => new List<UnicastIPAddressInformation>();
+            public ICollection<IGatewayIPAddressInformation> GatewayAddresses => new List<IGatewayIPAddressInformation>();
+            public IIPv4InterfaceProperties GetIPv4Properties() => null;
+            public IIPv6InterfaceProperties GetIPv6Properties() => null;
+
+            public ICollection<IPAddress> DnsAddresses
+            {
+                get
+                {
+                    string configured = NameServer(Id);
+                    return (string.IsNullOrEmpty(configured) ? _dhcpDns : configured).Split(',').Select(IPAddress.Parse).ToList();
+                }
+            }
+        }
+    }
+}
