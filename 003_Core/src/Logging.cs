@@ -32,6 +32,14 @@ namespace Core
         #region Constructor
 
         /// <summary>
+        /// A plain file log, without the beacon and dart appenders.
+        /// </summary>
+        public Logging(string fileNamePrefix, string sLocation, bool bUseLogging)
+            : this(fileNamePrefix, sLocation, bUseLogging, false, false)
+        {
+        }
+
+        /// <summary>
         /// Builds the default, beacon and dart appenders in that order. Each is guarded on its own,
         /// so a failure in one leaves the others and the logger usable, and the instance is never
         /// left half-built by an exception.
