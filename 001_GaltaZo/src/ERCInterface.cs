@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Drawing;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Windows.Forms;
 using Core;
@@ -167,9 +168,10 @@ namespace GaltaZo
         /// </summary>
         private ErcStatusData QueryStatus(bool checkStopKey, string stopKey)
         {
-            IErcStatusDataMonitor channel = _factory.CreateChannel();
+            IErcStatusDataMonitor channel = null;
             try
             {
+                channel = _factory.CreateChannel();
                 ErcStatusData status = channel.GetStatus(checkStopKey, stopKey, Core.Validate.validFor.stop, false);
                 ((IClientChannel)channel).Close();
                 return status;
@@ -179,10 +181,13 @@ namespace GaltaZo
                 ((IClientChannel)channel).Abort();
                 throw;
             }
-            catch (Exception e) when (e is CommunicationException || e is TimeoutException)
+            catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is SocketException)
             {
-                ((IClientChannel)channel).Abort();
-                _log.Log(LogType.Debug, "No connection to the service: {0}", e.Message);
+                (channel as IClientChannel)?.Abort();
+                if (TrayIconName != "icon_ERC_NoConnection")
+                {
+                    _log.Log(LogType.Info, "No connection to the service: {0}", e.Message);
+                }
                 return null;
             }
         }
