@@ -1,4 +1,4 @@
-using DnsCryptProxy;
+using static Core.DnsCryptProxy;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,9 +1,8 @@
 #!/usr/bin/env python3
 # Stand-in for the cloud side that the client talks to: the management API (device lookup/create,
 # roaming profile), policy sync, beacon upload, upgrade manifest + installer download and the IP
-# lists, over HTTPS and plain HTTP on loopback. The cloud resolver (UDP/TCP 53) is to be added in
-# this same program (see the marked place in main()). Python 3 stdlib only. Certificates:
-# make-cert.sh beside this file.
+# lists, over HTTPS and plain HTTP on loopback; and the cloud resolver on UDP/TCP (--dns-host, see
+# class Resolver). Python 3 stdlib only. Certificates: make-cert.sh beside this file.
 #
 # Given: --policy-dir DIR  <orgid>.json = the policy (SyncResponseData JSON) served as is to org <orgid>;
 #                          <orgid>.iplist = that org's IP list, one "<cidr> <flags>" line each
@@ -60,7 +59,7 @@
 #  BeaconConfig (policy "beaconConfig"): APIUrl apiUrl, SendLogs sendLogs, WriteLogs writeLogs,
 #    SendLogsInterval sendLogsInterval (seconds)
 #  OrgInfoData (policy "orgInfo"): OrganizationId organizationId (the only one read here)
-import argparse, gzip, hashlib, json, os, re, secrets, socket, ssl, sys, threading, time
+import argparse, gzip, hashlib, json, os, re, secrets, socket, socketserver, ssl, sys, threading, time
 from datetime import datetime, timezone
 from email.utils import formatdate, parsedate_to_datetime
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -424,6 +423,123 @@ class Server(ThreadingHTTPServer):
         log('%s %s connection error: %s' % (client_address[0], self.scheme, sys.exc_info()[1]))
 
 
+T_A, T_TXT, T_AAAA, T_OPT = 1, 16, 28, 41
+
+
+def dns_name(msg, off):
+    """(name, offset just past it) of the possibly compressed name at off."""
+    labels, end = [], None
+    for _ in range(64):
+        n = msg[off]
+        if n & 0xC0 == 0xC0:
+            end = end or off + 2
+            off = (n & 0x3F) << 8 | msg[off + 1]
+        elif n == 0:
+            return '.'.join(labels), end or off + 1
+        else:
+            labels.append(msg[off + 1:off + 1 + n].decode('ascii', 'replace'))
+            off += 1 + n
+    raise ValueError('name pointer loop')
+
+
+class Resolver:
+    """The cloud resolver. A TXT query for debug.<zone> or a name under it is answered in the layout
+    003_Core/src/DnsProbe.cs defines: one TXT record per "key=value" - server (this server's id),
+    egress (the query's source address), orgid/originid/bundleid (of the device named by the query's
+    EDNS0 option 4, from devices.json and its org's policy; "", "0", "" when unknown), deviceid (that
+    option's 8-byte id as upper hex, only when present), va (1 with --dns-va: answering as an on-site
+    virtual appliance, else 0). A/AAAA: the addresses of --dns-hosts (hosts-file lines "<ip> <name>..."),
+    else for names in <zone> this resolver's own address of that family (none: no data). Any other
+    name in <zone> gets no data; any name outside it NXDOMAIN."""
+
+    def __init__(self, cloud, host, zone, hosts_file, va):
+        self.cloud, self.host, self.zone, self.va = cloud, host, zone.lower().strip('.'), va
+        self.hosts = {}
+        with open(hosts_file) if hosts_file else open(os.devnull) as f:
+            for line in f:
+                words = line.split('#')[0].split()
+                for name in words[1:]:
+                    self.hosts.setdefault(name.lower().rstrip('.'), []).append(words[0])
+
+    def answer(self, q, client):
+        """The response to query q from client, or None for what isn't a query."""
+        try:
+            if len(q) < 12 or q[2] & 0xF8 or int.from_bytes(q[4:6], 'big') != 1:
+                return None
+            name, off = dns_name(q, 12)
+            qtype, qend = int.from_bytes(q[off:off + 2], 'big'), off + 4
+            device = self.device_id(q, qend)
+        except (IndexError, ValueError):
+            return None
+        lname, debug, records, rcode = name.lower().rstrip('.'), 'debug.' + self.zone, [], 0
+        known = lname in self.hosts or lname == self.zone or lname.endswith('.' + self.zone)
+        if qtype == T_TXT and (lname == debug or lname.endswith('.' + debug)):
+            records = [(T_TXT, bytes([len(t)]) + t) for t in (i.encode()[:255] for i in self.debug_items(client, device))]
+        elif qtype in (T_A, T_AAAA) and known:
+            family = socket.AF_INET6 if qtype == T_AAAA else socket.AF_INET
+            addresses = self.hosts.get(lname, [self.host])
+            records = [(qtype, socket.inet_pton(family, a)) for a in addresses if (':' in a) == (qtype == T_AAAA)]
+        elif not known:
+            rcode = 3
+        log('dns %s %s type %d device %s -> rcode %d, %d answers' % (client, name, qtype, device or '-', rcode, len(records)))
+        head = q[:2] + bytes([0x84 | (q[2] & 0x01), 0x80 | rcode]) + b'\x00\x01' + len(records).to_bytes(2, 'big') + bytes(4)
+        return head + q[12:qend] + b''.join(b'\xc0\x0c' + t.to_bytes(2, 'big') + b'\x00\x01\x00\x00\x00\x3c'
+                                              + len(d).to_bytes(2, 'big') + d for t, d in records)
+
+    def device_id(self, q, off):
+        """The id of the EDNS0 option 4 (15 bytes: 7 fixed, then the 8-byte id) in q, as hex, or ''."""
+        for _ in range(sum(int.from_bytes(q[i:i + 2], 'big') for i in (6, 8, 10))):
+            off = dns_name(q, off)[1]
+            rtype, size = int.from_bytes(q[off:off + 2], 'big'), int.from_bytes(q[off + 8:off + 10], 'big')
+            data, off = q[off + 10:off + 10 + size], off + 10 + size
+            while rtype == T_OPT and len(data) >= 4:
+                code, n = int.from_bytes(data[:2], 'big'), int.from_bytes(data[2:4], 'big')
+                if code == 4 and n == 15:
+                    return data[11:19].hex().upper()
+                data = data[4 + n:]
+        return ''
+
+    def debug_items(self, client, device):
+        with self.cloud.lock:
+            d = self.cloud.device(device) if device else None
+        org, origin, bundle = (d['orgId'], str(d.get('originId') or '0'), '') if d else ('', '0', '')
+        if org:
+            bundle = str(json.loads((self.cloud.policy(org) or b'{}').decode('utf-8-sig')).get('bundleId') or '')
+        items = ['server=' + self.cloud.server_id, 'egress=' + client, 'orgid=' + org, 'originid=' + origin, 'bundleid=' + bundle]
+        return items + (['deviceid=' + device] if device else []) + ['va=%d' % self.va]
+
+
+class DnsUdpHandler(socketserver.BaseRequestHandler):
+    def handle(self):
+        data, sock = self.request
+        reply = self.server.resolver.answer(data, self.client_address[0])
+        if reply:
+            sock.sendto(reply, self.client_address)
+
+
+class DnsTcpHandler(socketserver.StreamRequestHandler):
+    def handle(self):
+        while True:
+            size = self.rfile.read(2)
+            reply = self.server.resolver.answer(self.rfile.read(int.from_bytes(size, 'big')), self.client_address[0]) if len(size) == 2 else None
+            if not reply:
+                return
+            self.wfile.write(len(reply).to_bytes(2, 'big') + reply)
+
+
+def dns_servers(host, port, resolver):
+    """The resolver's UDP and TCP servers on host:port."""
+    servers = []
+    for base, handler, scheme in ((socketserver.ThreadingUDPServer, DnsUdpHandler, 'dns+udp'),
+                                  (socketserver.ThreadingTCPServer, DnsTcpHandler, 'dns+tcp')):
+        server_class = type('Dns', (base,), {'address_family': socket.AF_INET6 if ':' in host else socket.AF_INET,
+                                             'daemon_threads': True, 'allow_reuse_address': True})
+        server = server_class((host, port), handler)
+        server.resolver, server.scheme = resolver, scheme
+        servers.append(server)
+    return servers
+
+
 def main():
     ap = argparse.ArgumentParser(description='Cloud stand-in (loopback only).')
     ap.add_argument('--host', default='127.0.0.1', help='address to listen on (loopback or a run-made namespace)')
@@ -435,9 +551,13 @@ def main():
     ap.add_argument('--policy-dir', help='folder of <orgid>.json policies and <orgid>.iplist lists')
     ap.add_argument('--files', help='folder served by path (installers, manifests)')
     ap.add_argument('--vpn-host', help='vpnHostname/profileHostname to hand out (default: the Host the request came to)')
-    # DNS resolver options: add them here.
+    ap.add_argument('--dns-host', help='address of the cloud resolver (UDP+TCP); none = no resolver')
+    ap.add_argument('--dns-port', type=int, default=53)
+    ap.add_argument('--dns-zone', default='pririren.com', help='the zone whose names it answers (debug.<zone> probes)')
+    ap.add_argument('--dns-hosts', help='hosts-file lines "<ip> <name>..." it answers A/AAAA from')
+    ap.add_argument('--dns-va', action='store_true', help='answer the debug probe as an on-site virtual appliance')
     args = ap.parse_args()
-    if args.host in ('', '0.0.0.0', '::'):
+    if args.host in ('', '0.0.0.0', '::') or args.dns_host in ('', '0.0.0.0', '::'):
         ap.error('listen on a loopback address, not on all addresses')
     if args.https_port and not (args.cert and args.key):
         ap.error('HTTPS needs --cert and --key (or --https-port 0)')
@@ -451,15 +571,12 @@ def main():
         ctx.load_cert_chain(args.cert, args.key)
         servers.append(Server(args.host, args.https_port, cloud, ctx))
 
-    # ======== DNS resolver (UDP/TCP 53) goes HERE ====================================================
-    # Add its socketserver-style servers (UDP and TCP, on args.host) to `servers`; they are started
-    # below like the HTTP ones, one thread each. Shared state: `cloud` (cloud.devices, cloud.lock,
-    # cloud.policy(org)). Its options go where the parser says "DNS resolver options".
-    # ================================================================================================
+    if args.dns_host:
+        servers += dns_servers(args.dns_host, args.dns_port, Resolver(cloud, args.dns_host, args.dns_zone, args.dns_hosts, args.dns_va))
 
     for s in servers:
         threading.Thread(target=s.serve_forever, daemon=True).start()
-        log('listening on %s://%s:%d' % (getattr(s, 'scheme', 'udp/tcp'), args.host, s.server_address[1]))
+        log('listening on %s://%s:%d' % (getattr(s, 'scheme', 'udp/tcp'), s.server_address[0], s.server_address[1]))
     try:
         while True:
             time.sleep(3600)

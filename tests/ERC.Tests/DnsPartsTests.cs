@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Runtime.Serialization;
 using Core;
 using Xunit;
 
@@ -42,6 +47,128 @@ namespace ERC.Tests
             response[0] ^= 0xFF; // another query's ID
             query.SetReceivePacket(response);
             Assert.Null(query.GetResponsePacket());
+        }
+            [Fact]
+        public void ExecutionParametersCarryThePolicyAllowlistAndNoLocalhostFallback()
+        {
+            var log = new Logging("dns", TestDirs.Make(), true, false, false);
+            var nics = new FakeNicManager(new[] { "127.0.0.1", "192.0.2.53", "::1", "2001:db8::53" }, "192.0.2.54");
+            var proxy = new DnsCryptProxy(log, TestDirs.Make(), AddressFamily.InterNetwork);
+            DnsCryptProxy.ExecutionParameters parameters = DnsCryptProxy.BuildExecutionParameters(log, nics, null, AddressFamily.InterNetwork,
+                "192.0.2.1", "0123456789ABCDEF", "42", "", "", "", "", ProxyState.Transparent, new List<string> { "Intranet.Example.", "" },
+                false, false, false, new List<string>(), new List<string> { "192.0.2.54" }, new List<string> { "vpn.example" }, proxy,
+                false, false, false, null, null);
+
+            Assert.Equal(new[] { "intranet.example", "vpn.example", "corp.example" }, parameters.BuildProxyAllowlist(log));
+            Assert.Equal(new[] { "192.0.2.53" }, parameters.resolvConfContent.Single().resolvers);
+            Assert.Equal("127.0.0.1", parameters.localhost);
+            log.MyDispose();
+        }
+
+        /// <summary>
+        /// The proxy stand-in and the resolver stand-in (cloud.py) on addresses of 127.0.0.0/8, port 53.
+        /// </summary>
+        [Fact]
+        public void ProbesThroughTheProxyReachTheResolverWithTheDeviceId()
+        {
+            string dir = TestDirs.Make();
+            Flags.FlagFolder = dir;
+            var log = new Logging("dns", dir, true, false, false);
+            var probe = new DnsProbe();
+            string net = "127." + new Random().Next(2, 250) + "." + new Random().Next(2, 250) + ".";
+            using (Process cloud = StartResolver(dir, net + "2", false))
+            using (Process appliance = StartResolver(dir, net + "3", true))
+            using (var proxy = new DnsCryptProxy(log, dir, AddressFamily.InterNetwork))
+            {
+                Assert.True(WaitFor(() => probe.IsPririRenResolver(log, net + "2", 53)));
+                Assert.False(probe.IsPririRenResolver(log, net + "2", 443));
+
+                var parameters = new DnsCryptProxy.ExecutionParameters { localhost = net + "1", targetResolver = net + "2", proxyState = ProxyState.Transparent, deviceId = "0123456789ABCDEF" };
+                Assert.True(proxy.ShouldRestart(parameters, out string why));
+                Assert.True(proxy.Start(parameters));
+                Assert.Equal(ProxyState.Transparent, proxy.State);
+                Assert.False(proxy.ShouldRestart(parameters, out why));
+
+                DnsProbeResult result = probe.Probe(log, net + "1", "transparent.debug.pririren.com.", true);
+                Assert.True(result.isPririRenAvailable);
+                Assert.True(result.foundDeviceId);
+                Assert.Equal("0123456789ABCDEF", result.deviceId);
+                Assert.False(result.isBehindVa);
+                Assert.Equal(7, result.txtRecordCount);
+
+                DnsProbeResult direct = probe.ProbeWithEDNS(log, net + "2", "debug.pririren.com", true);
+                Assert.True(direct.isPririRenAvailable);
+                Assert.False(direct.foundDeviceId);
+                Assert.True(probe.ProbeWithEDNS(log, net + "3", "debug.pririren.com", true).isBehindVa);
+
+                DnsCryptProxy.KillAll(log);
+                Assert.True(WaitFor(() => !proxy.IsRunning));
+                Assert.Null(probe.Probe(log, net + "1", "transparent.debug.pririren.com.", true));
+                cloud.Kill();
+                appliance.Kill();
+            }
+            log.MyDispose();
+        }
+
+        private static Process StartResolver(string dir, string address, bool appliance)
+        {
+            string script = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(script, "stubs/Cloud/cloud.py")))
+            {
+                script = Path.GetDirectoryName(script.TrimEnd('/'));
+            }
+            string arguments = string.Format("{0} --host {1} --https-port 0 --http-port 0 --data {2} --dns-host {1}{3}",
+                Path.Combine(script, "stubs/Cloud/cloud.py"), address, Path.Combine(dir, address), appliance ? " --dns-va" : "");
+            return Process.Start(new ProcessStartInfo("python3", arguments) { UseShellExecute = false });
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 50 && !condition(); i++)
+            {
+                System.Threading.Thread.Sleep(200);
+            }
+            return condition();
+        }
+
+        /// <summary>
+        /// One active adapter whose stored defaults hold the given resolvers; its DNS suffix is
+        /// corp.example.
+        /// </summary>
+        private class FakeNicManager : INicManager
+        {
+            private readonly NicDetails _details;
+
+            public FakeNicManager(string[] dns, string dnsReg)
+            {
+                _details = (NicDetails)FormatterServices.GetUninitializedObject(typeof(NicDetails));
+                _details.id = "eth0";
+                _details.name = "eth0";
+                _details.dns = dns.ToList();
+                _details.dnsReg = new List<string> { dnsReg };
+            }
+
+            public event BeforeRedirectionChangeCallback BeforeRedirectionChangeEvent { add { } remove { } }
+            public event RedirectionChangeAppliedCallback RedirectionChangeAppliedEvent { add { } remove { } }
+            public event RedirectionChangeFailedCallback RedirectionChangeFailedEvent { add { } remove { } }
+            public List<string> GetActiveNicIds(AddressFamily af, out List<string> ignoredNicIds) { ignoredNicIds = new List<string>(); return new List<string> { "eth0" }; }
+            public INetworkInterface[] GetAllNics(out INetworkInterface[] ignoredNics) { ignoredNics = new INetworkInterface[0]; return new INetworkInterface[0]; }
+            public NicDetails GetNicDefaults(AddressFamily af, string id) => id == "eth0" ? _details : null;
+            public List<string> GetUnifiedDnsSuffixList(IEnumerable<INetworkInterface> nics, AddressFamily af) => new List<string> { "corp.example" };
+            public bool PulseIsActive(AddressFamily family) => throw new NotImplementedException();
+            public bool PulseInTransition() => throw new NotImplementedException();
+            public DnsRedirectionChoice GetCurrentRedirectionChoice(AddressFamily af) => throw new NotImplementedException();
+            public List<NicInfo> BuildActiveNicInfos(AddressFamily af, out bool someNicsWereIgnored) => throw new NotImplementedException();
+            public List<NicInfo> BuildNicInfos(INetworkInterface[] nics, AddressFamily af) => throw new NotImplementedException();
+            public bool EnsureNicState(AddressFamily af, DnsRedirectionChoice choice, out bool foundWeirdNics) => throw new NotImplementedException();
+            public NicDefaultsStore GetNicDefaultsStore() => throw new NotImplementedException();
+            public void InvalidatedDNSSuffixListCache(AddressFamily af) => throw new NotImplementedException();
+            public bool RestoreNicDefaults(AddressFamily af) => throw new NotImplementedException();
+            public void RestoreNicDefaults(string nicId, bool force, AddressFamily af) => throw new NotImplementedException();
+            public void FinalRestoreNicDefaults() => throw new NotImplementedException();
+            public bool SetDnsCryptProxyDetails(AddressFamily af, uint pid, DnsCryptProxy.ExecutionParameters executionParams) => throw new NotImplementedException();
+            public bool SetDnsCryptProxyStopped(AddressFamily af) => throw new NotImplementedException();
+            public bool UpdateNicCache(AddressFamily af) => throw new NotImplementedException();
         }
     }
 }
