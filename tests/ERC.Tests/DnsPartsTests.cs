@@ -76,34 +76,45 @@ namespace ERC.Tests
             var log = new Logging("dns", dir, true, false, false);
             var probe = new DnsProbe();
             string net = "127." + new Random().Next(2, 250) + "." + new Random().Next(2, 250) + ".";
-            using (Process cloud = StartResolver(dir, net + "2", false))
-            using (Process appliance = StartResolver(dir, net + "3", true))
-            using (var proxy = new DnsCryptProxy(log, dir, AddressFamily.InterNetwork))
+            Process cloud = StartResolver(dir, net + "2", false);
+            Process appliance = StartResolver(dir, net + "3", true);
+            try
             {
-                Assert.True(WaitFor(() => probe.IsPririRenResolver(log, net + "2", 53)));
-                Assert.False(probe.IsPririRenResolver(log, net + "2", 443));
+                using (var proxy = new DnsCryptProxy(log, dir, AddressFamily.InterNetwork))
+                {
+                    Assert.True(WaitFor(() => probe.IsPririRenResolver(log, net + "2", 53)));
+                    Assert.False(probe.IsPririRenResolver(log, net + "2", 443));
 
-                var parameters = new DnsCryptProxy.ExecutionParameters { localhost = net + "1", targetResolver = net + "2", proxyState = ProxyState.Transparent, deviceId = "0123456789ABCDEF" };
-                Assert.True(proxy.ShouldRestart(parameters, out string why));
-                Assert.True(proxy.Start(parameters));
-                Assert.Equal(ProxyState.Transparent, proxy.State);
-                Assert.False(proxy.ShouldRestart(parameters, out why));
+                    var parameters = new DnsCryptProxy.ExecutionParameters { localhost = net + "1", targetResolver = net + "2", proxyState = ProxyState.Transparent, deviceId = "0123456789ABCDEF" };
+                    Assert.True(proxy.ShouldRestart(parameters, out string why));
+                    Assert.True(proxy.Start(parameters));
+                    Assert.Equal(ProxyState.Transparent, proxy.State);
+                    Assert.False(proxy.ShouldRestart(parameters, out why));
 
-                DnsProbeResult result = probe.Probe(log, net + "1", "transparent.debug.pririren.com.", true);
-                Assert.True(result.isPririRenAvailable);
-                Assert.True(result.foundDeviceId);
-                Assert.Equal("0123456789ABCDEF", result.deviceId);
-                Assert.False(result.isBehindVa);
-                Assert.Equal(7, result.txtRecordCount);
+                    DnsProbeResult result = probe.Probe(log, net + "1", "transparent.debug.pririren.com.", true);
+                    Assert.Equal(System.Net.Dns.GetHostName(), result.serverId);
+                    Assert.True(result.isPririRenAvailable);
+                    Assert.True(result.foundDeviceId);
+                    Assert.Equal("0123456789ABCDEF", result.deviceId);
+                    Assert.False(result.isBehindVa);
+                    Assert.Equal(7, result.txtRecordCount);
 
-                DnsProbeResult direct = probe.ProbeWithEDNS(log, net + "2", "debug.pririren.com", true);
-                Assert.True(direct.isPririRenAvailable);
-                Assert.False(direct.foundDeviceId);
-                Assert.True(probe.ProbeWithEDNS(log, net + "3", "debug.pririren.com", true).isBehindVa);
+                    DnsProbeResult direct = probe.ProbeWithEDNS(log, net + "2", "debug.pririren.com", true);
+                    Assert.True(direct.isPririRenAvailable);
+                    Assert.False(direct.foundDeviceId);
+                    Assert.True(probe.ProbeWithEDNS(log, net + "3", "debug.pririren.com", true).isBehindVa);
 
-                DnsCryptProxy.KillAll(log);
-                Assert.True(WaitFor(() => !proxy.IsRunning));
-                Assert.Null(probe.Probe(log, net + "1", "transparent.debug.pririren.com.", true));
+                    parameters.allowlistLines.Add("x.example");
+                    Assert.True(proxy.ShouldRestart(parameters, out why));
+                    Assert.Equal("changed: allow", why);
+
+                    DnsCryptProxy.KillAll(log);
+                    Assert.True(WaitFor(() => !proxy.IsRunning));
+                    Assert.Null(probe.Probe(log, net + "1", "transparent.debug.pririren.com.", true));
+                }
+            }
+            finally
+            {
                 cloud.Kill();
                 appliance.Kill();
             }
