@@ -195,6 +195,7 @@ namespace Core
                     }
                     _logger.LogError("{0} did not come up (pid {1}, {2})", ProgramName, process.Id, process.HasExited ? "exited with " + process.ExitCode : "not listening");
                     Kill(_logger, process);
+                    TryDelete(PidFile);
                 }
                 catch (Exception e)
                 {
@@ -266,6 +267,10 @@ namespace Core
                     catch (ArgumentException)
                     {
                         // no process of that id any more
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // it exited meanwhile
                     }
                     TryDelete(pidFile);
                 }
