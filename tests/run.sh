@@ -3,10 +3,17 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build ERC.sln -nologo -v q || exit 1
+sh stubs/managed/build.sh >/dev/null || exit 1
+export MONO_PATH="$PWD/stubs/out/managed${MONO_PATH:+:$MONO_PATH}"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$(mktemp -d)/registry}"
 out=$(mktemp)
-mono "$runner" tests/ERC.Tests/bin/Debug/net48/ERC.Tests.dll -parallel none "$@" 2>&1 | tee "$out"
+# The tests run in a network namespace of their own (loopback only) whose /etc/hosts sends the
+# API host names to the cloud stand-in the tests start on 127.0.0.1.
+hosts=$(mktemp)
+printf '127.0.0.1 localhost\n127.0.0.1 api.pririren.com sync.hydra.pririren.com\n' > "$hosts"
+unshare --net --mount sh -c 'ip link set lo up && mount --bind "$0" /etc/hosts && exec "$@"' "$hosts" \
+    mono "$runner" tests/ERC.Tests/bin/Debug/net48/ERC.Tests.dll -parallel none "$@" 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
 summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$out" | tail -1)
 read -r total errors failed skipped <<<"$(echo "$summary" | grep -oE '[0-9]+' | tr '\n' ' ')"
