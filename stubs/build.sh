@@ -10,6 +10,7 @@ mkdir -p "$O"
 CFLAGS="-shared -fPIC -O2 -Wall -fvisibility=hidden -Wl,-Bsymbolic"
 gcc $CFLAGS -o "$O/libwin32stub.so" "$S/win32/win32.c"
 gcc $CFLAGS -pthread -o "$O/libipblocking.so" "$S/ipblocking/ipblocking.c"
+sh "$S/managed/build.sh"
 {
     sed '/<\/configuration>/d' /etc/mono/config
     for d in advapi32 kernel32 iphlpapi user32 dbghelp wtsapi32 secur32 netapi32 winhttp; do
