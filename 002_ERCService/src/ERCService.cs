@@ -3,16 +3,18 @@ namespace ERCService
     using System;
     using System.Configuration;
     using System.IO;
+    using System.Net.Sockets;
     using System.ServiceModel;
     using System.ServiceProcess;
     using Core;
 
     /// <summary>
     /// The Windows service: opens the log, serves its status to the tray program over WCF and runs
-    /// the engine parts. A configured stop key makes a plain stop request fail; DoShutdown (after the
-    /// key check in StatusMonitorService) stops it anyway.
+    /// the engine parts. While a stop key is configured it does not accept stop requests (a policy
+    /// that sets or clears the key restarts it); DoShutdown, after the key check in
+    /// StatusMonitorService, stops it anyway.
     /// </summary>
-    public class ERCService : ServiceBase
+    public class ERCService : ServiceBase, IDnsProtectionStatsProvider
     {
         public static Logging _logger;
 
@@ -22,13 +24,35 @@ namespace ERCService
         private string _workingDirectory;
         private ServiceHost _statusHost;
         private ManagedTimer _flagRefreshTimer;
-        private volatile bool _shutdownRequested;
+        private volatile bool _stopped;
+
+        private Transport _transport;
+        private ServiceBeacon _serviceBeacon;
+        private TelemetryBeacon _probeBeacon;
+        private TelemetryLogging _telemetry;
+        private ServiceRestarter _restarter;
+        private OrgMigrator _migrator;
+        private IDeviceKeyProvider _deviceKeyProvider;
+        private DefaultNetworkAbstraction _networkAbstraction;
+        private NicWatcher _nicWatcher;
+        private NicManager _nicManager;
+        private ServiceWatcher _serviceWatcher;
+        private DeviceRegistration _registration;
+        private AssetSync _assetSync;
 
         public ERCService()
         {
             ServiceName = "ERCService";
             CanShutdown = true;
             CanHandlePowerEvent = true;
+
+            _workingDirectory = ConfigurationManager.AppSettings["WorkingDirectory"];
+            if (string.IsNullOrEmpty(_workingDirectory))
+            {
+                _workingDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PririRen\\ERC");
+            }
+            Flags.FlagFolder = _workingDirectory;
+            CanStop = string.IsNullOrEmpty(Flags.GetFlags(null).CannotStopServiceWithoutKey);
         }
 
         public string WorkingDirectory
@@ -38,17 +62,16 @@ namespace ERCService
 
         protected override void OnStart(string[] args)
         {
-            _workingDirectory = ConfigurationManager.AppSettings["WorkingDirectory"];
-            if (string.IsNullOrEmpty(_workingDirectory))
-            {
-                _workingDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PririRen\\ERC");
-            }
             Directory.CreateDirectory(_workingDirectory);
             Flags.FlagFolder = _workingDirectory;
 
             _logger = new Logging(LogPrefix, _workingDirectory, true, true, false);
             _logger.LogInfo("***** Starting ERC service version {0} in {1}", VersionInfo.FullVersion, _workingDirectory);
-            Flags.GetFlags(_logger);
+            Flags.GetFlags(_logger).Refresh(_logger);
+            if (Flags.GetFlags(_logger).LogLevelIsOverridden)
+            {
+                _logger.SetLogging(Flags.GetFlags(_logger).LogLevelOverride);
+            }
 
             _flagRefreshTimer = new ManagedTimer(FlagRefreshInterval);
             _flagRefreshTimer.Elapsed += (sender, e) => Flags.GetFlags(_logger).Refresh(_logger);
@@ -59,17 +82,145 @@ namespace ERCService
             _statusHost.AddServiceEndpoint(typeof(IErcStatusDataMonitor), new NetTcpBinding(SecurityMode.None), address);
             _statusHost.Open();
             _logger.LogInfo("Status monitor listening on {0}", address);
+
+            _transport = Transport.ConstructTransport(_logger, "Transport: ");
+
+            TelemetryConfig telemetryConfig = TelemetryBeacon.LoadTelemetryConfig(_logger, _workingDirectory);
+            BeaconConfig beaconConfig = ServiceBeacon.LoadBeaconConfig(_logger, _workingDirectory);
+            _serviceBeacon = new ServiceBeacon(_logger, _workingDirectory, _logger.BeaconDirectory, _logger.GetBeaconAppender(),
+                                               beaconConfig.WriteLogs, beaconConfig.SendLogs, beaconConfig.SendLogsInterval);
+            _probeBeacon = new TelemetryBeacon(_logger, _workingDirectory, _logger.BeaconDirectory,
+                                               telemetryConfig.ShouldSend, beaconConfig.SendLogsInterval);
+            _telemetry = new TelemetryLogging(_probeBeacon.LogFileDirectory, '\v', _logger, 1572864L, 10485760L);
+            _probeBeacon.SetTelemetryLogger(_telemetry);
+            _telemetry.Reconfigure(telemetryConfig);
+            _telemetry.StartLogging();
+            _telemetry.Log(new ServiceUpTelemetry().ToString());
+
+            _restarter = new ServiceRestarter(_logger, ServiceName, _workingDirectory);
+            _migrator = new OrgMigrator(_logger, _workingDirectory, _restarter);
+            _deviceKeyProvider = new ServiceDeviceKeyProvider();
+
+            _networkAbstraction = new DefaultNetworkAbstraction(_logger);
+            _nicWatcher = new NicWatcher(_logger, _networkAbstraction);
+            _nicWatcher.SetTelemetryLogger(_telemetry);
+            _nicWatcher.Start();
+            _nicManager = new NicManager(_logger, _networkAbstraction, _nicWatcher, _workingDirectory, true, true, 20000, 2, true);
+
+            _serviceWatcher = new ServiceWatcher(_logger);
+            _serviceWatcher.Start();
+
+            _registration = new DeviceRegistration(_logger, _workingDirectory, _transport, _migrator, _deviceKeyProvider, string.Empty, _restarter);
+            _registration.deviceRegistrationCompleted += DeviceRegistrationCompleted;
+            _registration.Start();
+        }
+
+        private void DeviceRegistrationCompleted(OrgInfoData orgData, ConfigData configData)
+        {
+            if (_stopped)
+            {
+                return;
+            }
+            _logger.LogInfo("Device registered: org {0}, device {1}", orgData.OrganizationId, configData.DeviceId);
+
+            _assetSync = new AssetSync(_workingDirectory, _nicManager, _logger, _transport, _telemetry, _deviceKeyProvider,
+                                       null, orgData, configData, string.Empty, true, _restarter, _registration);
+            _migrator.ApplyRegistrationDetails(_assetSync, orgData, configData);
+            _assetSync.SetDnsMetricsProvider(this);
+            _assetSync.NewPolicyOrProfileEvent += PolicyReceived;
+
+            _serviceBeacon.SetOrgConfig(orgData, configData);
+            _probeBeacon.SetOrgConfig(orgData, configData);
+            _assetSync.NewPolicyOrProfileEvent += (SyncResponseData policy, RoamingDeviceProfileResponseData profile, bool newProfile, out OrgInfoData toOrg) =>
+            {
+                toOrg = null;
+                _serviceBeacon.ApplyPolicyAndProfile(policy, profile, newProfile);
+            };
+            _assetSync.NewPolicyOrProfileEvent += (SyncResponseData policy, RoamingDeviceProfileResponseData profile, bool newProfile, out OrgInfoData toOrg) =>
+            {
+                toOrg = null;
+                _probeBeacon.ApplyPolicyAndProfile(policy, profile, newProfile);
+            };
+
+            _assetSync.Start();
+        }
+
+        /// <summary>
+        /// A policy can change the stop and uninstall keys in the registry: read them again.
+        /// </summary>
+        private void PolicyReceived(SyncResponseData policy, RoamingDeviceProfileResponseData profile, bool newProfile, out OrgInfoData toOrg)
+        {
+            toOrg = null;
+            _logger.LogInfo("Policy received: {0}", new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(policy));
+            Flags.GetFlags(_logger).Refresh(_logger);
+        }
+
+        public DnsProtectionStats GetStats4()
+        {
+            return new DnsProtectionStats();
+        }
+
+        public DnsProtectionStats GetStats6()
+        {
+            return new DnsProtectionStats();
+        }
+
+        public void GetSwgStatusAndMetrics(out string swgStatus, out string swgMetrics)
+        {
+            swgStatus = string.Empty;
+            swgMetrics = string.Empty;
+        }
+
+        public string GetDotNetFrameworkVersion()
+        {
+            string runtimeVersion, frameworkVersion;
+            DotNetVersionCheck.GetDotNetFrameworkVersion(out runtimeVersion, out frameworkVersion);
+            return frameworkVersion;
         }
 
         protected override void OnStop()
         {
-            if (!_shutdownRequested && !string.IsNullOrEmpty(Flags.GetFlags(_logger).CannotStopServiceWithoutKey))
+            if (_stopped)
             {
-                _logger.LogWarn("Stop refused: a stop key is required");
-                throw new InvalidOperationException("A stop key is required to stop this service");
+                return;
             }
-
+            _stopped = true;
             _logger.LogInfo("Stopping ERC service");
+            if (_assetSync != null)
+            {
+                _assetSync.Stop();
+            }
+            if (_registration != null)
+            {
+                _registration.Stop();
+                _registration = null;
+            }
+            if (_serviceWatcher != null)
+            {
+                _serviceWatcher.Stop();
+            }
+            if (_nicManager != null)
+            {
+                _nicManager.FinalRestoreNicDefaults();
+            }
+            if (_nicWatcher != null)
+            {
+                _nicWatcher.Dispose();
+            }
+            if (_networkAbstraction != null)
+            {
+                _networkAbstraction.Dispose();
+            }
+            if (_telemetry != null)
+            {
+                _telemetry.Log(new ServiceDownTelemetry().ToString());
+                _telemetry.StopLogging();
+            }
+            if (_probeBeacon != null)
+            {
+                _probeBeacon.Dispose();
+                _serviceBeacon.Dispose();
+            }
             if (_statusHost != null)
             {
                 _statusHost.Abort();
@@ -86,7 +237,6 @@ namespace ERCService
 
         protected override void OnShutdown()
         {
-            _shutdownRequested = true;
             OnStop();
         }
 
@@ -95,10 +245,11 @@ namespace ERCService
         /// </summary>
         public ErcStatusData GetStatus()
         {
+            AssetSync assetSync = _assetSync;
             return new ErcStatusData
             {
-                deviceID = string.Empty,
-                orgID = string.Empty,
+                deviceID = assetSync == null ? string.Empty : assetSync.DeviceID,
+                orgID = assetSync == null ? string.Empty : assetSync.OrgID,
                 dns4State = DnsRunState.Reserved,
                 dns6State = DnsRunState.Reserved,
                 ipProtectionStatus = ErcStatusData.IPProtectionStatus.Disabled,
@@ -112,7 +263,6 @@ namespace ERCService
         public void DoShutdown()
         {
             _logger.LogInfo("Shutdown requested through the status monitor");
-            _shutdownRequested = true;
             Stop();
         }
     }

@@ -4,7 +4,7 @@ namespace ERCService
 
     public static class Program
     {
-        public static ERCService Service { get; private set; }
+        public static ERCService Service { get; set; }
 
         public static void Main()
         {

@@ -20,41 +20,32 @@ namespace ERC.Tests
     /// </summary>
     public class RegistrationSyncTests : IDisposable
     {
-        private const string OrgId = "1234";
-        private const string KnownDeviceId = "0123456789ABCDEF";
-        private static readonly string s_root = FindRoot();
-        private static readonly string s_certs = MakeTrustedCertificate();
+        private const string OrgId = CloudStandIn.OrgId;
+        private const string KnownDeviceId = CloudStandIn.KnownDeviceId;
         private readonly string _dir = TestDirs.Make();
-        private readonly string _cloudData = TestDirs.Make();
-        private readonly string _policies = TestDirs.Make();
-        private readonly StringBuilder _cloudLog = new StringBuilder();
+        private readonly CloudStandIn _cloud = new CloudStandIn();
         private readonly Logging _log;
-        private Process _cloud;
 
         public RegistrationSyncTests()
         {
             _log = new Logging("test", _dir, true, false, false);
             _log.SetLogging(LogType.DEBUG);
-            File.WriteAllText(Path.Combine(_dir, "OrgInfo.json"), "{\"organizationId\":\"" + OrgId + "\",\"userId\":\"42\",\"fingerprint\":\"fp1\"}");
+            CloudStandIn.WriteOrgInfo(_dir);
         }
 
         public void Dispose()
         {
-            if (_cloud != null && !_cloud.HasExited)
-            {
-                _cloud.Kill();
-                _cloud.WaitForExit();
-            }
+            _cloud.Dispose();
             _log.MyDispose();
         }
 
         [Fact]
         public void RegistrationWritesConfigWithTheNewDeviceId()
         {
-            StartCloud();
+            _cloud.Start();
             ConfigData config = Register();
 
-            string created = File.ReadAllText(Path.Combine(_cloudData, "devices.json"));
+            string created = File.ReadAllText(Path.Combine(_cloud.Data, "devices.json"));
             Assert.Contains("\"" + config.DeviceId + "\"", created);
             Assert.Equal(config.DeviceId, ReadConfigFile().DeviceId);
         }
@@ -62,8 +53,9 @@ namespace ERC.Tests
         [Fact]
         public void SyncReturnsThePolicyRaisesTheEventAndSetsTheKeyHashes()
         {
-            StartCloud(seedKnownDevice: true);
-            File.WriteAllText(Path.Combine(_policies, OrgId + ".json"),
+            _cloud.SeedKnownDevice();
+            _cloud.Start();
+            File.WriteAllText(Path.Combine(_cloud.Policies, OrgId + ".json"),
                 "{\"syncInterval\":60,\"bundleId\":\"1001\",\"logLevel\":\"debug\",\"stopKeySeed\":\"stop-seed-1\",\"uninstallKeySeed\":\"uninstall-seed-1\"}");
             var org = JSONHandler.Deserialize<OrgInfoData>(File.ReadAllText(Path.Combine(_dir, "OrgInfo.json")));
             var config = new ConfigData { DeviceId = KnownDeviceId, OriginId = "100000001", ProfileHost = "h" };
@@ -84,27 +76,27 @@ namespace ERC.Tests
             bool raised = done.WaitOne(30000);
             sync.Stop();
 
-            Assert.True(raised, "no policy event; cloud log:\n" + _cloudLog);
+            Assert.True(raised, "no policy event; cloud log:\n" + _cloud.Log);
             Assert.Equal("1001", received.BundleId);
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Umbrella_RC\Restrictions"))
-            {
-                Assert.Equal("stop-seed-1", key.GetValue("StopHash"));
-                Assert.Equal("uninstall-seed-1", key.GetValue("UninstallHash"));
-            }
-            string body = File.ReadAllText(Directory.GetFiles(Path.Combine(_cloudData, "sync", OrgId, KnownDeviceId)).Single());
+            Flags flags = Flags.GetFlags(_log);
+            flags.Refresh(_log);
+            Assert.Equal("stop-seed-1", flags.CannotStopServiceWithoutKey);
+            Assert.Equal("uninstall-seed-1", flags.CannotUninstallServiceWithoutKey);
+            string body = File.ReadAllText(Directory.GetFiles(Path.Combine(_cloud.Data, "sync", OrgId, KnownDeviceId)).Single());
             Assert.Contains("\"architecture\":\"x64\"", body);
         }
 
         [Fact]
         public void ConflictOnCreateLeadsToALookup()
         {
-            StartCloud(seedKnownDevice: true);
+            _cloud.SeedKnownDevice();
+            _cloud.Start();
             ConfigData config = Register();
 
             Assert.Equal(KnownDeviceId, config.DeviceId);
             Assert.Equal(KnownDeviceId, ReadConfigFile().DeviceId);
-            Assert.True(Logged("POST /v3/organizations/" + OrgId + "/roamingdevices[^\n]* 409 "), _cloudLog.ToString());
-            Assert.True(Logged("GET /v3/organizations/" + OrgId + "/roamingdevices/lookup[^\n]* 200 "), _cloudLog.ToString());
+            Assert.True(_cloud.Logged("POST /v3/organizations/" + OrgId + "/roamingdevices[^\n]* 409 "), _cloud.Log);
+            Assert.True(_cloud.Logged("GET /v3/organizations/" + OrgId + "/roamingdevices/lookup[^\n]* 200 "), _cloud.Log);
         }
 
         /// <summary>
@@ -115,12 +107,12 @@ namespace ERC.Tests
         [Fact]
         public void UnknownCachedDeviceIsUsedAndItsVerificationGetsA404()
         {
-            StartCloud();
+            _cloud.Start();
             File.WriteAllText(Path.Combine(_dir, "Config.json"),
                 JSONHandler.SecureSerialize(new ConfigData { DeviceId = KnownDeviceId, OriginId = "100000001", ProfileHost = "h" }));
 
-            Assert.Equal(KnownDeviceId, Register(() => Logged("/lookup\\?[^\n]* 404 ")).DeviceId);
-            Assert.False(Logged("POST"));
+            Assert.Equal(KnownDeviceId, Register(() => _cloud.Logged("/lookup\\?[^\n]* 404 ")).DeviceId);
+            Assert.False(_cloud.Logged("POST"));
         }
 
         [Fact]
@@ -183,88 +175,13 @@ namespace ERC.Tests
             bool completed = done.WaitOne(30000) && (thenWaitFor == null || SpinWait.SpinUntil(thenWaitFor, 20000));
             registration.Stop();
 
-            Assert.True(completed, "registration did not complete; cloud log:\n" + _cloudLog);
+            Assert.True(completed, "registration did not complete; cloud log:\n" + _cloud.Log);
             return registered;
         }
 
         private ConfigData ReadConfigFile()
         {
             return JSONHandler.SecureDeserialize<ConfigData>(File.ReadAllText(Path.Combine(_dir, "Config.json")));
-        }
-
-        private bool Logged(string pattern)
-        {
-            lock (_cloudLog)
-            {
-                return Regex.IsMatch(_cloudLog.ToString(), pattern);
-            }
-        }
-
-        private void StartCloud(bool seedKnownDevice = false)
-        {
-            Assert.True(File.ReadAllText("/etc/hosts").Contains(" api.pririren.com"), "run the tests through tests/run.sh (its own network namespace)");
-            if (seedKnownDevice)
-            {
-                File.WriteAllText(Path.Combine(_cloudData, "devices.json"), "{\"" + KnownDeviceId + "\":{\"orgId\":\"" + OrgId + "\",\"deviceKey\":\""
-                    + Environment.MachineName + "\",\"fingerprint\":\"fp1\",\"originId\":\"100000001\",\"profileHostname\":\"h\"}}");
-            }
-            var listening = new ManualResetEvent(false);
-            _cloud = new Process
-            {
-                StartInfo = new ProcessStartInfo("python3", string.Join(" ", Path.Combine(s_root, "stubs/Cloud/cloud.py"),
-                    "--https-port 443 --http-port 0 --cert", Path.Combine(s_certs, "server.pem"), "--key", Path.Combine(s_certs, "server.key"),
-                    "--data", _cloudData, "--policy-dir", _policies))
-                {
-                    UseShellExecute = false,
-                    RedirectStandardError = true
-                }
-            };
-            _cloud.ErrorDataReceived += (sender, line) =>
-            {
-                lock (_cloudLog)
-                {
-                    _cloudLog.AppendLine(line.Data);
-                }
-                if (line.Data != null && line.Data.Contains("listening on https"))
-                {
-                    listening.Set();
-                }
-            };
-            _cloud.Start();
-            _cloud.BeginErrorReadLine();
-            Assert.True(listening.WaitOne(10000), "cloud stand-in did not start:\n" + _cloudLog);
-        }
-
-        /// <summary>
-        /// Makes the stand-in's CA and server certificate once per run and trusts the CA in Mono's
-        /// user store, moved to a folder of this run before any TLS use.
-        /// </summary>
-        private static string MakeTrustedCertificate()
-        {
-            string certs = TestDirs.Make();
-            var make = new ProcessStartInfo("sh", string.Join(" ", Path.Combine(s_root, "stubs/Cloud/make-cert.sh"), certs, "api.pririren.com", "sync.hydra.pririren.com"))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            Process.Start(make).StandardOutput.ReadToEnd();
-            string config = TestDirs.Make();
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-            string trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
-            Directory.CreateDirectory(trust);
-            string ca = Directory.GetFiles(certs, "*.0").Single();
-            File.Copy(ca, Path.Combine(trust, Path.GetFileName(ca)));
-            return certs;
-        }
-
-        private static string FindRoot()
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "ERC.sln")))
-            {
-                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            }
-            return dir;
         }
 
         private class NotStartedStats : IDnsProtectionStatsProvider
