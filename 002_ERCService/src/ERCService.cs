@@ -20,10 +20,15 @@ namespace ERCService
 
         private const string LogPrefix = "ERCService";
         private const double FlagRefreshInterval = 60000;
+        private const string DumpFolder = "PririRen\\ERC";
+        private const int MaxDumps = 5;
+        private const int MaxDumpAgeDays = 30;
 
         private string _workingDirectory;
         private ServiceHost _statusHost;
         private ManagedTimer _flagRefreshTimer;
+        private ManagedTimer _restartTimer;
+        private EventViewer _eventViewer;
         private volatile bool _stopped;
 
         private Transport _transport;
@@ -72,6 +77,8 @@ namespace ERCService
             {
                 _logger.SetLogging(Flags.GetFlags(_logger).LogLevelOverride);
             }
+            AppDomain.CurrentDomain.UnhandledException += UnhandledException;
+            CrashHandler.cleanupDumpDirectory(MaxDumps, MaxDumpAgeDays);
 
             _flagRefreshTimer = new ManagedTimer(FlagRefreshInterval);
             _flagRefreshTimer.Elapsed += (sender, e) => Flags.GetFlags(_logger).Refresh(_logger);
@@ -98,6 +105,16 @@ namespace ERCService
             _telemetry.Log(new ServiceUpTelemetry().ToString());
 
             _restarter = new ServiceRestarter(_logger, ServiceName, _workingDirectory);
+            if (Flags.GetFlags(_logger).RestartAfterMin > 0)
+            {
+                _restartTimer = new ManagedTimer(Flags.GetFlags(_logger).RestartAfterMin * 60000.0) { AutoReset = false };
+                _restartTimer.Elapsed += (sender, e) => _restarter.TriggerRestart(true);
+                _restartTimer.Start();
+            }
+            if (Flags.GetFlags(_logger).AuditNICRegistryChanges)
+            {
+                _eventViewer = new EventViewer(_logger);
+            }
             _migrator = new OrgMigrator(_logger, _workingDirectory, _restarter);
             _deviceKeyProvider = new ServiceDeviceKeyProvider();
 
@@ -143,6 +160,13 @@ namespace ERCService
             };
 
             _assetSync.Start();
+        }
+
+        private void UnhandledException(object sender, UnhandledExceptionEventArgs e)
+        {
+            _logger.LogFatal("Unhandled exception: {0}", e.ExceptionObject);
+            CrashHandler.CreateMiniDump(DumpFolder);
+            CrashHandler.cleanupDumpDirectory(MaxDumps, MaxDumpAgeDays);
         }
 
         /// <summary>
@@ -225,6 +249,10 @@ namespace ERCService
             {
                 _statusHost.Abort();
                 _statusHost = null;
+            }
+            if (_restartTimer != null)
+            {
+                _restartTimer.Stop();
             }
             if (_flagRefreshTimer != null)
             {
