@@ -13,7 +13,7 @@ gcc $CFLAGS -pthread -o "$O/libipblocking.so" "$S/ipblocking/ipblocking.c"
 sh "$S/managed/build.sh"
 {
     sed '/<\/configuration>/d' /etc/mono/config
-    for d in advapi32 kernel32 iphlpapi user32 dbghelp wtsapi32 secur32 netapi32 winhttp; do
+    for d in advapi32 kernel32 iphlpapi user32 dbghelp wtsapi32 secur32 netapi32 winhttp wintrust; do
         echo "	<dllmap dll=\"i:$d.dll\" target=\"$O/libwin32stub.so\"/>"
     done
     echo "	<dllmap dll=\"i:ipblocking.dll\" target=\"$O/libipblocking.so\"/>"

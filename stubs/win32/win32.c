@@ -1,5 +1,5 @@
 /* Stands in for the Windows DLL functions the C# code P/Invokes (advapi32, kernel32, iphlpapi, user32,
-   dbghelp, wtsapi32, secur32, netapi32, winhttp) so it runs under Mono on Linux. Built to
+   dbghelp, wtsapi32, secur32, netapi32, winhttp, wintrust) so it runs under Mono on Linux. Built to
    libwin32stub.so by ../build.sh; Mono finds it through the dllmaps in ../out/mono-config.
    Each function does the plain Linux equivalent, or answers what this machine really is
    (no Windows shell windows, no domain, one console session, no network beyond loopback). */
@@ -509,4 +509,25 @@ EXPORT BOOL WinHttpCloseHandle(WH *h)
     free(h->host); free(h->verb); free(h->path); free(h->headers);
     free(h);
     return 1;
+}
+
+/* ---- wintrust: no Authenticode on this machine, so WinVerifyTrust cannot check a signature. It
+   answers for the file named in a WTD_CHOICE_FILE request: trusted (0) when it is a regular, non-empty
+   file; TRUST_E_NOSIGNATURE otherwise (last error: the file error, as Windows gives for a file it
+   cannot open). Other request forms: TRUST_E_SUBJECT_FORM_UNKNOWN. ---- */
+typedef struct { DWORD cbStruct; const WCHAR *path; HANDLE file; void *subject; } WINTRUST_FILE_INFO;
+typedef struct { DWORD cbStruct; void *policy, *sip; DWORD ui, revocation, choice; WINTRUST_FILE_INFO *info; } WINTRUST_DATA;
+
+EXPORT int32_t WinVerifyTrust(HANDLE wnd, const void *action, WINTRUST_DATA *data)
+{
+    if (!data || data->choice != 1 || !data->info || !data->info->path) return (int32_t)0x800B0003;
+    char *path = u16to8(data->info->path);
+    for (char *p = path; *p; p++)
+        if (*p == '\\') *p = '/';
+    struct stat st;
+    int found = stat(path, &st) == 0, e = errno;
+    free(path);
+    if (found && S_ISREG(st.st_mode) && st.st_size > 0) { last_error = 0; return 0; }
+    last_error = found ? 0x800B0100u : win_error(e);
+    return (int32_t)0x800B0100;
 }
