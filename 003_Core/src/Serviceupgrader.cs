@@ -429,11 +429,7 @@ namespace Core
                     return;
                 }
 
-                string msiExec = Environment.SystemDirectory;
-                if (!string.IsNullOrEmpty(msiExec))
-                {
-                    msiExec = Path.Combine(msiExec, "msiexec.exe");
-                }
+                string msiExec = Path.Combine(Environment.SystemDirectory, "msiexec.exe");
 
                 if (!File.Exists(msiExec))
                 {
