@@ -39,6 +39,8 @@ namespace ERCService
         private ServiceWatcher _serviceWatcher;
         private DeviceRegistration _registration;
         private AssetSync _assetSync;
+        private UpgradeDownloader _upgradeDownloader;
+        private ServiceUpgrader _upgrader;
 
         public ERCService()
         {
@@ -142,6 +144,12 @@ namespace ERCService
                 _probeBeacon.ApplyPolicyAndProfile(policy, profile, newProfile);
             };
 
+            _upgradeDownloader = new UpgradeDownloader(_logger, _assetSync, _transport, _workingDirectory);
+            _upgradeDownloader.Start(orgData, configData);
+            _upgrader = new ServiceUpgrader(_logger, _telemetry, _workingDirectory, _assetSync, _upgradeDownloader, false);
+            _upgrader.Start(orgData, configData);
+            _assetSync.SetUpgradeStatsProvider(_upgradeDownloader);
+
             _assetSync.Start();
         }
 
@@ -189,6 +197,11 @@ namespace ERCService
             if (_assetSync != null)
             {
                 _assetSync.Stop();
+            }
+            if (_upgrader != null)
+            {
+                _upgrader.Stop();
+                _upgradeDownloader.Stop();
             }
             if (_registration != null)
             {
