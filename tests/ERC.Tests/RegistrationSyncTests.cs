@@ -184,7 +184,7 @@ namespace ERC.Tests
             return JSONHandler.SecureDeserialize<ConfigData>(File.ReadAllText(Path.Combine(_dir, "Config.json")));
         }
 
-        private class NotStartedStats : IDnsProtectionStatsProvider
+        internal class NotStartedStats : IDnsProtectionStatsProvider
         {
             public DnsProtectionStats GetStats4()
             {
