@@ -122,8 +122,9 @@ namespace Core
             finally
             {
                 // The timer has AutoReset off, so this is the only re-arm after a tick; it runs
-                // even when the callback throws, and stays stopped while SendLogs is false.
-                _uploadTimer.Enabled = this.SendLogs;
+                // even when the callback throws, and stays stopped while SendLogs is false or
+                // once Dispose has stopped it during this tick.
+                _uploadTimer.Enabled = this.SendLogs && !_disposed;
             }
         }
 

@@ -164,6 +164,39 @@ namespace Core
         }
 
         /// <summary>
+        /// The beacon appender has no level of its own: it writes what the main level lets through
+        /// while it is enabled, so its level is the main one, or OFF while disabled or absent.
+        /// </summary>
+        public LogType GetBeaconLogType()
+        {
+            return _beaconAppender == null || !_beaconAppender.Enabled ? LogType.OFF : GetLogType();
+        }
+
+        /// <summary>
+        /// OFF (or NONE) disables the beacon appender, any other level enables it at the main level.
+        /// </summary>
+        public void SetBeaconLogging(LogType level)
+        {
+            if (_beaconAppender != null)
+            {
+                _beaconAppender.Enabled = level > LogType.OFF;
+            }
+        }
+
+        /// <summary>
+        /// The rotated beacon log files (those with a numbered extension), not the one being written.
+        /// </summary>
+        public string[] GetRolledBeaconLogs()
+        {
+            if (_beaconAppender == null)
+            {
+                return new string[0];
+            }
+            string[] files = Directory.GetFiles(_beaconAppender.LoggingDirectory, Path.GetFileName(_beaconAppender.BaseLogFile) + ".*");
+            return Array.FindAll(files, f => int.TryParse(Path.GetExtension(f).TrimStart('.'), out int number));
+        }
+
+        /// <summary>
         /// Method to log events to local log files
         /// </summary>
         /// <param name="formatString">Format of the string</param>
