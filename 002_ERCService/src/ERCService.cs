@@ -95,6 +95,7 @@ namespace ERCService
             _probeBeacon.SetTelemetryLogger(_telemetry);
             _telemetry.Reconfigure(telemetryConfig);
             _telemetry.StartLogging();
+            _telemetry.Log(new TelemetryEnabledTelemetry(DnsRunState.Reserved).ToString());
             _telemetry.Log(new ServiceUpTelemetry().ToString());
 
             _restarter = new ServiceRestarter(_logger, ServiceName, _workingDirectory);
@@ -238,6 +239,22 @@ namespace ERCService
         protected override void OnShutdown()
         {
             OnStop();
+        }
+
+        /// <summary>
+        /// Suspend and resume go to the telemetry (Windows sends ResumeAutomatic on every resume).
+        /// </summary>
+        protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
+        {
+            if (powerStatus == PowerBroadcastStatus.Suspend)
+            {
+                _telemetry.Log(new SuspendTelemetry().ToString());
+            }
+            else if (powerStatus == PowerBroadcastStatus.ResumeAutomatic)
+            {
+                _telemetry.Log(new ResumeTelemetry().ToString());
+            }
+            return true;
         }
 
         /// <summary>
