@@ -1,0 +1,10 @@
+namespace Core
+{
+    /// <summary>
+    /// Raises what each pass of network discovery found (VA, trusted network, cloud answers).
+    /// </summary>
+    public interface IDnsProtectionResultsProvider
+    {
+        event DnsProtectionResultsDelegate DnsProtectionResultsEvent;
+    }
+}
