@@ -14,7 +14,7 @@ namespace ERCService
     /// that sets or clears the key restarts it); DoShutdown, after the key check in
     /// StatusMonitorService, stops it anyway.
     /// </summary>
-    public class ERCService : ServiceBase, IDnsProtectionStatsProvider
+    public class ERCService : ServiceBase
     {
         public static Logging _logger;
 
@@ -46,6 +46,8 @@ namespace ERCService
         private AssetSync _assetSync;
         private UpgradeDownloader _upgradeDownloader;
         private ServiceUpgrader _upgrader;
+        private DnsTimeoutManagerDummy _dnsTimeoutManager;
+        private DnsProtection _dnsProtection;
 
         public ERCService()
         {
@@ -121,6 +123,7 @@ namespace ERCService
             _migrator = new OrgMigrator(_logger, _workingDirectory, _restarter);
             _deviceKeyProvider = new ServiceDeviceKeyProvider();
 
+            DnsCryptProxy.KillAll(_logger);
             _networkAbstraction = new DefaultNetworkAbstraction(_logger);
             _nicWatcher = new NicWatcher(_logger, _networkAbstraction);
             _nicWatcher.SetTelemetryLogger(_telemetry);
@@ -146,7 +149,6 @@ namespace ERCService
             _assetSync = new AssetSync(_workingDirectory, _nicManager, _logger, _transport, _telemetry, _deviceKeyProvider,
                                        null, orgData, configData, string.Empty, true, _restarter, _registration);
             _migrator.ApplyRegistrationDetails(_assetSync, orgData, configData);
-            _assetSync.SetDnsMetricsProvider(this);
             _assetSync.NewPolicyOrProfileEvent += PolicyReceived;
 
             _serviceBeacon.SetOrgConfig(orgData, configData);
@@ -168,6 +170,12 @@ namespace ERCService
             _upgrader.Start(orgData, configData);
             _assetSync.SetUpgradeStatsProvider(_upgradeDownloader);
 
+            _dnsTimeoutManager = new DnsTimeoutManagerDummy(_logger, _nicManager, _workingDirectory);
+            _dnsTimeoutManager.Start();
+            _dnsProtection = new DnsProtection(_workingDirectory, _logger, _telemetry, _nicWatcher, _nicManager, _transport,
+                                               _dnsTimeoutManager, new DnsProbe(), _assetSync, orgData, configData, true, true);
+            _dnsProtection.Start();
+
             _assetSync.Start();
         }
 
@@ -186,29 +194,6 @@ namespace ERCService
             toOrg = null;
             _logger.LogInfo("Policy received: {0}", new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(policy));
             Flags.GetFlags(_logger).Refresh(_logger);
-        }
-
-        public DnsProtectionStats GetStats4()
-        {
-            return new DnsProtectionStats();
-        }
-
-        public DnsProtectionStats GetStats6()
-        {
-            return new DnsProtectionStats();
-        }
-
-        public void GetSwgStatusAndMetrics(out string swgStatus, out string swgMetrics)
-        {
-            swgStatus = string.Empty;
-            swgMetrics = string.Empty;
-        }
-
-        public string GetDotNetFrameworkVersion()
-        {
-            string runtimeVersion, frameworkVersion;
-            DotNetVersionCheck.GetDotNetFrameworkVersion(out runtimeVersion, out frameworkVersion);
-            return frameworkVersion;
         }
 
         protected override void OnStop()
@@ -236,6 +221,11 @@ namespace ERCService
             if (_serviceWatcher != null)
             {
                 _serviceWatcher.Stop();
+            }
+            if (_dnsProtection != null)
+            {
+                _dnsProtection.Stop();
+                _dnsProtection.Dispose();
             }
             if (_nicManager != null)
             {
@@ -304,12 +294,13 @@ namespace ERCService
         public ErcStatusData GetStatus()
         {
             AssetSync assetSync = _assetSync;
+            DnsProtection dnsProtection = _dnsProtection;
             return new ErcStatusData
             {
                 deviceID = assetSync == null ? string.Empty : assetSync.DeviceID,
                 orgID = assetSync == null ? string.Empty : assetSync.OrgID,
-                dns4State = DnsRunState.Reserved,
-                dns6State = DnsRunState.Reserved,
+                dns4State = dnsProtection == null ? DnsRunState.Reserved : dnsProtection.GetStats4().runState,
+                dns6State = dnsProtection == null ? DnsRunState.Reserved : dnsProtection.GetStats6().runState,
                 ipProtectionStatus = ErcStatusData.IPProtectionStatus.Disabled,
                 version = VersionInfo.FullVersion
             };

@@ -5,11 +5,12 @@ using System.Net.Sockets;
 namespace Core
 {
     /// <summary>
-    /// Owns one DnsProtectionStateMachine per supported address family, each with its network probe,
-    /// network checker and local proxy, and connects them to the policy (AssetSync), the adapter
-    /// changes (NicWatcher) and the VPN and upgrade state of the host. Its stats are what each sync
-    /// reports. Until a policy has been received the machines start with the policy defaults
-    /// (protection enabled); a policy that disables a family puts that family's DNS back.
+    /// Owns one DnsProtectionStateMachine per supported address family, each with its network
+    /// checker (over one shared network probe) and local proxy, and connects them to the policy
+    /// (AssetSync), the adapter changes (NicWatcher) and the VPN and upgrade state of the host. Its
+    /// stats are what each sync reports. Until a policy has been received the machines start with
+    /// the policy defaults (protection enabled); a policy that disables a family puts that family's
+    /// DNS back.
     /// </summary>
     public class DnsProtection : IDnsProtection, IDnsProtectionStatsProvider, IDnsProtectionResultsProvider, System.IDisposable
     {
@@ -36,9 +37,11 @@ namespace Core
             _nicManager = nicManager;
             _assetSync = assetSync;
 
+            // One probe for both families: its results are kept in static fields under an
+            // instance lock, and each check reports both families.
+            var probe = new NetworkProbe(logger, nicManager, true, ProbeSucceededMaxCacheTimeMillis, ProbeFailedMaxCacheTimeMillis);
             if (supportIPv4)
             {
-                var probe = new NetworkProbe(logger, nicManager, true, ProbeSucceededMaxCacheTimeMillis, ProbeFailedMaxCacheTimeMillis);
                 _sm4 = new DnsProtectionStateMachine(logger, telemetry, nicManager, dnsTimeoutManager, dnsProbe,
                     new IPv4NetworkChecker(logger, probe), orgInfo, config, "127.0.0.1", AddressFamily.InterNetwork, this,
                     new DnsCryptProxy(logger, workingDirectory, AddressFamily.InterNetwork), "IPv4", 0, 0);
@@ -46,7 +49,6 @@ namespace Core
             }
             if (supportIPv6)
             {
-                var probe = new NetworkProbe(logger, nicManager, true, ProbeSucceededMaxCacheTimeMillis, ProbeFailedMaxCacheTimeMillis);
                 _sm6 = new DnsProtectionStateMachine(logger, telemetry, nicManager, dnsTimeoutManager, dnsProbe,
                     new IPv6NetworkChecker(logger, probe), orgInfo, config, "::1", AddressFamily.InterNetworkV6, this,
                     new DnsCryptProxy(logger, workingDirectory, AddressFamily.InterNetworkV6), "IPv6", 0, 0);
@@ -55,7 +57,6 @@ namespace Core
 
             foreach (DnsProtectionStateMachine sm in _machines)
             {
-                sm.ProtectionStateChangedEvent += ProtectionStateChanged;
                 sm.DnsProtectionStatsChangedEvent += StatsChanged;
             }
             _nicWatcher.AdapterChangeEvent += AdapterChanged;
@@ -99,7 +100,6 @@ namespace Core
             foreach (DnsProtectionStateMachine sm in _machines)
             {
                 sm.myDispose();
-                sm.ProtectionStateChangedEvent -= ProtectionStateChanged;
                 sm.DnsProtectionStatsChangedEvent -= StatsChanged;
             }
         }
@@ -185,11 +185,6 @@ namespace Core
                 sm.AdapterChangeOccurred(_nicManager.BuildActiveNicInfos(af, out someIgnored).ToArray(),
                     _nicManager.BuildNicInfos(ignored ?? new INetworkInterface[0], af).ToArray());
             }
-        }
-
-        private void ProtectionStateChanged(AddressFamily af, DnsRunState state)
-        {
-            _logger.LogInfo("{0} protection state: {1}", af == AddressFamily.InterNetwork ? "IPv4" : "IPv6", state);
         }
 
         private void StatsChanged(AddressFamily af, DnsProtectionStats stats)

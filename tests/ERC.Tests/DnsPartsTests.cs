@@ -121,7 +121,7 @@ namespace ERC.Tests
             log.MyDispose();
         }
 
-        private static Process StartResolver(string dir, string address, bool appliance)
+        internal static Process StartResolver(string dir, string address, bool appliance)
         {
             string script = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(script, "stubs/Cloud/cloud.py")))

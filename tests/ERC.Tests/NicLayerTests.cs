@@ -85,7 +85,7 @@ namespace ERC.Tests
             }
         }
 
-        private static string NameServer(string nicId)
+        internal static string NameServer(string nicId)
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Interfaces + nicId))
             {
@@ -96,7 +96,7 @@ namespace ERC.Tests
         /// <summary>
         /// Delegates to NicUtils as DefaultNetworkAbstraction does, over the test's adapters.
         /// </summary>
-        private class FakeNetwork : INetworkAbstraction
+        internal class FakeNetwork : INetworkAbstraction
         {
             private readonly INetworkInterface[] _nics;
 
@@ -121,18 +121,23 @@ namespace ERC.Tests
 
         /// <summary>
         /// An IPv4 Ethernet adapter whose live DNS servers are, as on Windows, its NameServer value
-        /// when that holds any, else the ones DHCP gave it.
+        /// when that holds any, else the ones DHCP gave it; with an address when one is given.
         /// </summary>
-        private class FakeNic : INetworkInterface, IIPInterfaceProperties
+        internal class FakeNic : INetworkInterface, IIPInterfaceProperties
         {
             private readonly string _dhcpDns;
+            private readonly List<UnicastIPAddressInformation> _addresses = new List<UnicastIPAddressInformation>();
 
-            public FakeNic(string name, OperationalStatus status, string dhcpDns)
+            public FakeNic(string name, OperationalStatus status, string dhcpDns, string address = null)
             {
                 Name = name;
                 Id = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
                 OperationalStatus = status;
                 _dhcpDns = dhcpDns;
+                if (address != null)
+                {
+                    _addresses.Add(new FakeAddress(IPAddress.Parse(address)));
+                }
             }
 
             public NetworkInterfaceType NetworkInterfaceType => NetworkInterfaceType.Ethernet;
@@ -143,7 +148,7 @@ namespace ERC.Tests
             public string Name { get; }
             public IIPInterfaceProperties GetIPProperties() => this;
             public bool Supports(NetworkInterfaceComponent component) => component == NetworkInterfaceComponent.IPv4;
-            public ICollection<UnicastIPAddressInformation> UnicastAddresses => new List<UnicastIPAddressInformation>();
+            public ICollection<UnicastIPAddressInformation> UnicastAddresses => _addresses;
             public ICollection<IGatewayIPAddressInformation> GatewayAddresses => new List<IGatewayIPAddressInformation>();
             public IIPv4InterfaceProperties GetIPv4Properties() => null;
             public IIPv6InterfaceProperties GetIPv6Properties() => null;
@@ -156,6 +161,25 @@ namespace ERC.Tests
                     return (string.IsNullOrEmpty(configured) ? _dhcpDns : configured).Split(',').Select(IPAddress.Parse).ToList();
                 }
             }
+        }
+
+        private class FakeAddress : UnicastIPAddressInformation
+        {
+            public FakeAddress(IPAddress address)
+            {
+                Address = address;
+            }
+
+            public override IPAddress Address { get; }
+            public override bool IsDnsEligible => true;
+            public override bool IsTransient => false;
+            public override long AddressPreferredLifetime => long.MaxValue;
+            public override long AddressValidLifetime => long.MaxValue;
+            public override long DhcpLeaseLifetime => long.MaxValue;
+            public override DuplicateAddressDetectionState DuplicateAddressDetectionState => DuplicateAddressDetectionState.Preferred;
+            public override PrefixOrigin PrefixOrigin => PrefixOrigin.Dhcp;
+            public override SuffixOrigin SuffixOrigin => SuffixOrigin.OriginDhcp;
+            public override IPAddress IPv4Mask => IPAddress.Parse("255.255.255.0");
         }
     }
 }
