@@ -18,6 +18,7 @@ namespace Core
         {
             Failure = -1,
             Success = 0,
+            ERROR_SUCCESS = Success,
             NotImplemented,
             NotFound,
             BadArguments,
