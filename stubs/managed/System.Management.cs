@@ -1,8 +1,12 @@
 // Stand-in for System.Management (WMI), which Mono does not implement: a managed assembly of the
 // same name, found through MONO_PATH before Mono's own. It has only what the code calls and answers
-// from this machine: Win32_Processor's Architecture from the OS architecture, in WMI's numbering.
+// from this machine: Win32_Processor's Architecture from the OS architecture, in WMI's numbering;
+// Win32_NetworkAdapterConfiguration's SettingID (the adapter's id) and DNSDomainSuffixSearchOrder
+// (its DNS suffix, none when empty) for each adapter.
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
@@ -16,13 +20,43 @@ namespace System.Management
         {
             get { return _properties[propertyName]; }
         }
+
+        public PropertyDataCollection Properties
+        {
+            get { return new PropertyDataCollection(_properties); }
+        }
+    }
+
+    public class PropertyDataCollection
+    {
+        private readonly Dictionary<string, object> _properties;
+
+        internal PropertyDataCollection(Dictionary<string, object> properties)
+        {
+            _properties = properties;
+        }
+
+        public PropertyData this[string propertyName]
+        {
+            get { return new PropertyData(_properties[propertyName]); }
+        }
+    }
+
+    public class PropertyData
+    {
+        internal PropertyData(object value)
+        {
+            Value = value;
+        }
+
+        public object Value { get; }
     }
 
     public class ManagementObject : ManagementBaseObject
     {
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -31,13 +65,56 @@ namespace System.Management
             _objects = objects;
         }
 
-        public IEnumerator GetEnumerator()
+        public ManagementObjectEnumerator GetEnumerator()
         {
-            return _objects.GetEnumerator();
+            return new ManagementObjectEnumerator(_objects.GetEnumerator());
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+        }
+
+        public class ManagementObjectEnumerator : IEnumerator, IDisposable
+        {
+            private List<ManagementObject>.Enumerator _inner;
+
+            internal ManagementObjectEnumerator(List<ManagementObject>.Enumerator inner)
+            {
+                _inner = inner;
+            }
+
+            public ManagementBaseObject Current
+            {
+                get { return _inner.Current; }
+            }
+
+            object IEnumerator.Current
+            {
+                get { return Current; }
+            }
+
+            public bool MoveNext()
+            {
+                return _inner.MoveNext();
+            }
+
+            public void Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            public void Dispose()
+            {
+            }
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string _queryString;
 
@@ -47,11 +124,16 @@ namespace System.Management
         }
 
         /// <summary>
-        /// Answers "select ... from Win32_Processor"; any other class is not known here.
+        /// Answers "select ... from Win32_Processor" and "... from Win32_NetworkAdapterConfiguration";
+        /// any other class is not known here.
         /// </summary>
         public ManagementObjectCollection Get()
         {
             Match match = Regex.Match(_queryString, @"\bfrom\s+(\w+)", RegexOptions.IgnoreCase);
+            if (match.Success && match.Groups[1].Value.Equals("Win32_NetworkAdapterConfiguration", StringComparison.OrdinalIgnoreCase))
+            {
+                return new ManagementObjectCollection(NetworkInterface.GetAllNetworkInterfaces().Select(AdapterConfiguration).ToList());
+            }
             if (!match.Success || !match.Groups[1].Value.Equals("Win32_Processor", StringComparison.OrdinalIgnoreCase))
             {
                 throw new NotSupportedException("WMI query not answered by this stand-in: " + _queryString);
@@ -60,6 +142,19 @@ namespace System.Management
             var processor = new ManagementObject();
             processor._properties["Architecture"] = ProcessorArchitecture();
             return new ManagementObjectCollection(new List<ManagementObject> { processor });
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private static ManagementObject AdapterConfiguration(NetworkInterface nic)
+        {
+            var configuration = new ManagementObject();
+            string suffix = nic.GetIPProperties().DnsSuffix;
+            configuration._properties["SettingID"] = nic.Id;
+            configuration._properties["DNSDomainSuffixSearchOrder"] = string.IsNullOrEmpty(suffix) ? null : new[] { suffix };
+            return configuration;
         }
 
         private static ushort ProcessorArchitecture()
