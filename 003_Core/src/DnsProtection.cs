@@ -36,9 +36,9 @@ namespace Core
             _nicManager = nicManager;
             _assetSync = assetSync;
 
+            var probe = new NetworkProbe(logger, nicManager, true, ProbeSucceededMaxCacheTimeMillis, ProbeFailedMaxCacheTimeMillis);
             if (supportIPv4)
             {
-                var probe = new NetworkProbe(logger, nicManager, true, ProbeSucceededMaxCacheTimeMillis, ProbeFailedMaxCacheTimeMillis);
                 _sm4 = new DnsProtectionStateMachine(logger, telemetry, nicManager, dnsTimeoutManager, dnsProbe,
                     new IPv4NetworkChecker(logger, probe), orgInfo, config, "127.0.0.1", AddressFamily.InterNetwork, this,
                     new DnsCryptProxy(logger, workingDirectory, AddressFamily.InterNetwork), "IPv4", 0, 0);
@@ -46,7 +46,6 @@ namespace Core
             }
             if (supportIPv6)
             {
-                var probe = new NetworkProbe(logger, nicManager, true, ProbeSucceededMaxCacheTimeMillis, ProbeFailedMaxCacheTimeMillis);
                 _sm6 = new DnsProtectionStateMachine(logger, telemetry, nicManager, dnsTimeoutManager, dnsProbe,
                     new IPv6NetworkChecker(logger, probe), orgInfo, config, "::1", AddressFamily.InterNetworkV6, this,
                     new DnsCryptProxy(logger, workingDirectory, AddressFamily.InterNetworkV6), "IPv6", 0, 0);
