@@ -23,6 +23,8 @@ namespace ERC.Tests
         public readonly string Data = TestDirs.Make();
         public readonly string Policies = TestDirs.Make();
         public readonly string Files = TestDirs.Make();
+        /// <summary>When set, the stand-in is also the cloud resolver on this address, port 53.</summary>
+        public string DnsHost;
         private readonly StringBuilder _log = new StringBuilder();
         private Process _cloud;
 
@@ -55,7 +57,7 @@ namespace ERC.Tests
             {
                 StartInfo = new ProcessStartInfo("python3", string.Join(" ", Path.Combine(Root, "stubs/Cloud/cloud.py"),
                     "--https-port 443 --http-port 80 --cert", Path.Combine(s_certs, "server.pem"), "--key", Path.Combine(s_certs, "server.key"),
-                    "--data", Data, "--policy-dir", Policies, "--files", Files))
+                    "--data", Data, "--policy-dir", Policies, "--files", Files, DnsHost == null ? "" : "--dns-host " + DnsHost))
                 {
                     UseShellExecute = false,
                     RedirectStandardError = true
