@@ -77,6 +77,11 @@ namespace Core
         /// built-in ones, one per line. Null when the file is absent.
         /// </summary>
         public List<string> ResolverCandidates { get; private set; }
+        /// <summary>
+        /// Set by tunnel_probe_address.flag: the address the IP Protection tunnel probe connects
+        /// to instead of the built-in one. Null when the file is absent.
+        /// </summary>
+        public string TunnelProbeAddress { get; private set; }
         public bool SkipDownloadJitter { get; private set; }
         public bool stallOnShutdownForFifteenMinutes { get; private set; }
         public bool SkipUpgradesIsSet { get; private set; }
@@ -239,6 +244,7 @@ namespace Core
                 IgnoreNetwork = false;
                 UseDogfoodResolver = null;
                 ResolverCandidates = null;
+                TunnelProbeAddress = null;
                 ForceIdentityIsSet = false;
                 UseLegacyBindingOrder = false;
                 OrgMigrationOverride = null;
@@ -1232,6 +1238,28 @@ namespace Core
                             if (logger != null)
                             {
                                 logger.LogInfo("UseDogfoodResolver error {0}", e.Message);
+                            }
+                        }
+                    }
+                    if (file == "tunnel_probe_address.flag")
+                    {
+                        try
+                        {
+                            System.Net.IPAddress address;
+                            if (System.Net.IPAddress.TryParse(File.ReadAllText(Path.Combine(folder, file)).Trim(), out address))
+                            {
+                                TunnelProbeAddress = address.ToString();
+                            }
+                            if (logger != null)
+                            {
+                                logger.LogInfo("TunnelProbeAddress: {0}", TunnelProbeAddress);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            if (logger != null)
+                            {
+                                logger.LogInfo("TunnelProbeAddress error {0}", e.Message);
                             }
                         }
                     }

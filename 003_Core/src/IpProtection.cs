@@ -249,14 +249,12 @@ namespace Core
             _effectiveBundleId = null;
             _effectiveOrgId = _orgInfo.OrganizationId;
 
-            string netsh = null;
-            if (!String.IsNullOrEmpty(Environment.SystemDirectory))
-            {
-                netsh = Path.Combine(Environment.SystemDirectory, "netsh.exe");
-            }
+            // Found as NicUtils finds it: in the system directory, which Mono leaves empty, so
+            // there it is the current directory.
+            string netsh = Path.Combine(Environment.SystemDirectory, "netsh.exe");
             // netsh is required for DNS and MTU changes; without it construction fails with
             // FileNotFoundException, which Create treats as unsupported.
-            if (String.IsNullOrEmpty(netsh) || !File.Exists(netsh))
+            if (!File.Exists(netsh))
             {
                 _logger.LogWarn("netsh.exe not found; can not engage IP Protection");
                 throw new FileNotFoundException("could not find netsh.exe", "netsh.exe");

@@ -86,7 +86,8 @@ namespace Core
 
 		private void ScheduledProbeTunnel()
 		{
-			if (TryProbe(ProbeIP, ProbePort, ProbeTimeout))
+			// tunnel_probe_address.flag replaces the built-in address (runs off Windows point it here).
+			if (TryProbe(Flags.GetFlags(_logger).TunnelProbeAddress ?? ProbeIP, ProbePort, ProbeTimeout))
 			{
 				_probeErrorCount = 0;
 			}
