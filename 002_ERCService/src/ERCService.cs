@@ -14,7 +14,7 @@ namespace ERCService
     /// that sets or clears the key restarts it); DoShutdown, after the key check in
     /// StatusMonitorService, stops it anyway.
     /// </summary>
-    public class ERCService : ServiceBase, IDnsProtectionStatsProvider
+    public class ERCService : ServiceBase, IDnsProtectionStatsProvider, IDnsProtectionResultsProvider
     {
         public static Logging _logger;
 
@@ -46,6 +46,7 @@ namespace ERCService
         private AssetSync _assetSync;
         private UpgradeDownloader _upgradeDownloader;
         private ServiceUpgrader _upgrader;
+        private IpProtection _ipProtection;
 
         public ERCService()
         {
@@ -168,6 +169,12 @@ namespace ERCService
             _upgrader.Start(orgData, configData);
             _assetSync.SetUpgradeStatsProvider(_upgradeDownloader);
 
+            _ipProtection = IpProtection.Create(_logger, _telemetry, _nicWatcher, _transport, _assetSync, this, _workingDirectory, orgData, configData, null);
+            if (_ipProtection != null)
+            {
+                _ipProtection.Start();
+            }
+
             _assetSync.Start();
         }
 
@@ -186,6 +193,15 @@ namespace ERCService
             toOrg = null;
             _logger.LogInfo("Policy received: {0}", new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(policy));
             Flags.GetFlags(_logger).Refresh(_logger);
+        }
+
+        /// <summary>
+        /// Network discovery results for IP protection: none until DNS protection runs here.
+        /// </summary>
+        public event DnsProtectionResultsDelegate DnsProtectionResultsEvent
+        {
+            add { }
+            remove { }
         }
 
         public DnsProtectionStats GetStats4()
@@ -219,6 +235,10 @@ namespace ERCService
             }
             _stopped = true;
             _logger.LogInfo("Stopping ERC service");
+            if (_ipProtection != null)
+            {
+                _ipProtection.Dispose();
+            }
             if (_assetSync != null)
             {
                 _assetSync.Stop();
@@ -283,10 +303,15 @@ namespace ERCService
         }
 
         /// <summary>
-        /// Suspend and resume go to the telemetry (Windows sends ResumeAutomatic on every resume).
+        /// Suspend and resume go to IP protection and the telemetry (Windows sends ResumeAutomatic on
+        /// every resume).
         /// </summary>
         protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
         {
+            if (_ipProtection != null)
+            {
+                _ipProtection.OnPowerEvent(powerStatus);
+            }
             if (powerStatus == PowerBroadcastStatus.Suspend)
             {
                 _telemetry.Log(new SuspendTelemetry().ToString());
@@ -310,7 +335,7 @@ namespace ERCService
                 orgID = assetSync == null ? string.Empty : assetSync.OrgID,
                 dns4State = DnsRunState.Reserved,
                 dns6State = DnsRunState.Reserved,
-                ipProtectionStatus = ErcStatusData.IPProtectionStatus.Disabled,
+                ipProtectionStatus = IpProtection.GetIpListStatus(),
                 version = VersionInfo.FullVersion
             };
         }
