@@ -48,6 +48,7 @@ namespace ERCService
         private ServiceUpgrader _upgrader;
         private DnsTimeoutManagerDummy _dnsTimeoutManager;
         private DnsProtection _dnsProtection;
+        private IpProtection _ipProtection;
 
         public ERCService()
         {
@@ -176,6 +177,12 @@ namespace ERCService
                                                _dnsTimeoutManager, new DnsProbe(), _assetSync, orgData, configData, true, true);
             _dnsProtection.Start();
 
+            _ipProtection = IpProtection.Create(_logger, _telemetry, _nicWatcher, _transport, _assetSync, _dnsProtection, _workingDirectory, orgData, configData, null);
+            if (_ipProtection != null)
+            {
+                _ipProtection.Start();
+            }
+
             _assetSync.Start();
         }
 
@@ -204,6 +211,10 @@ namespace ERCService
             }
             _stopped = true;
             _logger.LogInfo("Stopping ERC service");
+            if (_ipProtection != null)
+            {
+                _ipProtection.Dispose();
+            }
             if (_assetSync != null)
             {
                 _assetSync.Stop();
@@ -273,10 +284,15 @@ namespace ERCService
         }
 
         /// <summary>
-        /// Suspend and resume go to the telemetry (Windows sends ResumeAutomatic on every resume).
+        /// Suspend and resume go to IP protection and the telemetry (Windows sends ResumeAutomatic on
+        /// every resume).
         /// </summary>
         protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
         {
+            if (_ipProtection != null)
+            {
+                _ipProtection.OnPowerEvent(powerStatus);
+            }
             if (powerStatus == PowerBroadcastStatus.Suspend)
             {
                 _telemetry.Log(new SuspendTelemetry().ToString());
@@ -301,7 +317,7 @@ namespace ERCService
                 orgID = assetSync == null ? string.Empty : assetSync.OrgID,
                 dns4State = dnsProtection == null ? DnsRunState.Reserved : dnsProtection.GetStats4().runState,
                 dns6State = dnsProtection == null ? DnsRunState.Reserved : dnsProtection.GetStats6().runState,
-                ipProtectionStatus = ErcStatusData.IPProtectionStatus.Disabled,
+                ipProtectionStatus = IpProtection.GetIpListStatus(),
                 version = VersionInfo.FullVersion
             };
         }
