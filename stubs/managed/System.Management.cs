@@ -1,6 +1,7 @@
 // Stand-in for System.Management (WMI), which Mono does not implement: a managed assembly of the
 // same name, found through MONO_PATH before Mono's own. It has only what the code calls and answers
 // from this machine: Win32_Processor's Architecture from the OS architecture, in WMI's numbering.
+// Other classes (Win32_NetworkAdapterConfiguration) throw on Get(), as Mono's own WMI does.
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -16,13 +17,43 @@ namespace System.Management
         {
             get { return _properties[propertyName]; }
         }
+
+        public PropertyDataCollection Properties
+        {
+            get { return new PropertyDataCollection(_properties); }
+        }
+    }
+
+    public class PropertyDataCollection
+    {
+        private readonly Dictionary<string, object> _properties;
+
+        internal PropertyDataCollection(Dictionary<string, object> properties)
+        {
+            _properties = properties;
+        }
+
+        public PropertyData this[string propertyName]
+        {
+            get { return new PropertyData(_properties[propertyName]); }
+        }
+    }
+
+    public class PropertyData
+    {
+        internal PropertyData(object value)
+        {
+            Value = value;
+        }
+
+        public object Value { get; }
     }
 
     public class ManagementObject : ManagementBaseObject
     {
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -31,13 +62,56 @@ namespace System.Management
             _objects = objects;
         }
 
-        public IEnumerator GetEnumerator()
+        public ManagementObjectEnumerator GetEnumerator()
         {
-            return _objects.GetEnumerator();
+            return new ManagementObjectEnumerator(_objects.GetEnumerator());
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+        }
+
+        public class ManagementObjectEnumerator : IEnumerator, IDisposable
+        {
+            private List<ManagementObject>.Enumerator _objects;
+
+            internal ManagementObjectEnumerator(List<ManagementObject>.Enumerator objects)
+            {
+                _objects = objects;
+            }
+
+            public ManagementBaseObject Current
+            {
+                get { return _objects.Current; }
+            }
+
+            object IEnumerator.Current
+            {
+                get { return Current; }
+            }
+
+            public bool MoveNext()
+            {
+                return _objects.MoveNext();
+            }
+
+            public void Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            public void Dispose()
+            {
+            }
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string _queryString;
 
@@ -60,6 +134,10 @@ namespace System.Management
             var processor = new ManagementObject();
             processor._properties["Architecture"] = ProcessorArchitecture();
             return new ManagementObjectCollection(new List<ManagementObject> { processor });
+        }
+
+        public void Dispose()
+        {
         }
 
         private static ushort ProcessorArchitecture()
