@@ -46,7 +46,6 @@ namespace ERCService
         private AssetSync _assetSync;
         private UpgradeDownloader _upgradeDownloader;
         private ServiceUpgrader _upgrader;
-        private DnsTimeoutManagerDummy _dnsTimeoutManager;
         private DnsProtection _dnsProtection;
 
         public ERCService()
@@ -170,10 +169,10 @@ namespace ERCService
             _upgrader.Start(orgData, configData);
             _assetSync.SetUpgradeStatsProvider(_upgradeDownloader);
 
-            _dnsTimeoutManager = new DnsTimeoutManagerDummy(_logger, _nicManager, _workingDirectory);
-            _dnsTimeoutManager.Start();
+            var dnsTimeoutManager = new DnsTimeoutManagerDummy(_logger, _nicManager, _workingDirectory);
+            dnsTimeoutManager.Start();
             _dnsProtection = new DnsProtection(_workingDirectory, _logger, _telemetry, _nicWatcher, _nicManager, _transport,
-                                               _dnsTimeoutManager, new DnsProbe(), _assetSync, orgData, configData, true, true);
+                                               dnsTimeoutManager, new DnsProbe(), _assetSync, orgData, configData, true, true);
             _dnsProtection.Start();
 
             _assetSync.Start();
