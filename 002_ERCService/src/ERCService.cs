@@ -46,7 +46,6 @@ namespace ERCService
         private AssetSync _assetSync;
         private UpgradeDownloader _upgradeDownloader;
         private ServiceUpgrader _upgrader;
-        private DnsTimeoutManagerDummy _dnsTimeoutManager;
         private DnsProtection _dnsProtection;
         private IpProtection _ipProtection;
 
@@ -171,10 +170,10 @@ namespace ERCService
             _upgrader.Start(orgData, configData);
             _assetSync.SetUpgradeStatsProvider(_upgradeDownloader);
 
-            _dnsTimeoutManager = new DnsTimeoutManagerDummy(_logger, _nicManager, _workingDirectory);
-            _dnsTimeoutManager.Start();
+            var dnsTimeoutManager = new DnsTimeoutManagerDummy(_logger, _nicManager, _workingDirectory);
+            dnsTimeoutManager.Start();
             _dnsProtection = new DnsProtection(_workingDirectory, _logger, _telemetry, _nicWatcher, _nicManager, _transport,
-                                               _dnsTimeoutManager, new DnsProbe(), _assetSync, orgData, configData, true, true);
+                                               dnsTimeoutManager, new DnsProbe(), _assetSync, orgData, configData, true, true);
             _dnsProtection.Start();
 
             _ipProtection = IpProtection.Create(_logger, _telemetry, _nicWatcher, _transport, _assetSync, _dnsProtection, _workingDirectory, orgData, configData, null);
