@@ -11,17 +11,19 @@ out=$(mktemp)
 # (10.99.0.2/24), whose gateway is the other end of its veth pair, also inside: nothing leaves.
 # Its own process namespace ends whatever the tests leave running.
 hosts=$(mktemp); resolv=$(mktemp)
-printf '127.0.0.1 localhost
-127.0.0.1 api.pririren.com sync.hydra.pririren.com
-' > "$hosts"
+printf '127.0.0.1 localhost\n127.0.0.1 api.pririren.com sync.hydra.pririren.com\n' > "$hosts"
 echo 'nameserver 127.0.0.53' > "$resolv"
-unshare --net --mount --pid --fork --mount-proc sh -c 'ip link set lo up && ip link add eth0 type veth peer name gw0 &&
-    ip addr add 10.99.0.2/24 dev eth0 && ip addr add 10.99.0.1/24 dev gw0 && ip link set gw0 up &&
-    ip link set eth0 up && ip route add default via 10.99.0.1 dev eth0 &&
-    mount --bind "$0" /etc/hosts && mount --bind "$1" /etc/resolv.conf && shift && "$@"' "$hosts" "$resolv" \
-    xvfb-run -a stubs/run.sh mono "$runner" tests/ERC.Tests/bin/Debug/net48/ERC.Tests.dll -parallel none "$@" 2>&1 | tee "$out"
-rc=${PIPESTATUS[0]}
-summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$out" | tail -1)
-read -r total errors failed skipped <<<"$(echo "$summary" | grep -oE '[0-9]+' | tr '\n' ' ')"
+# The plug-in lives in its VPN client's process: its test runs in a runner process of its own.
+rc=0
+for filter in "-noclass ERC.Tests.PluginTests" "-class ERC.Tests.PluginTests"; do
+    unshare --net --mount --pid --fork --mount-proc sh -c 'ip link set lo up && ip link add eth0 type veth peer name gw0 &&
+        ip addr add 10.99.0.2/24 dev eth0 && ip addr add 10.99.0.1/24 dev gw0 && ip link set gw0 up &&
+        ip link set eth0 up && ip route add default via 10.99.0.1 dev eth0 &&
+        mount --bind "$0" /etc/hosts && mount --bind "$1" /etc/resolv.conf && shift && "$@"' "$hosts" "$resolv" \
+        xvfb-run -a stubs/run.sh mono "$runner" tests/ERC.Tests/bin/Debug/net48/ERC.Tests.dll -parallel none $filter "$@" 2>&1 | tee -a "$out"
+    [ "${PIPESTATUS[0]}" -eq 0 ] || rc=1
+done
+read -r total errors failed skipped <<<"$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$out" |
+    awk -F'[^0-9]+' '{t+=$2; e+=$3; f+=$4; s+=$5} END {print t+0, e+0, f+0, s+0}')"
 echo "$((${total:-0} - ${failed:-0} - ${skipped:-0})) passed, $((${failed:-0} + ${errors:-0})) failed"
 exit $rc

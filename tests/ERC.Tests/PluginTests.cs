@@ -35,7 +35,13 @@ namespace ERC.Tests
                 cloud.Start();
                 CloudStandIn.WriteOrgInfo(work);
                 Assert.Equal(ErcError.Success, api.Start());
-                Assert.True(host.WaitFor(AnyConnectDnsProtectionState.Protected), string.Join("\n", host.Calls));
+                bool isProtected = host.WaitFor(AnyConnectDnsProtectionState.Protected);
+                if (!isProtected)
+                {
+                    api.Stop();
+                    api.Uninit();
+                }
+                Assert.True(isProtected, string.Join("\n", host.Calls));
 
                 uint pid = host.Redirections.Last(r => r.Item1 == AddressFamily.InterNetwork && r.Item2).Item3.Single();
                 Assert.Equal(pid.ToString(), File.ReadAllText(Path.Combine(data, "dnscrypt-proxy-4.pid")).Trim());
