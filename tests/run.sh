@@ -11,7 +11,7 @@ out=$(mktemp)
 # (10.99.0.2/24), whose gateway is the other end of its veth pair, also inside: nothing leaves.
 # Its own process namespace ends whatever the tests leave running.
 hosts=$(mktemp); resolv=$(mktemp)
-printf '127.0.0.1 localhost\n127.0.0.1 api.pririren.com sync.hydra.pririren.com\n' > "$hosts"
+printf '127.0.0.1 localhost %s\n127.0.0.1 api.pririren.com sync.hydra.pririren.com\n' "$(hostname)" > "$hosts"
 echo 'nameserver 127.0.0.53' > "$resolv"
 # The plug-in lives in its VPN client's process: its test runs in a runner process of its own.
 rc=0

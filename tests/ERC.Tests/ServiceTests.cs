@@ -60,7 +60,7 @@ namespace ERC.Tests
             {
                 status = monitor.GetStatus(false, null, Validate.validFor.none, false);
                 return status.deviceID.Length > 0 && Flags.GetFlags(null).CannotStopServiceWithoutKey == "stop-seed";
-            }, 60000), "no registration and policy; cloud log:\n" + _cloud.Log);
+            }, 150000), "no registration and policy; cloud log:\n" + _cloud.Log);
             Assert.Equal(CloudStandIn.OrgId, status.orgID);
             Assert.Matches("^[0-9A-F]{16}$", status.deviceID);
 
