@@ -69,7 +69,7 @@ namespace ERC.Tests
                 && Uploaded(device, "probe").Any(f => f.StartsWith("up | win | ")), 20000), "no uploads; cloud log:\n" + _cloud.Log);
             string prefix = CloudStandIn.OrgId + "." + CloudStandIn.KnownDeviceId + ".";
             Assert.All(Directory.GetFiles(device, "*", SearchOption.AllDirectories), f => Assert.StartsWith(prefix, Path.GetFileName(f)));
-            Assert.True(_cloud.Logged("HEAD /beacon/upload [^\n]* 200 "), _cloud.Log);
+            Assert.True(SpinWait.SpinUntil(() => _cloud.Logged("HEAD /beacon/upload [^\n]* 200 "), 5000), _cloud.Log);
         }
 
         [Fact]

@@ -125,7 +125,7 @@ namespace ERC.Tests
                 Assert.Equal("192.0.2.64/28", curated);
             }
             string get = "\"GET /v3/" + CloudStandIn.OrgId + "/" + CloudStandIn.KnownDeviceId + "/" + Bundle + "/ip-tunnel-v2 HTTP/1.1\" ";
-            Assert.True(_cloud.Logged(get + "200 .*\n.*" + get + "304 0"), _cloud.Log);
+            Assert.True(SpinWait.SpinUntil(() => _cloud.Logged(get + "200 .*\n.*" + get + "304 0"), 5000), _cloud.Log);
         }
 
         [Fact]

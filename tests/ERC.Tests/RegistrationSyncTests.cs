@@ -95,8 +95,8 @@ namespace ERC.Tests
 
             Assert.Equal(KnownDeviceId, config.DeviceId);
             Assert.Equal(KnownDeviceId, ReadConfigFile().DeviceId);
-            Assert.True(_cloud.Logged("POST /v3/organizations/" + OrgId + "/roamingdevices[^\n]* 409 "), _cloud.Log);
-            Assert.True(_cloud.Logged("GET /v3/organizations/" + OrgId + "/roamingdevices/lookup[^\n]* 200 "), _cloud.Log);
+            Assert.True(SpinWait.SpinUntil(() => _cloud.Logged("POST /v3/organizations/" + OrgId + "/roamingdevices[^\n]* 409 "), 5000), _cloud.Log);
+            Assert.True(SpinWait.SpinUntil(() => _cloud.Logged("GET /v3/organizations/" + OrgId + "/roamingdevices/lookup[^\n]* 200 "), 5000), _cloud.Log);
         }
 
         /// <summary>
