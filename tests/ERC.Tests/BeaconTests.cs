@@ -54,6 +54,16 @@ namespace ERC.Tests
         {
             _serviceBeacon.Dispose();
             _probeBeacon.Dispose();
+            // A probe upload still under way restarts telemetry logging as it ends; stopping it
+            // at the same time races that restart.
+            SpinWait.SpinUntil(() =>
+            {
+                using (var reader = new StreamReader(new FileStream(Path.Combine(_dir, "ERCService.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    string log = reader.ReadToEnd();
+                    return Regex.Matches(log, "suspending telemetry").Count == Regex.Matches(log, "resuming telemetry").Count;
+                }
+            }, 10000);
             _telemetry.StopLogging();
             _log.MyDispose();
             _cloud.Dispose();
