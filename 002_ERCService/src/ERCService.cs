@@ -28,7 +28,6 @@ namespace ERCService
         private ServiceHost _statusHost;
         private ManagedTimer _flagRefreshTimer;
         private ManagedTimer _restartTimer;
-        private EventViewer _eventViewer;
         private volatile bool _stopped;
 
         private Transport _transport;
@@ -60,8 +59,10 @@ namespace ERCService
             {
                 _workingDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PririRen\\ERC");
             }
+            Directory.CreateDirectory(_workingDirectory);
             Flags.FlagFolder = _workingDirectory;
-            CanStop = string.IsNullOrEmpty(Flags.GetFlags(null).CannotStopServiceWithoutKey);
+            _logger = new Logging(LogPrefix, _workingDirectory, true, true, false);
+            CanStop = string.IsNullOrEmpty(Flags.GetFlags(_logger).CannotStopServiceWithoutKey);
         }
 
         public string WorkingDirectory
@@ -71,10 +72,6 @@ namespace ERCService
 
         protected override void OnStart(string[] args)
         {
-            Directory.CreateDirectory(_workingDirectory);
-            Flags.FlagFolder = _workingDirectory;
-
-            _logger = new Logging(LogPrefix, _workingDirectory, true, true, false);
             _logger.LogInfo("***** Starting ERC service version {0} in {1}", VersionInfo.FullVersion, _workingDirectory);
             Flags.GetFlags(_logger).Refresh(_logger);
             if (Flags.GetFlags(_logger).LogLevelIsOverridden)
@@ -115,10 +112,6 @@ namespace ERCService
                 _restartTimer = new ManagedTimer(Flags.GetFlags(_logger).RestartAfterMin * 60000.0) { AutoReset = false };
                 _restartTimer.Elapsed += (sender, e) => _restarter.TriggerRestart(true);
                 _restartTimer.Start();
-            }
-            if (Flags.GetFlags(_logger).AuditNICRegistryChanges)
-            {
-                _eventViewer = new EventViewer(_logger);
             }
             _migrator = new OrgMigrator(_logger, _workingDirectory, _restarter);
             _deviceKeyProvider = new ServiceDeviceKeyProvider();
