@@ -308,19 +308,23 @@ EXPORT BOOL MiniDumpWriteDump(HANDLE process, DWORD pid, HANDLE file, DWORD type
     return fclose(out) == 0 ? 1 : fail(win_error(errno));
 }
 
-/* ---- wtsapi32: one active console session (id 1) held by the user running this process. ---- */
+/* ---- wtsapi32: as on Windows, session 0 (services, disconnected) and one active console session
+   (id 1) held by the user running this process. ---- */
 typedef struct { DWORD SessionId; void *pWinStationName; int32_t State; } WTS_SESSION_INFO;
 
 static BOOL enum_sessions(WTS_SESSION_INFO **out, DWORD *count, int wide)
 {
-    WTS_SESSION_INFO *s = calloc(1, sizeof *s + 16 * sizeof(WCHAR));
-    s->SessionId = 1;
-    s->State = 0;                                             /* WTSActive */
-    s->pWinStationName = s + 1;
-    if (wide) u8to16("Console", s->pWinStationName, 16);
-    else strcpy(s->pWinStationName, "Console");
+    static const char *names[] = { "Services", "Console" };
+    WTS_SESSION_INFO *s = calloc(1, 2 * sizeof *s + 2 * 16 * sizeof(WCHAR));
+    for (int i = 0; i < 2; i++) {
+        s[i].SessionId = i;
+        s[i].State = i == 0 ? 4 : 0;                          /* WTSDisconnected, WTSActive */
+        s[i].pWinStationName = (char *)(s + 2) + i * 16 * sizeof(WCHAR);
+        if (wide) u8to16(names[i], s[i].pWinStationName, 16);
+        else strcpy(s[i].pWinStationName, names[i]);
+    }
     *out = s;
-    *count = 1;
+    *count = 2;
     return 1;
 }
 EXPORT BOOL WTSEnumerateSessionsW(HANDLE server, DWORD reserved, DWORD version, WTS_SESSION_INFO **out, DWORD *count) { return enum_sessions(out, count, 1); }

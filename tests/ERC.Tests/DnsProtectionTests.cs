@@ -84,6 +84,22 @@ namespace ERC.Tests
             Assert.True(SpinWait.SpinUntil(() => NicLayerTests.NameServer(_nic.Id) == "", 20000));
         }
 
+        [Fact]
+        public void APolicyEnablingIdentitySendsTheUserFields()
+        {
+            Resolver(_net + "2", false);
+            Start(_net + "2", _net + "2");
+            Assert.True(WaitForState(DnsRunState.Protected), "states: " + string.Join(", ", _states4));
+            string conf = Path.Combine(_dir, DnsCryptProxy.ProgramName + "-4.conf");
+            Assert.Contains("lan_ip=", File.ReadAllLines(conf));
+            File.WriteAllText(Path.Combine(_dir, "sync-latest.json"),
+                JSONHandler.SecureSerialize(JSONHandler.Deserialize<SyncResponseData>("{\"enableIdentity\":true}")));
+            _syncStarted = _sync.Start();
+            // This machine is in no Windows domain, so the LAN address is the one user field filled.
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllLines(conf).Contains("lan_ip=10.99.0.2"), 30000));
+            Assert.Contains("user_upn=", File.ReadAllLines(conf));
+        }
+
         public void Dispose()
         {
             if (_dns != null)
@@ -120,7 +136,9 @@ namespace ERC.Tests
             File.WriteAllText(Path.Combine(_dir, "resolver_candidates.flag"), candidate);
             Flags.GetFlags(null).Refresh(null);
 
-            _nic = new NicLayerTests.FakeNic("eth0", OperationalStatus.Up, systemResolver, "192.0.2.2");
+            // The namespace's eth0 (tests/run.sh), so the route to the internet leads through it.
+            NetworkInterface eth0 = NetworkInterface.GetAllNetworkInterfaces().First(n => n.Name == "eth0");
+            _nic = new NicLayerTests.FakeNic("eth0", OperationalStatus.Up, systemResolver, "10.99.0.2", eth0.GetIPProperties().GetIPv4Properties().Index);
             var net = new NicLayerTests.FakeNetwork(_nic);
             _watcher = new NicWatcher(_log, net);
             _watcher.Start();

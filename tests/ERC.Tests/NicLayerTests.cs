@@ -121,15 +121,17 @@ namespace ERC.Tests
 
         /// <summary>
         /// An IPv4 Ethernet adapter whose live DNS servers are, as on Windows, its NameServer value
-        /// when that holds any, else the ones DHCP gave it; with an address when one is given.
+        /// when that holds any, else the ones DHCP gave it; with an address when one is given, and
+        /// IPv4 properties when given the interface index of a live adapter it stands for.
         /// </summary>
-        internal class FakeNic : INetworkInterface, IIPInterfaceProperties
+        internal class FakeNic : INetworkInterface, IIPInterfaceProperties, IIPv4InterfaceProperties
         {
             private readonly string _dhcpDns;
             private readonly List<UnicastIPAddressInformation> _addresses = new List<UnicastIPAddressInformation>();
 
-            public FakeNic(string name, OperationalStatus status, string dhcpDns, string address = null)
+            public FakeNic(string name, OperationalStatus status, string dhcpDns, string address = null, int index = 0)
             {
+                Index = index;
                 Name = name;
                 Id = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
                 OperationalStatus = status;
@@ -150,7 +152,8 @@ namespace ERC.Tests
             public bool Supports(NetworkInterfaceComponent component) => component == NetworkInterfaceComponent.IPv4;
             public ICollection<UnicastIPAddressInformation> UnicastAddresses => _addresses;
             public ICollection<IGatewayIPAddressInformation> GatewayAddresses => new List<IGatewayIPAddressInformation>();
-            public IIPv4InterfaceProperties GetIPv4Properties() => null;
+            public int Index { get; }
+            public IIPv4InterfaceProperties GetIPv4Properties() => Index > 0 ? this : null;
             public IIPv6InterfaceProperties GetIPv6Properties() => null;
 
             public ICollection<IPAddress> DnsAddresses
