@@ -82,6 +82,11 @@ namespace Core
         /// to instead of the built-in one. Null when the file is absent.
         /// </summary>
         public string TunnelProbeAddress { get; private set; }
+        /// <summary>
+        /// Set by azure_metadata_address.flag: the address of the instance metadata service the
+        /// Azure test asks instead of the built-in one. Null when the file is absent.
+        /// </summary>
+        public string AzureMetadataAddress { get; private set; }
         public bool SkipDownloadJitter { get; private set; }
         public bool stallOnShutdownForFifteenMinutes { get; private set; }
         public bool SkipUpgradesIsSet { get; private set; }
@@ -245,6 +250,7 @@ namespace Core
                 UseDogfoodResolver = null;
                 ResolverCandidates = null;
                 TunnelProbeAddress = null;
+                AzureMetadataAddress = null;
                 ForceIdentityIsSet = false;
                 UseLegacyBindingOrder = false;
                 OrgMigrationOverride = null;
@@ -1260,6 +1266,28 @@ namespace Core
                             if (logger != null)
                             {
                                 logger.LogInfo("TunnelProbeAddress error {0}", e.Message);
+                            }
+                        }
+                    }
+                    if (file == "azure_metadata_address.flag")
+                    {
+                        try
+                        {
+                            System.Net.IPAddress address;
+                            if (System.Net.IPAddress.TryParse(File.ReadAllText(Path.Combine(folder, file)).Trim(), out address))
+                            {
+                                AzureMetadataAddress = address.ToString();
+                            }
+                            if (logger != null)
+                            {
+                                logger.LogInfo("AzureMetadataAddress: {0}", AzureMetadataAddress);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            if (logger != null)
+                            {
+                                logger.LogInfo("AzureMetadataAddress error {0}", e.Message);
                             }
                         }
                     }

@@ -27,12 +27,20 @@ namespace Core
         private const string NameServerBackupValue = "NameServerBackup";
         private const short WindowsAfInet = 2;
         private const short WindowsAfInet6 = 23;
+        private const string AzureMetadataAddress = "169.254.169.254";
+        private const string AzureMetadataPath = "/metadata/instance?api-version=2021-02-01";
 
         /// <summary>
         /// Gateways each adapter had before SetDns4/SetDns6 changed its DNS, by family and
         /// interface index; SetGateway4/SetGateway6 put back the ones that went missing.
         /// </summary>
         private static readonly Dictionary<Tuple<AddressFamily, int>, List<string>> s_gatewaysBeforeDnsChange = new Dictionary<Tuple<AddressFamily, int>, List<string>>();
+
+        /// <summary>
+        /// Whether the instance metadata service answered; asked once, by the first DNS change of
+        /// an Azure adapter.
+        /// </summary>
+        private static bool? s_onAzure;
 
         [DllImport("iphlpapi.dll", EntryPoint = "GetBestInterfaceEx")]
         private static extern int GetBestInterfaceEx(byte[] destinationSockaddr, out uint bestIfIndex);
@@ -186,15 +194,48 @@ namespace Core
         public static bool ShouldDisallowTransientDnsAddressesForNic(ILogging logger, INetworkInterface nic)
         {
             Flags flags = Flags.GetFlags(logger);
-            string description = nic.Description ?? string.Empty;
-            string driver = GetDriverImagePath(nic.Id);
-            bool match = flags.HyperVBareMetalDescriptionList.Concat(flags.HyperVAzureDescriptionList).Any(p => Regex.IsMatch(description, p, RegexOptions.IgnoreCase))
-                || (driver != null && flags.HyperVBareMetalDriverList.Concat(flags.HyperVAzureDriverList).Any(p => Regex.IsMatch(driver, p, RegexOptions.IgnoreCase)));
+            bool match = MatchesAdapter(nic, flags.HyperVBareMetalDescriptionList.Concat(flags.HyperVAzureDescriptionList), flags.HyperVBareMetalDriverList.Concat(flags.HyperVAzureDriverList));
             if (match)
             {
-                logger.LogDebug("interface '{0}' ({1}, driver {2}) is a Hyper-V adapter", nic.Name, description, driver);
+                logger.LogDebug("interface '{0}' ({1}, driver {2}) is a Hyper-V adapter", nic.Name, nic.Description, GetDriverImagePath(nic.Id));
             }
             return match;
+        }
+
+        private static bool MatchesAdapter(INetworkInterface nic, IEnumerable<string> descriptionPatterns, IEnumerable<string> driverPatterns)
+        {
+            string description = nic.Description ?? string.Empty;
+            string driver = GetDriverImagePath(nic.Id);
+            return descriptionPatterns.Any(p => Regex.IsMatch(description, p, RegexOptions.IgnoreCase))
+                || (driver != null && driverPatterns.Any(p => Regex.IsMatch(driver, p, RegexOptions.IgnoreCase)));
+        }
+
+        /// <summary>
+        /// Hyper-V adapters have their gateways watched across DNS changes; one that only the Azure
+        /// patterns match only on Azure, that is when the instance metadata service answers, or
+        /// when ignore_szure_and_restore_gateway.flag skips that test.
+        /// </summary>
+        private static bool ShouldRestoreGateways(ILogging logger, INetworkInterface nic)
+        {
+            Flags flags = Flags.GetFlags(logger);
+            if (!ShouldDisallowTransientDnsAddressesForNic(logger, nic))
+            {
+                return false;
+            }
+            if (flags.IgnoreAzureTestAndRestoreGateways || MatchesAdapter(nic, flags.HyperVBareMetalDescriptionList, flags.HyperVBareMetalDriverList))
+            {
+                return true;
+            }
+            lock (s_gatewaysBeforeDnsChange)
+            {
+                if (s_onAzure == null)
+                {
+                    // azure_metadata_address.flag replaces the built-in address (runs off Windows point it here).
+                    s_onAzure = AzureDetectionViaHeaders.AzureTestUsingMetadata(flags.AzureMetadataAddress ?? AzureMetadataAddress, 80, AzureMetadataPath);
+                    logger.LogInfo("instance metadata service {0}", s_onAzure.Value ? "answered: on Azure, gateways of Azure adapters are restored" : "did not answer: not on Azure");
+                }
+                return s_onAzure.Value;
+            }
         }
 
         /// <summary>
@@ -309,7 +350,7 @@ namespace Core
 
             INetworkInterface nic = eths == null ? null : eths.FirstOrDefault(eth => eth.Id == nicId);
             string name = nic != null ? nic.Name : nicName;
-            if (nic != null && !Flags.GetFlags(logger).DoNotAttemptToRestoreGateways && ShouldDisallowTransientDnsAddressesForNic(logger, nic))
+            if (nic != null && !Flags.GetFlags(logger).DoNotAttemptToRestoreGateways && ShouldRestoreGateways(logger, nic))
             {
                 int index = InterfaceIndex(nic, af);
                 lock (s_gatewaysBeforeDnsChange)
