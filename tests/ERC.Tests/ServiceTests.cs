@@ -42,7 +42,7 @@ namespace ERC.Tests
 
         public void Dispose()
         {
-            _service.End();
+            _service?.End();
             _cloud.Dispose();
         }
 
