@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -77,6 +78,38 @@ namespace ERC.Tests
             }
         }
 
+        [Fact]
+        public void AGatewayTheDnsChangeLosesIsPutBackOnAzure()
+        {
+            var cloud = new CloudStandIn();
+            Directory.CreateDirectory(Path.Combine(cloud.Files, "metadata"));
+            File.WriteAllText(Path.Combine(cloud.Files, "metadata", "instance"), "{}");
+            cloud.Start();
+            Flags.FlagFolder = TestDirs.Make();
+            File.WriteAllText(Path.Combine(Flags.FlagFolder, "hypervazure.flag"), "description+azure adapter");
+            File.WriteAllText(Path.Combine(Flags.FlagFolder, "azure_metadata_address.flag"), "127.0.0.1");
+            var log = new Logging("nic", TestDirs.Make(), true, false, false);
+            Flags.GetFlags(log).Refresh(log);
+            var nic = new FakeNic("azure", OperationalStatus.Up, "192.0.2.53", "192.0.2.2", 7);
+            nic.Gateways.Add(new FakeGateway(IPAddress.Parse("192.0.2.1")));
+            var nics = new INetworkInterface[] { nic };
+            try
+            {
+                Assert.True(NicUtils.SetDns4(log, nic.Id, nic.Name, nic.Description, new[] { "127.0.0.1" }, ',', true, out _, out List<string> setNics, out List<int> gatewayIndexes, nics));
+                nic.Gateways.Clear();
+                NicUtils.SetGateway4(log, nic.Id, nic.Name, nic.Description, new[] { "127.0.0.1" }, ',', true, out _, setNics, gatewayIndexes, nics);
+
+                Assert.True(cloud.Logged("GET /metadata/instance"), cloud.Log);
+                Assert.Contains("interface ipv4 add route 0.0.0.0/0 interface=7 nexthop=192.0.2.1",
+                    File.ReadAllLines(Path.Combine(Environment.GetEnvironmentVariable("STUB_RECORD_DIR"), "netsh.exe.log")));
+            }
+            finally
+            {
+                cloud.Dispose();
+                log.MyDispose();
+            }
+        }
+
         private static void SetNameServer(string nicId, string value)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Interfaces + nicId))
@@ -151,7 +184,8 @@ namespace ERC.Tests
             public IIPInterfaceProperties GetIPProperties() => this;
             public bool Supports(NetworkInterfaceComponent component) => component == NetworkInterfaceComponent.IPv4;
             public ICollection<UnicastIPAddressInformation> UnicastAddresses => _addresses;
-            public ICollection<IGatewayIPAddressInformation> GatewayAddresses => new List<IGatewayIPAddressInformation>();
+            public readonly List<IGatewayIPAddressInformation> Gateways = new List<IGatewayIPAddressInformation>();
+            public ICollection<IGatewayIPAddressInformation> GatewayAddresses => Gateways;
             public int Index { get; }
             public IIPv4InterfaceProperties GetIPv4Properties() => Index > 0 ? this : null;
             public IIPv6InterfaceProperties GetIPv6Properties() => null;
@@ -164,6 +198,16 @@ namespace ERC.Tests
                     return (string.IsNullOrEmpty(configured) ? _dhcpDns : configured).Split(',').Select(IPAddress.Parse).ToList();
                 }
             }
+        }
+
+        private class FakeGateway : IGatewayIPAddressInformation
+        {
+            public FakeGateway(IPAddress address)
+            {
+                Address = address;
+            }
+
+            public IPAddress Address { get; }
         }
 
         private class FakeAddress : UnicastIPAddressInformation
