@@ -3,28 +3,10 @@ using System.Runtime.Serialization;
 namespace Core
 {
     /// <summary>
-    /// The management API's answer to a device creation: the device's ids on success, or an error
-    /// code and text.
+    /// The management API's answer to a device creation, in the shape of its answer to a lookup.
     /// </summary>
     [DataContract]
-    public class RoamingDeviceCreateResponseData
+    public class RoamingDeviceCreateResponseData : RoamingDeviceLookupResponseData
     {
-        [DataMember(Name = "deviceId")]
-        public string DeviceId { get; set; }
-
-        [DataMember(Name = "originId")]
-        public string OriginId { get; set; }
-
-        [DataMember(Name = "profileHostname")]
-        public string ProfileHostname { get; set; }
-
-        [DataMember(Name = "code")]
-        public int Code { get; set; }
-
-        [DataMember(Name = "error")]
-        public string Error { get; set; }
-
-        [DataMember(Name = "codeText")]
-        public string CodeText { get; set; }
     }
 }
