@@ -58,11 +58,8 @@ namespace ERC.Tests
             // at the same time races that restart.
             SpinWait.SpinUntil(() =>
             {
-                using (var reader = new StreamReader(new FileStream(Path.Combine(_dir, "ERCService.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                {
-                    string log = reader.ReadToEnd();
-                    return Regex.Matches(log, "suspending telemetry").Count == Regex.Matches(log, "resuming telemetry").Count;
-                }
+                string log = TestDirs.ReadShared(Path.Combine(_dir, "ERCService.log"));
+                return Regex.Matches(log, "suspending telemetry").Count == Regex.Matches(log, "resuming telemetry").Count;
             }, 10000);
             _telemetry.StopLogging();
             _log.MyDispose();

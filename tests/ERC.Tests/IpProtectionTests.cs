@@ -152,10 +152,7 @@ namespace ERC.Tests
 
         private string LogText()
         {
-            using (var stream = new FileStream(Path.Combine(_dir, "test.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                return new StreamReader(stream).ReadToEnd();
-            }
+            return TestDirs.ReadShared(Path.Combine(_dir, "test.log"));
         }
 
         private class NoResults : IDnsProtectionResultsProvider

@@ -22,5 +22,16 @@ namespace ERC.Tests
             Directory.CreateDirectory(dir);
             return dir;
         }
+
+        /// <summary>
+        /// A file another part of the run still writes, such as a log.
+        /// </summary>
+        public static string ReadShared(string path)
+        {
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
     }
 }
