@@ -54,13 +54,14 @@ namespace ERC.Tests
         {
             _serviceBeacon.Dispose();
             _probeBeacon.Dispose();
-            // A probe upload still under way restarts telemetry logging as it ends; stopping it
-            // at the same time races that restart.
+            // A probe upload still under way restarts telemetry logging just after it logs so;
+            // stopping it at the same time races that restart.
             SpinWait.SpinUntil(() =>
             {
                 string log = TestDirs.ReadShared(Path.Combine(_dir, "ERCService.log"));
                 return Regex.Matches(log, "suspending telemetry").Count == Regex.Matches(log, "resuming telemetry").Count;
             }, 10000);
+            Thread.Sleep(500);
             _telemetry.StopLogging();
             _log.MyDispose();
             _cloud.Dispose();
