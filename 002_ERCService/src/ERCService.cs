@@ -3,7 +3,6 @@ namespace ERCService
     using System;
     using System.Configuration;
     using System.IO;
-    using System.Net.Sockets;
     using System.ServiceModel;
     using System.ServiceProcess;
     using Core;
@@ -63,11 +62,6 @@ namespace ERCService
             Flags.FlagFolder = _workingDirectory;
             _logger = new Logging(LogPrefix, _workingDirectory, true, true, false);
             CanStop = string.IsNullOrEmpty(Flags.GetFlags(_logger).CannotStopServiceWithoutKey);
-        }
-
-        public string WorkingDirectory
-        {
-            get { return _workingDirectory; }
         }
 
         protected override void OnStart(string[] args)

@@ -172,11 +172,6 @@ namespace Core
             /// </summary>
             public int QuestionEnd { get; private set; }
 
-            public int Id
-            {
-                get { return _packet.Length < 2 ? 0 : ReadUInt16(0); }
-            }
-
             public bool IsResponse()
             {
                 return _packet.Length >= 12 && (_packet[2] & 0x80) != 0;

@@ -7,8 +7,7 @@ namespace Core
     /// <summary>
     /// Sends the state machine's probes as single UDP queries (2 s timeout) and reads the answers.
     ///
-    /// The debug probe and its answer (the one definition of this layout; the resolver stand-in in
-    /// stubs/Cloud answers the same way):
+    /// The debug probe and its answer, as the cloud resolver sends it:
     /// - query: TXT (16), class IN, for DebugDomain or any name under it (e.g.
     ///   "encrypted.debug.pririren.com", "transparent.debug.pririren.com").
     /// - answer: one TXT record per item, each a single character-string "key=value":
@@ -26,7 +25,7 @@ namespace Core
     /// An A probe (txt false) asks for the same name with type A; its answer only tells that the
     /// resolver responded. Any response to the query, whatever its RCODE, gives a result; no
     /// response gives null.
-    /// Port 443 gets the same plain query: there is no DNSCrypt client here.
+    /// Port 443 gets the same plain query.
     /// </summary>
     public class DnsProbe : IDnsProbe
     {

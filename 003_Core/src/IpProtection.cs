@@ -249,8 +249,7 @@ namespace Core
             _effectiveBundleId = null;
             _effectiveOrgId = _orgInfo.OrganizationId;
 
-            // Found as NicUtils finds it: in the system directory, which Mono leaves empty, so
-            // there it is the current directory.
+            // Found as NicUtils finds it: in the system directory.
             string netsh = Path.Combine(Environment.SystemDirectory, "netsh.exe");
             // netsh is required for DNS and MTU changes; without it construction fails with
             // FileNotFoundException, which Create treats as unsupported.

@@ -91,7 +91,7 @@ namespace Core
 			}
 		}
 
-		private bool ValidateResponse(string response, out bool matchedHash, out string checksum, out string black, out string grey, out string curated)
+		internal bool ValidateResponse(string response, out bool matchedHash, out string checksum, out string black, out string grey, out string curated)
 		{
 			black = null;
 			grey = null;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace Core
 {
@@ -27,7 +25,7 @@ namespace Core
 		private readonly string _label;
 
 		private string _etagValue;
-		private string _hash;
+		private readonly IpTunnelListV2Downloader _validator;
 		private string _blackList = string.Empty;
 		private string _greyList = string.Empty;
 		private string _curatedList = string.Empty;
@@ -38,6 +36,7 @@ namespace Core
 			_listName = listName;
 			_logger = logger;
 			_label = label;
+			_validator = new IpTunnelListV2Downloader(transport, workingDirectory, listName, logger, label);
 		}
 
 		public bool HasData { get; private set; }
@@ -128,65 +127,26 @@ namespace Core
 		}
 
 		/// <summary>
-		/// Checks the version and SHA-1 lines and, for a new checksum, splits the entries: flags
-		/// with "b" to black, else "g" to grey (and curated when they also hold "c").
+		/// Checks the payload as the version 2 downloader does; a new checksum gives new lists.
 		/// </summary>
 		private bool Validate(string response, out bool newData)
 		{
+			bool matchedHash;
+			string checksum, black, grey, curated;
 			newData = false;
-			var lines = (response ?? string.Empty).Split('\n').ToList();
-			if (lines.Count < 2 || lines[0].Trim() != "v 2")
+			if (!_validator.ValidateResponse(response, out matchedHash, out checksum, out black, out grey, out curated))
 			{
-				_logger.LogError("{0}: unexpected ipblock data: {1}", _label, lines[0].Trim());
 				return false;
 			}
-			var checksum = lines[1].Trim();
-			if (HasData && checksum == _hash)
+			if (!matchedHash)
 			{
-				_logger.LogTrace("{0}: same ipblock data ({1})", _label, _hash);
-				return true;
+				_blackList = black;
+				_greyList = grey;
+				_curatedList = curated;
+				HasData = true;
+				newData = true;
+				_logger.LogDebug("{0}: {1} validated ({2})", _label, _listName, checksum);
 			}
-			lines.RemoveRange(0, 2);
-			string computed;
-			using (var sha1 = new SHA1CryptoServiceProvider())
-			{
-				computed = string.Concat(sha1.ComputeHash(Encoding.UTF8.GetBytes(string.Join("\n", lines))).Select(b => b.ToString("x2")));
-			}
-			if (checksum != computed)
-			{
-				_logger.LogError("{0}: failed to verify ipblock data", _label);
-				return false;
-			}
-			var black = new List<string>();
-			var grey = new List<string>();
-			var curated = new List<string>();
-			foreach (var line in lines)
-			{
-				var parts = line.Split(new[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries);
-				if (parts.Length < 2)
-				{
-					continue;
-				}
-				if (parts[1].Contains("b"))
-				{
-					black.Add(parts[0]);
-				}
-				else if (parts[1].Contains("g"))
-				{
-					grey.Add(parts[0]);
-					if (parts[1].Contains("c"))
-					{
-						curated.Add(parts[0]);
-					}
-				}
-			}
-			_blackList = string.Join("\n", black);
-			_greyList = string.Join("\n", grey);
-			_curatedList = string.Join("\n", curated);
-			_hash = checksum;
-			HasData = true;
-			newData = true;
-			_logger.LogDebug("{0}: {1} validated ({2}): {3} black, {4} grey, {5} curated", _label, _listName, checksum, black.Count, grey.Count, curated.Count);
 			return true;
 		}
 	}

@@ -86,7 +86,7 @@ namespace Core
 
 		private void ScheduledProbeTunnel()
 		{
-			// tunnel_probe_address.flag replaces the built-in address (runs off Windows point it here).
+			// tunnel_probe_address.flag replaces the built-in address.
 			if (TryProbe(Flags.GetFlags(_logger).TunnelProbeAddress ?? ProbeIP, ProbePort, ProbeTimeout))
 			{
 				_probeErrorCount = 0;

@@ -470,6 +470,11 @@ namespace Core
 			{ Stop(cleanupTask:null); }
 
 
+		public void ScheduleTask(System.Action task, string taskName)
+		{
+			ScheduleTask(task, taskName, false);
+		}
+
 		/// <summary>
 		/// Schedules the task
 		/// </summary>
@@ -478,11 +483,6 @@ namespace Core
 		/// <param name="waitForCompletion">
 		/// Whether to wait for the task to complete
 		/// </param>
-		public void ScheduleTask(System.Action task, string taskName)
-		{
-			ScheduleTask(task, taskName, false);
-		}
-
 		public void ScheduleTask(System.Action task,
 			string taskName,
 			bool waitForCompletion)
@@ -774,6 +774,11 @@ namespace Core
             ScheduleTask(backgroundTask, taskName, delayMillis);
 		}
 
+		public void ScheduleBackgroundTask(System.Action task, string taskName)
+		{
+			ScheduleBackgroundTask(task, taskName, 0);
+		}
+
 		/// <summary>
 		/// Schedules a background task and returns to the work thread as soon as it launches
 		/// the task.
@@ -785,11 +790,6 @@ namespace Core
 		/// 
 		/// 
 		/// </summary>
-		public void ScheduleBackgroundTask(System.Action task, string taskName)
-		{
-			ScheduleBackgroundTask(task, taskName, 0);
-		}
-
 		public void ScheduleBackgroundTask(System.Action task,
 			string taskName,
 			int delayMillis)

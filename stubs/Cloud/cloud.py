@@ -50,7 +50,7 @@
 #       with the same value (this machine's host name).
 # Error JSON (all 4xx/5xx): {"code":<status>,"error":"<reason phrase>","codeText":"<detail>"}.
 # bundleId is not checked. Policy files are served byte for byte (checked to be JSON).
-# vpnHostname/profileHostname: --vpn-host, else the host name the request was sent to.
+# vpnHostname/profileHostname: the host name the request was sent to.
 #
 # JSON names for the C# data classes ([DataMember(Name=...)]), C# member -> JSON key:
 #  RoamingDeviceLookupResponseData, RoamingDeviceCreateResponseData: DeviceId deviceId,
@@ -112,8 +112,8 @@ def multipart(body, boundary):
 class Cloud:
     """What every listener shares (the DNS part too): the devices it created, policies, files."""
 
-    def __init__(self, data, policy_dir, files, vpn_host):
-        self.data, self.policy_dir, self.files, self.vpn_host = data, policy_dir, files, vpn_host
+    def __init__(self, data, policy_dir, files):
+        self.data, self.policy_dir, self.files = data, policy_dir, files
         self.server_id = socket.gethostname()
         self.lock = threading.Lock()
         os.makedirs(data, exist_ok=True)
@@ -244,7 +244,7 @@ class Handler(BaseHTTPRequestHandler):
         return status, {'code': status, 'error': self.responses.get(status, ('',))[0], 'codeText': text}
 
     def host(self):
-        return self.cloud.vpn_host or re.sub(r':\d+$', '', self.headers.get('Host', 'localhost')).strip('[]')
+        return re.sub(r':\d+$', '', self.headers.get('Host', 'localhost')).strip('[]')
 
     # ---- management API -------------------------------------------------------------------
     def lookup(self, org):
@@ -550,9 +550,7 @@ def main():
     ap.add_argument('--data', default='cloud-data', help='folder for devices.json, sync bodies, beacon uploads')
     ap.add_argument('--policy-dir', help='folder of <orgid>.json policies and <orgid>.iplist lists')
     ap.add_argument('--files', help='folder served by path (installers, manifests)')
-    ap.add_argument('--vpn-host', help='vpnHostname/profileHostname to hand out (default: the Host the request came to)')
     ap.add_argument('--dns-host', help='address of the cloud resolver (UDP+TCP); none = no resolver')
-    ap.add_argument('--dns-port', type=int, default=53)
     ap.add_argument('--dns-zone', default='pririren.com', help='the zone whose names it answers (debug.<zone> probes)')
     ap.add_argument('--dns-hosts', help='hosts-file lines "<ip> <name>..." it answers A/AAAA from')
     ap.add_argument('--dns-va', action='store_true', help='answer the debug probe as an on-site virtual appliance')
@@ -562,7 +560,7 @@ def main():
     if args.https_port and not (args.cert and args.key):
         ap.error('HTTPS needs --cert and --key (or --https-port 0)')
 
-    cloud = Cloud(args.data, args.policy_dir, args.files, args.vpn_host)
+    cloud = Cloud(args.data, args.policy_dir, args.files)
     servers = []
     if args.http_port:
         servers.append(Server(args.host, args.http_port, cloud, None))
@@ -572,7 +570,7 @@ def main():
         servers.append(Server(args.host, args.https_port, cloud, ctx))
 
     if args.dns_host:
-        servers += dns_servers(args.dns_host, args.dns_port, Resolver(cloud, args.dns_host, args.dns_zone, args.dns_hosts, args.dns_va))
+        servers += dns_servers(args.dns_host, 53, Resolver(cloud, args.dns_host, args.dns_zone, args.dns_hosts, args.dns_va))
 
     for s in servers:
         threading.Thread(target=s.serve_forever, daemon=True).start()

@@ -66,11 +66,9 @@ namespace ERC.Tests
         public void CrashWritesADumpAndTheCleanUpKeepsTheNewest()
         {
             string dumps = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PririRen\\ERC", "Dumps");
-            if (Directory.Exists(dumps))
-            {
-                Directory.Delete(dumps, true);
-            }
+            bool madeFolder = !Directory.Exists(dumps);
             Directory.CreateDirectory(dumps);
+            string[] before = Directory.GetFiles(dumps);
             for (int day = 1; day <= 5; day++)
             {
                 File.WriteAllText(Path.Combine(dumps, "PririRenERC_2026010" + day + "_120000.mdmp"), "old");
@@ -83,7 +81,14 @@ namespace ERC.Tests
             Assert.Equal(5, left.Length);
             Assert.DoesNotContain("PririRenERC_20260101_120000.mdmp", left);
             Assert.NotEqual("old", File.ReadAllText(Path.Combine(dumps, left.Last())));
-            Directory.Delete(dumps, true);
+            foreach (string made in Directory.GetFiles(dumps).Except(before))
+            {
+                File.Delete(made);
+            }
+            if (madeFolder)
+            {
+                Directory.Delete(dumps);
+            }
         }
     }
 }

@@ -35,6 +35,8 @@ namespace ERC.Tests
             }
             Directory.CreateDirectory(WorkingDirectory);
             CloudStandIn.WriteOrgInfo(WorkingDirectory);
+            File.WriteAllText(Path.Combine(WorkingDirectory, "resolver_candidates.flag"), "127.0.0.53\n");
+            File.WriteAllText(Path.Combine(WorkingDirectory, "force_transparent.flag"), "");
             File.WriteAllText(Path.Combine(_cloud.Policies, CloudStandIn.OrgId + ".json"),
                 "{\"syncInterval\":60,\"bundleId\":\"1001\",\"stopKeySeed\":\"stop-seed\",\"uninstallKeySeed\":\"uninstall-seed\"}");
             _cloud.Start();
