@@ -134,7 +134,7 @@ namespace ERCService
             _logger.LogInfo("Device registered: org {0}, device {1}", orgData.OrganizationId, configData.DeviceId);
 
             _assetSync = new AssetSync(_workingDirectory, _nicManager, _logger, _transport, _telemetry, _deviceKeyProvider,
-                                       null, orgData, configData, string.Empty, true, _restarter, _registration);
+                                       new ServiceRecoveryModifier(ServiceName), orgData, configData, string.Empty, true, _restarter, _registration);
             _migrator.ApplyRegistrationDetails(_assetSync, orgData, configData);
             _assetSync.NewPolicyOrProfileEvent += PolicyReceived;
 

@@ -1441,7 +1441,7 @@ namespace Core
                                     radix = 2;
                                     stringRep = stringRep.Substring(2);
                                 }
-                                else if (stringRep.StartsWith("0"))
+                                else if (stringRep.StartsWith("0") && stringRep.Length > 1)
                                 {
                                     radix = 8;
                                     stringRep = stringRep.Substring(1);
