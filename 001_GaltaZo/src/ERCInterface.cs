@@ -129,9 +129,7 @@ namespace GaltaZo
                 _log.Log(LogType.Info, "Writing a minidump (--dump)");
                 CrashHandler.CreateMiniDump(DumpFolder);
             }
-            var binding = new NetTcpBinding(SecurityMode.None);
-            binding.OpenTimeout = binding.SendTimeout = TimeSpan.FromSeconds(5);
-            _factory = new ChannelFactory<IErcStatusDataMonitor>(binding, new EndpointAddress(ConfigurationManager.AppSettings[AddressKey]));
+            _factory = CreateFactory();
             Poll();
             _timer.Start();
         }
@@ -162,9 +160,17 @@ namespace GaltaZo
             base.Dispose(disposing);
         }
 
+        private static ChannelFactory<IErcStatusDataMonitor> CreateFactory()
+        {
+            var binding = new NetTcpBinding(SecurityMode.None);
+            binding.OpenTimeout = binding.SendTimeout = TimeSpan.FromSeconds(5);
+            return new ChannelFactory<IErcStatusDataMonitor>(binding, new EndpointAddress(ConfigurationManager.AppSettings[AddressKey]));
+        }
+
         /// <summary>
-        /// One WCF call on a new channel. Returns null when the service can't be reached; a fault
-        /// sent by the service is thrown on.
+        /// One WCF call on a new channel. Returns null when the service can't be reached, and the
+        /// next call goes through a new factory, as the failed call can leave this one disposed. A
+        /// fault sent by the service is thrown on.
         /// </summary>
         private ErcStatusData QueryStatus(bool checkStopKey, string stopKey)
         {
@@ -184,6 +190,8 @@ namespace GaltaZo
             catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is SocketException)
             {
                 (channel as IClientChannel)?.Abort();
+                _factory.Abort();
+                _factory = CreateFactory();
                 if (TrayIconName != "icon_ERC_NoConnection")
                 {
                     _log.Log(LogType.Info, "No connection to the service: {0}", e.Message);
@@ -196,7 +204,12 @@ namespace GaltaZo
         {
             try
             {
-                ApplyStatus(QueryStatus(false, null));
+                ErcStatusData status = QueryStatus(false, null);
+                if (status != null)
+                {
+                    _keyMessage.Text = status.stopKeyMessage;
+                }
+                ApplyStatus(status);
             }
             catch (FaultException e)
             {

@@ -27,6 +27,7 @@ namespace ERCService
         private ServiceHost _statusHost;
         private ManagedTimer _flagRefreshTimer;
         private ManagedTimer _restartTimer;
+        private ManagedTimer _shutdownTimer;
         private volatile bool _stopped;
 
         private Transport _transport;
@@ -197,6 +198,11 @@ namespace ERCService
             }
             _stopped = true;
             _logger.LogInfo("Stopping ERC service");
+            if (_statusHost != null)
+            {
+                _statusHost.Abort();
+                _statusHost = null;
+            }
             if (_ipProtection != null)
             {
                 _ipProtection.Dispose();
@@ -245,11 +251,6 @@ namespace ERCService
             {
                 _probeBeacon.Dispose();
                 _serviceBeacon.Dispose();
-            }
-            if (_statusHost != null)
-            {
-                _statusHost.Abort();
-                _statusHost = null;
             }
             if (_restartTimer != null)
             {
@@ -310,11 +311,18 @@ namespace ERCService
 
         /// <summary>
         /// Stops the service even where a stop key is required: the caller has checked the key.
+        /// The stop closes the status host, so it comes a second later, after the reply to the
+        /// call that asked for it.
         /// </summary>
         public void DoShutdown()
         {
             _logger.LogInfo("Shutdown requested through the status monitor");
-            Stop();
+            if (_shutdownTimer == null)
+            {
+                _shutdownTimer = new ManagedTimer(1000) { AutoReset = false };
+                _shutdownTimer.Elapsed += (sender, e) => Stop();
+                _shutdownTimer.Start();
+            }
         }
     }
 }

@@ -11,7 +11,7 @@ namespace ERC.Tests
     {
         private const string Address = "net.tcp://localhost:8731/ERCService/StatusMonitor";
         private const string WorkingDirectory = "/tmp/erc-tests/service";
-        private readonly CloudStandIn _cloud = new CloudStandIn();
+        private readonly CloudStandIn _cloud = new CloudStandIn { DnsHost = "127.0.0.53" };
         private HostedService _service;
 
         private class HostedService : ERCService.ERCService
@@ -75,15 +75,8 @@ namespace ERC.Tests
             Assert.StartsWith("Key Validated - stopping service in", monitor.GetStatus(false, null, Validate.validFor.none, false).stopKeyMessage);
 
             string uninstallKey = ValidateTests.KeyFor("uninstall-seed", status.orgID, status.deviceID);
-            try
-            {
-                monitor.GetStatus(true, uninstallKey, Validate.validFor.uninstall, true);
-            }
-            catch (Exception e) when (e is CommunicationException || e is TimeoutException)
-            {
-                // the service closes its endpoint while it answers
-            }
-            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Path.Combine(WorkingDirectory, "ERCService.log")).Contains("ERC service stopped"), 10000));
+            Assert.True(monitor.GetStatus(true, uninstallKey, Validate.validFor.uninstall, true).stopKeyValidated);
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(Path.Combine(WorkingDirectory, "ERCService.log")).Contains("ERC service stopped"), 30000));
         }
     }
 }
