@@ -8,7 +8,8 @@ out=$(mktemp)
 # The tests run in a network namespace of their own whose /etc/hosts sends the API host names to
 # the cloud stand-in the tests start on 127.0.0.1, and whose /etc/resolv.conf names 127.0.0.53 (the
 # resolver stand-in of the tests that start one). Beside loopback it has one adapter, eth0
-# (10.99.0.2/24), whose gateway is the other end of its veth pair, also inside: nothing leaves.
+# (10.99.0.2/24), whose gateway is the other end of its veth pair, gw0, in a namespace of its own
+# without forwarding: nothing leaves.
 # Its own process namespace ends whatever the tests leave running.
 hosts=$(mktemp); resolv=$(mktemp)
 printf '127.0.0.1 localhost %s\n127.0.0.1 api.pririren.com sync.hydra.pririren.com\n' "$(hostname)" > "$hosts"
@@ -16,12 +17,15 @@ echo 'nameserver 127.0.0.53' > "$resolv"
 # The plug-in lives in its VPN client's process: its test runs in a runner process of its own.
 rc=0
 for filter in "-noclass ERC.Tests.PluginTests" "-class ERC.Tests.PluginTests"; do
-    unshare --net --mount --pid --fork --mount-proc sh -c 'ip link set lo up && ip link add eth0 type veth peer name gw0 &&
-        ip addr add 10.99.0.2/24 dev eth0 && ip addr add 10.99.0.1/24 dev gw0 && ip link set gw0 up &&
+    gw=erc-tests-gw-$$-${filter#*.Tests.}
+    ip netns add $gw || exit 1
+    unshare --net --mount --pid --fork --mount-proc sh -c 'ip link set lo up && ip link add eth0 type veth peer name gw0 netns $2 &&
+        ip addr add 10.99.0.2/24 dev eth0 && ip -n $2 addr add 10.99.0.1/24 dev gw0 && ip -n $2 link set gw0 up &&
         ip link set eth0 up && ip route add default via 10.99.0.1 dev eth0 &&
-        mount --bind "$0" /etc/hosts && mount --bind "$1" /etc/resolv.conf && shift && "$@"' "$hosts" "$resolv" \
+        mount --bind "$0" /etc/hosts && mount --bind "$1" /etc/resolv.conf && shift 2 && "$@"' "$hosts" "$resolv" $gw \
         xvfb-run -a stubs/run.sh mono "$runner" tests/ERC.Tests/bin/Debug/net48/ERC.Tests.dll -parallel none $filter "$@" 2>&1 | tee -a "$out"
     [ "${PIPESTATUS[0]}" -eq 0 ] || rc=1
+    ip netns del $gw
 done
 read -r total errors failed skipped <<<"$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$out" |
     awk -F'[^0-9]+' '{t+=$2; e+=$3; f+=$4; s+=$5} END {print t+0, e+0, f+0, s+0}')"

@@ -29,6 +29,8 @@ namespace Core
         private const int StopTimeoutMillis = 5000;
 
         private static readonly HashSet<string> s_workingDirectories = new HashSet<string>();
+        private static readonly object s_answeredLock = new object();
+        private static HashSet<IPAddress> s_answered;
 
         private readonly ILogging _logger;
         private readonly string _workingDirectory;
@@ -334,8 +336,9 @@ namespace Core
 
         /// <summary>
         /// The fallback resolvers, one entry per active adapter of the family: the adapter's
-        /// resolvers from its stored defaults (only those that answered when the vetted results are
-        /// valid), without excluded and loopback proxy addresses; the required (VPN) resolvers come
+        /// resolvers from its stored defaults (only those that answered in the last probe whose vetted
+        /// results were valid, so the list stays the same through passes without valid results),
+        /// without excluded and loopback proxy addresses; the required (VPN) resolvers come
         /// first as an entry of their own.
         /// </summary>
         public static List<ResolvConfBits> GenerateResolvConfContent(ILogging logger, INicManager nicManager, AddressFamily af,
@@ -347,9 +350,16 @@ namespace Core
             backupResolvers = new HashSet<string>();
             backupResolverInterfaces = new List<INetworkInterface>();
             HashSet<IPAddress> answered = null;
-            if (useVettedResolvers && vettedResolversValid && vettedResolvers != null && vettedResponsePackets != null)
+            if (useVettedResolvers)
             {
-                answered = new HashSet<IPAddress>(vettedResolvers.Where((r, i) => i < vettedResponsePackets.Length && vettedResponsePackets[i] != null));
+                lock (s_answeredLock)
+                {
+                    if (vettedResolversValid && vettedResolvers != null && vettedResponsePackets != null)
+                    {
+                        s_answered = new HashSet<IPAddress>(vettedResolvers.Where((r, i) => i < vettedResponsePackets.Length && vettedResponsePackets[i] != null));
+                    }
+                    answered = s_answered;
+                }
             }
             var excluded = new HashSet<string>(excludedResolvers ?? new List<string>()) { "127.0.0.1", "::1" };
             Func<string, bool> usable = r =>

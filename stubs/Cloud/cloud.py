@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Stand-in for the cloud side that the client talks to: the management API (device lookup/create,
 # roaming profile), policy sync, beacon upload, upgrade manifest + installer download and the IP
-# lists, over HTTPS and plain HTTP on loopback; and the cloud resolver on UDP/TCP (--dns-host, see
+# lists, over HTTPS and plain HTTP on loopback; and the cloud resolver on UDP/TCP 53 and 443 (--dns-host, see
 # class Resolver). Python 3 stdlib only. Certificates: make-cert.sh beside this file.
 #
 # Given: --policy-dir DIR  <orgid>.json = the policy (SyncResponseData JSON) served as is to org <orgid>;
@@ -527,16 +527,18 @@ class DnsTcpHandler(socketserver.StreamRequestHandler):
             self.wfile.write(len(reply).to_bytes(2, 'big') + reply)
 
 
-def dns_servers(host, port, resolver):
-    """The resolver's UDP and TCP servers on host:port."""
+def dns_servers(host, resolver):
+    """The resolver's UDP and TCP servers on host, ports 53 and 443 alike (the port the code sends its
+    encrypted queries to gets the same plain answers: no DNSCrypt here)."""
     servers = []
-    for base, handler, scheme in ((socketserver.ThreadingUDPServer, DnsUdpHandler, 'dns+udp'),
-                                  (socketserver.ThreadingTCPServer, DnsTcpHandler, 'dns+tcp')):
-        server_class = type('Dns', (base,), {'address_family': socket.AF_INET6 if ':' in host else socket.AF_INET,
-                                             'daemon_threads': True, 'allow_reuse_address': True})
-        server = server_class((host, port), handler)
-        server.resolver, server.scheme = resolver, scheme
-        servers.append(server)
+    for port in (53, 443):
+        for base, handler, scheme in ((socketserver.ThreadingUDPServer, DnsUdpHandler, 'dns+udp'),
+                                      (socketserver.ThreadingTCPServer, DnsTcpHandler, 'dns+tcp')):
+            server_class = type('Dns', (base,), {'address_family': socket.AF_INET6 if ':' in host else socket.AF_INET,
+                                                 'daemon_threads': True, 'allow_reuse_address': True})
+            server = server_class((host, port), handler)
+            server.resolver, server.scheme = resolver, scheme
+            servers.append(server)
     return servers
 
 
@@ -550,7 +552,7 @@ def main():
     ap.add_argument('--data', default='cloud-data', help='folder for devices.json, sync bodies, beacon uploads')
     ap.add_argument('--policy-dir', help='folder of <orgid>.json policies and <orgid>.iplist lists')
     ap.add_argument('--files', help='folder served by path (installers, manifests)')
-    ap.add_argument('--dns-host', help='address of the cloud resolver (UDP+TCP); none = no resolver')
+    ap.add_argument('--dns-host', help='address of the cloud resolver (UDP+TCP, ports 53 and 443); none = no resolver')
     ap.add_argument('--dns-zone', default='pririren.com', help='the zone whose names it answers (debug.<zone> probes)')
     ap.add_argument('--dns-hosts', help='hosts-file lines "<ip> <name>..." it answers A/AAAA from')
     ap.add_argument('--dns-va', action='store_true', help='answer the debug probe as an on-site virtual appliance')
@@ -570,7 +572,7 @@ def main():
         servers.append(Server(args.host, args.https_port, cloud, ctx))
 
     if args.dns_host:
-        servers += dns_servers(args.dns_host, 53, Resolver(cloud, args.dns_host, args.dns_zone, args.dns_hosts, args.dns_va))
+        servers += dns_servers(args.dns_host, Resolver(cloud, args.dns_host, args.dns_zone, args.dns_hosts, args.dns_va))
 
     for s in servers:
         threading.Thread(target=s.serve_forever, daemon=True).start()

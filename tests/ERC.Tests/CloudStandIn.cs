@@ -23,7 +23,7 @@ namespace ERC.Tests
         public readonly string Data = TestDirs.Make();
         public readonly string Policies = TestDirs.Make();
         public readonly string Files = TestDirs.Make();
-        /// <summary>When set, the stand-in is also the cloud resolver on this address, port 53.</summary>
+        /// <summary>When set, the stand-in is also the cloud resolver on this address, ports 53 and 443.</summary>
         public string DnsHost;
         private readonly StringBuilder _log = new StringBuilder();
         private Process _cloud;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization;
 using Core;
@@ -66,6 +67,33 @@ namespace ERC.Tests
         }
 
         /// <summary>
+        /// The adapter's second DNS server never answers: the probe passes whose vetted results are
+        /// not valid keep the fallback list of the last valid one, so the proxy is not restarted.
+        /// </summary>
+        [Fact]
+        public void ADeadSecondaryServerLeavesTheProxyRunning()
+        {
+            string dir = TestDirs.Make();
+            var log = new Logging("dns", dir, true, false, false);
+            var nics = new FakeNicManager(new[] { "192.0.2.53", "192.0.2.54" }, "192.0.2.53");
+            var vetted = new List<IPAddress> { IPAddress.Parse("192.0.2.53"), IPAddress.Parse("192.0.2.54") };
+            var answers = new[] { new byte[] { 1 }, null };
+            using (var proxy = new DnsCryptProxy(log, dir, AddressFamily.InterNetwork))
+            {
+                Func<bool, DnsCryptProxy.ExecutionParameters> parameters = valid => DnsCryptProxy.BuildExecutionParameters(log, nics, null,
+                    AddressFamily.InterNetwork, "192.0.2.1", "0123456789ABCDEF", "42", "", "", "", "", ProxyState.Transparent, new List<string>(),
+                    true, false, false, new List<string>(), new List<string>(), new List<string>(), proxy, false, true, valid, vetted, answers);
+                DnsCryptProxy.ExecutionParameters first = parameters(true);
+                Assert.Equal(new[] { "192.0.2.53" }, first.resolvConfContent.Single().resolvers);
+                Assert.True(proxy.Start(first));
+                Assert.False(proxy.ShouldRestart(parameters(false), out string why), why);
+                Assert.False(proxy.ShouldRestart(parameters(true), out why), why);
+                proxy.Stop();
+            }
+            log.MyDispose();
+        }
+
+        /// <summary>
         /// The proxy stand-in and the resolver stand-in (cloud.py) on addresses of 127.0.0.0/8, port 53.
         /// </summary>
         [Fact]
@@ -83,7 +111,6 @@ namespace ERC.Tests
                 using (var proxy = new DnsCryptProxy(log, dir, AddressFamily.InterNetwork))
                 {
                     Assert.True(WaitFor(() => probe.IsPririRenResolver(log, net + "2", 53)));
-                    Assert.False(probe.IsPririRenResolver(log, net + "2", 443));
 
                     var parameters = new DnsCryptProxy.ExecutionParameters { localhost = net + "1", targetResolver = net + "2", proxyState = ProxyState.Transparent, deviceId = "0123456789ABCDEF" };
                     Assert.True(proxy.ShouldRestart(parameters, out string why));

@@ -54,12 +54,16 @@ namespace ERC.Tests
         }
 
         [Fact]
-        public void NoCloudResolverAnsweringFailsOpen()
+        public void NoCloudResolverAnsweringFailsOpenUntilItAnswers()
         {
             Resolver(_net + "2", false);
             Start(_net + "2", _net + "9");
             Assert.True(WaitForState(DnsRunState.FailOpen), "states: " + string.Join(", ", _states4));
             Assert.NotEqual("127.0.0.1", NicLayerTests.NameServer(_nic.Id));
+
+            Resolver(_net + "9", false);
+            Assert.True(SpinWait.SpinUntil(() => _dns.GetStats4().runState == DnsRunState.Protected, 180000), "states: " + string.Join(", ", _states4));
+            Assert.Equal("127.0.0.1", NicLayerTests.NameServer(_nic.Id));
         }
 
         [Fact]
