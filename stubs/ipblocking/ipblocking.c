@@ -4,9 +4,12 @@
    that, and after every change writes it all to the text file named by IPBLOCKING_STATE_FILE (if set).
    Built to libipblocking.so by ../build.sh. C# bool arrives as a 4-byte int, strings as UTF-8
    unless the declaration says CharSet.Unicode (UTF-16). */
+#include <arpa/inet.h>
+#include <netdb.h>
 #include <pthread.h>
 #include <stdio.h>
 #include <string.h>
+#include <unistd.h>
 #include "../win32/utf16.h"
 
 #define EXPORT __attribute__((visibility("default")))
@@ -25,6 +28,9 @@ static struct {
     long filters, hard_limit;
     char *workdir, *lists[4], *flags, *last_disable;
     char *vpn_phonebook, *vpn_entry, *vpn_number, *vpn_user, *vpn_state;
+    unsigned dial;          /* the current dial; a hang-up or a new dial ends the one before */
+    DialFn dial_callback;   /* of the dial that is up or under way, to report its end */
+    void *dial_user;
     LogFn log_info;
 } st = { .fwd4 = 0xFFFFFFFF, .fwd6 = 0xFFFFFFFF };
 
@@ -117,7 +123,7 @@ EXPORT DWORD DumpFilterLayersToHumanReadable(void *context)
     return 0;
 }
 
-/* Holds only while a dial has connected, which never happens here (see VPNDial). */
+/* Holds while a dial has connected (see VPNDial). */
 EXPORT DWORD GetUmbrellaRasDialVPNStatus(void *context)
 {
     pthread_mutex_lock(&lock);
@@ -205,31 +211,99 @@ EXPORT void SetFowardingInterface(void *context, DWORD family, DWORD index)
 EXPORT void ValidateRoutes(void *context) {}
 EXPORT void WaitForPendingTasksToComplete(void *context) {}
 
-/* There is no RAS VPN on this machine, and its server may not be reached from here: the dial fails
-   at once, reported through the callback as RasDial reports an unreachable server. */
+/* The RAS dial, without a VPN: the server is the host name the code dials (the profile's
+   vpnHostname). When it resolves here, a thread reports through the callback, as RasDial does for a
+   tunnel that comes up, the states up to RASCS_Connected, the last with the server's address and the
+   local address of the route to it; when it does not, RASCS_ConnectDevice with error 800. */
+struct dial { unsigned id; char *number; DialFn callback; void *user; };
+
+static void report(struct dial *d, DWORD state, const char *local, const char *remote, DWORD error, const char *text)
+{
+    WCHAR number[256], l[64], r[64], t[160];
+    u8to16(d->number, number, 256); u8to16(local, l, 64); u8to16(remote, r, 64); u8to16(text, t, 160);
+    d->callback(d->user, state, number, l, r, error, 0, t);
+}
+
+/* Whether d is still the current dial; if so, state (when given) becomes the dial's state. */
+static int current(struct dial *d, const char *state)
+{
+    pthread_mutex_lock(&lock);
+    int is = st.dial == d->id;
+    if (is && state) {
+        set(&st.vpn_state, strdup(state));
+        if (strcmp(state, "connected")) st.dial_callback = NULL;   /* failed: nothing to hang up */
+        write_state();
+    }
+    pthread_mutex_unlock(&lock);
+    return is;
+}
+
+static void *dial_thread(void *arg)
+{
+    /* OpenPort, PortOpened, ConnectDevice, DeviceConnected, AllDevicesConnected, Authenticate, Authenticated */
+    static const DWORD states[] = { 0, 1, 2, 3, 4, 5, 14 };
+    struct dial *d = arg;
+    struct addrinfo hints = { .ai_socktype = SOCK_DGRAM }, *ai = NULL;
+    char remote[INET6_ADDRSTRLEN] = "", local[INET6_ADDRSTRLEN] = "", text[320];
+    struct sockaddr_storage sa;
+    socklen_t len = sizeof sa;
+    int fd = -1;
+    if (getaddrinfo(d->number, "443", &hints, &ai) == 0 && (fd = socket(ai->ai_family, SOCK_DGRAM, 0)) >= 0 &&
+        connect(fd, ai->ai_addr, ai->ai_addrlen) == 0 && getsockname(fd, (struct sockaddr *)&sa, &len) == 0) {
+        getnameinfo(ai->ai_addr, ai->ai_addrlen, remote, sizeof remote, NULL, 0, NI_NUMERICHOST);
+        getnameinfo((struct sockaddr *)&sa, len, local, sizeof local, NULL, 0, NI_NUMERICHOST);
+    }
+    if (fd >= 0) close(fd);
+    if (ai) freeaddrinfo(ai);
+    if (!*remote) {
+        snprintf(text, sizeof text, "the VPN server %s does not resolve here", d->number);
+        if (current(d, "failed: error 800 in RASCS_ConnectDevice"))
+            report(d, 2 /* RASCS_ConnectDevice */, "", "", 800 /* ERROR_AUTOMATIC_VPN_FAILED */, text);
+    } else {
+        size_t i = 0;
+        while (i < sizeof states / sizeof *states && current(d, NULL)) report(d, states[i++], "", "", 0, "");
+        if (i == sizeof states / sizeof *states && current(d, "connected")) report(d, 0x2000 /* RASCS_Connected */, local, remote, 0, "");
+    }
+    free(d->number);
+    free(d);
+    return NULL;
+}
+
 EXPORT void VPNDial(void *context, const WCHAR *phonebook, const WCHAR *entry, const WCHAR *number, const WCHAR *user,
                     const WCHAR *password, DialFn callback, void *userData)
 {
+    struct dial *d = malloc(sizeof *d);
+    pthread_t thread;
     LOCKED(set(&st.vpn_phonebook, u16to8(phonebook)); set(&st.vpn_entry, u16to8(entry)); set(&st.vpn_number, u16to8(number));
-           set(&st.vpn_user, u16to8(user)); set(&st.vpn_state, strdup("failed: error 800 in RASCS_ConnectDevice")));
-    if (callback) {
-        WCHAR empty[1] = { 0 }, text[96];
-        u8to16("no RAS VPN on this machine (Linux stand-in)", text, 96);
-        callback(userData, 2 /* RASCS_ConnectDevice */, number ? number : empty, empty, empty, 800 /* ERROR_AUTOMATIC_VPN_FAILED */, 0, text);
-    }
+           set(&st.vpn_user, u16to8(user)); set(&st.vpn_state, strdup("dialing"));
+           *d = (struct dial){ ++st.dial, dup8(st.vpn_number), callback, userData };
+           st.dial_callback = callback; st.dial_user = userData);
+    if (!callback || pthread_create(&thread, NULL, dial_thread, d) != 0) { free(d->number); free(d); return; }
+    pthread_detach(thread);
+}
+
+/* Ends the dial that is up or under way and reports RASCS_Disconnected for it. */
+static void hang_up(void)
+{
+    struct dial d = { 0 };
+    LOCKED(d.callback = st.dial_callback; d.user = st.dial_user; st.dial_callback = NULL; st.dial++;
+           if (d.callback) { set(&st.vpn_state, strdup("hung up")); d.number = dup8(st.vpn_number); });
+    if (d.callback) report(&d, 0x2001 /* RASCS_Disconnected */, "", "", 0, "");
+    free(d.number);
 }
 
 EXPORT void VPNHangUp(void *context)
 {
-    LOCKED(if (st.vpn_entry) set(&st.vpn_state, strdup("hung up")));
+    hang_up();
 }
 
 EXPORT DWORD VPNDisconnectByName(void *context, const WCHAR *name)
 {
     char *n = u16to8(name);
-    DWORD rc;
-    LOCKED(rc = n && st.vpn_entry && !strcmp(n, st.vpn_entry) ? 0 : 668;   /* ERROR_NO_CONNECTION */
-           if (!rc) set(&st.vpn_state, strdup("hung up")));
+    pthread_mutex_lock(&lock);
+    DWORD rc = n && st.vpn_entry && !strcmp(n, st.vpn_entry) && st.dial_callback ? 0 : 668;   /* ERROR_NO_CONNECTION */
+    pthread_mutex_unlock(&lock);
     free(n);
+    if (!rc) hang_up();
     return rc;
 }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Core;
 using Xunit;
@@ -52,11 +54,17 @@ namespace ERC.Tests
 
         /// <summary>
         /// As the service runs it after registration: the sync brings the policy and the roaming
-        /// profile, IpProtection enables blocking and applies the V3 lists.
+        /// profile, IpProtection enables blocking and applies the V3 lists. A new profile delays
+        /// the dial by 3 minutes, which a resume skips: the tunnel to the profile's VPN host comes
+        /// up and the tunnel probe reaches the address of tunnel_probe_address.flag.
         /// </summary>
         [Fact]
         public void ListsAreDownloadedAndHandedToTheBlockingLibrary()
         {
+            var probeListener = new TcpListener(IPAddress.Loopback, 8077);
+            probeListener.Start();
+            File.WriteAllText(Path.Combine(_dir, "tunnel_probe_address.flag"), "127.0.0.1");
+            Flags.GetFlags(_log).Refresh(_log);
             _cloud.Start();
             var org = JSONHandler.Deserialize<OrgInfoData>(File.ReadAllText(Path.Combine(_dir, "OrgInfo.json")));
             var config = new ConfigData { DeviceId = CloudStandIn.KnownDeviceId, OriginId = "100000001", ProfileHost = "h" };
@@ -81,11 +89,18 @@ namespace ERC.Tests
                     Assert.Contains("[curatedlist]\n192.0.2.64/28\n", state);
                     Assert.Equal(ErcStatusData.IPProtectionStatus.FullListDownloaded, IpProtection.GetIpListStatus());
                     Assert.Contains("updated ip tunnel lists from " + Host, LogText());
+
+                    ipp.OnPowerEvent(System.ServiceProcess.PowerBroadcastStatus.ResumeAutomatic);
+                    Assert.True(SpinWait.SpinUntil(() => LogText().Contains("IP Protection is ready"), 30000), LogText());
+                    Assert.Contains("Connected to " + Host + " (127.0.0.1) via local address 127.0.0.1", LogText());
+                    Assert.Contains("vpn_state: connected\n", State());
+                    Assert.True(probeListener.AcceptTcpClientAsync().Wait(30000), "no tunnel probe");
                 }
                 finally
                 {
                     ipp.Dispose();
                     sync.Stop();
+                    probeListener.Stop();
                 }
             }
         }
