@@ -11,11 +11,10 @@ namespace Core
 {
     /// <summary>
     /// The local DNS proxy of one address family: the program dnscrypt-proxy.exe beside Core.dll,
-    /// listening on Localhost port 53. Start writes to
-    /// the working directory the fallback resolver files (dnscrypt-proxy-4|6-N.resolv.conf, one per
-    /// adapter) and the config file dnscrypt-proxy-4|6.conf ("key=value" lines, see
-    /// ExecutionParameters.Settings), then runs the program with the config file's path as its only
-    /// argument. The program writes its process id to dnscrypt-proxy-4|6.pid once it listens; that
+    /// listening on Localhost port 53. Start writes to the working directory the fallback resolver
+    /// files (dnscrypt-proxy-4|6-N.resolv.conf, one per adapter) and the config file
+    /// dnscrypt-proxy-4|6.conf ("key=value" lines, see ExecutionParameters.Settings), then runs the
+    /// program with the config file's path as its only argument. The program writes its process id to dnscrypt-proxy-4|6.pid once it listens; that
     /// file is how Start knows it is up and how KillAll finds proxies left by an earlier run.
     /// The cloud resolver candidates are the addresses of resolver_candidates.flag (those of this
     /// family, else all), else the debug or dogfood resolver flag (IPv4), else the built-in address.
