@@ -12,7 +12,7 @@ S=$(cd "$(dirname "$0")" && pwd)
 ns=$1; state=$2
 [ -n "$ns" ] && [ -n "$state" ] || { echo "usage: $0 NS STATE_DIR" >&2; exit 2; }
 hosts="api.pririren.com sync.hydra.pririren.com ipsync.test"
-if ! ip netns list | grep -qw "$ns"; then
+if ! ip netns list | grep -qE "^$ns( |$)"; then
     ip netns add "$ns"
     ip netns add "$ns-gw"
     ip -n "$ns" link set lo up

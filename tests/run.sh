@@ -17,7 +17,7 @@ echo 'nameserver 127.0.0.53' > "$resolv"
 # The plug-in lives in its VPN client's process: its test runs in a runner process of its own.
 rc=0
 for filter in "-noclass ERC.Tests.PluginTests" "-class ERC.Tests.PluginTests"; do
-    gw=erc-tests-gw-$$-${filter#*.Tests.}
+    gw=erc-tests-gw-$$
     ip netns add $gw || exit 1
     unshare --net --mount --pid --fork --mount-proc sh -c 'ip link set lo up && ip link add eth0 type veth peer name gw0 netns $2 &&
         ip addr add 10.99.0.2/24 dev eth0 && ip -n $2 addr add 10.99.0.1/24 dev gw0 && ip -n $2 link set gw0 up &&
