@@ -335,7 +335,9 @@ namespace Core
             if (_dnsProtection != null) {
                 _dnsProtection.Dispose();
             }
-            _nicWatcher.Dispose();
+            if (_nicWatcher != null) {
+                _nicWatcher.Dispose();
+            }
             _networkAbstraction.Dispose();
 
             _logging.LogInfo("uninit command handled");
@@ -426,7 +428,7 @@ namespace Core
 
             // proxy check
             string apiRoot = Endpoint.ApiRoot;
-            string actual = string.Empty;
+            string actual = apiRoot;
             if (WebRequest.DefaultWebProxy != null) {
                 actual = WebRequest.DefaultWebProxy.GetProxy(new Uri(apiRoot)).ToString();
             }
@@ -525,8 +527,9 @@ namespace Core
                 _dnsProtection.Dispose();
             }
 
+            // The watcher is disposed, not only stopped, so the next Start can build a new one.
             if (_nicWatcher != null) {
-                _nicWatcher.Stop();
+                _nicWatcher.Dispose();
             }
 
             if(_telemetry != null) {

@@ -202,8 +202,7 @@ namespace Core
 
                     if (this.BeforeRedirectionChangeEvent != null)
                     {
-                        // Passes UseDefault as the target even when choice is UseLocalhost.
-                        this.BeforeRedirectionChangeEvent(af, fromChoice, DnsRedirectionChoice.UseDefault, targetNicDetails);
+                        this.BeforeRedirectionChangeEvent(af, fromChoice, choice, targetNicDetails);
                     }
                 }                     
             }
@@ -251,14 +250,14 @@ namespace Core
         }
 
         /// <summary>
-        /// Both returned lists come from the same active filter, so activeIgnoredNics holds the
-        /// same ids as the result and the watcher's ignored list is not used.
+        /// Returns the ids of the active adapters, and in activeIgnoredNics those of the active
+        /// adapters that the watcher ignores.
         /// </summary>
         public List<string> GetActiveNicIds(AddressFamily af, out List<string> activeIgnoredNics)
         {
             INetworkInterface[] array2;
             INetworkInterface[] array = NicUtils.FilterForActiveNics(this.GetAllNics(out array2), af, false);
-            array2 = NicUtils.FilterForActiveNics(array, af, false);
+            array2 = NicUtils.FilterForActiveNics(array2, af, false);
             List<string> list = new List<string>(array.Length);
             INetworkInterface[] array3 = array;
             for (int i = 0; i < array3.Length; i++)
@@ -311,9 +310,9 @@ namespace Core
         }        
 
         /// <summary>
-        /// Stops redirection for one family. The VPN client is always notified, but the stored
-        /// choice and events change only when a non-default choice was active and at least one
-        /// event had a subscriber.
+        /// Stops redirection for one family. The VPN client is always notified, and a success
+        /// stores the default choice; events fire only when a non-default choice was active and
+        /// at least one event had a subscriber.
         /// </summary>
         public bool RestoreNicDefaults(AddressFamily af)
         {
@@ -351,9 +350,7 @@ namespace Core
             DnsRedirectionChoice oldChoice = fromChoice;
             bool ret = this.NotifyStopDnsRedirection(af);
 
-            // With no subscribers targetNicDetails stays null, so even a successful stop leaves
-            // _choiceV4/_choiceV6 unchanged.
-            if (null != targetNicDetails)
+            if (ret || null != targetNicDetails)
             { 
                 if (ret)
                 {
@@ -366,7 +363,7 @@ namespace Core
                         this._choiceV6 = DnsRedirectionChoice.UseDefault;
                     }
 
-                    if (this.RedirectionChangeAppliedEvent != null)
+                    if (this.RedirectionChangeAppliedEvent != null && null != targetNicDetails)
                     {
                         this.RedirectionChangeAppliedEvent(af, oldChoice, DnsRedirectionChoice.UseDefault, targetNicDetails);
                     }

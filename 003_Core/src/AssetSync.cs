@@ -205,9 +205,7 @@ namespace Core
                 _syncTimer.Start();
             });
 
-            // This returns false both when the thread was already running and when it has just
-            // been started.
-            return false;
+            return true;
         }
 
         // SYNC-TASK
@@ -646,7 +644,10 @@ namespace Core
                     if ((_lastEnabledDns4 != responseData.EnabledDns4) || (_lastEnabledDns6 != responseData.EnabledDns6))
                     {
                         _logger.LogInfo("Restarting service due to Enable state change for IPV4 or IPV6");
-                        _restarter.TriggerRestart(true);
+                        if (_restarter != null)
+                        {
+                            _restarter.TriggerRestart(true);
+                        }
                     }
                 }
                 _lastEnabledDns4 = responseData.EnabledDns4;

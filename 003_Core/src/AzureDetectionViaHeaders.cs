@@ -172,8 +172,10 @@ namespace Core
                 }
 
                 StringBuilder statusCode = new StringBuilder("abce", 256);
+                // WinHTTP advances the index it is given, so each query starts from its own copy.
+                long headerIndex = WINHTTP_NO_HEADER_INDEX;
                 if (!WinHttpQueryHeaders(request, WINHTTP_QUERY_STATUS_CODE | WINHTTP_QUERY_FLAG_NUMBER, null,
-                        statusCode, ref statusCodeLength, ref WINHTTP_NO_HEADER_INDEX))
+                        statusCode, ref statusCodeLength, ref headerIndex))
                 {
                     throw new Exception("Failed in WinHttpQueryHeaders");
                 }

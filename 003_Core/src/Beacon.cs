@@ -92,8 +92,13 @@ namespace Core
             // Adds a random offset of up to a third of SendLogsInterval either way, so agents that
             // start together drift apart. With SendLogsInterval 300 the result lies between 200
             // and 399 seconds. Returns milliseconds for Timer.Interval.
-            double jitterSeconds = _beaconConfig.SendLogsInterval +
-                s_rand.Next((int)-(_beaconConfig.SendLogsInterval / 3.0), (int)(_beaconConfig.SendLogsInterval / 3.0));
+            double jitterSeconds;
+            // Random is not thread-safe, and every beacon's timer shares this one.
+            lock (s_rand)
+            {
+                jitterSeconds = _beaconConfig.SendLogsInterval +
+                    s_rand.Next((int)-(_beaconConfig.SendLogsInterval / 3.0), (int)(_beaconConfig.SendLogsInterval / 3.0));
+            }
             // Floor of one minute, so a small or zero configured interval never produces a tighter
             // schedule.
             if (jitterSeconds < 60)
@@ -182,14 +187,8 @@ namespace Core
                     _sendLogsHelperTimer.Start();
                 }
             }
-            else if (!_beaconConfig.SendLogs && _sendLogsHelperTimer != null && _sendLogsHelperTimer.Enabled)
-            {
-                // Send logs is disabled, but timer is running - boy oh boy
-                if (_telemetryLogger == null || !_telemetryLogger.SendEnabled)
-                {
-                    _sendLogsHelperTimer.Stop();
-                }
-            }
+            // While sending is off the timer keeps running, so it rereads the config and a
+            // re-enabled send takes effect.
         }
 
         private void LoadTelemetryConfig()
@@ -210,15 +209,13 @@ namespace Core
                     {
                         latestSync.Allowlist = latestSync.Whitelist;
                     }
-                    // The guard checks BeaconConfig but merges TelemetryConfig, so a sync without
-                    // a beacon section also contributes no telemetry settings.
-                    if (latestSync.BeaconConfig != null)
+                    if (latestSync.TelemetryConfig != null)
                     {
                         newConfig.MergeConfig(latestSync.TelemetryConfig);
                     }
                     else
                     {
-                        _logger.LogDebug("latest sync on disk has no beacon config - {0}", JSONHandler.Serialize(latestSync));
+                        _logger.LogDebug("latest sync on disk has no telemetry config - {0}", JSONHandler.Serialize(latestSync));
                     }
                 }
                 catch (Exception err)
@@ -487,6 +484,7 @@ namespace Core
                 {
                     return true;
                 }
+                _configData = null;
             }
             return false;
         }
@@ -511,6 +509,7 @@ namespace Core
                 {
                     return true;
                 }
+                _orgInfo = null;
             }
             return false;
         }
@@ -570,9 +569,10 @@ namespace Core
                 req.ContentLength = data.Length;
 
                 // Create a stream and write the bytes
-                Stream stream = req.GetRequestStream();
-                stream.Write(data, 0, data.Length);
-                stream.Close();
+                using (Stream stream = req.GetRequestStream())
+                {
+                    stream.Write(data, 0, data.Length);
+                }
 
                 // Get and verify the response
                 HttpWebResponse response = (HttpWebResponse)req.GetResponse();

@@ -354,9 +354,10 @@ namespace Core
                 String postString = GetPostString(d, boundary);
                 byte[] postDataOctets = Encoding.UTF8.GetBytes(postString);
                 req.ContentLength = postDataOctets.Length;
-                Stream outputStream = req.GetRequestStream();
-                outputStream.Write(postDataOctets, 0, postDataOctets.Length);
-                outputStream.Close();
+                using (Stream outputStream = req.GetRequestStream())
+                {
+                    outputStream.Write(postDataOctets, 0, postDataOctets.Length);
+                }
 
                 HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
                 HttpStatusCode s = resp.StatusCode;

@@ -46,24 +46,20 @@ namespace Core
             {
                 base.Enqueue(item);
 
-                // If the queue was previously empty, then
-                // there might be waiting consumers (who are 
+                // There might be waiting consumers (who are
                 // blocked waiting for an item to process), so wake
-                // them up.
-                if (1 == this.Count)
+                // one up for each item.
+                try
                 {
-                    try
+                    Monitor.Pulse(_lock);
+                }
+                catch (Exception e)
+                {
+                    if (_logger != null)
                     {
-                        Monitor.Pulse(_lock);
+                        _logger.LogError("BlockingQueue: Exception during Monitor.Pulse: {0}", e);
                     }
-                    catch (Exception e)
-                    {
-                        if (_logger != null)
-                        {
-                            _logger.LogError("BlockingQueue: Exception during Monitor.Pulse: {0}", e);
-                        }
-                        return;
-                    }
+                    return;
                 }
             }
         }

@@ -23,7 +23,7 @@ namespace Core
             if (obj != null)
             {
                 Marshal.ReleaseComObject(obj);
-                GC.SuppressFinalize(obj);
+                GC.SuppressFinalize(this);
                 obj = null;
             }
         }

@@ -96,9 +96,11 @@ namespace Core
             // Interfaces are re-read so the gateway step sees the state after the DNS change
             // rather than the earlier snapshot.
             eths = this.GetAllNetworkInterfaces();
-            // This call also writes changed, so the caller sees its value and not the one from
-            // SetDns4. The returned result is still the one from the DNS step.
-            NicUtils.SetGateway4(logger, nicId, nicName, nicDesc, dnsAddresses, separator, force, out changed, setNics, gatewayIndexes, eths);
+            // changed tells of a change by either step. The returned result is the one from the
+            // DNS step.
+            bool gatewayChanged;
+            NicUtils.SetGateway4(logger, nicId, nicName, nicDesc, dnsAddresses, separator, force, out gatewayChanged, setNics, gatewayIndexes, eths);
+            changed |= gatewayChanged;
             return result;
         }
 
@@ -116,8 +118,10 @@ namespace Core
             bool result = NicUtils.SetDns6(logger, nicId, nicName, nicDesc, dnsAddresses, separator, force, out changed, out setNics, out gatewayIndexes, eths);
             // Interfaces are re-read for the same reason as in SetDns4.
             eths = this.GetAllNetworkInterfaces();
-            // As in SetDns4, changed ends up holding the gateway step's value.
-            NicUtils.SetGateway6(logger, nicId, nicName, nicDesc, dnsAddresses, separator, force, out changed, setNics, gatewayIndexes, eths);
+            // As in SetDns4, changed tells of a change by either step.
+            bool gatewayChanged;
+            NicUtils.SetGateway6(logger, nicId, nicName, nicDesc, dnsAddresses, separator, force, out gatewayChanged, setNics, gatewayIndexes, eths);
+            changed |= gatewayChanged;
 			return result;
         }
 
@@ -270,11 +274,11 @@ namespace Core
         /// <inheritdoc/>
         public void InvalidatedDNSSuffixListCache(AddressFamily af)
         {
-			// Unknown means every family. This branch resets Unspecified, not Unknown, so
-			// afterwards GetUnifiedDnsSuffixList with Unspecified no longer throws on a missing
-			// key.
+			// Unknown means every family. Unspecified is reset too, so afterwards
+			// GetUnifiedDnsSuffixList with Unspecified no longer throws on a missing key.
 			if (af == AddressFamily.Unknown)
 			{
+				this._lastDnsSuffixListCheck[AddressFamily.Unknown] = DateTime.MinValue;
 				this._lastDnsSuffixListCheck[AddressFamily.Unspecified] = DateTime.MinValue;
 				this._lastDnsSuffixListCheck[AddressFamily.InterNetwork] = DateTime.MinValue;
 				this._lastDnsSuffixListCheck[AddressFamily.InterNetworkV6] = DateTime.MinValue;

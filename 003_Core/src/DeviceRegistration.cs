@@ -359,6 +359,12 @@ namespace Core {
                             succeeded = false;
                         }
                     }
+
+                    // A config that failed verification is not used; the device registers anew.
+                    if (!succeeded) {
+                        config = null;
+                        needToSaveSecured = false;
+                    }
                 }
             }
 

@@ -43,9 +43,9 @@ namespace Core
         public readonly IDnsCryptProxy _proxy;
 
         public readonly WorkThread _workThread;
-        private static List<IPAddress> vettedResolvers = new List<IPAddress>();
-        private static byte[][] vettedResponsePackets = null;
-        private static bool vettedResolversValid = false;
+        private List<IPAddress> vettedResolvers = new List<IPAddress>();
+        private byte[][] vettedResponsePackets = null;
+        private bool vettedResolversValid = false;
         private readonly List<string> _allowlistLines = new List<string>();
         private readonly AddressFamily _addressFamily;
         private readonly string _localhostIpAddress;
@@ -897,10 +897,10 @@ namespace Core
             vpnMessage.Append(", split dns: ").Append(details.details.SplitDns);
             vpnMessage.Append(", tunnel all dns: ").Append(details.details.TunnelAllDns);
             vpnMessage.Append(", split dns domains: [")
-                .Append(string.Join(", ", details.details.SplitDnsDomains.ToArray()))
+                .Append(string.Join(", ", (details.details.SplitDnsDomains ?? new string[0]).ToArray()))
                 .Append(']');
             vpnMessage.Append(", split include networks: [")
-                .Append(string.Join(", ", details.details.SplitIncludeNetworks.ToArray()))
+                .Append(string.Join(", ", (details.details.SplitIncludeNetworks ?? new string[0]).ToArray()))
                 .Append(']');
 
             _logger.LogDebug("AnyConnect vpn is {0}", details.details.State);
@@ -918,7 +918,7 @@ namespace Core
 
                 if (details.details.SplitDns)
                 {
-                    foreach (string domain in details.details.SplitDnsDomains)
+                    foreach (string domain in details.details.SplitDnsDomains ?? new string[0])
                     {
                         // Collect allowlist entries
                         localAllowlistEntries.Add(domain);
@@ -930,7 +930,7 @@ namespace Core
                         }
                     }
 
-                    foreach (string network in details.details.SplitIncludeNetworks)
+                    foreach (string network in details.details.SplitIncludeNetworks ?? new string[0])
                     {
                         foreach (string domain in ToReverseDnsNotation(_logger, network))
                         {
@@ -2486,6 +2486,8 @@ namespace Core
             if (Flags.GetFlags(_logger).DisableIdentityIsSet || (!Flags.GetFlags(_logger).ForceIdentityIsSet && ((_pendingPolicy == null) || !_pendingPolicy.EnableIdentity)))
             {
                 userADGuid = string.Empty;
+                userUPN = string.Empty;
+                userSAMName = string.Empty;
                 _username = string.Empty;
 
                 _lanIp = string.Empty;
@@ -2682,8 +2684,8 @@ namespace Core
         {
             interrupted = false;
 
-            // Gives a number from 0 to 65562. Values above 65535 do not fit in 16 bits.
-            int currentProbeGroupId = _probeIdGenerator.Next(65563); // 16 bits total
+            // Gives a number from 0 to 65535.
+            int currentProbeGroupId = _probeIdGenerator.Next(65536); // 16 bits total
             discoveryResults = new NetworkDiscoveryResults {originId = _config.OriginId, probeGroupId = currentProbeGroupId};
 
             if (_workThread.WorkThreadId != Thread.CurrentThread.ManagedThreadId)
@@ -2917,6 +2919,7 @@ namespace Core
                             {
                                 customerProbeCachePreferResult = DateTime.MinValue; // do probe again next time...
                                 _logger.LogDebug("network change occurred during customer network probe; ignoring probe results.  The probe will occur again on next probe cycle.");
+                                interrupted = true;
                                 return;
                             }
 

@@ -127,9 +127,6 @@ namespace Core
 
                     foreach (string versionKeyName in ndpKey.GetSubKeyNames())
                     {
-                        // The plain "v4" key is skipped because its Full and Client children
-                        // belong to the 4.5+ scheme handled by the Release lookup.
-                        if (versionKeyName == "v4") continue;
                         if (!versionKeyName.StartsWith("v4")) continue;
 
                         using (RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName))

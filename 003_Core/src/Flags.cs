@@ -252,6 +252,9 @@ namespace Core
                 TunnelProbeAddress = null;
                 AzureMetadataAddress = null;
                 ForceIdentityIsSet = false;
+                DisableIdentityIsSet = false;
+                UseCustomIpFilterLists = false;
+                DumpIPFilterLists = false;
                 UseLegacyBindingOrder = false;
                 OrgMigrationOverride = null;
                 RecoveryOptions = -1;
@@ -495,7 +498,7 @@ namespace Core
                                     deviceFilter = deviceFilter.ToLower();
                                     if (HyperVAzureDriverList.Contains(deviceFilter))
                                     {
-                                        logger.LogWarn("{0} already in hyper-v Azure driver list\n", deviceFilter);
+                                        logger?.LogWarn("{0} already in hyper-v Azure driver list\n", deviceFilter);
                                     }
                                     else
                                     {
@@ -508,7 +511,7 @@ namespace Core
                                     deviceFilter = deviceFilter.ToLower();
                                     if (!HyperVAzureDriverList.Remove(deviceFilter))
                                     {
-                                        logger.LogWarn("Could not find {0} to remove from hyper-v Azure driver list\n", deviceFilter);
+                                        logger?.LogWarn("Could not find {0} to remove from hyper-v Azure driver list\n", deviceFilter);
                                     }
                                 }
                                 else if (ifilterLower.StartsWith("description+"))
@@ -517,7 +520,7 @@ namespace Core
                                     deviceFilter = deviceFilter.ToLower();
                                     if (HyperVAzureDescriptionList.Contains(deviceFilter))
                                     {
-                                        logger.LogWarn("{0} already in hyper-v Azure description list\n", deviceFilter);
+                                        logger?.LogWarn("{0} already in hyper-v Azure description list\n", deviceFilter);
                                     }
                                     else
                                     {
@@ -530,28 +533,28 @@ namespace Core
                                     deviceFilter = deviceFilter.ToLower();
                                     if (!HyperVAzureDescriptionList.Remove(deviceFilter))
                                     {
-                                        logger.LogWarn("Could not find {0} to remove from hyper-v (for Azure) description list\n", deviceFilter);
+                                        logger?.LogWarn("Could not find {0} to remove from hyper-v (for Azure) description list\n", deviceFilter);
                                     }
                                 }
                                 else
                                 {
-                                    logger.LogWarn("line (for Azure) must start with driver-,driver+,description+ or description- {0}\n", ifilter);
+                                    logger?.LogWarn("line (for Azure) must start with driver-,driver+,description+ or description- {0}\n", ifilter);
                                 }
                             }
                         }
 
-                        logger.LogInfo("Final HyperVAzure list:");
-                        logger.LogInfo("\tdrivers:");
+                        logger?.LogInfo("Final HyperVAzure list:");
+                        logger?.LogInfo("\tdrivers:");
                         foreach (var driv in HyperVAzureDriverList)
                         {
-                            logger.LogInfo("\t\t{0}", driv);
+                            logger?.LogInfo("\t\t{0}", driv);
                         }
-                        logger.LogInfo("\tdescriptions:");
+                        logger?.LogInfo("\tdescriptions:");
                         foreach (var d in HyperVAzureDescriptionList)
                         {
-                            logger.LogInfo("\t\t{0}", d);
+                            logger?.LogInfo("\t\t{0}", d);
                         }
-                        logger.LogInfo("Final HyperVAzure list END");
+                        logger?.LogInfo("Final HyperVAzure list END");
                     }
 
                     // The same line format and rules as hypervazure.flag, applied to the
@@ -571,7 +574,7 @@ namespace Core
                                     deviceFilter = deviceFilter.ToLower();
                                     if (HyperVBareMetalDriverList.Contains(deviceFilter))
                                     {
-                                        logger.LogWarn("{0} already in hyper-v driver list\n", deviceFilter);
+                                        logger?.LogWarn("{0} already in hyper-v driver list\n", deviceFilter);
                                     }
                                     else
                                     {
@@ -584,7 +587,7 @@ namespace Core
                                     deviceFilter = deviceFilter.ToLower();
                                     if (!HyperVBareMetalDriverList.Remove(deviceFilter))
                                     {
-                                        logger.LogWarn("Could not find {0} to remove from hyper-v driver list\n", deviceFilter);
+                                        logger?.LogWarn("Could not find {0} to remove from hyper-v driver list\n", deviceFilter);
                                     }
                                 }
                                 else if (ifilterLower.StartsWith("description+"))
@@ -593,7 +596,7 @@ namespace Core
                                     deviceFilter = deviceFilter.ToLower();
                                     if (HyperVBareMetalDescriptionList.Contains(deviceFilter))
                                     {
-                                        logger.LogWarn("{0} already in hyper-v description list\n", deviceFilter);
+                                        logger?.LogWarn("{0} already in hyper-v description list\n", deviceFilter);
                                     }
                                     else
                                     {
@@ -606,28 +609,28 @@ namespace Core
                                     deviceFilter = deviceFilter.ToLower();
                                     if (!HyperVBareMetalDescriptionList.Remove(deviceFilter))
                                     {
-                                        logger.LogWarn("Could not find {0} to remove from hyper-v description list\n", deviceFilter);
+                                        logger?.LogWarn("Could not find {0} to remove from hyper-v description list\n", deviceFilter);
                                     }
                                 }
                                 else
                                 {
-                                    logger.LogWarn("line must start with driver-,driver+,description+ or description- {0}\n", ifilter);
+                                    logger?.LogWarn("line must start with driver-,driver+,description+ or description- {0}\n", ifilter);
                                 }
                             }
                         }
 
-                        logger.LogInfo("Final HyperVBareMetal list:");
-                        logger.LogInfo("\tdrivers:");
+                        logger?.LogInfo("Final HyperVBareMetal list:");
+                        logger?.LogInfo("\tdrivers:");
                         foreach (var driv in HyperVBareMetalDriverList)
                         {
-                            logger.LogInfo("\t\t{0}", driv);
+                            logger?.LogInfo("\t\t{0}", driv);
                         }
-                        logger.LogInfo("\tdescriptions:");
+                        logger?.LogInfo("\tdescriptions:");
                         foreach (var d in HyperVBareMetalDescriptionList)
                         {
-                            logger.LogInfo("\t\t{0}", d);
+                            logger?.LogInfo("\t\t{0}", d);
                         }
-                        logger.LogInfo("Final HyperVBareMetal list END");
+                        logger?.LogInfo("Final HyperVBareMetal list END");
                     }
 
                     // The file's presence alone selects AllEntiesAnyCast. Its first line, trimmed
@@ -712,6 +715,7 @@ namespace Core
                                 // entries such as in "a,,b" are kept as empty strings.
                                 CustomerNetworkProbeNameList = link.Split(',').Select(s => s.Trim()).Distinct().ToList();
                             }
+                            reader.Close();
 
                             if (logger != null)
                             {
@@ -772,11 +776,13 @@ namespace Core
                     {
                         try
                         {
-                            var reader = File.OpenText(Path.Combine(folder, file));
-                            // The first line is trimmed and used as the track name. An empty file
-                            // makes ReadLine return null, which throws here and is logged.
-                            UpgradeTrackOverride = reader.ReadLine().Trim();
-                            reader.Close();
+                            using (var reader = File.OpenText(Path.Combine(folder, file)))
+                            {
+                                // The first line is trimmed and used as the track name. An empty
+                                // file makes ReadLine return null, which throws here and is logged.
+                                UpgradeTrackOverride = reader.ReadLine().Trim();
+                                reader.Close();
+                            }
                             if (logger != null)
                             {
                                 logger.LogInfo("Upgrade Track Override: {0}", UpgradeTrackOverride);
@@ -943,15 +949,15 @@ namespace Core
                                 }
                             }
 
-                            logger.LogInfo("IPLEMaximumFilterBlockProcessingSize set to {0}", IPLEMaximumFilterBlockProcessingSize);
-                            logger.LogInfo("IPLEMaximumFilterBlockProcessingSizeLowerLimit set to {0}", IPLEMaximumFilterBlockProcessingSizeLowerLimit);
-                            logger.LogInfo("IPLEMaximumFilterBlockProcessingSizeUpperLimit set to {0}", IPLEMaximumFilterBlockProcessingSizeUpperLimit);
-                            logger.LogInfo("IPLEFilterBlockIntermezzo set to {0}", IPLEFilterBlockIntermezzo);
-                            logger.LogInfo("IPLEFilterBlockIntermezzoLowerLimit set to {0}", IPLEFilterBlockIntermezzoLowerLimit);
-                            logger.LogInfo("IPLEFilterBlockIntermezzoUpperLimit set to {0}", IPLEFilterBlockIntermezzoUpperLimit);
-                            logger.LogInfo("IPLEFilterBlockCPUUsageUpperBound set to {0}", IPLEFilterBlockCPUUsageUpperBound);
-                            logger.LogInfo("IPLEFilterBlockCPUUsageLowerBound set to {0}", IPLEFilterBlockCPUUsageLowerBound);
-                            logger.LogInfo("IPLEResetToBaseBeforeEveryListApply set to {0}", IPLEResetToBaseBeforeEveryListApply.ToString());
+                            logger?.LogInfo("IPLEMaximumFilterBlockProcessingSize set to {0}", IPLEMaximumFilterBlockProcessingSize);
+                            logger?.LogInfo("IPLEMaximumFilterBlockProcessingSizeLowerLimit set to {0}", IPLEMaximumFilterBlockProcessingSizeLowerLimit);
+                            logger?.LogInfo("IPLEMaximumFilterBlockProcessingSizeUpperLimit set to {0}", IPLEMaximumFilterBlockProcessingSizeUpperLimit);
+                            logger?.LogInfo("IPLEFilterBlockIntermezzo set to {0}", IPLEFilterBlockIntermezzo);
+                            logger?.LogInfo("IPLEFilterBlockIntermezzoLowerLimit set to {0}", IPLEFilterBlockIntermezzoLowerLimit);
+                            logger?.LogInfo("IPLEFilterBlockIntermezzoUpperLimit set to {0}", IPLEFilterBlockIntermezzoUpperLimit);
+                            logger?.LogInfo("IPLEFilterBlockCPUUsageUpperBound set to {0}", IPLEFilterBlockCPUUsageUpperBound);
+                            logger?.LogInfo("IPLEFilterBlockCPUUsageLowerBound set to {0}", IPLEFilterBlockCPUUsageLowerBound);
+                            logger?.LogInfo("IPLEResetToBaseBeforeEveryListApply set to {0}", IPLEResetToBaseBeforeEveryListApply.ToString());
                         }
                         catch (Exception e)
                         {
@@ -977,7 +983,7 @@ namespace Core
                                     }
                                 }
                             }
-                            logger.LogInfo("Fail org migrate on verify level set to {0}", failOrgMigrateOnVerify);
+                            logger?.LogInfo("Fail org migrate on verify level set to {0}", failOrgMigrateOnVerify);
                         }
                         catch (Exception e)
                         {
@@ -1003,7 +1009,7 @@ namespace Core
                                     }
                                 }
                             }
-                            logger.LogInfo("Maximum TLS level set to {0}", TLSMaximumLevel);
+                            logger?.LogInfo("Maximum TLS level set to {0}", TLSMaximumLevel);
                         }
                         catch (Exception e)
                         {
@@ -1093,11 +1099,13 @@ namespace Core
                     {
                         try
                         {
-                            var reader = File.OpenText(Path.Combine(folder, file));
-                            // A missing or non-numeric first line throws inside the try, is
-                            // logged, and keeps the value from the reset (default 5).
-                            SystemResolverCheckOnFailureValue = int.Parse(reader.ReadLine().Trim());
-                            reader.Close();
+                            using (var reader = File.OpenText(Path.Combine(folder, file)))
+                            {
+                                // A missing or non-numeric first line throws inside the try, is
+                                // logged, and keeps the value from the reset (default 5).
+                                SystemResolverCheckOnFailureValue = int.Parse(reader.ReadLine().Trim());
+                                reader.Close();
+                            }
                             if (logger != null)
                             {
                                 logger.LogInfo("System Resolver Check Override: {0}", SystemResolverCheckOnFailureValue);
@@ -1115,11 +1123,13 @@ namespace Core
                     {
                         try
                         {
-                            var reader = File.OpenText(Path.Combine(folder, file));
-                            // A parse failure is logged and leaves DnsTimeoutOverrideValue
-                            // unchanged.
-                            DnsTimeoutOverrideValue = int.Parse(reader.ReadLine().Trim());
-                            reader.Close();
+                            using (var reader = File.OpenText(Path.Combine(folder, file)))
+                            {
+                                // A parse failure is logged and leaves DnsTimeoutOverrideValue
+                                // unchanged.
+                                DnsTimeoutOverrideValue = int.Parse(reader.ReadLine().Trim());
+                                reader.Close();
+                            }
                             if (logger != null)
                             {
                                 logger.LogInfo("DNS Timout Override: {0}", DnsTimeoutOverrideValue);
@@ -1137,15 +1147,17 @@ namespace Core
                     {
                         try
                         {
-                            var reader = File.OpenText(folder + "\\" + file);
-                            // The line is not trimmed before int.Parse, and a failure keeps the
-                            // default 5000.
-                            MaxIpListSize = int.Parse(reader.ReadLine());
-                            if (logger != null)
+                            using (var reader = File.OpenText(folder + "\\" + file))
                             {
-                                logger.LogInfo("MaxIpListSize: {0}", MaxIpListSize);
+                                // The line is not trimmed before int.Parse, and a failure keeps
+                                // the default 5000.
+                                MaxIpListSize = int.Parse(reader.ReadLine());
+                                if (logger != null)
+                                {
+                                    logger.LogInfo("MaxIpListSize: {0}", MaxIpListSize);
+                                }
+                                reader.Close();
                             }
-                            reader.Close();
                         }
                         catch (Exception e)
                         {
@@ -1183,6 +1195,7 @@ namespace Core
                             // A missing or blank first line falls back to the fixed host name, so
                             // the property is never null or empty once this file is present.
                             UseTestingARecordsSourceFromFile = reader.ReadLine();
+                            reader.Close();
                             if (UseTestingARecordsSourceFromFile == null)
                                 UseTestingARecordsSourceFromFile = "";
                             UseTestingARecordsSourceFromFile = UseTestingARecordsSourceFromFile.Trim();
@@ -1209,6 +1222,7 @@ namespace Core
                             // The same fallback as the A-record file: an empty first line yields
                             // the fixed host name.
                             UseTestingAAAARecordsSourceFromFile = reader.ReadLine();
+                            reader.Close();
                             if (UseTestingAAAARecordsSourceFromFile == null)
                                 UseTestingAAAARecordsSourceFromFile = "";
                             UseTestingAAAARecordsSourceFromFile = UseTestingAAAARecordsSourceFromFile.Trim();
@@ -1701,7 +1715,6 @@ namespace Core
                                 // spaces are not trimmed and make the line match nothing, which
                                 // leaves the current method.
                                 String probeMethodFlag = lines[0].ToUpper();
-                                ForceProbeType = probeTypesForForcedProbeFlag.Unknown;
                                 if (probeMethodFlag.CompareTo(VettedProbeMethod.full.ToString().ToUpper()) == 0)
                                 {
                                     vettedProbeMethodFlag = VettedProbeMethod.full;

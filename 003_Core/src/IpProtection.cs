@@ -524,7 +524,7 @@ namespace Core
             // Stop already unsubscribed these; repeating -= on a detached handler has no effect.
             _probeDiscoveryResultsProvider.DnsProtectionResultsEvent -= DnsProtectionResultsOccurred;
             _assetSync.NewPolicyOrProfileEvent -= SetPolicyAndProfile;
-            if (_enabled)
+            if (_nicWatcher != null)
             {
                 _nicWatcher.AdapterChangeEvent -= AdapterChange_Callback;
             }
@@ -863,7 +863,7 @@ namespace Core
             _logger.LogDebug("Trying DownloadTunnelListsV3...");
             bool newData;
 
-            // V3 is tried first; V1 runs only when V3 fails, or when it succeeds without new data.
+            // V3 is tried first; V1 runs only when V3 fails.
             if (DownloadTunnelListsV3(out black, out grey, out curated, out injected, out newData, out notModified))
             {
                 _iplDownloadFailureCount = 0;
@@ -879,6 +879,8 @@ namespace Core
                         return newData;
                     }
                 }
+                // An answer without new data (not modified) is a success too.
+                return true;
             }
             else
             {

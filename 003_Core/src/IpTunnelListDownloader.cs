@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web.Script.Serialization;
 using System.IO.Compression;
 
 namespace Core
@@ -231,6 +232,7 @@ namespace Core
 				if (stoppingCheck != null && stoppingCheck())
 				{
 					_logger.LogDebug("stop flag is set; aborting IP list download");
+					hasChanged = false;
 					return false;
 				}
 				hasChanged = false;
@@ -239,7 +241,7 @@ namespace Core
 					useInsecure ? "http" : "https",
 					Uri.EscapeDataString(syncHost),
 					portString,
-					Uri.EscapeDataString(deviceId),
+					Uri.EscapeDataString(deviceId.ToUpperInvariant()),
 					_listName
 					);
 				_logger.LogTrace("{0}: checking for new data at {1}", _label, uri);
@@ -324,8 +326,7 @@ namespace Core
 					return false;
 				}
 				var hasCheckedFiles = false;
-				// The GET uses the upper-cased device id, unlike the HEAD check, which uses it as
-				// given.
+				// The GET uses the upper-cased device id, as the HEAD check does.
 				var normalizedDeviceId = deviceId.ToUpperInvariant();
 				var uri = string.Format("{0}://{1}{2}/v1/{3}/{4}",
 					useInsecure ? "http" : "https",
@@ -390,11 +391,18 @@ namespace Core
 						string[] sourceArray;
 						var minimal = String.Format("\u007b \"title\" : \"{0}\", ", "IpTunnelListDownloader");
 						minimal += String.Format(" \"sameAsLast\" : \"{0}\",", matchedHash ? "TRUE" : "FALSE");
-						minimal += String.Format(" \"responseMessage\" : \"{0}\"", result);
+						minimal += String.Format(" \"responseMessage\" : {0}", new JavaScriptSerializer().Serialize(result));
 						minimal += "\u007d";
 						sourceArray = new[] { minimal };
 
-						File.WriteAllLines(logFilePath1, sourceArray);
+						try
+						{
+							File.WriteAllLines(logFilePath1, sourceArray);
+						}
+						catch (Exception ex)
+						{
+							_logger.LogError("{0}: error dumping response to {1}: {2}", _label, logFilePath1, ex);
+						}
 					}
 				}
 				else

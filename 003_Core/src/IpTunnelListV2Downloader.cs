@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web.Script.Serialization;
 using System.Text.RegularExpressions;
 using System.IO.Compression;
 using System.Linq;
@@ -123,8 +124,10 @@ namespace Core
 			{
 				matchedHash = true;
 				_logger.LogTrace("{0}: skip processing same ipblock data ({1})", _label, _hash);
-				// On a hash match the method returns true but leaves all three lists null, and the
-				// caller then stores those nulls.
+				// On a hash match the lists held from the last validated payload are given back.
+				black = BlackList;
+				grey = GreyList;
+				curated = CuratedList;
 				return true;
 			}
 			if (string.IsNullOrEmpty(newChecksum))
@@ -262,7 +265,7 @@ namespace Core
 					useInsecure ? "http" : "https",
 					Uri.EscapeUriString(syncHost),
 					portString,
-					Uri.EscapeUriString(deviceId),
+					Uri.EscapeUriString(deviceId.ToUpperInvariant()),
 					Uri.EscapeUriString(bundleId),
 					_listName
 					);
@@ -408,8 +411,7 @@ namespace Core
 							serverId = headers[XServerId];
 						}
 
-						// These are stored even when the hash matched, which replaces the cached
-						// lists with null.
+						// On a hash match these are the lists already held.
 						BlackList = blocklist;
 						GreyList = greylist;
 						CuratedList = curatedlist;
@@ -442,11 +444,18 @@ namespace Core
 						string[] sourceArray;
 						var minimal = String.Format("\u007b \"title\" : \"{0}\", ", "IpTunnelListV2Downloader");
 						minimal += String.Format(" \"sameAsLast\" : \"{0}\",", matchedHash ? "TRUE" : "FALSE");
-						minimal += String.Format(" \"responseMessage\" : \"{0}\"", result);
+						minimal += String.Format(" \"responseMessage\" : {0}", new JavaScriptSerializer().Serialize(result));
 						minimal += "\u007d";
 						sourceArray = new[] { minimal };
 
-						File.WriteAllLines(logFilePath1, sourceArray);
+						try
+						{
+							File.WriteAllLines(logFilePath1, sourceArray);
+						}
+						catch (Exception ex)
+						{
+							_logger.LogError("{0}: error dumping response to {1}: {2}", _label, logFilePath1, ex);
+						}
 					}
 				}
 				else

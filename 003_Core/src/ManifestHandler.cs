@@ -141,6 +141,8 @@ namespace Core
          }
          catch (Exception)
          {
+            if (_manifest == null)
+               return IsNewer.Error;
             // can't parse version numbers.  old style version numbers just compare inequality
             return currentVersion == _manifest.NextVersion ? IsNewer.SameVersion : IsNewer.NotEqual;
          }

@@ -151,10 +151,14 @@ namespace Core
                     }
 
                     // Neither file was read, so the caches start empty and UpdateNicCache fills
-                    // them from the live adapters.
+                    // them from the live adapters; what the main file gave before failing is dropped.
                     if (!okMain && !okMirror)
                     {
                         logger.LogDebug("We were unable to read contents from {0} or {1} - not restoring NicDefaults from disk", _persistedNicFilePath, persistedNicFilePathMirror);
+                        this._transientDnsAddresses4.Clear();
+                        this._transientDnsAddresses6.Clear();
+                        restoredDetails4.Clear();
+                        restoredDetails6.Clear();
                     }
 
                     // Dictionary.Add throws on a duplicate key. The caches are new here, so each
@@ -1066,7 +1070,7 @@ namespace Core
                 // Each handler is called on its own, so one that throws does not stop the rest.
                 if (NicDefaultsChangedEvent == null)
                 {
-                    return false;
+                    return true;
                 }
 
                 foreach (Delegate nicDefaultsChangedHandler in NicDefaultsChangedEvent.GetInvocationList())
@@ -1241,8 +1245,8 @@ namespace Core
         }
 
         /// <summary>
-        /// Same as LoadDefaultsV4, but returns the IPv6 details. Only IPv4 transient addresses are
-        /// returned, and the IPv6 ones go to the discarded set.
+        /// Same as LoadDefaultsV4, but returns the IPv6 details and the IPv6 transient addresses;
+        /// the IPv4 ones go to the discarded set.
         /// </summary>
         static public Dictionary<string, NicDetails> LoadDefaultsV6(string directory, out HashSet<string> transientDnsAddresses)
         {
@@ -1254,7 +1258,7 @@ namespace Core
             HashSet<string> sink5 = new HashSet<string>();
             System.DateTime tstamp = new System.DateTime(System.DateTime.MinValue.Ticks);
             string rawContents = string.Empty;
-            ReadNicDetailsFromDisk(persistedDefaultsFilePath, ref transientDnsAddresses, ref sink5, ref restoredDetails4, ref restoredDetails6, null, ref tstamp, ref rawContents);
+            ReadNicDetailsFromDisk(persistedDefaultsFilePath, ref sink5, ref transientDnsAddresses, ref restoredDetails4, ref restoredDetails6, null, ref tstamp, ref rawContents);
             return restoredDetails6;
         }
 

@@ -82,10 +82,8 @@ namespace Core
             includeTransientDNS = other.includeTransientDNS;
             dns = new List<string>(other.dns);
             dnsReg = new List<string>(other.dnsReg);
-            // List.Remove drops only the first matching entry, so a second empty string would
-            // survive.
-            dns.Remove(string.Empty);
-            dnsReg.Remove(string.Empty);
+            dns.RemoveAll(s => s == string.Empty);
+            dnsReg.RemoveAll(s => s == string.Empty);
             // Recomputed after the empty entry is dropped, so a copied dnsIsStatic value is
             // ignored.
             dnsIsStatic = dnsReg.Count > 0;

@@ -380,11 +380,11 @@ namespace Core
 
         /// <summary>
         /// Adds back each gateway that an adapter in gatewayIndexes had before its DNS change and
-        /// has lost since. changed: a DNS or gateway setting changed.
+        /// has lost since. changed: a gateway was put back.
         /// </summary>
         private static void SetGateway(AddressFamily af, ILogging logger, out bool changed, List<string> setNics, List<int> gatewayIndexes, INetworkInterface[] eths)
         {
-            changed = setNics != null && setNics.Count > 0;
+            changed = false;
             if (gatewayIndexes == null || gatewayIndexes.Count == 0)
             {
                 return;

@@ -47,6 +47,7 @@ namespace Core
         private volatile bool _pulseIsActive6 = false;
         private Thread _delayedNotificationThread = null;
         private readonly object _notifyLock = new object();
+        private bool _notifyPending = false;
         private readonly object _pulseLock = new object();
         private DateTime _pulseTransitionGate = DateTime.Now;
         /// <summary>
@@ -332,7 +333,8 @@ namespace Core
             {
                 lock (_notifyLock)
                 {
-                    bool notified = false;
+                    // A pulse that came while the handlers ran is not lost: it left this flag set.
+                    bool notified = _notifyPending;
                     while (!notified)
                     {
                         try
@@ -351,6 +353,7 @@ namespace Core
                         {
                         }
                     }
+                    _notifyPending = false;
                 }
                 // Events raised inside the transition window are dropped, not queued. The delayed
                 // thread in CallbackHelper pulses again once the window closes.
@@ -475,6 +478,7 @@ namespace Core
                                         // transition. If the thread ends because of _stopping, the
                                         // pulse still reaches NotifyProc, which exits without
                                         // raising.
+                                        _notifyPending = true;
                                         Monitor.PulseAll(_notifyLock);
                                     }
                                 }
@@ -491,6 +495,7 @@ namespace Core
                     }
                     // Always wakes the notify thread. Inside the window NotifyProc logs and skips,
                     // and the delayed thread raises the event later.
+                    _notifyPending = true;
                     Monitor.PulseAll(_notifyLock);
                 }
             }
@@ -543,13 +548,13 @@ namespace Core
                             nics = _netAbstraction.GetAllNetworkInterfaces();
                             List<INetworkInterface> nicList = new List<INetworkInterface>(nics.Length);
                             List<INetworkInterface> ignoredList = new List<INetworkInterface>(nics.Length);
-                            bool queryIPv6 = false;
                             if (pulseIntalled)
                             {
                                 // Checks IPv4 first and then IPv6 for each adapter, stopping at
                                 // the first adapter that has the value.
                                 foreach (INetworkInterface nic in nics)
                                 {
+                                    bool queryIPv6 = false;
                                     string regKeyRoot = string.Format("{0}{1}\\", IPv4InterfacesRegKeyPath, nic.Id);
                                     string espKey = RegistryReader.GetRegString(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, regKeyRoot, "NameServerBackup");
                                     if (null == espKey)
@@ -928,6 +933,7 @@ namespace Core
                 _ignoreList = hs;
                 _cachedNics = null;
                 _cachedIgnoredNics = null;
+                _cacheInvalidatedAt = DateTime.Now;
             }
         }
 

@@ -217,14 +217,15 @@ namespace Core
         }
 
         /// <summary>
-        /// Static so it can run before an instance is set up, but it still reads _toOrgInfoFile,
-        /// which the constructor sets.
+        /// Static so it can run before an instance is set up; the files are those of
+        /// workingDirectory.
         /// </summary>
         public static bool UnmarkMigrationOrgInfoNew(bool worked, ILogging logger, string workingDirectory)
         {
             logger.LogDebug("UnmarkMigrationOrgInfoNew Entered with {0}", worked.ToString());
             bool returnValue = true;
             string orgInfoJSON = Path.Combine(workingDirectory, "OrgInfo.json");
+            string toOrgInfoJSON = Path.Combine(workingDirectory, "org_migration_to_orginfo.json");
             try
             {
                 if (worked)
@@ -248,28 +249,28 @@ namespace Core
                             logger.LogWarn("UnmarkMigrationOrgInfoNew: Exception while moving orginfo {0} to {1}: {2}", orgInfoJSON, fromOrgInfoPath, e);
                         }
                     }
-                    if (File.Exists(_toOrgInfoFile))
+                    if (File.Exists(toOrgInfoJSON))
                     {
                         try
                         {
                             // Overwrite is needed because OrgInfo.json normally exists; this is
                             // the step that makes the destination live.
-                            System.IO.File.Copy(_toOrgInfoFile, orgInfoJSON, true );
+                            System.IO.File.Copy(toOrgInfoJSON, orgInfoJSON, true );
                         }
                         catch (Exception e)
                         {
-                            logger.LogWarn("UnmarkMigrationOrgInfoNew: Exception while copying migrated-to orginfo {0} to {1}: {2}", _toOrgInfoFile, orgInfoJSON, e);
+                            logger.LogWarn("UnmarkMigrationOrgInfoNew: Exception while copying migrated-to orginfo {0} to {1}: {2}", toOrgInfoJSON, orgInfoJSON, e);
                             returnValue = false;
                         }
                         try
                         {
                             // Archiving the destination file ends the move, so GetToOrgInfo
                             // returns null afterwards.
-                            System.IO.File.Move(_toOrgInfoFile, toOrgInfoPath);
+                            System.IO.File.Move(toOrgInfoJSON, toOrgInfoPath);
                         }
                         catch (Exception e)
                         {
-                            logger.LogWarn("UnmarkMigrationOrgInfoNew: Exception while moving migrated-to orginfo {0} to {1}: {2}", _toOrgInfoFile, toOrgInfoPath, e);
+                            logger.LogWarn("UnmarkMigrationOrgInfoNew: Exception while moving migrated-to orginfo {0} to {1}: {2}", toOrgInfoJSON, toOrgInfoPath, e);
                             returnValue = false;
                         }
                     }
@@ -283,15 +284,15 @@ namespace Core
                     // file is archived on failure.
                     string failedFromOrgInfoFile = string.Format("org_migration_to_orginfo_failed_new_org_{0}.json", DateTime.Now.ToString("yyyy-MM-d--HH-mm-ss"));
                     string failedFromOrgInfoPath = Path.Combine(workingDirectory, failedFromOrgInfoFile);
-                    if (File.Exists(_toOrgInfoFile))
+                    if (File.Exists(toOrgInfoJSON))
                     {
                         try
                         {
-                            File.Move(_toOrgInfoFile, failedToOrgInfoPath);
+                            File.Move(toOrgInfoJSON, failedToOrgInfoPath);
                         }
                         catch (Exception e)
                         {
-                            logger.LogWarn("UnmarkMigrationOrgInfoNew: Exception while moving migrated-to orginfo {0} to {1}: {2}", _toOrgInfoFile, failedToOrgInfoPath, e);
+                            logger.LogWarn("UnmarkMigrationOrgInfoNew: Exception while moving migrated-to orginfo {0} to {1}: {2}", toOrgInfoJSON, failedToOrgInfoPath, e);
                             returnValue = false;
                         }
                     }
@@ -469,7 +470,7 @@ namespace Core
                 // and a passed check.
                 _logger.LogError("ApplyPolicyAndProfile: Exception occurred while attempting to migrate this device ({0}) to org {1}: {2}", _config.DeviceId, policy.OrgInfo.OrganizationId, e);
             }
-            toOrgMigration = currentTheRealOrg;
+            toOrgMigration = GetToOrgInfo(_logger);
             _logger.LogDebug("ApplyPolicyAndProfile Exited");
         }
 

@@ -155,7 +155,11 @@ namespace Core
             {
                 lock (_writeLock)
                 {
-                    _stream.Close();
+                    // Another thread's rotation may have closed the stream since the check above.
+                    if (_stream != null)
+                    {
+                        _stream.Close();
+                    }
                     _stream = null;
                 }
             }

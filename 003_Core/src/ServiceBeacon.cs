@@ -18,7 +18,7 @@ namespace Core
             base(logger, orgInfoDir, beaconDir, "service", initialSendLogs, sendLogsIntervalSec)
         {
             // If the appender is null the object is left half set up; NewPolicyReceived and
-            // InnerDispose then dereference a null appender.
+            // InnerDispose then leave the appender out.
             if (beaconAppender == null)
             {
                 logger.LogError("Unable able to properly initialize servicebeacon beacuse beaconAppender is null.");
@@ -83,7 +83,10 @@ namespace Core
                 // place.
                 _writeLogs = policy.BeaconConfig != null && (policy.BeaconConfig.WriteLogs || policy.BeaconConfig.SendLogs);
             }
-            _beaconAppender.Enabled = this._writeLogs;
+            if (_beaconAppender != null)
+            {
+                _beaconAppender.Enabled = this._writeLogs;
+            }
         }
 
         protected override void UploadIntervalElapsed()
@@ -163,7 +166,10 @@ namespace Core
 
         protected override void InnerDispose()
         {
-            _beaconAppender.FileRotationOccurredEvent -= FileRotationOccurred;
+            if (_beaconAppender != null)
+            {
+                _beaconAppender.FileRotationOccurredEvent -= FileRotationOccurred;
+            }
         }
     }
 }

@@ -66,7 +66,7 @@ namespace Core
 
 			_logger.LogInfo("triggering restart...");
 
-			Process.Start(Path.Combine(Environment.SystemDirectory, "cmd.exe"), "/c " + scriptFile);
+			Process.Start(Path.Combine(Environment.SystemDirectory, "cmd.exe"), "/c \"" + scriptFile + "\"");
 
 			// NOTE: _MUST_ use the above form of execution here, where the cmd will be started and then continue to exist outside the calling process' context.
 			// Otherwise if the calling process kills itself (as happens when a service attempts to restart itself, as would be initiated by this method)

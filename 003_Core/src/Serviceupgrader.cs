@@ -188,7 +188,7 @@ namespace Core
         // Find the logs from the last upgrade (if they exist) and append them to the log this service has been writing to.
         private void Cleanup_ImportUpgradeLogs()
         {
-            String[] filenames = Directory.GetFiles(_workingdir, InstallLogPrefix + "*.txt");
+            String[] filenames = Directory.GetFiles(_workingdir, InstallLogPrefix + "*.log");
             if (0 < filenames.Length)
             {
                 _logger.LogDebug("Inserting logs from prior upgrade...");

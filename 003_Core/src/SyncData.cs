@@ -240,7 +240,7 @@ namespace Core
                     architectureString = "ARM64";
                     break;
                 case 12:
-                    architectureString = "Altra";
+                    architectureString = "ARM64";
                     break;
                 case 65535:
                 default:

@@ -140,7 +140,8 @@ namespace Core
             {
                 try
                 {
-                    if (tls_maximum_level >= (int)s_tlsLevels[selected_count].value)
+                    // SSL 3 and TLS 1.0 are never added to the mask.
+                    if (tls_maximum_level >= (int)s_tlsLevels[selected_count].value && s_tlsLevels[selected_count].value > SecurityProtocolType.Tls)
                     {
                         ServicePointManager.SecurityProtocol = s_tlsLevels[selected_count].value;
                         test_mask |= s_tlsLevels[selected_count].value;

@@ -258,6 +258,12 @@ namespace Core
                     intervalMilliseconds);
             }
 
+            // A timer interval must be positive, as in m_InitiateDownloadTimer.
+            if (intervalMilliseconds < 1)
+            {
+                intervalMilliseconds = defaultDownloadTimerInterval.TotalMilliseconds;
+            }
+
             _downloadInterval = new TimeSpan((long) (TimeSpan.TicksPerMillisecond*intervalMilliseconds));
 
             if (_downloadTimer == null)
@@ -463,7 +469,7 @@ namespace Core
                 var handler = new ManifestHandler(manifest);
                 bool downloadInstlrAlreadyExists = false;
                 bool isNewVersionAvailable = false;
-                string lowerManifestUrl = _lastSyncData.ManifestUrl.ToLower();
+                string lowerManifestUrl = manifestUrl.ToLower();
                 switch (handler.CompareCurrentVersionToManifest(VersionInfo.FullVersion))
                 {
                     case IsNewer.OlderThanManifest:
@@ -732,6 +738,7 @@ namespace Core
 
             var Result = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            process.Dispose();
 
             foreach (var line in Result.Split('\n'))
             {

@@ -104,7 +104,7 @@ namespace Core
 			}
 		}
 
-		private static System.Collections.Generic.Dictionary<int, ThreadData> ThreadDataByID = new System.Collections.Generic.Dictionary<int, ThreadData>();
+		private static ConcurrentDictionary<int, ThreadData> ThreadDataByID = new ConcurrentDictionary<int, ThreadData>();
 		private static bool breakOnExit = false;
 		private static bool forceOutput = false;
 		private static bool forceOutputAllThreads = false;
@@ -241,6 +241,7 @@ namespace Core
 			}
 			public System.Action Task { get; set; }
 			public string TaskName { get; set; }
+			public bool OnlyScheduleIfNoneAlreadyInQueues { get; set; }
 		}
 
 		private readonly ILogging _logger;
@@ -371,7 +372,7 @@ namespace Core
 				ThreadData threadData = new ThreadData();
 				ThreadDataByID[_thread.ManagedThreadId] = threadData;
 
-				threadData.actions = null;
+				threadData.actions = new WorkItem[0];
 
 				threadData.taskQueue = new BlockingQueue<WorkItem>(
 				  capacity: 10, logger: _logger);
@@ -448,7 +449,7 @@ namespace Core
 			try
 			{
 				ThreadData threadData = ThreadDataByID[_thread.ManagedThreadId];
-				ThreadDataByID.Remove(_thread.ManagedThreadId);
+				ThreadDataByID.TryRemove(_thread.ManagedThreadId, out threadData);
 			}
 			catch (System.Collections.Generic.KeyNotFoundException)
 			{
@@ -555,9 +556,10 @@ namespace Core
 						}
 					}
 				}
+				bool processingAcquired = false;
 				try
 				{
-					threadData.threadProcProcessing.WaitOne(ts);
+					processingAcquired = threadData.threadProcProcessing.WaitOne(ts);
 				}
 				catch (Exception e)
 				{
@@ -613,6 +615,10 @@ namespace Core
 						_logger.LogDebug("{0}: releasing  on requestThreadProcStall in ScheduleTask",
 						new object[] { _thread.ManagedThreadId });
 					}
+				}
+				if (processingAcquired)
+				{
+					threadData.threadProcProcessing.ReleaseMutex();
 				}
 				try
 				{
@@ -736,7 +742,20 @@ namespace Core
 					new System.Threading.Thread(() =>
 					   {
 						 
-						   T msg = taskWithReturn();
+						   // An exception of the task is logged here; on this raw thread it would end the process.
+						   T msg;
+						   try
+						   {
+							   msg = taskWithReturn();
+						   }
+						   catch (Exception e)
+						   {
+							   if (_logger != null)
+							   {
+								   _logger.LogError("{0}: Exception in background task '{1}': {2}", _name, taskName, e);
+							   }
+							   return;
+						   }
 
 						   System.Threading.Thread backgroundThread =
 							System.Threading.Thread.CurrentThread;
@@ -771,7 +790,7 @@ namespace Core
 
              
 
-            ScheduleTask(backgroundTask, taskName, delayMillis);
+            ScheduleTask(backgroundTask, taskName, delayMillis, onlyScheduleIfNoneAlreadyInQueues);
 		}
 
 		public void ScheduleBackgroundTask(System.Action task, string taskName)
@@ -818,7 +837,18 @@ namespace Core
 				System.Threading.Thread workerThread =
 					new System.Threading.Thread(() =>
 					{
-						task();
+						// An exception of the task is logged here; on this raw thread it would end the process.
+						try
+						{
+							task();
+						}
+						catch (Exception e)
+						{
+							if (_logger != null)
+							{
+								_logger.LogError("{0}: Exception in background task '{1}': {2}", _name, taskName, e);
+							}
+						}
 						System.Threading.Thread backgroundThread =
 							System.Threading.Thread.CurrentThread;
 						this.ScheduleTask(() =>
@@ -843,7 +873,7 @@ namespace Core
 				workerThread.Start();
 			};
 
-            ScheduleTask(backgroundTask, taskName, delayMillis);
+            ScheduleTask(backgroundTask, taskName, delayMillis, onlyScheduleIfNoneAlreadyInQueues);
 		}
 
 
@@ -867,7 +897,7 @@ namespace Core
 
 			if (0.0 == delayMillis)
 			{
-				ScheduleTask(task, taskName, false);
+				ScheduleTask(task, taskName, false, onlyScheduleIfNoneAlreadyInQueues);
 				return;
 			}
 
@@ -876,7 +906,8 @@ namespace Core
 			{
 				Task = task,
 				AutoReset = false,
-				TaskName = taskName
+				TaskName = taskName,
+				OnlyScheduleIfNoneAlreadyInQueues = onlyScheduleIfNoneAlreadyInQueues
 			};
 
 			if (_logger != null)
@@ -918,7 +949,7 @@ namespace Core
 			DelayTaskTimer timer = sender as DelayTaskTimer;
 			if (timer != null)
 			{
-				ScheduleTask(timer.Task, timer.TaskName, false);
+				ScheduleTask(timer.Task, timer.TaskName, false, timer.OnlyScheduleIfNoneAlreadyInQueues);
 
 				lock (_delayedTasks)
 				{
@@ -938,10 +969,11 @@ namespace Core
 			{
 				int threadId = pairs.Key;
 
-				pairs.Value.requestThreadProcStall.WaitOne(ts);
+				// Only what was acquired is released; a mutex is null until its worker has started.
+				bool stallAcquired = pairs.Value.requestThreadProcStall != null && pairs.Value.requestThreadProcStall.WaitOne(ts);
 
 
-				pairs.Value.threadProcProcessing.WaitOne(ts);
+				bool processingAcquired = pairs.Value.threadProcProcessing != null && pairs.Value.threadProcProcessing.WaitOne(ts);
 
 
 				foreach (WorkItem w in pairs.Value.taskQueue)
@@ -958,7 +990,7 @@ namespace Core
 
 					foreach (WorkItem w in pairs.Value.actions)
 					{
-						if (w.name == name)
+						if (w.name == name && w.status != workItemStatus.completed)
 						{
 							match = true;
 							break;
@@ -966,7 +998,14 @@ namespace Core
 					}
 				}
 
-				pairs.Value.requestThreadProcStall.ReleaseMutex();
+				if (processingAcquired)
+				{
+					pairs.Value.threadProcProcessing.ReleaseMutex();
+				}
+				if (stallAcquired)
+				{
+					pairs.Value.requestThreadProcStall.ReleaseMutex();
+				}
 			}
 
 
@@ -1039,7 +1078,8 @@ namespace Core
 					}
 
 				}
-				if (pairs.Value.threadProcProcessing.WaitOne(ts))
+				bool processingAcquired = pairs.Value.threadProcProcessing.WaitOne(ts);
+				if (processingAcquired)
 				{
 					if (_logger !=null) 
 					{ 
@@ -1135,7 +1175,10 @@ namespace Core
 					}
 				}
 
-				pairs.Value.threadProcProcessing.ReleaseMutex();
+				if (processingAcquired)
+				{
+					pairs.Value.threadProcProcessing.ReleaseMutex();
+				}
 
 				if (_logger != null)
 				{

@@ -486,16 +486,19 @@ EXPORT BOOL WinHttpReceiveResponse(WH *r, void *reserved)
     return 1;
 }
 
-/* Only the status code (WINHTTP_QUERY_STATUS_CODE, as a number or as text) is asked for. */
+/* Only the status code (WINHTTP_QUERY_STATUS_CODE, as a number or as text) is asked for. As in
+   Windows, a given index names the occurrence wanted and is advanced past the one returned. */
 EXPORT BOOL WinHttpQueryHeaders(WH *r, DWORD level, const WCHAR *name, void *buf, DWORD *len, DWORD *index)
 {
     if (!r || !r->status) return fail(12019);
     if ((level & 0xFFFF) != 19) return fail(12150);           /* ERROR_WINHTTP_HEADER_NOT_FOUND */
+    if (index && *index > 0) return fail(12150);              /* there is one status line */
     if (level & 0x20000000) {                                 /* WINHTTP_QUERY_FLAG_NUMBER */
         if (!buf || *len < 4) { *len = 4; return fail(122); }
         uint32_t v = r->status;
         memcpy(buf, &v, 4);
         *len = 4;
+        if (index) (*index)++;
         return 1;
     }
     char text[16];
@@ -503,6 +506,7 @@ EXPORT BOOL WinHttpQueryHeaders(WH *r, DWORD level, const WCHAR *name, void *buf
     if (!buf || *len < (n + 1) * 2) { *len = (n + 1) * 2; return fail(122); }
     u8to16(text, buf, n + 1);
     *len = n * 2;
+    if (index) (*index)++;
     return 1;
 }
 

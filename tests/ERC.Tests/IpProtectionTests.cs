@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using Core;
 using Xunit;
@@ -90,6 +93,13 @@ namespace ERC.Tests
                     Assert.Equal(ErcStatusData.IPProtectionStatus.FullListDownloaded, IpProtection.GetIpListStatus());
                     Assert.Contains("updated ip tunnel lists from " + Host, LogText());
 
+                    // The periodic download finds the lists unchanged: a success, with no fall
+                    // back to the version 1 lists.
+                    object timer = typeof(IpProtection).GetField("_listDownloadTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ipp);
+                    typeof(IpProtection).GetMethod("ListDownloadTimerElapsed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ipp, new[] { timer, null });
+                    Assert.True(SpinWait.SpinUntil(() => LogText().Contains("DownloadTunnelLists succeeded - not Modified so no data"), 30000), LogText());
+                    Assert.DoesNotContain("GET /v1/", _cloud.Log);
+
                     ipp.OnPowerEvent(System.ServiceProcess.PowerBroadcastStatus.ResumeAutomatic);
                     Assert.True(SpinWait.SpinUntil(() => LogText().Contains("IP Protection is ready"), 30000), LogText());
                     Assert.Contains("Connected to " + Host + " (127.0.0.1) via local address 127.0.0.1", LogText());
@@ -122,6 +132,28 @@ namespace ERC.Tests
             Assert.Equal(string.Empty, black);
             Assert.Contains("v1: failed to verify ipblock data", LogText());
             Assert.Contains("v2: failed to verify ipblock data", LogText());
+        }
+
+        /// <summary>
+        /// A list served again with the checksum already held (here without an ETag, so it is
+        /// fetched in full) gives back the lists held.
+        /// </summary>
+        [Fact]
+        public void SameV2ListFetchedAgainKeepsItsLists()
+        {
+            string body = "198.51.100.0/24 b\n192.0.2.0/28 gc\n";
+            string sha1 = BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(body))).Replace("-", "").ToLowerInvariant();
+            PutFile("v2/" + CloudStandIn.KnownDeviceId + "/" + Bundle + "/ip-tunnel-test", "v 2\n" + sha1 + "\n" + body);
+            _cloud.Start();
+
+            var v2 = new IpTunnelListV2Downloader(_transport, _dir, "ip-tunnel-test", _log, "v2");
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.True(v2.Download(Host, 0, CloudStandIn.KnownDeviceId, Bundle, out _, out string black, out string grey, out string curated, out _));
+                Assert.Equal("198.51.100.0/24", black);
+                Assert.Equal("192.0.2.0/28", grey);
+                Assert.Equal("192.0.2.0/28", curated);
+            }
         }
 
         [Fact]

@@ -60,21 +60,95 @@ namespace ERC.Tests
                 manager.GetNicDefaultsStore().Dispose();
             }
             log.MyDispose();
+
+            string stored = TestDirs.Make();
+            File.WriteAllText(Path.Combine(stored, "PersistedNicDefaults.json"),
+                "{\"nicDetails\":[],\"transientDnsAddresses4\":[\"192.0.2.1\"],\"transientDnsAddresses6\":[\"2001:db8::1\"]}");
+            NicDefaultsStore.LoadDefaultsV4(stored, out HashSet<string> transient4);
+            NicDefaultsStore.LoadDefaultsV6(stored, out HashSet<string> transient6);
+            Assert.Equal(new[] { "192.0.2.1" }, transient4);
+            Assert.Equal(new[] { "2001:db8::1" }, transient6);
         }
 
+        /// <summary>
+        /// A change of this machine's adapter's DNS servers is reported as a change, whatever the
+        /// gateway step finds.
+        /// </summary>
+        [Fact]
+        public void DnsChangeOfALiveAdapterIsReportedAsAChange()
+        {
+            var log = new Logging("nic", TestDirs.Make(), true, false, false);
+            var net = new DefaultNetworkAbstraction(log);
+            INetworkInterface eth0 = net.GetAllNetworkInterfaces().First(n => n.Name == "eth0");
+            try
+            {
+                Assert.True(net.SetDns4(log, eth0.Id, eth0.Name, eth0.Description, new[] { "127.0.0.1" }, ',', true, out bool changed, null));
+                Assert.True(changed);
+            }
+            finally
+            {
+                net.SetDns4(log, eth0.Id, eth0.Name, eth0.Description, new string[0], ',', true, out _, null);
+                net.Dispose();
+                log.MyDispose();
+            }
+        }
+
+        /// <summary>
+        /// With the VPN installed, an adapter found with its backup on IPv4 after one with neither
+        /// backup makes the VPN active on IPv4 alone.
+        /// </summary>
+        [Fact]
+        public void AVpnBackupFoundOnIPv4IsNotTakenForIPv6()
+        {
+            var plain = new FakeNic("plain", OperationalStatus.Up, "192.0.2.53");
+            var vpn = new FakeNic("vpn", OperationalStatus.Up, "192.0.2.53");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Interfaces + vpn.Id))
+            {
+                key.SetValue("NameServerBackup", "192.0.2.9");
+            }
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Pulse Secure").Dispose();
+            try
+            {
+                using (var watcher = new NicWatcher(null, new FakeNetwork(plain, vpn)))
+                {
+                    Assert.True(watcher.PulseIsActive(AddressFamily.InterNetwork));
+                    Assert.False(watcher.PulseIsActive(AddressFamily.InterNetworkV6));
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Pulse Secure");
+            }
+        }
+
+        /// <summary>
+        /// Also a change made while the handlers of the one before still run is raised.
+        /// </summary>
         [Fact]
         public void RegistryChangeOfAnAdapterRaisesAdapterChangeEvent()
         {
             var nic = new FakeNic("watched", OperationalStatus.Up, "192.0.2.53");
             SetNameServer(nic.Id, "");
             var changed = new ManualResetEvent(false);
+            int events = 0;
             using (var watcher = new NicWatcher(null, new FakeNetwork(nic)))
             {
-                watcher.AdapterChangeEvent += () => changed.Set();
+                watcher.AdapterChangeEvent += () =>
+                {
+                    if (Interlocked.Increment(ref events) == 1)
+                    {
+                        SetNameServer(nic.Id, "192.0.2.2");
+                        Thread.Sleep(3000);
+                    }
+                    else
+                    {
+                        changed.Set();
+                    }
+                };
                 watcher.Start();
                 watcher.GetNics(out INetworkInterface[] ignored);
                 SetNameServer(nic.Id, "192.0.2.1");
-                Assert.True(changed.WaitOne(10000));
+                Assert.True(changed.WaitOne(15000));
             }
         }
 
@@ -100,6 +174,10 @@ namespace ERC.Tests
                 NicUtils.SetGateway4(log, nic.Id, nic.Name, nic.Description, new[] { "127.0.0.1" }, ',', true, out _, setNics, gatewayIndexes, nics);
 
                 Assert.True(cloud.Logged("GET /metadata/instance"), cloud.Log);
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.True(AzureDetectionViaHeaders.AzureTestUsingMetadata("127.0.0.1", 80, "/metadata/instance"), "query " + i);
+                }
                 Assert.Contains("interface ipv4 add route 0.0.0.0/0 interface=7 nexthop=192.0.2.1",
                     File.ReadAllLines(Path.Combine(Environment.GetEnvironmentVariable("STUB_RECORD_DIR"), "netsh.exe.log")));
             }

@@ -52,6 +52,44 @@ namespace ERC.Tests
             }
         }
 
+        /// <summary>
+        /// The plug-in's NIC manager over the test's adapters: the active adapters the watcher
+        /// ignores are reported apart, listeners hear the target choice, and a stop with no
+        /// listener stores the default choice. Uninit right after Init succeeds.
+        /// </summary>
+        [Fact]
+        public void NicManagerReportsIgnoredAdaptersTargetsAndTheStoredChoice()
+        {
+            string dir = TestDirs.Make();
+            var host = new RecordingCallback();
+            var main = new AnyConnectMain();
+            main.Init(AppDomain.CurrentDomain.BaseDirectory, dir, "5.1.0.0", host);
+            main.Uninit();
+
+            var log = new Logging("nic", dir, true, false, false);
+            var shown = new NicLayerTests.FakeNic("shown", System.Net.NetworkInformation.OperationalStatus.Up, "192.0.2.53");
+            var ignored = new NicLayerTests.FakeNic("ignored", System.Net.NetworkInformation.OperationalStatus.Up, "192.0.2.53");
+            var net = new NicLayerTests.FakeNetwork(shown, ignored);
+            using (var watcher = new NicWatcher(log, net))
+            {
+                watcher.SetIgnoreList(new[] { ignored.Id });
+                var manager = new AnyConnectNicManager(log, net, watcher, dir, true, true, 20000, 2, host);
+                Assert.Equal(new[] { shown.Id }, manager.GetActiveNicIds(AddressFamily.InterNetwork, out List<string> ignoredIds));
+                Assert.Equal(new[] { ignored.Id }, ignoredIds);
+
+                manager.SetDnsCryptProxyDetails(AddressFamily.InterNetwork, 4242, new DnsCryptProxy.ExecutionParameters());
+                Assert.True(manager.EnsureNicState(AddressFamily.InterNetwork, DnsRedirectionChoice.UseLocalhost, out _));
+                Assert.True(manager.RestoreNicDefaults(AddressFamily.InterNetwork));
+                Assert.Equal(DnsRedirectionChoice.UseDefault, manager.GetCurrentRedirectionChoice(AddressFamily.InterNetwork));
+
+                var targets = new List<DnsRedirectionChoice>();
+                manager.BeforeRedirectionChangeEvent += (af, from, to, nics) => targets.Add(to);
+                Assert.True(manager.EnsureNicState(AddressFamily.InterNetwork, DnsRedirectionChoice.UseLocalhost, out _));
+                Assert.Equal(DnsRedirectionChoice.UseLocalhost, targets.Single());
+            }
+            log.MyDispose();
+        }
+
         private class RecordingCallback : IAnyConnectAPICallback
         {
             public readonly List<string> Calls = new List<string>();

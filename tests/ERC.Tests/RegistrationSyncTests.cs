@@ -115,6 +115,46 @@ namespace ERC.Tests
             Assert.False(_cloud.Logged("POST"));
         }
 
+        /// <summary>
+        /// A plain JSON Config.json is verified before it is used: an unknown device is not kept,
+        /// the device registers anew.
+        /// </summary>
+        [Fact]
+        public void UnknownPlainCachedDeviceIsReplacedByANewRegistration()
+        {
+            _cloud.Start();
+            File.WriteAllText(Path.Combine(_dir, "Config.json"),
+                JSONHandler.Serialize(new ConfigData { DeviceId = KnownDeviceId, OriginId = "100000001", ProfileHost = "h" }));
+
+            ConfigData config = Register();
+            Assert.NotEqual(KnownDeviceId, config.DeviceId);
+            Assert.Equal(config.DeviceId, ReadConfigFile().DeviceId);
+        }
+
+        /// <summary>
+        /// A policy naming another organization stages the move and hands it back at once; making
+        /// it live works in the folder it is given, whichever folder a migrator was last made for.
+        /// </summary>
+        [Fact]
+        public void AnOrganizationMoveIsStagedReportedAndMadeLiveInItsFolder()
+        {
+            var restarter = new DummyServiceRestarter(_log);
+            var migrator = new OrgMigrator(_log, _dir, restarter);
+            var org = JSONHandler.Deserialize<OrgInfoData>(File.ReadAllText(Path.Combine(_dir, "OrgInfo.json")));
+            var config = new ConfigData { DeviceId = KnownDeviceId, OriginId = "100000001", ProfileHost = "h" };
+            var sync = new AssetSync(_dir, null, _log, Transport.ConstructTransport(_log, "Transport: "),
+                new TelemetryLogging(_dir, '\v', _log, 1024 * 1024, 10 * 1024 * 1024), new ServiceDeviceKeyProvider(), null, org, config, "", false, restarter, null);
+            migrator.ApplyRegistrationDetails(sync, org, config);
+            var policy = new SyncResponseData { OrgInfo = new OrgInfoData { OrganizationId = "5678", UserId = "43", Fingerprint = "fp2" } };
+
+            migrator.ApplyPolicyAndProfile(policy, null, false, out OrgInfoData toOrg);
+            Assert.Equal("5678", toOrg.OrganizationId);
+
+            new OrgMigrator(_log, TestDirs.Make(), restarter);
+            Assert.True(OrgMigrator.UnmarkMigrationOrgInfoNew(true, _log, _dir));
+            Assert.Equal("5678", JSONHandler.Deserialize<OrgInfoData>(File.ReadAllText(Path.Combine(_dir, "OrgInfo.json"))).OrganizationId);
+        }
+
         [Fact]
         public void ConfigWhoseBlobDoesNotMatchIsRefused()
         {

@@ -23,8 +23,13 @@ namespace ERC.Tests
             }
         }
 
-        [Fact]
-        public void PolicyThatTurnsDnsProtectionOffAsksForARestart()
+        /// <summary>
+        /// Without a restarter, as in the plug-in, the sync of such a policy still completes.
+        /// </summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PolicyThatTurnsDnsProtectionOffAsksForARestart(bool withRestarter)
         {
             string dir = TestDirs.Make();
             using (var cloud = new CloudStandIn())
@@ -35,20 +40,23 @@ namespace ERC.Tests
                 File.WriteAllText(policy, "{\"syncInterval\":60,\"enableDns4\":true,\"enableDns6\":true}");
                 cloud.Start();
                 var log = new Logging("test", dir, true, false, false);
-                var restarter = new RecordingRestarter();
+                var restarter = withRestarter ? new RecordingRestarter() : null;
                 var policies = new AutoResetEvent(false);
                 AssetSync sync = MakeSync(dir, log, restarter, null, policies);
 
                 sync.Start();
                 Assert.True(policies.WaitOne(30000), cloud.Log);
-                int before = restarter.Requests.Count;
+                int before = withRestarter ? restarter.Requests.Count : 0;
                 File.WriteAllText(policy, "{\"syncInterval\":60,\"enableDns4\":false,\"enableDns6\":true}");
                 sync.ForceSynchronize();
                 Assert.True(policies.WaitOne(30000), cloud.Log);
                 sync.Stop();
                 log.MyDispose();
 
-                Assert.Equal(new[] { true }, restarter.Requests.Skip(before));
+                if (withRestarter)
+                {
+                    Assert.Equal(new[] { true }, restarter.Requests.Skip(before));
+                }
             }
         }
 

@@ -77,6 +77,9 @@ namespace ERC.Tests
             Assert.Contains("Manifest downloaded successfully", log);
             Assert.Contains("Download passed checksum", log);
             Assert.Contains("Authenticode validated", log);
+            // Once the periodic download timer runs, a policy's interval of zero leaves it running.
+            typeof(UpgradeDownloader).GetMethod("m_InitiateDownloadTimer", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_downloader, new object[] { null, null });
+            _downloader.ChangeInterval(0);
         }
 
         [Fact]
@@ -111,6 +114,7 @@ namespace ERC.Tests
             Thread.Sleep(1000);
             Assert.DoesNotContain("GET /upgrade/win/test_lock/RoamingClient", _cloud.Log);
             Assert.False(_downloader.IsUpgradeReady());
+            Assert.Equal(ManifestHandler.IsNewer.Error, new ManifestHandler(null).CompareCurrentVersionToManifest(VersionInfo.FullVersion));
         }
 
         [Fact]
