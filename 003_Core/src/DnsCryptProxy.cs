@@ -14,8 +14,9 @@ namespace Core
     /// listening on Localhost port 53. Start writes to the working directory the fallback resolver
     /// files (dnscrypt-proxy-4|6-N.resolv.conf, one per adapter) and the config file
     /// dnscrypt-proxy-4|6.conf ("key=value" lines, see ExecutionParameters.Settings), then runs the
-    /// program with the config file's path as its only argument. The program writes its process id to dnscrypt-proxy-4|6.pid once it listens; that
-    /// file is how Start knows it is up and how KillAll finds proxies left by an earlier run.
+    /// program with the config file's path as its only argument. The program writes its process id
+    /// to dnscrypt-proxy-4|6.pid once it listens; that file is how Start knows it is up and how
+    /// KillAll finds proxies left by an earlier run.
     /// The cloud resolver candidates are the addresses of resolver_candidates.flag (those of this
     /// family, else all), else the debug or dogfood resolver flag (IPv4), else the built-in address.
     /// </summary>
@@ -28,8 +29,7 @@ namespace Core
         private const int StopTimeoutMillis = 5000;
 
         private static readonly HashSet<string> s_workingDirectories = new HashSet<string>();
-        private static readonly object s_answeredLock = new object();
-        private static HashSet<IPAddress> s_answered;
+        private static readonly Dictionary<AddressFamily, HashSet<IPAddress>> s_answered = new Dictionary<AddressFamily, HashSet<IPAddress>>();
 
         private readonly ILogging _logger;
         private readonly string _workingDirectory;
@@ -335,8 +335,8 @@ namespace Core
 
         /// <summary>
         /// The fallback resolvers, one entry per active adapter of the family: the adapter's
-        /// resolvers from its stored defaults (only those that answered in the last probe whose vetted
-        /// results were valid, so the list stays the same through passes without valid results),
+        /// resolvers from its stored defaults (only those that answered in the family's last probe whose
+        /// vetted results were valid, so the list stays the same through passes without valid results),
         /// without excluded and loopback proxy addresses; the required (VPN) resolvers come
         /// first as an entry of their own.
         /// </summary>
@@ -351,13 +351,13 @@ namespace Core
             HashSet<IPAddress> answered = null;
             if (useVettedResolvers)
             {
-                lock (s_answeredLock)
+                lock (s_answered)
                 {
                     if (vettedResolversValid && vettedResolvers != null && vettedResponsePackets != null)
                     {
-                        s_answered = new HashSet<IPAddress>(vettedResolvers.Where((r, i) => i < vettedResponsePackets.Length && vettedResponsePackets[i] != null));
+                        s_answered[af] = new HashSet<IPAddress>(vettedResolvers.Where((r, i) => i < vettedResponsePackets.Length && vettedResponsePackets[i] != null));
                     }
-                    answered = s_answered;
+                    s_answered.TryGetValue(af, out answered);
                 }
             }
             var excluded = new HashSet<string>(excludedResolvers ?? new List<string>()) { "127.0.0.1", "::1" };

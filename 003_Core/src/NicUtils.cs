@@ -161,12 +161,12 @@ namespace Core
 
         public static void SetGateway4(ILogging logger, string nicId, string nicName, string nicDesc, string[] dnsAddresses, char separator, bool force, out bool changed, List<string> setNics, List<int> gatewayIndexes, INetworkInterface[] eths)
         {
-            SetGateway(AddressFamily.InterNetwork, logger, out changed, setNics, gatewayIndexes, eths);
+            SetGateway(AddressFamily.InterNetwork, logger, out changed, gatewayIndexes, eths);
         }
 
         public static void SetGateway6(ILogging logger, string nicId, string nicName, string nicDesc, string[] dnsAddresses, char separator, bool force, out bool changed, List<string> setNics, List<int> gatewayIndexes, INetworkInterface[] eths)
         {
-            SetGateway(AddressFamily.InterNetworkV6, logger, out changed, setNics, gatewayIndexes, eths);
+            SetGateway(AddressFamily.InterNetworkV6, logger, out changed, gatewayIndexes, eths);
         }
 
         /// <summary>
@@ -382,7 +382,7 @@ namespace Core
         /// Adds back each gateway that an adapter in gatewayIndexes had before its DNS change and
         /// has lost since. changed: a gateway was put back.
         /// </summary>
-        private static void SetGateway(AddressFamily af, ILogging logger, out bool changed, List<string> setNics, List<int> gatewayIndexes, INetworkInterface[] eths)
+        private static void SetGateway(AddressFamily af, ILogging logger, out bool changed, List<int> gatewayIndexes, INetworkInterface[] eths)
         {
             changed = false;
             if (gatewayIndexes == null || gatewayIndexes.Count == 0)
