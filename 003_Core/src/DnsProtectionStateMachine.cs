@@ -2895,6 +2895,7 @@ namespace Core
                                 // makes the next pass probe again.
                                 customerProbeCachePreferResult = DateTime.MinValue; // do probe again next time...
                                 _logger.LogInfo("Service is stopping; exiting dns probe thread");
+                                interrupted = true;
                                 return;
                             }
 

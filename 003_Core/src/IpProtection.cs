@@ -863,7 +863,7 @@ namespace Core
             _logger.LogDebug("Trying DownloadTunnelListsV3...");
             bool newData;
 
-            // V3 is tried first; V1 runs only when V3 fails.
+            // V3 is tried first; V1 runs only when V3 fails, or when it succeeds without new data.
             if (DownloadTunnelListsV3(out black, out grey, out curated, out injected, out newData, out notModified))
             {
                 _iplDownloadFailureCount = 0;
@@ -879,8 +879,6 @@ namespace Core
                         return newData;
                     }
                 }
-                // An answer without new data (not modified) is a success too.
-                return true;
             }
             else
             {
@@ -933,7 +931,12 @@ namespace Core
                     _iplStatus = ErcStatusData.IPProtectionStatus.FullListDownloaded;
                     return newData;
                 }
-                // A V1 success without new data still counts as a failure here.
+                // A V1 success without new data is a success when every list answered unchanged,
+                // and a failure when a list could not be fetched.
+                if (notModified)
+                {
+                    return true;
+                }
                 _iplDownloadFailureCount++;
                 if (_iplDownloadFailureCount > 5)
                 {
@@ -1205,6 +1208,7 @@ namespace Core
                 }   
 
                 bool blackModified, greyModified, curatedModified;
+                bool downloaded = true;
 
                 try {
                     bool didAliasChange;
@@ -1234,6 +1238,7 @@ namespace Core
                 if (!_blocklistDownloader.Download(syncHost, port, _config.DeviceId, stoppingCheckFn, out black, out blackModified))
                 {
                     _logger.LogInfo("couldn't download new black list from {0}", serverId);
+                    downloaded = false;
                 }
                 if (_stopping || _disposed)
                 {
@@ -1242,6 +1247,7 @@ namespace Core
                 if (!_greylistDownloader.Download(syncHost, port, _config.DeviceId, stoppingCheckFn, out grey, out greyModified))
                 {
                     _logger.LogInfo("couldn't download new grey list from {0}", serverId);
+                    downloaded = false;
                 }
                 if (_stopping || _disposed)
                 {
@@ -1250,6 +1256,7 @@ namespace Core
                 if (!_curatedlistDownloader.Download(syncHost, port, _config.DeviceId, stoppingCheckFn, out curated, out curatedModified))
                 {
                     _logger.LogInfo("couldn't download new curated list from {0}", serverId);
+                    downloaded = false;
                 }
                 if (_stopping || _disposed)
                 {
@@ -1280,6 +1287,7 @@ namespace Core
                 injected.UnionWith(this._curatedlistDownloader.ListAsSet());
 
                 newData = blackModified || greyModified || curatedModified;
+                notModified = downloaded && !newData;
                 return true;
             }
             catch (Exception e)

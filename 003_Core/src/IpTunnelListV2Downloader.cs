@@ -442,9 +442,9 @@ namespace Core
 						var name = string.Format("{0}{1}", FileName, ext);
 						var logFilePath1 = Path.Combine(_workingDirectory, name);
 						string[] sourceArray;
-						var minimal = String.Format("\u007b \"title\" : \"{0}\", ", "IpTunnelListV2Downloader");
+						var minimal = String.Format("{{ \"title\" : \"{0}\", ", "IpTunnelListV2Downloader");
 						minimal += String.Format(" \"sameAsLast\" : \"{0}\",", matchedHash ? "TRUE" : "FALSE");
-						minimal += String.Format(" \"responseMessage\" : {0}", new JavaScriptSerializer().Serialize(result));
+						minimal += String.Format(" \"responseMessage\" : {0}", new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(result));
 						minimal += "\u007d";
 						sourceArray = new[] { minimal };
 

@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 using Core;
 using Xunit;
 
@@ -93,12 +96,17 @@ namespace ERC.Tests
                     Assert.Equal(ErcStatusData.IPProtectionStatus.FullListDownloaded, IpProtection.GetIpListStatus());
                     Assert.Contains("updated ip tunnel lists from " + Host, LogText());
 
-                    // The periodic download finds the lists unchanged: a success, with no fall
-                    // back to the version 1 lists.
+                    // The periodic download finds the V3 list unchanged and falls back to the
+                    // version 1 lists; the next finds those unchanged too: a success.
                     object timer = typeof(IpProtection).GetField("_listDownloadTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ipp);
-                    typeof(IpProtection).GetMethod("ListDownloadTimerElapsed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ipp, new[] { timer, null });
-                    Assert.True(SpinWait.SpinUntil(() => LogText().Contains("DownloadTunnelLists succeeded - not Modified so no data"), 30000), LogText());
-                    Assert.DoesNotContain("GET /v1/", _cloud.Log);
+                    for (int i = 0; i < 2; i++)
+                    {
+                        typeof(IpProtection).GetMethod("ListDownloadTimerElapsed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ipp, new[] { timer, null });
+                        Assert.True(((Thread)typeof(IpProtection).GetField("_listDownloadThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ipp)).Join(30000));
+                        Assert.Contains("GET /v1/", _cloud.Log);
+                    }
+                    Assert.Contains("DownloadTunnelLists succeeded - not Modified so no data", LogText());
+                    Assert.DoesNotContain("DownloadTunnelLists failed", LogText());
 
                     ipp.OnPowerEvent(System.ServiceProcess.PowerBroadcastStatus.ResumeAutomatic);
                     Assert.True(SpinWait.SpinUntil(() => LogText().Contains("IP Protection is ready"), 30000), LogText());
@@ -153,6 +161,28 @@ namespace ERC.Tests
                 Assert.Equal("198.51.100.0/24", black);
                 Assert.Equal("192.0.2.0/28", grey);
                 Assert.Equal("192.0.2.0/28", curated);
+            }
+        }
+
+        /// <summary>
+        /// With iple_dump.flag each downloaded list response is also written to a JSON file in
+        /// the working folder.
+        /// </summary>
+        [Fact]
+        public void DumpFlagWritesEachListResponseAsJson()
+        {
+            File.WriteAllText(Path.Combine(_dir, "iple_dump.flag"), string.Empty);
+            Flags.GetFlags(_log).Refresh(_log);
+            _cloud.Start();
+            var v1 = new IpTunnelListDownloader(_transport, _dir, "ip-tunnel-black", _log, "v1");
+            Assert.True(v1.Download(Host, 0, CloudStandIn.KnownDeviceId, null, out _, out _), LogText());
+            var v2 = new IpTunnelListV2Downloader(_transport, _dir, "ip-tunnel-v2", _log, "v2");
+            Assert.True(v2.Download(Host, 0, CloudStandIn.KnownDeviceId, Bundle, out _, out _, out _, out _, out _), LogText());
+            foreach (string title in new[] { "IpTunnelListDownloader", "IpTunnelListV2Downloader" })
+            {
+                var dump = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(Directory.GetFiles(_dir, title + "-*.log").Single()));
+                Assert.Equal(title, dump["title"]);
+                Assert.Contains("\n198.51.100.0/24", dump["responseMessage"]);
             }
         }
 
