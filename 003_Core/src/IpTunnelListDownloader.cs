@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.IO.Compression;
 
 namespace Core
@@ -391,7 +390,7 @@ namespace Core
 						string[] sourceArray;
 						var minimal = String.Format("{{ \"title\" : \"{0}\", ", "IpTunnelListDownloader");
 						minimal += String.Format(" \"sameAsLast\" : \"{0}\",", matchedHash ? "TRUE" : "FALSE");
-						minimal += String.Format(" \"responseMessage\" : {0}", new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(result));
+						minimal += String.Format(" \"responseMessage\" : {0}", JSONHandler.Serialize(result));
 						minimal += "\u007d";
 						sourceArray = new[] { minimal };
 

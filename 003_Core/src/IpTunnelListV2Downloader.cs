@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Text.RegularExpressions;
 using System.IO.Compression;
 using System.Linq;
@@ -444,7 +443,7 @@ namespace Core
 						string[] sourceArray;
 						var minimal = String.Format("{{ \"title\" : \"{0}\", ", "IpTunnelListV2Downloader");
 						minimal += String.Format(" \"sameAsLast\" : \"{0}\",", matchedHash ? "TRUE" : "FALSE");
-						minimal += String.Format(" \"responseMessage\" : {0}", new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(result));
+						minimal += String.Format(" \"responseMessage\" : {0}", JSONHandler.Serialize(result));
 						minimal += "\u007d";
 						sourceArray = new[] { minimal };
 
