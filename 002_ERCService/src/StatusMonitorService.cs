@@ -10,7 +10,7 @@ namespace ERCService
         //Static items are shared by all instances. Instance values are reconstructed by the WCF service on each request
         static bool _shutdownTimerActive = false;
         static string _lastMessage = ""; 
-        static DateTime _showDownTimerStart = DateTime.MinValue;
+        static DateTime _shutdownTimerStart = DateTime.MinValue;
         #endregion
 
 
@@ -22,7 +22,7 @@ namespace ERCService
             
             if (_shutdownTimerActive)
             {
-                TimeSpan elapsed = DateTime.Now - _showDownTimerStart;
+                TimeSpan elapsed = DateTime.Now - _shutdownTimerStart;
                 int toKill = 60 - (int)elapsed.TotalSeconds;
                 _lastMessage = string.Concat("Key Validated - stopping service in ", toKill.ToString(), " second");
                 if(toKill > 1)
@@ -53,7 +53,7 @@ namespace ERCService
                     else
                     {
                         _shutdownTimerActive = true;
-                        _showDownTimerStart = DateTime.Now;
+                        _shutdownTimerStart = DateTime.Now;
                     }
                 }
                 else
