@@ -51,7 +51,7 @@ namespace GaltaZo
                     {
                         Console.WriteLine("Usage: \t{0}", Process.GetCurrentProcess().ProcessName);
                         Console.WriteLine("\t\t\t--dump forces a minidump for testing");
-                        Console.WriteLine("\t\t\t--noDeactivate prevents exit from UI", Process.GetCurrentProcess().ProcessName);
+                        Console.WriteLine("\t\t\t--noDeactivate prevents exit from UI");
                         Environment.Exit(1);
                     }
                 }
