@@ -47,8 +47,8 @@ namespace Core
 
 		public void TriggerRestart(bool restart)
 		{
-			String noname = Path.Combine(Environment.SystemDirectory, "net.exe");
-			String restartBatch = String.Format("{0} stop {1}\n{0} start {1}", noname, _serviceName);
+			String netExePath = Path.Combine(Environment.SystemDirectory, "net.exe");
+			String restartBatch = String.Format("{0} stop {1}\n{0} start {1}", netExePath, _serviceName);
 
 			// Note that we need to generate a new unique script file every time we restart since there may be
 			// multiple restarts in close sequence due to dependency changes
