@@ -35,19 +35,19 @@ namespace Core
         /// <returns>A new key</returns>
         public static byte[] GenerateEncryptionKey()
         {
-            using (AesCryptoServiceProvider rc2 = new AesCryptoServiceProvider())
+            using (AesCryptoServiceProvider aes = new AesCryptoServiceProvider())
             {
-                rc2.GenerateKey();
-                return rc2.Key;
+                aes.GenerateKey();
+                return aes.Key;
             }
         }
 
         public static byte[] GenerateEncryptionVector()
         {
-            using (AesCryptoServiceProvider rc2 = new AesCryptoServiceProvider())
+            using (AesCryptoServiceProvider aes = new AesCryptoServiceProvider())
             {
-                rc2.GenerateIV();
-                return rc2.IV;
+                aes.GenerateIV();
+                return aes.IV;
             }
         }
 
@@ -102,9 +102,7 @@ namespace Core
                     cs.Write(encryptedValue, 0, encryptedValue.Length);
                     cs.FlushFinalBlock();
 
-                    byte[] decryptedBytes = memoryStream.ToArray();
-
-                    return _utfEncoder.GetString(decryptedBytes);
+                    return _utfEncoder.GetString(memoryStream.ToArray());
                 }
             }
         }
@@ -122,9 +120,7 @@ namespace Core
             // Parse
             do
             {
-                byte val = byte.Parse(str.Substring(i, 3));
-
-                byteArr[j++] = val;
+                byteArr[j++] = byte.Parse(str.Substring(i, 3));
                 i += 3;
             } while (i < str.Length);
             return byteArr;
