@@ -13,7 +13,7 @@ namespace Core
     public class CrashHandler
     {
         [DllImport("dbghelp.dll", EntryPoint = "MiniDumpWriteDump")]
-        public static extern bool MiniDumpWriteDump(IntPtr hProcess, Int32 processId, SafeFileHandle hFile, Int32 dumpType, IntPtr exceptionParam, IntPtr userStreamParam, IntPtr callackParam);
+        public static extern bool MiniDumpWriteDump(IntPtr hProcess, Int32 processId, SafeFileHandle hFile, Int32 dumpType, IntPtr exceptionParam, IntPtr userStreamParam, IntPtr callbackParam);
                
         public static class MinidumpType
         {
