@@ -88,8 +88,7 @@ namespace Core
 
             var serializer = new DataContractJsonSerializer(typeof(LogFailData));
             serializer.WriteObject(ms, this);
-            byte[] json = ms.ToArray();
-            return Encoding.UTF8.GetString(json);
+            return Encoding.UTF8.GetString(ms.ToArray());
         }
     }
 }

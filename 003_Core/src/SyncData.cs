@@ -181,8 +181,7 @@ namespace Core
 
             var serializer = new DataContractJsonSerializer(typeof(SyncData));
             serializer.WriteObject(ms, this);
-            byte[] json = ms.ToArray();
-            return Encoding.UTF8.GetString(json);
+            return Encoding.UTF8.GetString(ms.ToArray());
         }
 
         private uint GetUpTime()
