@@ -117,8 +117,7 @@ namespace Core
         /// </summary>
         public string[] ListPendingFiles()
         {
-            string[] files = Directory.GetFiles(this._directory);
-            return files;
+            return Directory.GetFiles(this._directory);
         }
 
         /// <summary>
