@@ -340,7 +340,7 @@ namespace Core {
                     if((Core.Flags.GetFlags(_logger).failOrgMigrateOnVerify & 1) != 0)
                     {
                         // skip the call to ContinueVerify() in the org migrate case
-                        if(_orgMigrator.configFileExists())
+                        if(_orgMigrator.ToOrgInfoFileExists())
                         {
                             succeeded = false;
                         }
@@ -354,7 +354,7 @@ namespace Core {
                     // always zero out succeeded here in org migrate case to get bad flows
                     if((Core.Flags.GetFlags(_logger).failOrgMigrateOnVerify & 2) != 0)
                     {
-                        if(_orgMigrator.configFileExists())
+                        if(_orgMigrator.ToOrgInfoFileExists())
                         {
                             succeeded = false;
                         }

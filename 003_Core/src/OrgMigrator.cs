@@ -82,7 +82,7 @@ namespace Core
         /// True only when the destination file exists and deserializes; a corrupt file counts as
         /// absent.
         /// </summary>
-        public bool configFileExists()
+        public bool ToOrgInfoFileExists()
         {
             _logger.LogDebug("ApplyRegistrationDetails Entered");
             bool returnValue = false;
@@ -161,17 +161,17 @@ namespace Core
                     // The "d" format gives an unpadded day and "--" before the hour, so names
                     // differ from the "dd" pattern in UnmarkMigrationOrgInfoNew, e.g.
                     // 2024-03-5--14-07-09.
-                    string failedToOrgInfoFile = string.Format("org_migration_to_orginfo_old_worked_{0}.json", DateTime.Now.ToString("yyyy-MM-d--HH-mm-ss"));
-                    string failedToOrgInfoPath = Path.Combine(_workingDirectory, failedToOrgInfoFile);
+                    string workedOrgInfoFile = string.Format("org_migration_to_orginfo_old_worked_{0}.json", DateTime.Now.ToString("yyyy-MM-d--HH-mm-ss"));
+                    string workedOrgInfoPath = Path.Combine(_workingDirectory, workedOrgInfoFile);
                     if (File.Exists(_oldFromOrgInfoFile))
                     {
                         try
                         {
-                            File.Move(_oldFromOrgInfoFile, failedToOrgInfoPath);
+                            File.Move(_oldFromOrgInfoFile, workedOrgInfoPath);
                         }
                         catch( Exception e )
                         {
-                            _logger.LogWarn("UnmarkMigrationOrgInfoOld: Exception while moving successful migrated-from orginfo {0} to {1}: {2}", _oldFromOrgInfoFile, failedToOrgInfoPath, e);
+                            _logger.LogWarn("UnmarkMigrationOrgInfoOld: Exception while moving successful migrated-from orginfo {0} to {1}: {2}", _oldFromOrgInfoFile, workedOrgInfoPath, e);
                             returnValue = false;
                         }
                     }
@@ -308,30 +308,29 @@ namespace Core
         }
 
         /// <summary>
-        /// Parameters named like fields shadow nothing here because the method is static; any
-        /// exception, including from the restart, is logged and swallowed.
+        /// Any exception, including from the restart, is logged and swallowed.
         /// </summary>
-        public static void RestartWithMessage(bool succeeded, bool restart, string oldOrganizationId, string newOrganizationId, ILogging _logger, IServiceRestarter _restarter, string workingDirectory)
+        public static void RestartWithMessage(bool succeeded, bool restart, string oldOrganizationId, string newOrganizationId, ILogging logger, IServiceRestarter restarter, string workingDirectory)
         {
-            _logger.LogDebug("RestartWithMessage Entered with {0} {1} '{2}' and '{3}'", succeeded.ToString(), restart.ToString(), oldOrganizationId, newOrganizationId);
+            logger.LogDebug("RestartWithMessage Entered with {0} {1} '{2}' and '{3}'", succeeded.ToString(), restart.ToString(), oldOrganizationId, newOrganizationId);
             try
             {
                 // say something
-                _logger.LogInfo("**********************************************************************************");
+                logger.LogInfo("**********************************************************************************");
                 if (succeeded)
                 {
-                    _logger.LogInfo("** This client will migrate from org {0} to org {1}{2}", oldOrganizationId, newOrganizationId, restart ? " after restart" : "");
+                    logger.LogInfo("** This client will migrate from org {0} to org {1}{2}", oldOrganizationId, newOrganizationId, restart ? " after restart" : "");
                 }
                 else
                 {
-                    _logger.LogInfo("** This client will migrate from org {0} to org {1} FAILED{2}", oldOrganizationId, newOrganizationId, restart ? " - RESTARTING" : "");
+                    logger.LogInfo("** This client will migrate from org {0} to org {1} FAILED{2}", oldOrganizationId, newOrganizationId, restart ? " - RESTARTING" : "");
                 }
-                _logger.LogInfo("**********************************************************************************");
+                logger.LogInfo("**********************************************************************************");
                 if (restart)
                 {
-                    _logger.LogInfo("triggering restart...");
+                    logger.LogInfo("triggering restart...");
                     // Force a sync on reboot
-                    _logger.LogDebug("Forcing sync file on reboot because it is often wrong after org migration");
+                    logger.LogDebug("Forcing sync file on reboot because it is often wrong after org migration");
                     // The cached sync result is removed so the restarted service fetches fresh
                     // data; a failed delete only warns and the restart still happens.
                     string syncFilePath = Path.Combine(workingDirectory, "sync-latest.json");
@@ -341,16 +340,16 @@ namespace Core
                     }
                     catch( Exception e )
                     {
-                        _logger.LogWarn("Exception while deleting syncdata{0} : {1}", syncFilePath, e);
+                        logger.LogWarn("Exception while deleting syncdata{0} : {1}", syncFilePath, e);
                     }
-                    _restarter.TriggerRestart(true);
+                    restarter.TriggerRestart(true);
                 }
             }
             catch (Exception e)
             {
-                _logger.LogError("Exception occurred while attempting to migrate this device ({0}) to org {1}: {2}", oldOrganizationId, newOrganizationId, e);
+                logger.LogError("Exception occurred while attempting to migrate this device ({0}) to org {1}: {2}", oldOrganizationId, newOrganizationId, e);
             }
-            _logger.LogDebug("RestartWithMessage Exited");
+            logger.LogDebug("RestartWithMessage Exited");
         }
 
         /// <summary>
@@ -360,8 +359,8 @@ namespace Core
         public void ApplyPolicyAndProfile(SyncResponseData policy, RoamingDeviceProfileResponseData profile, bool newlyProvisionnedProfile, out OrgInfoData toOrgMigration)
         {
             // if we did a migration, the caller needs the new OrgInfo
-            OrgInfoData currentTheRealOrg = GetToOrgInfo(_logger);
-            toOrgMigration = currentTheRealOrg;
+            OrgInfoData stagedToOrgInfo = GetToOrgInfo(_logger);
+            toOrgMigration = stagedToOrgInfo;
 
             _logger.LogVerbose("ApplyPolicyAndProfile Entered with {0} {1} and '{2}'", policy == null ? "NULL" : policy.ToString(), profile == null ? "NULL" : profile.ToString(), newlyProvisionnedProfile);
             if ( policy == null )
@@ -414,9 +413,9 @@ namespace Core
                 {
                     // The destination already staged equals the request, so the same move is not
                     // staged again.
-                    if (currentTheRealOrg != null && desiredOrgId == currentTheRealOrg.OrganizationId)
+                    if (stagedToOrgInfo != null && desiredOrgId == stagedToOrgInfo.OrganizationId)
                     {
-                        _logger.LogDebug("ApplyPolicyAndProfile: New form migration is in progress and Destination org id {0} matches current org id ({1}) - abort it", desiredOrgId, currentTheRealOrg.OrganizationId);
+                        _logger.LogDebug("ApplyPolicyAndProfile: New form migration is in progress and Destination org id {0} matches current org id ({1}) - abort it", desiredOrgId, stagedToOrgInfo.OrganizationId);
                         return;
                     }
                     // Always null here, since a non-null result returned earlier, so this branch
@@ -424,11 +423,11 @@ namespace Core
                     oldOrgInfo = GetFromOrgInfo(_logger);
                     if ( oldOrgInfo != null )
                     {
-                        if ( currentTheRealOrg != null )
+                        if ( stagedToOrgInfo != null )
                         {
-                            _logger.LogDebug("ApplyPolicyAndProfile: Old form migration is in progress an sync indicates it is over {0}) - abort old style migration", currentTheRealOrg.OrganizationId);
+                            _logger.LogDebug("ApplyPolicyAndProfile: Old form migration is in progress an sync indicates it is over {0}) - abort old style migration", stagedToOrgInfo.OrganizationId);
                             OrgMigrator.UnmarkMigrationOrgInfoNew(false, _logger, _workingDirectory);
-                            RestartWithMessage(false, true, currentTheRealOrg.OrganizationId, desiredOrgId, _logger, _restarter, _workingDirectory);
+                            RestartWithMessage(false, true, stagedToOrgInfo.OrganizationId, desiredOrgId, _logger, _restarter, _workingDirectory);
                         }
                         return;
                     }
