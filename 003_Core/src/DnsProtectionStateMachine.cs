@@ -508,33 +508,33 @@ namespace Core
             // Keeps the top (prefixLength % 8) bits of the boundary byte. Example: /50 gives 0xff
             // << 6, which is 0xC0 once cast to byte.
             byte partialByteMask = (byte)(0xff << (8 - (prefixLength % 8)));
-            byte[] mask = new byte[ip6NetAddr.Length];
+            byte[] network = new byte[ip6NetAddr.Length];
 
             // copy address into container
             for (uint iter = 0; iter < ip6NetAddr.Length; ++iter)
             {
-                mask[iter] = ip6NetAddr[iter];
+                network[iter] = ip6NetAddr[iter];
             }
 
             // Create partial byte, first byte in network (if prefix length is not a byte boundary)
-            mask[prefixBytes] &= partialByteMask;
+            network[prefixBytes] &= partialByteMask;
 
-            for (int i = prefixBytes + 1; i < mask.Length; i++)
-                mask[i] = 0;
+            for (int i = prefixBytes + 1; i < network.Length; i++)
+                network[i] = 0;
 
             // calculate metrics needed to construct new operands
-            int bytePosition;
+            int nibblePrefixLength;
             int preferredPrefixLength = prefixLength;
-            // The empty loop leaves bytePosition at the next multiple of 4 above prefixLength, the
+            // The empty loop leaves nibblePrefixLength at the next multiple of 4 above prefixLength, the
             // nearest nibble boundary that reverse ip6.arpa names can express. Example: /50 stops
             // at 52.
-            for (bytePosition = 4; bytePosition < prefixLength; bytePosition += 4)
+            for (nibblePrefixLength = 4; nibblePrefixLength < prefixLength; nibblePrefixLength += 4)
             {
             }
 
             // shorthand notation will have some segments that are all zero.  Determine how many zeros and which bytes
-            // will need incrementing as the mask iterates upwards.
-            int byteBoundary = (bytePosition - 1) % 8;
+            // will need incrementing as the network iterates upwards.
+            int byteBoundary = (nibblePrefixLength - 1) % 8;
             // Same value as prefixBytes: the index of the byte that is stepped to move from one
             // block to the next.
             int netBlockOffset = prefixLength / 8;
@@ -543,32 +543,32 @@ namespace Core
             int opIncrementValue = 1 << (8 - (byteBoundary + 1));
             // The number of nibble-aligned blocks needed to cover the original prefix. Example:
             // /50 widened to /52 needs 1 << 2 = 4 blocks.
-            int totalBlocks = 1 << (bytePosition - preferredPrefixLength);
+            int totalBlocks = 1 << (nibblePrefixLength - preferredPrefixLength);
 
             for (int i = 0; i < totalBlocks; i++)
             {
                 StringBuilder ipStr = new StringBuilder();
-                for (int j = 0; j < mask.Length; j++)
+                for (int j = 0; j < network.Length; j++)
                 {
                     // Writes four hex digits per group with no compression, so IPAddress.TryParse
                     // sees a full 8-group address.
                     if ((j > 0) && (j%2 == 0))
                         ipStr.Append(':');
-                    int highNibble = ((mask[j] >> 4) & 15);
-                    int lowNibble = (mask[j] & 15);
+                    int highNibble = ((network[j] >> 4) & 15);
+                    int lowNibble = (network[j] & 15);
                     ipStr.Append(highNibble.ToString("X")).Append(lowNibble.ToString("X"));
                 }
 
                 // Steps to the next block only after the current one is rendered. A carry out of
                 // this byte is dropped, so blocks never spill into the byte above.
-                mask[netBlockOffset] += (byte)opIncrementValue;
+                network[netBlockOffset] += (byte)opIncrementValue;
 
                 IPAddress iprange;
                 if (IPAddress.TryParse(ipStr.ToString(), out iprange))
                 {
                     // Each block is reported at the widened nibble prefix, not at the caller's
                     // prefix.
-                    preferred.Add(new KeyValuePair<string, int>(iprange.ToString(), bytePosition));
+                    preferred.Add(new KeyValuePair<string, int>(iprange.ToString(), nibblePrefixLength));
                 }
             }
 
@@ -598,7 +598,7 @@ namespace Core
             foreach (byte b in ipaddr.GetAddressBytes())
             {
                 netAddr <<= 8;
-                netAddr |= (uint) b;
+                netAddr |= b;
             }
 
             UInt32 mask = UInt32.MaxValue;
@@ -634,12 +634,12 @@ namespace Core
 
             for (uint i = 0; i < totalBlocksNeeded; i++)
             {
-                UInt32 applicationSpace = netAddr + (modifier * i);
+                UInt32 blockAddress = netAddr + (modifier * i);
 
-                uint quad = applicationSpace & 0xff;
-                uint tri = (applicationSpace >> 8) & 0xff;
-                uint duo = (applicationSpace >> 16) & 0xff;
-                uint uno = (applicationSpace >> 24) & 0xff;
+                uint quad = blockAddress & 0xff;
+                uint tri = (blockAddress >> 8) & 0xff;
+                uint duo = (blockAddress >> 16) & 0xff;
+                uint uno = (blockAddress >> 24) & 0xff;
 
                 string addr = uno.ToString(CultureInfo.InvariantCulture) + '.' + duo.ToString(CultureInfo.InvariantCulture) + '.' + tri.ToString(CultureInfo.InvariantCulture) + '.' + quad.ToString(CultureInfo.InvariantCulture);
                 preferred.Add(new KeyValuePair<string, int>(addr, nearestBitLen));
@@ -654,10 +654,10 @@ namespace Core
 
             List<string> arpaNames = new List<string>();
 
-            foreach (var networkAndPrefreLength in normalized)
+            foreach (var networkAndPrefixLength in normalized)
             {
-                string[] parts = networkAndPrefreLength.Key.Split('.');
-                int prefix = networkAndPrefreLength.Value;
+                string[] parts = networkAndPrefixLength.Key.Split('.');
+                int prefix = networkAndPrefixLength.Value;
 
                 List<string> partsList = new List<string>(parts);
                 partsList.Reverse();
@@ -736,19 +736,19 @@ namespace Core
 
                     string address = networkAndPrefixLength.Key;
 
-                    List<string> byte0 = new List<string>();
-                    List<string> byte1 = new List<string>();
+                    List<string> groupsBeforeGap = new List<string>();
+                    List<string> groupsAfterGap = new List<string>();
 
                     int localCount = 0;
-                    bool doubleDotFound = false;
+                    bool doubleColonFound = false;
 
-                    foreach (var byteStr in address.ToString().Split(new char[] {':'}))
+                    foreach (var group in address.Split(new char[] {':'}))
                     {
-                        if (string.IsNullOrEmpty(byteStr))
+                        if (string.IsNullOrEmpty(group))
                         {
                             // An empty group comes from "::", and the groups after it go to the
                             // tail list so zero groups can be inserted between the two halves.
-                            doubleDotFound = true;
+                            doubleColonFound = true;
 
                             continue;
                         }
@@ -756,40 +756,40 @@ namespace Core
                         localCount++;
 
                         // An embedded dotted IPv4 tail takes up two 16-bit groups.
-                        if (byteStr.Contains('.'))
+                        if (group.Contains('.'))
                             localCount++;
 
-                        if (doubleDotFound)
+                        if (doubleColonFound)
                         {
-                            byte1.Add(byteStr);
+                            groupsAfterGap.Add(group);
                         }
                         else
                         {
-                            byte0.Add(byteStr);
+                            groupsBeforeGap.Add(group);
                         }
                     }
 
                     // The number of zero groups that "::" compressed. A negative value means the
                     // text did not parse as expected, and the entry is skipped.
-                    int spacesToInject = 8 - localCount;
+                    int zeroGroupsToInject = 8 - localCount;
 
-                    if (spacesToInject >= 0)
+                    if (zeroGroupsToInject >= 0)
                     {
                         List<string> combinedParts = new List<string>();
-                        combinedParts.AddRange(byte0);
+                        combinedParts.AddRange(groupsBeforeGap);
 
-                        for (int i = 0; i < spacesToInject; i++)
+                        for (int i = 0; i < zeroGroupsToInject; i++)
                         {
                             combinedParts.Add("0");
                         }
 
-                        combinedParts.AddRange(byte1);
+                        combinedParts.AddRange(groupsAfterGap);
 
                         List<string> nibbles = new List<string>();
 
-                        foreach (var bt in combinedParts)
+                        foreach (var group in combinedParts)
                         {
-                            string[] parts = bt.Split(new char[] {'.'});
+                            string[] parts = group.Split(new char[] {'.'});
 
                             if (parts.Length == 1)
                             {
@@ -797,7 +797,7 @@ namespace Core
                                 // shortens the nibble list.
                                 try
                                 {
-                                    uint hexVal = Convert.ToUInt32(bt, 16);
+                                    uint hexVal = Convert.ToUInt32(group, 16);
 
                                     nibbles.Add((((byte) ((hexVal >> 12) & 0xf)).ToString("x")));
                                     nibbles.Add((((byte) ((hexVal >> 8) & 0xf)).ToString("x")));
@@ -835,9 +835,7 @@ namespace Core
 
                         nibbles.Add("ip6.arpa");
 
-                        string joinedString = string.Join(".", nibbles.ToArray());
-
-                        arpaNames.Add(joinedString);
+                        arpaNames.Add(string.Join(".", nibbles.ToArray()));
                     }
                 }
             }
