@@ -1022,8 +1022,8 @@ namespace Core
                 // snapshot does not record the proxy's address.
                 _nicManager.RestoreNicDefaults(_addressFamily);
 
-                bool networkChanged;
-                _previousNics = _nicManager.BuildActiveNicInfos(_addressFamily, out networkChanged).ToArray();
+                bool someNicsWereIgnored;
+                _previousNics = _nicManager.BuildActiveNicInfos(_addressFamily, out someNicsWereIgnored).ToArray();
 
                 if (ProtectionStateChangedEvent != null)
                     ProtectionStateChangedEvent(_addressFamily, DnsRunState.Reserved);
@@ -1510,28 +1510,28 @@ namespace Core
             return null;
         }
 
-        private static void ReportStateInfo(ILogging logger, string Message, string string1, string string2)
+        private static void ReportStateInfo(ILogging logger, string format, string arg0, string arg1)
         {
             if (Flags.GetFlags(logger).TraceStateChanges)
             {
                 // StackFrame(1) names the caller of this helper in trace output. It is built only
                 // when state tracing is on, since it is costly.
                 StackFrame frame = new StackFrame(1, true);
-                Message += " {2}-{3}-{4}";
+                format += " {2}-{3}-{4}";
 
-                logger.LogDebug(Message, string1, string2, frame.GetFileName(), frame.GetMethod(), frame.GetFileLineNumber());
+                logger.LogDebug(format, arg0, arg1, frame.GetFileName(), frame.GetMethod(), frame.GetFileLineNumber());
             }
         }
 
 
-        private static void ReportStateInfo(ILogging logger, string Message, string string1)
+        private static void ReportStateInfo(ILogging logger, string format, string arg0)
         {
             if (Flags.GetFlags(logger).TraceStateChanges)
             {
                 StackFrame frame = new StackFrame(1, true);
-                Message += " {1}-{2}-{3}";
+                format += " {1}-{2}-{3}";
 
-                logger.LogDebug(Message, string1, frame.GetFileName(), frame.GetMethod(), frame.GetFileLineNumber());
+                logger.LogDebug(format, arg0, frame.GetFileName(), frame.GetMethod(), frame.GetFileLineNumber());
             }
         }
 
@@ -2275,7 +2275,7 @@ namespace Core
         /// manager. Adapters are restored before the restart, so DNS is never left pointing at a
         /// stopped proxy.
         /// </summary>
-        private void ScheduledUpdateProxyState(string targetResolver, DNSResolverDetails targetResolverPort, string deviceId, bool noAutoSuffix, bool noNXDOMAIN, string userADGuid, string userUPN,
+        private void ScheduledUpdateProxyState(string targetResolver, DNSResolverDetails targetResolverDetails, string deviceId, bool noAutoSuffix, bool noNXDOMAIN, string userADGuid, string userUPN,
             string userSAMName, out bool restartedProxy, out bool restartAborted, out bool redirectionFailed, bool quickProtection, bool useVettedResolvers,
             bool vettedResolversValid, List<IPAddress> vettedResolvers, byte[][] vettedResponsePackets)
         {
@@ -2391,12 +2391,12 @@ namespace Core
             {
                 // The mode taken after a reset follows the port on which a resolver answered: 443
                 // goes encrypted, 53 goes transparent.
-                if (targetResolverPort == DNSResolverDetails.PririRenResolverEncrypted)
+                if (targetResolverDetails == DNSResolverDetails.PririRenResolverEncrypted)
                 {
                     _targetState = DnsRunState.Encrypted;
                     proxyState = ProxyState.Encrypted;
                 }
-                if (targetResolverPort == DNSResolverDetails.PririRenResolveTransparent)
+                if (targetResolverDetails == DNSResolverDetails.PririRenResolveTransparent)
                 {
                     _targetState = DnsRunState.Protected;
                     proxyState = ProxyState.Transparent;
@@ -2741,16 +2741,16 @@ namespace Core
             bool shouldDisableOnACFullTunnel = _anyConnectFullTunnelVpnIsActive && (_forceDisableOnACFullTunnel || _pendingPolicy != null && _pendingPolicy.DisableOnACVpn);
 
             // True when the full-tunnel verdict flips; used only for logging.
-            bool curShouldDisableOnACFullTunnel = shouldDisableOnACFullTunnel != _disabledOnAnyConnectFullTunnel;
-            if (curShouldDisableOnACFullTunnel)
+            bool fullTunnelVerdictChanged = shouldDisableOnACFullTunnel != _disabledOnAnyConnectFullTunnel;
+            if (fullTunnelVerdictChanged)
             {
                 _logger.LogDebug("AnyConnect full tunnel VPN status changed from {0} to {1}", _disabledOnAnyConnectFullTunnel, shouldDisableOnACFullTunnel);
             }
 
             bool shouldRespectCTnd = _onCalranexTnd && (_forceRespectCalranexTnd || _pendingPolicy != null && _pendingPolicy.RespectCalranexTnd);
 
-            bool curOnCalranexTnd = (_disabledOnCalranexTrustedNetwork != shouldRespectCTnd);
-            if (curOnCalranexTnd)
+            bool calranexTndVerdictChanged = (_disabledOnCalranexTrustedNetwork != shouldRespectCTnd);
+            if (calranexTndVerdictChanged)
             {
                 _logger.LogDebug("Network Calranex Trusted Network status changed from {0} to {1}", _disabledOnCalranexTrustedNetwork, shouldRespectCTnd);
             }
@@ -2760,12 +2760,12 @@ namespace Core
 
             if (_disabledOnAnyConnectFullTunnel || _disabledOnCalranexTrustedNetwork)
             {
-                if (curOnCalranexTnd)
+                if (calranexTndVerdictChanged)
                 {
                     _logger.LogDebug("This network is trusted by Calranex; DNS protection will be disabled");
                 }
 
-                if (curShouldDisableOnACFullTunnel)
+                if (fullTunnelVerdictChanged)
                 {
                     _logger.LogDebug("AnyConnect full tunnel came up; DNS protection will be disabled");
                 }
@@ -2866,7 +2866,7 @@ namespace Core
                 if (Flags.GetFlags(_logger).CustomerNetworkProbeNameList != null)
                     trustedNetworkProbeNames = Flags.GetFlags(_logger).CustomerNetworkProbeNameList;
 
-                DateTime customerProbeCachePreferResult = DateTime.Now;
+                DateTime customerNetworkCheckTime = DateTime.Now;
 
                 if (trustedNetworkProbeNames.Count == 0)
                 {
@@ -2891,7 +2891,7 @@ namespace Core
                             {
                                 // MinValue is written in the finally block, so an abandoned probe
                                 // makes the next pass probe again.
-                                customerProbeCachePreferResult = DateTime.MinValue; // do probe again next time...
+                                customerNetworkCheckTime = DateTime.MinValue; // do probe again next time...
                                 _logger.LogInfo("Service is stopping; exiting dns probe thread");
                                 interrupted = true;
                                 return;
@@ -2916,7 +2916,7 @@ namespace Core
 
                             if (_networkChanged)
                             {
-                                customerProbeCachePreferResult = DateTime.MinValue; // do probe again next time...
+                                customerNetworkCheckTime = DateTime.MinValue; // do probe again next time...
                                 _logger.LogDebug("network change occurred during customer network probe; ignoring probe results.  The probe will occur again on next probe cycle.");
                                 interrupted = true;
                                 return;
@@ -2940,7 +2940,7 @@ namespace Core
                     }
                     finally
                     {
-                        _lastCustomerNetworkCheck = customerProbeCachePreferResult;
+                        _lastCustomerNetworkCheck = customerNetworkCheckTime;
                     }
 
                     // we only get here if none of the customer network probes succeeded...
@@ -2958,8 +2958,8 @@ namespace Core
                     return;
                 }
 
-                HashSet<string> backupResolversThatResponded = new HashSet<string>();
-                string originIdOfLocalResponse = string.Empty;
+                HashSet<string> originIdsOfLocalResponses = new HashSet<string>();
+                string bundleIdOfLocalResponse = string.Empty;
 
                 if (!quickProtectionIndicated)
                 {
@@ -3064,10 +3064,10 @@ namespace Core
                             }
 
                             _logger.LogTrace("got probe response from backup resolver {0}", resolver);
-                            backupResolversThatResponded.Add(backupResolverProbeResult.originId);
+                            originIdsOfLocalResponses.Add(backupResolverProbeResult.originId);
                             if (!String.IsNullOrEmpty(backupResolverProbeResult.bundleId))
                             {
-                                originIdOfLocalResponse = backupResolverProbeResult.bundleId;
+                                bundleIdOfLocalResponse = backupResolverProbeResult.bundleId;
                             }
                         }
                     }
@@ -3146,13 +3146,13 @@ namespace Core
                         discoveryResults.effectiveOrgId = pririRenProbeResult.orgId;
 
                         // if offnet and we got an organization id of zero then we're not on the trusted network...
-                        if (!ReferenceEquals(_pendingPolicy, null) && _pendingPolicy.NetworkDisable && !string.IsNullOrEmpty(pririRenProbeResult.originId) && pririRenProbeResult.originId != "0" && _config.OriginId != pririRenProbeResult.originId && backupResolversThatResponded.Contains(pririRenProbeResult.originId))
+                        if (!ReferenceEquals(_pendingPolicy, null) && _pendingPolicy.NetworkDisable && !string.IsNullOrEmpty(pririRenProbeResult.originId) && pririRenProbeResult.originId != "0" && _config.OriginId != pririRenProbeResult.originId && originIdsOfLocalResponses.Contains(pririRenProbeResult.originId))
                         {
                             if (!Flags.GetFlags(_logger).IgnoreNetwork)
                             {
                                 discoveryResults.originId = pririRenProbeResult.originId;
                                 discoveryResults.onTrustedNetwork = true;
-                                discoveryResults.bundleId = originIdOfLocalResponse;
+                                discoveryResults.bundleId = bundleIdOfLocalResponse;
 
                                 trustedNetworkComment = string.Format("ERC is on a trusted network (originid {0})",
                                     pririRenProbeResult.originId);
@@ -3230,11 +3230,11 @@ namespace Core
                             discoveryResults.effectiveOrgId = pririRenProbeResult.orgId;
 
                             // if offnet and we got an organization id of zero then we're not on the trusted network...
-                            if (!ReferenceEquals(_pendingPolicy, null) && _pendingPolicy.NetworkDisable && !string.IsNullOrEmpty(pririRenProbeResult.originId) && pririRenProbeResult.originId != "0" && _config.OriginId != pririRenProbeResult.originId && backupResolversThatResponded.Contains(pririRenProbeResult.originId) && !Flags.GetFlags(_logger).IgnoreNetwork)
+                            if (!ReferenceEquals(_pendingPolicy, null) && _pendingPolicy.NetworkDisable && !string.IsNullOrEmpty(pririRenProbeResult.originId) && pririRenProbeResult.originId != "0" && _config.OriginId != pririRenProbeResult.originId && originIdsOfLocalResponses.Contains(pririRenProbeResult.originId) && !Flags.GetFlags(_logger).IgnoreNetwork)
                             {
                                 discoveryResults.onTrustedNetwork = true;
                                 discoveryResults.originId = pririRenProbeResult.originId;
-                                discoveryResults.bundleId = originIdOfLocalResponse;
+                                discoveryResults.bundleId = bundleIdOfLocalResponse;
                                 trustedNetworkComment = string.Format("ERC is on a trusted network (originid {0})",
                                     pririRenProbeResult.originId);
                                 _logger.LogTrace("cloud origin id matched a local origin id");
@@ -3678,7 +3678,7 @@ namespace Core
                 }
             }
 
-            DnsRunState currentState = _currentState;
+            DnsRunState previousState = _currentState;
 
             _currentState = newState;
             _currentPolicy = _pendingPolicy;
@@ -3709,18 +3709,18 @@ namespace Core
                 }
             }
 
-            if (currentState != _currentState)
+            if (previousState != _currentState)
             {
-                _logger.LogInfo("state changed: [{0}] => [{1}]", currentState, _currentState);
+                _logger.LogInfo("state changed: [{0}] => [{1}]", previousState, _currentState);
                 if (_lastDiscoveryResults != null)
                 {
-                    LogTelemetry(new StateAppliedTelemetry(_currentState, currentState, _lastDiscoveryResults.behindVa, _lastDiscoveryResults.onTrustedNetwork,
+                    LogTelemetry(new StateAppliedTelemetry(_currentState, previousState, _lastDiscoveryResults.behindVa, _lastDiscoveryResults.onTrustedNetwork,
                         _lastDiscoveryResults.pririRenRespondedEncrypted || _lastDiscoveryResults.pririRenRespondedProtected,
                         _lastDiscoveryResults.pririRenRespondedEncrypted, _lastDiscoveryResults.probeGroupId).ToString());
                 }
                 else
                 {
-                    LogTelemetry(new StateAppliedTelemetry(_currentState, currentState, false, false, false, false, 0).ToString("no dns probe results available"));
+                    LogTelemetry(new StateAppliedTelemetry(_currentState, previousState, false, false, false, false, 0).ToString("no dns probe results available"));
                 }
             }
 
