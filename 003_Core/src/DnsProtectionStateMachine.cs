@@ -2709,8 +2709,7 @@ namespace Core
                 }
             }
 
-            Flags.probeTypesForForcedProbeFlag myForcedProbeIsSet = Flags.GetFlags(_logger).ForceProbeType;
-            switch (myForcedProbeIsSet)
+            switch (Flags.GetFlags(_logger).ForceProbeType)
             {
                 case Flags.probeTypesForForcedProbeFlag.A:
                     forcedProbeIsSet = Flags.probeTypesForForcedProbeFlag.A;
@@ -3099,7 +3098,7 @@ namespace Core
                 _logger.LogTrace("performing encrypted dns probe to {0}", _localhostIpAddress);
                 pririRenProbeResult = _dnsProbe.Probe(_logger, _localhostIpAddress, EncryptedProbeDomain, true);
 
-                ReportStateInfo(_logger, "Called _dnsProbe.Probe for Encrypted with {0} and got back {1}", _localhostIpAddress.ToString() + "-" + EncryptedProbeDomain.ToString(), (pririRenProbeResult == null ? "NULL" : "NOTNULL"));
+                ReportStateInfo(_logger, "Called _dnsProbe.Probe for Encrypted with {0} and got back {1}", _localhostIpAddress.ToString() + "-" + EncryptedProbeDomain, (pririRenProbeResult == null ? "NULL" : "NOTNULL"));
 
                 if (_networkChanged)
                 {
@@ -3157,7 +3156,7 @@ namespace Core
                                 trustedNetworkComment = string.Format("ERC is on a trusted network (originid {0})",
                                     pririRenProbeResult.originId);
                                 _logger.LogTrace("cloud origin id matched a local origin id");
-                                ReportStateInfo(_logger, "cloud origin id matched a local origin id {0}", pririRenProbeResult.originId.ToString());
+                                ReportStateInfo(_logger, "cloud origin id matched a local origin id {0}", pririRenProbeResult.originId);
                             }
                         }
                     }
@@ -3181,7 +3180,7 @@ namespace Core
                     _logger.LogTrace("performing transparent probe to {0}", _localhostIpAddress);
                     pririRenProbeResult = _dnsProbe.Probe(_logger, _localhostIpAddress, TransparentProbeDomain, true);
 
-                    ReportStateInfo(_logger, "Called _dnsProbe.Probe for transparent with {0} and got back {1}", _localhostIpAddress.ToString() + "-" + TransparentProbeDomain.ToString(), (pririRenProbeResult == null ? "NULL" : "NOTNULL"));
+                    ReportStateInfo(_logger, "Called _dnsProbe.Probe for transparent with {0} and got back {1}", _localhostIpAddress.ToString() + "-" + TransparentProbeDomain, (pririRenProbeResult == null ? "NULL" : "NOTNULL"));
 
                     if (_networkChanged)
                     {
@@ -3238,7 +3237,7 @@ namespace Core
                                 trustedNetworkComment = string.Format("ERC is on a trusted network (originid {0})",
                                     pririRenProbeResult.originId);
                                 _logger.LogTrace("cloud origin id matched a local origin id");
-                                ReportStateInfo(_logger, "cloud origin id matched a local origin id {0}", pririRenProbeResult.originId.ToString());
+                                ReportStateInfo(_logger, "cloud origin id matched a local origin id {0}", pririRenProbeResult.originId);
                             }
                         }
                         LogTelemetry(protTelemetry.ProbeSucceeded(pririRenProbeResult.egressIp, pririRenProbeResult.isPririRenAvailable,
