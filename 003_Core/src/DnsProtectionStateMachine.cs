@@ -395,7 +395,7 @@ namespace Core
         /// Called off the work thread. It stores the newest configuration under the lock, and the
         /// work thread takes it later, so only the latest call between monitor runs is applied.
         /// </summary>
-        public void ApplyAnyConnectVpnStateDetails(AnyConnectVpnState details, string calranexTnd, bool forceRespectTnd, bool forceDiableOnFullTunnel)
+        public void ApplyAnyConnectVpnStateDetails(AnyConnectVpnState details, string calranexTnd, bool forceRespectTnd, bool forceDisableOnFullTunnel)
         {
             AnyConnectVpnConfig currentVpnState = null;
             AnyConnectVpnConfig newState = null;
@@ -407,7 +407,7 @@ namespace Core
                     details = details,
                     calranexTnd = calranexTnd,
                     forceRespectCTnd = forceRespectTnd,
-                    forceDisableOnFullTunnel = forceDiableOnFullTunnel
+                    forceDisableOnFullTunnel = forceDisableOnFullTunnel
                 };
 
                 newState = _latestVpnState;
@@ -1935,9 +1935,9 @@ namespace Core
 
                 if (proxyStateChanged || forceDiscovery || resetStateMachine || allowNicCacheRefresh)
                 {
-                    bool discoveryInterruped;
-                    ScheduledDiscoverNetwork(systemResolversAreResponding, out discoveryInterruped);
-                    if (discoveryInterruped)
+                    bool discoveryInterrupted;
+                    ScheduledDiscoverNetwork(systemResolversAreResponding, out discoveryInterrupted);
+                    if (discoveryInterrupted)
                     {
                         _probeIntervalSec = ProxyRetryInterval;
                         _systemMonitorInProgress = false;
