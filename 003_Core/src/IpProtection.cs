@@ -2880,11 +2880,11 @@ TryNextAlternateOnFail=1
             IntPtr filtersToApplyCount = new IntPtr();
             IntPtr filtersApplied = new IntPtr();
             IntPtr filtesInFirewall = new IntPtr();
-            IntPtr areFirewallFiltersEnabled = new IntPtr();
-            IntPtr failuresSinceLastSuccessfullAddresslistDownload = new IntPtr();
+            IntPtr forwardingInterfaceIndex4 = new IntPtr();
+            IntPtr forwardingInterfaceIndex6 = new IntPtr();
             IntPtr BlockEnabled = new IntPtr();
 
-            IpBlocking.GetIPLEFilterApplyStatus(_context, ref filtersToApplyCount, ref filtersApplied, ref filtesInFirewall, ref areFirewallFiltersEnabled, ref failuresSinceLastSuccessfullAddresslistDownload, ref BlockEnabled);
+            IpBlocking.GetIPLEFilterApplyStatus(_context, ref filtersToApplyCount, ref filtersApplied, ref filtesInFirewall, ref forwardingInterfaceIndex4, ref forwardingInterfaceIndex6, ref BlockEnabled);
 
             if ((int)filtesInFirewall != Int32.MaxValue)
             {
@@ -2898,9 +2898,9 @@ TryNextAlternateOnFail=1
 
                 _filtesInFirewall = (int)filtesInFirewall;
             }
-            int fif = (int)areFirewallFiltersEnabled;
+            int forwardingIndex4 = (int)forwardingInterfaceIndex4;
 
-            int faif = (int)failuresSinceLastSuccessfullAddresslistDownload;
+            int forwardingIndex6 = (int)forwardingInterfaceIndex6;
             _BlockEnabled = ((int)BlockEnabled) == 0 ? false : true;
 
             _rasDialVPNStatus = IpBlocking.GetUmbrellaRasDialVPNStatus(_context);
@@ -2919,7 +2919,7 @@ TryNextAlternateOnFail=1
 
                     _rasStatus = ErcStatusData.RASDIalVPNStatus.Connected;
                 }
-                if (fif == -1 || faif == -1)
+                if (forwardingIndex4 == -1 || forwardingIndex6 == -1)
                 {
                     if (index != -1)
                     {
@@ -2934,7 +2934,7 @@ TryNextAlternateOnFail=1
             {
                 _rasStatus = ErcStatusData.RASDIalVPNStatus.DisConnected;
                 _vpnState = IpBlocking.RASCONNSTATE.RASCS_Disconnected;
-                if (fif != -1 && faif != -1)
+                if (forwardingIndex4 != -1 && forwardingIndex6 != -1)
                 {
                     _logger.LogInfo("RasDial VPN connection lost - shutting down full protection");
 
