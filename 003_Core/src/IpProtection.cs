@@ -181,18 +181,18 @@ namespace Core
             return null;
         }
 
-        public IpProtection(IProtectionConstructorEnum et)
+        public IpProtection(IProtectionConstructorEnum action)
         {
             IntPtr ctx = IntPtr.Zero;
             // This constructor runs only the chosen maintenance action with a zero context; the
             // rest of the object stays uninitialized.
             _TimeLastSuccessfullAddresslistDownload = DateTime.MaxValue;
-            bool debug = true;
+            bool disablePersistentLayers = true;
 
-            switch (et)
+            switch (action)
             {
-                case IProtectionConstructorEnum.CleanupCalranexLayersQuietly: IpBlocking.CleanupCalranexLayers(ctx, debug, true); break;
-                case IProtectionConstructorEnum.CleanupCalranexLayers: IpBlocking.CleanupCalranexLayers(ctx, debug, false); break;
+                case IProtectionConstructorEnum.CleanupCalranexLayersQuietly: IpBlocking.CleanupCalranexLayers(ctx, disablePersistentLayers, true); break;
+                case IProtectionConstructorEnum.CleanupCalranexLayers: IpBlocking.CleanupCalranexLayers(ctx, disablePersistentLayers, false); break;
                 case IProtectionConstructorEnum.DumpFilterLayersToHumanReadable: IpBlocking.DumpFilterLayersToHumanReadable(ctx); break;
                 default: break;
             }
@@ -277,11 +277,11 @@ namespace Core
             _connectionAttemptWatchdog = new ManagedTimer(ConnectionWatchTimeout) { AutoReset = true };
             _connectionAttemptWatchdog.Elapsed += (sender, arguments) => ConnectionWatchdogTimerElapsed(sender, arguments);
             IntPtr ctx = IntPtr.Zero;
-            bool enabled = true;
+            bool useTransactions = true;
 
             if (Flags.GetFlags(_logger).DisableIPLETransactions)
             {
-                enabled = false;
+                useTransactions = false;
             }
 
             bool caching = true;
@@ -292,12 +292,10 @@ namespace Core
             }
 
 
-            bool mem_opt = false;
-            // The flag name disables the optimization while the value passed is named mem_opt
-            // true; both are kept as they stand.
+            bool disableCrc32Optimization = false;
             if (Flags.GetFlags(_logger).DisableIPLECRC32Optimization)
             {
-                mem_opt = true;
+                disableCrc32Optimization = true;
             }
 
             bool filterdumpOnApply = false;
@@ -308,7 +306,7 @@ namespace Core
 
 
 
-            var wdnt = new StringBuilder(workingDirectory);
+            var workingDirectoryBuffer = new StringBuilder(workingDirectory);
             bool bfeManageOnly = false;
 
             if (Flags.GetFlags(_logger).DisableIPLECaching)
@@ -318,7 +316,7 @@ namespace Core
 
             // A nonzero result throws when throwException is set, so the code below runs only
             // after a successful init in that case.
-            if (IpBlocking.Initialize(_ipbRouteInjected, _ipbTelemetry, _ipbLogError, _ipbLogWarn, _ipbLogInfo, _ipbLogDebug, _ipbLogTrace, _ipbLogVerbose, ref ctx, bfeManageOnly, enabled, false, caching, mem_opt, filterdumpOnApply, wdnt) != 0)
+            if (IpBlocking.Initialize(_ipbRouteInjected, _ipbTelemetry, _ipbLogError, _ipbLogWarn, _ipbLogInfo, _ipbLogDebug, _ipbLogTrace, _ipbLogVerbose, ref ctx, bfeManageOnly, useTransactions, false, caching, disableCrc32Optimization, filterdumpOnApply, workingDirectoryBuffer) != 0)
             {
                 if (throwException)
                 {
@@ -342,19 +340,19 @@ namespace Core
 
                 // A nonzero count means a persisted blacklist layer is still installed; its filter
                 // count seeds the reported status.
-                uint checkifblackfilterExists = IpBlocking.VerifyLayerExists(_context);
-                if (checkifblackfilterExists > 0)
+                uint persistedFilterCount = IpBlocking.VerifyLayerExists(_context);
+                if (persistedFilterCount > 0)
                 {
                     _iplStatus = ErcStatusData.IPProtectionStatus.UsingPersistantLayerBlackList;
-                    _filtesInFirewall = (int)checkifblackfilterExists;
+                    _filtesInFirewall = (int)persistedFilterCount;
 
                     if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
                     {
-                        logger.LogError("OPI-1587: setting _filtersToApplyCount from {0} to {1}", _filtersToApplyCount, checkifblackfilterExists);
+                        logger.LogError("OPI-1587: setting _filtersToApplyCount from {0} to {1}", _filtersToApplyCount, persistedFilterCount);
                     }
-                    _filtersToApplyCount = (int)checkifblackfilterExists;
-                    _filtersApplied = (int)checkifblackfilterExists;
-                    _filtersInCalranexFireall = (int)checkifblackfilterExists;
+                    _filtersToApplyCount = (int)persistedFilterCount;
+                    _filtersApplied = (int)persistedFilterCount;
+                    _filtersInCalranexFireall = (int)persistedFilterCount;
                 }
                 else
                 {
@@ -1666,10 +1664,10 @@ namespace Core
                 _filtersInCalranexFireall = 0;
                 
                 ScheduledDisconnect(true);
-                IpProtection ipp = null;
+                IpProtection cleanup = null;
                 // Loops until the cleanup constructor returns, which it always does, so in
                 // practice this runs the quiet layer cleanup once unless stopping is already set.
-                while (ipp == null && !_stopping)
+                while (cleanup == null && !_stopping)
                 {
                     _iplStatus = ErcStatusData.IPProtectionStatus.CleaningUpOldFilters;
                     _TimeLastSuccessfullAddresslistDownload = DateTime.MaxValue;
@@ -1678,11 +1676,11 @@ namespace Core
 
                     // This instance only runs CleanupCalranexLayers with a zero context and is
                     // discarded; it does not touch this object's own context or state.
-                    ipp = new IpProtection(IProtectionConstructorEnum.CleanupCalranexLayersQuietly);
+                    cleanup = new IpProtection(IProtectionConstructorEnum.CleanupCalranexLayersQuietly);
 
                     _logger.LogTrace("Done cleaning up any existing persistent BFE layers");
                 }
-                ipp = null;
+                cleanup = null;
                 _iplStatus = ErcStatusData.IPProtectionStatus.Disabled;
 
             }
@@ -1821,14 +1819,14 @@ namespace Core
                     _IPLEFilterBlockIntermezzo = (int)computedIntermezzo;
 
 
-                    int hl = Flags.GetFlags(_logger).IPLEHardLimit;
+                    int hardLimit = Flags.GetFlags(_logger).IPLEHardLimit;
                     // Any configured value other than -1 is replaced by the built-in 70000 limit;
                     // only -1 is passed through as is.
-                    if (hl != -1)
+                    if (hardLimit != -1)
                     {
-                        hl = _IPLEHardLimit;
+                        hardLimit = _IPLEHardLimit;
                     }
-                    IpBlocking.SetAddressLists(_context, black, grey, null, curated, true, hl);
+                    IpBlocking.SetAddressLists(_context, black, grey, null, curated, true, hardLimit);
                 }
                 if (!_listDownloadTimer.Enabled)
                 {
@@ -1868,8 +1866,8 @@ namespace Core
         {
             using (new ContextLog(_logger, "IPProtection.GetLocalAddressData"))
             {
-                INetworkInterface[] netifaces;
-                INetworkInterface[] nics = _nicWatcher.GetNics(out netifaces);
+                INetworkInterface[] ignoredNics;
+                INetworkInterface[] nics = _nicWatcher.GetNics(out ignoredNics);
                 umbrella4Index = UInt32.MaxValue;
                 umbrella6Index = UInt32.MaxValue;
                 StringBuilder ipv4 = new StringBuilder();
@@ -1889,29 +1887,29 @@ namespace Core
                                 && (nic.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
                                 && (ip.UnicastAddresses.Count > 0))
                             {
-                                string maybe = nic.Description.ToLowerInvariant();
+                                string description = nic.Description.ToLowerInvariant();
                                 // Any up adapter whose description contains "anyconnect" counts as
                                 // the incompatible VPN.
-                                if (maybe.Contains("anyconnect"))
+                                if (description.Contains("anyconnect"))
                                 {
                                     _logger.LogTrace("found an active Calranex AnyConnect connection");
                                     calranexAnyConnectFound = true;
                                 }
                                 foreach (UnicastIPAddressInformation ipaddr in ip.UnicastAddresses)
                                 {
-                                    string ip_ = ipaddr.Address.ToString();
+                                    string address = ipaddr.Address.ToString();
                                     if (ipaddr.Address.AddressFamily == AddressFamily.InterNetwork)
                                     {
                                         // IPv4 link-local addresses are left out so self-assigned
                                         // addresses do not count as connectivity.
-                                        if (!ip_.StartsWith("169.254."))
+                                        if (!address.StartsWith("169.254."))
                                         {
-                                            ipv4.Append(ip_).Append(',');
+                                            ipv4.Append(address).Append(',');
                                         }
                                     }
                                     if (ipaddr.Address.AddressFamily == AddressFamily.InterNetworkV6)
                                     {
-                                        ipv6.Append(ip_).Append(',');
+                                        ipv6.Append(address).Append(',');
                                     }
                                 }
                             }
@@ -2296,8 +2294,8 @@ namespace Core
                         mtu = MTUMaxSize;
                     }
 
-                    INetworkInterface[] netifaces;
-                    INetworkInterface[] nics = _nicWatcher.GetNics(out netifaces);
+                    INetworkInterface[] ignoredNics;
+                    INetworkInterface[] nics = _nicWatcher.GetNics(out ignoredNics);
                     bool found = false;
                     foreach (INetworkInterface nic in nics)
                     {
@@ -2375,9 +2373,9 @@ namespace Core
         private void GetDefaultIPLists(out string black, out string grey, out string curated)
         {
             // default filters
-            string dwb = string.Format("\n{0}\n{1}\n{2}\n", IpBlockTestCidr1, IpBlockTestCidr2, IpBlockTestCidr3);
+            string testBlocks = string.Format("\n{0}\n{1}\n{2}\n", IpBlockTestCidr1, IpBlockTestCidr2, IpBlockTestCidr3);
             black = "";
-            grey = IpBlockTestCidr3 + dwb;
+            grey = IpBlockTestCidr3 + testBlocks;
             curated = grey;
 
         }
@@ -2422,10 +2420,10 @@ namespace Core
             // Decided before the test blocks are appended, so it reflects only whether real black
             // or grey data arrived.
             bool isNonEmptyList = !String.IsNullOrEmpty(black) || !String.IsNullOrEmpty(grey);
-            string dwb = string.Format("{0}\n{1}\n{2}\n", IpBlockTestCidr1, IpBlockTestCidr2, IpBlockTestCidr3);
+            string testBlocks = string.Format("{0}\n{1}\n{2}\n", IpBlockTestCidr1, IpBlockTestCidr2, IpBlockTestCidr3);
             if (String.IsNullOrEmpty(grey))
             {
-                grey = dwb;
+                grey = testBlocks;
             }
             else
             {
@@ -2433,18 +2431,18 @@ namespace Core
                 {
                     if (!grey.EndsWith("\n"))
                     {
-                        grey = grey + "\n" + dwb;
+                        grey = grey + "\n" + testBlocks;
 
                     }
                     else {
-                        grey += dwb;
+                        grey += testBlocks;
 
                     }
                 }
             }
             if (String.IsNullOrEmpty(curated))
             {
-                curated = dwb;
+                curated = testBlocks;
             }
             else
             {
@@ -2454,10 +2452,10 @@ namespace Core
                 {
                     if (!curated.EndsWith("\n"))
                     {
-                        curated = curated + "\n" + dwb;
+                        curated = curated + "\n" + testBlocks;
                     }
                     else {
-                        curated += dwb;
+                        curated += testBlocks;
                     }
                 }
             }
@@ -2473,14 +2471,14 @@ namespace Core
 
             if (shouldApply)
             {
-                int hl = Flags.GetFlags(_logger).IPLEHardLimit;
+                int hardLimit = Flags.GetFlags(_logger).IPLEHardLimit;
                 // Same rule as the default-list apply: -1 passes through, anything else becomes
                 // the 70000 hard limit.
-                if (hl != -1)
+                if (hardLimit != -1)
                 {
-                    hl = _IPLEHardLimit;
+                    hardLimit = _IPLEHardLimit;
                 }
-                IpBlocking.SetAddressLists(_context, black, grey, null, curated, false, hl);
+                IpBlocking.SetAddressLists(_context, black, grey, null, curated, false, hardLimit);
             }
 
             if (!_ipListsApplied && _vpnState == IpBlocking.RASCONNSTATE.RASCS_Connected)
@@ -2684,8 +2682,8 @@ namespace Core
                     return;
                 }
                 _logger.LogDebug("failed to set network location for {0}", IpProtection.PhoneBookEntry);
-                INetworkInterface[] netifaces;
-                INetworkInterface[] nics = _nicWatcher.GetNics(out netifaces);
+                INetworkInterface[] ignoredNics;
+                INetworkInterface[] nics = _nicWatcher.GetNics(out ignoredNics);
                 foreach (var nic in nics)
                 {
                     if (IpProtection.PhoneBookEntry == nic.Name)
