@@ -45,7 +45,7 @@ namespace Core
         private const string CustomBlackListFileName = "custom_black.conf";
         private const string CustomGreyListFileName = "custom_grey.conf";
         private const string CustomCuratedListFileName = "custom_curated.conf";
-        private static DateTime _TimeLastSuccessfullAddresslistDownload;
+        private static DateTime _TimeLastSuccessfulAddresslistDownload;
         
         private readonly AssetSync _assetSync;
         private readonly IpTunnelListV3Downloader _iplistV3Downloader;
@@ -122,9 +122,9 @@ namespace Core
         private ErcStatusData.RASDIalVPNStatus _rasStatus;
         private int _filtersToApplyCount;
         private int _filtersApplied;
-        private int _filtersInCalranexFireall;
-        private int _failuresSinceLastSuccessfullAddresslistDownload;
-        private int _filtesInFirewall;
+        private int _filtersInCalranexFirewall;
+        private int _failuresSinceLastSuccessfulAddresslistDownload;
+        private int _filtersInFirewall;
         private uint _rasDialVPNStatus;
         private bool _BlockEnabled;
         private int _iplDownloadFailureCount;
@@ -186,7 +186,7 @@ namespace Core
             IntPtr ctx = IntPtr.Zero;
             // This constructor runs only the chosen maintenance action with a zero context; the
             // rest of the object stays uninitialized.
-            _TimeLastSuccessfullAddresslistDownload = DateTime.MaxValue;
+            _TimeLastSuccessfulAddresslistDownload = DateTime.MaxValue;
             bool disablePersistentLayers = true;
 
             switch (action)
@@ -209,7 +209,7 @@ namespace Core
         ~IpProtection()
         {
             _iplStatus = ErcStatusData.IPProtectionStatus.Disabled;
-            _TimeLastSuccessfullAddresslistDownload = DateTime.MaxValue;
+            _TimeLastSuccessfulAddresslistDownload = DateTime.MaxValue;
         }
 
         private IpProtection(ILogging logger, TelemetryLogging telemetryLogger, ITransport transport, NicWatcher nicWatcher, AssetSync sync, IDnsProtectionResultsProvider probeDiscoveryResultsProvider, string workingDirectory, OrgInfoData orgInfo, ConfigData config, IAnyConnectAPICallback anyConnectCallback, bool throwException)
@@ -235,7 +235,7 @@ namespace Core
 
             _rasStatus = ErcStatusData.RASDIalVPNStatus.Disabled;
             _iplDownloadFailureCount = 0;
-            _failuresSinceLastSuccessfullAddresslistDownload = _iplDownloadFailureCount;
+            _failuresSinceLastSuccessfulAddresslistDownload = _iplDownloadFailureCount;
             _ipbLogError = IpBlockingLogError;
             _ipbLogWarn = IpBlockingLogWarn;
             _ipbLogInfo = IpBlockingLogInfo;
@@ -344,7 +344,7 @@ namespace Core
                 if (persistedFilterCount > 0)
                 {
                     _iplStatus = ErcStatusData.IPProtectionStatus.UsingPersistantLayerBlackList;
-                    _filtesInFirewall = (int)persistedFilterCount;
+                    _filtersInFirewall = (int)persistedFilterCount;
 
                     if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
                     {
@@ -352,7 +352,7 @@ namespace Core
                     }
                     _filtersToApplyCount = (int)persistedFilterCount;
                     _filtersApplied = (int)persistedFilterCount;
-                    _filtersInCalranexFireall = (int)persistedFilterCount;
+                    _filtersInCalranexFirewall = (int)persistedFilterCount;
                 }
                 else
                 {
@@ -397,7 +397,7 @@ namespace Core
         {
             lock (_policyLock)
             {
-                return _filtesInFirewall;
+                return _filtersInFirewall;
             }
         }
         
@@ -421,29 +421,29 @@ namespace Core
             }
         }
 
-        public int GetFailuresSinceLastSuccessfullAddresslistDownload()
+        public int GetFailuresSinceLastSuccessfulAddresslistDownload()
         {
             lock (_policyLock)
             {
-                return _failuresSinceLastSuccessfullAddresslistDownload;
+                return _failuresSinceLastSuccessfulAddresslistDownload;
             }
         }
 
         
 
-        public int GetFilterInCalranexFirewall()
+        public int GetFiltersInCalranexFirewall()
         {
             lock (_policyLock)
             {
-                return _filtersInCalranexFireall;
+                return _filtersInCalranexFirewall;
             }
         }
 
-        public DateTime GetTimeSinceLastSuccessfullAddresslistDownload()
+        public DateTime GetTimeOfLastSuccessfulAddressListDownload()
         {
             lock (_policyLock)
             {
-                return _TimeLastSuccessfullAddresslistDownload;
+                return _TimeLastSuccessfulAddresslistDownload;
             }
         }
         
@@ -865,7 +865,7 @@ namespace Core
             if (DownloadTunnelListsV3(out black, out grey, out curated, out injected, out newData, out notModified))
             {
                 _iplDownloadFailureCount = 0;
-                _failuresSinceLastSuccessfullAddresslistDownload = _iplDownloadFailureCount;
+                _failuresSinceLastSuccessfulAddresslistDownload = _iplDownloadFailureCount;
                 lock (_policyLock) {
                     if (newData)
                     {
@@ -899,7 +899,7 @@ namespace Core
                     // The counter is held at 5 so the over-5 branch repeats on each later failure
                     // without growing.
                     _iplDownloadFailureCount = 5;
-                    _failuresSinceLastSuccessfullAddresslistDownload = _iplDownloadFailureCount;
+                    _failuresSinceLastSuccessfulAddresslistDownload = _iplDownloadFailureCount;
                    
                 }
                 else if (_iplDownloadFailureCount > 2)
@@ -910,7 +910,7 @@ namespace Core
                     {
                         _logger.LogDebug("OPI - 1587: DownloadTunnelLists _iplDownloadFailureCount > 2 ...  _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.Warning);
                     }
-                    _failuresSinceLastSuccessfullAddresslistDownload = _iplDownloadFailureCount;
+                    _failuresSinceLastSuccessfulAddresslistDownload = _iplDownloadFailureCount;
 
                 }
             }
@@ -919,7 +919,7 @@ namespace Core
             if (DownloadTunnelListsV1(out black, out grey, out curated, out injected, out newData, out notModified))
             {
                 _iplDownloadFailureCount = 0;
-                _failuresSinceLastSuccessfullAddresslistDownload = _iplDownloadFailureCount;
+                _failuresSinceLastSuccessfulAddresslistDownload = _iplDownloadFailureCount;
                 if (newData)
                 {
                     if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
@@ -944,7 +944,7 @@ namespace Core
                         _logger.LogDebug("OPI-1587: DownloadTunnelListsV3 _iplDownloadFailureCount > 5 ...  _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.Error);
                     }
                     _iplDownloadFailureCount = 5;
-                    _failuresSinceLastSuccessfullAddresslistDownload = _iplDownloadFailureCount;
+                    _failuresSinceLastSuccessfulAddresslistDownload = _iplDownloadFailureCount;
                     
                 }
                 else if (_iplDownloadFailureCount > 2)
@@ -954,7 +954,7 @@ namespace Core
                     {
                         _logger.LogDebug("OPI-1587: DownloadTunnelListsV3 (2) _iplDownloadFailureCount > 5 ...  _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.Warning);
                     }
-                    _failuresSinceLastSuccessfullAddresslistDownload = _iplDownloadFailureCount;
+                    _failuresSinceLastSuccessfulAddresslistDownload = _iplDownloadFailureCount;
                     
                 }
 
@@ -1324,7 +1324,7 @@ namespace Core
             else if (DownloadTunnelLists(out black, out grey, out curated, out injected, out notModified))
             {
                 // good
-                _TimeLastSuccessfullAddresslistDownload = DateTime.Now;
+                _TimeLastSuccessfulAddresslistDownload = DateTime.Now;
 
                 if (notModified)
                 {
@@ -1656,12 +1656,12 @@ namespace Core
                 _logger.LogDebug("turning off IP layer enforcement...");
                 
                 _iplStatus = ErcStatusData.IPProtectionStatus.Disabled;
-                _TimeLastSuccessfullAddresslistDownload = DateTime.MaxValue;
+                _TimeLastSuccessfulAddresslistDownload = DateTime.MaxValue;
 
-                _filtesInFirewall = 0;
+                _filtersInFirewall = 0;
                 _filtersToApplyCount = 0;
                 _filtersApplied = 0;
-                _filtersInCalranexFireall = 0;
+                _filtersInCalranexFirewall = 0;
                 
                 ScheduledDisconnect(true);
                 IpProtection cleanup = null;
@@ -1670,7 +1670,7 @@ namespace Core
                 while (cleanup == null && !_stopping)
                 {
                     _iplStatus = ErcStatusData.IPProtectionStatus.CleaningUpOldFilters;
-                    _TimeLastSuccessfullAddresslistDownload = DateTime.MaxValue;
+                    _TimeLastSuccessfulAddresslistDownload = DateTime.MaxValue;
 
                     _logger.LogTrace("BFE persistent layers turned off - Cleaning up any existing persistent BFE layers");
 
@@ -2877,14 +2877,14 @@ TryNextAlternateOnFail=1
         {
             IntPtr filtersToApplyCount = new IntPtr();
             IntPtr filtersApplied = new IntPtr();
-            IntPtr filtesInFirewall = new IntPtr();
+            IntPtr filtersInFirewall = new IntPtr();
             IntPtr forwardingInterfaceIndex4 = new IntPtr();
             IntPtr forwardingInterfaceIndex6 = new IntPtr();
             IntPtr BlockEnabled = new IntPtr();
 
-            IpBlocking.GetIPLEFilterApplyStatus(_context, ref filtersToApplyCount, ref filtersApplied, ref filtesInFirewall, ref forwardingInterfaceIndex4, ref forwardingInterfaceIndex6, ref BlockEnabled);
+            IpBlocking.GetIPLEFilterApplyStatus(_context, ref filtersToApplyCount, ref filtersApplied, ref filtersInFirewall, ref forwardingInterfaceIndex4, ref forwardingInterfaceIndex6, ref BlockEnabled);
 
-            if ((int)filtesInFirewall != Int32.MaxValue)
+            if ((int)filtersInFirewall != Int32.MaxValue)
             {
                 if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
                 {
@@ -2894,7 +2894,7 @@ TryNextAlternateOnFail=1
 
                 _filtersApplied = (int)filtersApplied;
 
-                _filtesInFirewall = (int)filtesInFirewall;
+                _filtersInFirewall = (int)filtersInFirewall;
             }
             int forwardingIndex4 = (int)forwardingInterfaceIndex4;
 
