@@ -585,8 +585,8 @@ namespace Core
             if (powerStatus == PowerBroadcastStatus.ResumeAutomatic || powerStatus == PowerBroadcastStatus.ResumeSuspend || powerStatus == PowerBroadcastStatus.ResumeCritical)
             {
                 // flush route cache
-                IpBlocking.SetFowardingInterface(_context, 2, UInt32.MaxValue);
-                IpBlocking.SetFowardingInterface(_context, 23, UInt32.MaxValue);
+                IpBlocking.SetFowardingInterface(_context, IpBlocking.AF_INET, UInt32.MaxValue);
+                IpBlocking.SetFowardingInterface(_context, IpBlocking.AF_INET6, UInt32.MaxValue);
                 
                 _logger.LogInfo("wakeup (resetting routes) {0}", DateTime.Now);
                 // The resume task itself waits 3 s more before dialing.
@@ -1777,7 +1777,7 @@ namespace Core
                 }
                 else 
                 {
-                    IpBlocking.Enable(_context, 0xffffffff, 0xffffffff, false);
+                    IpBlocking.Enable(_context, UInt32.MaxValue, UInt32.MaxValue, false);
                     _tunnelProbe.Stop();
                 }
                 
@@ -1987,7 +1987,7 @@ namespace Core
                 uint oldUmbrellaIndex4 = _umbrellaInterface4;
                 _logger.LogInfo("IPv4 {0} interface changed to {1}", PhoneBookEntry, umbrella4);
                 _logger.LogTrace("calling UpdateUmbrellaInterface");
-                ScheduledUpdateUmbrellaInterface(2, umbrella4);
+                ScheduledUpdateUmbrellaInterface(IpBlocking.AF_INET, umbrella4);
                 // True when the tunnel had a real IPv4 index before and it changed, which forces a
                 // reset even if addresses match.
                 wasNonEmptyInterface = oldUmbrellaIndex4 != UInt32.MaxValue && oldUmbrellaIndex4 != _umbrellaInterface4;
@@ -1996,7 +1996,7 @@ namespace Core
             {
                 _logger.LogInfo("IPv6 {0} interface changed to {1}", PhoneBookEntry, umbrella6);
                 _logger.LogTrace("calling UpdateUmbrellaInterface");
-                ScheduledUpdateUmbrellaInterface(23, umbrella6);
+                ScheduledUpdateUmbrellaInterface(IpBlocking.AF_INET6, umbrella6);
             }
             _localAddresses6 = addresses6;
             // IPv6 changes alone never trigger a reconnect; only IPv4 changes or the tunnel
@@ -2399,17 +2399,16 @@ namespace Core
             // becomes that single entry.
             if (String.IsNullOrEmpty(curated))
             {
-                // Same literal as the IpBlockTestCidr3 constant.
-                curated = "203.0.113.253/32\n";
+                curated = IpBlockTestCidr3 + "\n";
             }
             else if (!curatedRoutes.Contains(IpBlockTestCidr3))
             {
                 if (!curated.EndsWith("\n"))
                 {
-                    curated = curated + "\n203.0.113.253/32\n";
+                    curated = curated + "\n" + IpBlockTestCidr3 + "\n";
                 }
                 else {
-                    curated = curated + "203.0.113.253/32\n";
+                    curated = curated + IpBlockTestCidr3 + "\n";
                 }
             }
             if (curatedRoutes != null)
@@ -2523,8 +2522,7 @@ namespace Core
                 return;
             }
             bool queueMTUSet = false;
-            // 2 and 23 are the Windows AF_INET and AF_INET6 values passed to the forwarding call.
-            if (2 == af_family)
+            if (IpBlocking.AF_INET == af_family)
             {
                 // An unchanged index is ignored so AnyConnect is not told again and the MTU is not
                 // reapplied.
@@ -2593,7 +2591,7 @@ namespace Core
                     _workThread.ScheduleBackgroundTask(() => BackgroundApplyMTU(DefaultUmbrellaMTU), "apply tunnel mtu");
                 }
             }
-            if (23 == af_family)
+            if (IpBlocking.AF_INET6 == af_family)
             {
                 if (_umbrellaInterface6 == interfaceIndex)
                 {
@@ -2936,7 +2934,7 @@ TryNextAlternateOnFail=1
                 {
                     _logger.LogInfo("RasDial VPN connection lost - shutting down full protection");
 
-                    IpBlocking.Enable(_context, 0xffffffff , 0xffffffff, false);
+                    IpBlocking.Enable(_context, UInt32.MaxValue , UInt32.MaxValue, false);
                     _tunnelProbe.Start();
                     _workThread.ScheduleTask(() => ScheduledStartConnect(), "start connect");
                 }
