@@ -69,8 +69,8 @@ namespace Core {
         /// </summary>
         [DllImport("ipblocking.dll", EntryPoint = "Initialize")]
         public static extern UInt32 Initialize(
-            RouteInjectedNoficationFn routeInjected,
-            TelemetryLogFn logTelemeetry,
+            RouteInjectedNotificationFn routeInjected,
+            TelemetryLogFn logTelemetry,
             LogFn logError,
             LogFn logWarn,
             LogFn logInfo,
@@ -82,7 +82,7 @@ namespace Core {
             bool useTransactions,
             bool sync,
             bool ipBlockingSyncOperations,
-            bool disabelPLECRC32Optimization,
+            bool disableIPLECRC32Optimization,
             bool IPLEDump,
             StringBuilder workingDirectory
             );
@@ -91,7 +91,7 @@ namespace Core {
         public static extern void SetIPLEVerboseOutput(bool value);
 
         [DllImport("ipblocking.dll", EntryPoint = "CleanupCalranexLayers")]
-        public static extern UInt32 CleanupCalranexLayers(IntPtr context, bool disbleIPLEPersistantLayers, bool quiet);
+        public static extern UInt32 CleanupCalranexLayers(IntPtr context, bool disableIPLEPersistentLayers, bool quiet);
 
         [DllImport("ipblocking.dll", EntryPoint = "DumpFilterLayersToHumanReadable")]
         public static extern UInt32 DumpFilterLayersToHumanReadable(IntPtr context);
@@ -163,13 +163,13 @@ namespace Core {
         /// Marshalled as ANSI, so list text outside the system code page does not survive the call.
         /// </summary>
         [DllImport("ipblocking.dll", EntryPoint = "SetAddressLists", CharSet = CharSet.Ansi)]
-        public static extern void SetAddressLists(IntPtr context, string blocklist, string greylist, string allowlist, string curatedlistd, bool defaultLists, Int64 IPLEHardLimit);
+        public static extern void SetAddressLists(IntPtr context, string blocklist, string greylist, string allowlist, string curatedlist, bool defaultLists, Int64 IPLEHardLimit);
 
         /// <summary>
         /// The address family is expected to be one of AF_INET or AF_INET6 declared above.
         /// </summary>
         [DllImport("ipblocking.dll", EntryPoint = "SetFowardingInterface")]
-        public static extern void SetFowardingInterface(IntPtr context, UInt32 af_family, UInt32 forwardingInterfaceIndex);
+        public static extern void SetForwardingInterface(IntPtr context, UInt32 af_family, UInt32 forwardingInterfaceIndex);
 
         [DllImport("ipblocking.dll", EntryPoint = "WaitForPendingTasksToComplete")]
         public static extern void WaitForPendingTasksToComplete(IntPtr context);
@@ -199,7 +199,7 @@ namespace Core {
 
         public delegate void LogFn([MarshalAs(UnmanagedType.LPWStr)] string logline);
 
-        public delegate void RouteInjectedNoficationFn([MarshalAs(UnmanagedType.LPStr)] string logline);
+        public delegate void RouteInjectedNotificationFn([MarshalAs(UnmanagedType.LPStr)] string logline);
 
         public delegate void TelemetryLogFn([MarshalAs(UnmanagedType.LPStr)] string logline);
     }

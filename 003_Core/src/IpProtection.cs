@@ -76,7 +76,7 @@ namespace Core
         private readonly IpBlocking.LogFn _ipbLogDebug;
         private readonly IpBlocking.LogFn _ipbLogTrace;
         private readonly IpBlocking.LogFn _ipbLogVerbose;
-        private readonly IpBlocking.RouteInjectedNoficationFn _ipbRouteInjected;
+        private readonly IpBlocking.RouteInjectedNotificationFn _ipbRouteInjected;
         private readonly IpBlocking.TelemetryLogFn _ipbTelemetry;
         private readonly IpBlocking.ConnectionStateNotificationFN _vpnCallback;
         private const uint MaxRetryDelayMillis = 20u * 60u * 1000u; // 20 minutes
@@ -585,8 +585,8 @@ namespace Core
             if (powerStatus == PowerBroadcastStatus.ResumeAutomatic || powerStatus == PowerBroadcastStatus.ResumeSuspend || powerStatus == PowerBroadcastStatus.ResumeCritical)
             {
                 // flush route cache
-                IpBlocking.SetFowardingInterface(_context, IpBlocking.AF_INET, UInt32.MaxValue);
-                IpBlocking.SetFowardingInterface(_context, IpBlocking.AF_INET6, UInt32.MaxValue);
+                IpBlocking.SetForwardingInterface(_context, IpBlocking.AF_INET, UInt32.MaxValue);
+                IpBlocking.SetForwardingInterface(_context, IpBlocking.AF_INET6, UInt32.MaxValue);
                 
                 _logger.LogInfo("wakeup (resetting routes) {0}", DateTime.Now);
                 // The resume task itself waits 3 s more before dialing.
@@ -2655,7 +2655,7 @@ namespace Core
             }
             // The forwarding interface is set for the given family every time, including all-ones
             // when the tunnel went away.
-            IpBlocking.SetFowardingInterface(_context, af_family, interfaceIndex);
+            IpBlocking.SetForwardingInterface(_context, af_family, interfaceIndex);
             if (queueMTUSet)
             {
                 // Marking the tunnel as a public network is retried every 2 s while the adapter
