@@ -92,7 +92,7 @@ namespace Core
         public bool SkipUpgradesIsSet { get; private set; }
         public bool ForceIpBlockOnIsSet { get; private set; }
         public bool ForceIpBlockOffIsSet { get; private set; }
-        public bool TunrOnIPLEVerboseOutput { get; private set; }
+        public bool TurnOnIPLEVerboseOutput { get; private set; }
         public bool ForceTransparentIsSet { get; private set; }
         public bool UpgradeInPlaceIsSet { get; private set; }
         public bool ForceOffIsSet { get; private set; }
@@ -118,7 +118,7 @@ namespace Core
         public bool DisableIPLECRC32Optimization { get; private set; }
         public bool DisableIPLECaching { get; private set; }
         public bool DisableIPLETransactions { get; private set; }
-        public bool EnbleIPLEPersistantLayer { get; private set; }
+        public bool EnableIPLEPersistentLayer { get; private set; }
         public bool Enable4 { get; private set; }
         public bool Enable6 { get; private set; }
         public bool Disable4 { get; private set; }
@@ -227,7 +227,7 @@ namespace Core
                 // Every refresh first puts these properties back to their defaults. Deleting a
                 // flag file therefore takes effect on the next Refresh instead of leaving the old
                 // override in place.
-                TunrOnIPLEVerboseOutput = false;
+                TurnOnIPLEVerboseOutput = false;
                 SkipUpgradesIsSet = false;
                 ForceIpBlockOffIsSet = false;
                 ForceIpBlockOnIsSet = false;
@@ -262,7 +262,7 @@ namespace Core
                 DisableIPLECRC32Optimization = false;
                 DisableIPLECaching = false;
                 DisableIPLETransactions = false;
-                EnbleIPLEPersistantLayer = false;                
+                EnableIPLEPersistentLayer = false;                
                 IPLEMaximumFilterBlockProcessingSize = 5000;
                 IPLEMaximumFilterBlockProcessingSizeLowerLimit = 1000;
                 IPLEMaximumFilterBlockProcessingSizeUpperLimit = 50000;
@@ -441,7 +441,7 @@ namespace Core
                     SkipUpgradesIsSet = SkipUpgradesIsSet || (file == "skip_upgrades.flag");
                     UpgradeInPlaceIsSet = UpgradeInPlaceIsSet || (file == "upgrade_in_place.flag");
                     ForceIpBlockOnIsSet = ForceIpBlockOnIsSet || (file == "force_ipblock_on.flag");
-                    TunrOnIPLEVerboseOutput = TunrOnIPLEVerboseOutput || (file == "iple_verbose_output.flag");
+                    TurnOnIPLEVerboseOutput = TurnOnIPLEVerboseOutput || (file == "iple_verbose_output.flag");
                     ForceIpBlockOffIsSet = ForceIpBlockOffIsSet || (file == "force_ipblock_off.flag");
                     ForceTransparentIsSet = ForceTransparentIsSet || (file == "force_transparent.flag");
                     ForceOffIsSet = ForceOffIsSet || (file == "force_off.flag");
@@ -461,7 +461,7 @@ namespace Core
                     Enable4 = Enable4 || (file == "enable4.flag");
                     DisableIPLECRC32Optimization = DisableIPLECRC32Optimization || (file == "disable_iple_crc32_optimization.flag");
                     DisableIPLECaching = DisableIPLECaching || (file == "disable_iple_caching.flag");
-                    EnbleIPLEPersistantLayer = EnbleIPLEPersistantLayer || (file == "enable_iple_persistant_layer.flag");                    
+                    EnableIPLEPersistentLayer = EnableIPLEPersistentLayer || (file == "enable_iple_persistant_layer.flag");                    
                     DisableIPLETransactions = DisableIPLETransactions || (file == "disable_iple_transactions.flag");
                     Disable4 = Disable4 || (file == "disable4.flag");
                     TraceStateChanges = TraceStateChanges || (file == "state_tracing.flag");
@@ -1378,14 +1378,14 @@ namespace Core
                             if (lines.Length > 0)
                             {
                                 var LogLevelString = lines[0].Trim();
-                                var logLevelChoosen = Logging.GetLogTypeFromString(LogLevelString);
+                                var logLevelChosen = Logging.GetLogTypeFromString(LogLevelString);
                                 // A level that maps to OFF is ignored, so this file can raise or
                                 // lower logging but never switch it off. LogLevelIsOverridden
                                 // turns true only together with a real level.
-                                if (logLevelChoosen != LogType.OFF)
+                                if (logLevelChosen != LogType.OFF)
                                 {
                                     LogLevelIsOverridden = true;
-                                    LogLevelOverride = logLevelChoosen;
+                                    LogLevelOverride = logLevelChosen;
                                 }
                             }
                         }
@@ -1405,11 +1405,11 @@ namespace Core
                             if (lines.Length > 0)
                             {
                                 var LogLevelString = lines[0].Trim();
-                                var logLevelChoosen = Logging.GetLogTypeFromString(LogLevelString);
-                                if (logLevelChoosen != LogType.OFF)
+                                var logLevelChosen = Logging.GetLogTypeFromString(LogLevelString);
+                                if (logLevelChosen != LogType.OFF)
                                 {
                                     DCP_LogLevelIsOverridden = true;
-                                    DCP_LogLevelOverride = logLevelChoosen;
+                                    DCP_LogLevelOverride = logLevelChosen;
                                 }
                                 // Deep logging needs a second line equal to "deep" after trimming.
                                 // It is case-sensitive, and it is read even when the first line

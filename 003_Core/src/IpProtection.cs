@@ -158,7 +158,7 @@ namespace Core
                 return null;
             }
 
-            IpBlocking.SetIPLEVerboseOutput(Flags.GetFlags(logger).TunrOnIPLEVerboseOutput);
+            IpBlocking.SetIPLEVerboseOutput(Flags.GetFlags(logger).TurnOnIPLEVerboseOutput);
 
             try
             {
@@ -227,7 +227,7 @@ namespace Core
             _injectedRoutesFilePath = Path.Combine(_workingDirectory, ClientInjectionsFileName);
             _phonebookFilePath = Path.Combine(_workingDirectory, "rasphone.pbk");
 
-            if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+            if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
             {
                 _logger.LogDebug("OPI-1587: About to set _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.Disabled);
             }
@@ -286,7 +286,7 @@ namespace Core
 
             bool caching = true;
             // The persistent-layer flag turns caching off.
-            if (Flags.GetFlags(_logger).EnbleIPLEPersistantLayer)
+            if (Flags.GetFlags(_logger).EnableIPLEPersistentLayer)
             {
                 caching = false;
             }
@@ -346,7 +346,7 @@ namespace Core
                     _iplStatus = ErcStatusData.IPProtectionStatus.UsingPersistantLayerBlackList;
                     _filtersInFirewall = (int)persistedFilterCount;
 
-                    if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                    if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                     {
                         logger.LogError("OPI-1587: setting _filtersToApplyCount from {0} to {1}", _filtersToApplyCount, persistedFilterCount);
                     }
@@ -385,7 +385,7 @@ namespace Core
         {
             lock (_policyLock)
             {
-                if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                 {
                     _logger.LogDebug("OPI - 1587: GetRASVPNStatus returning _rasStatus of {0}", _rasStatus);
                 }
@@ -413,7 +413,7 @@ namespace Core
         {
             lock (_policyLock)
             {
-                if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                 {
                     _logger.LogError("OPI - 1587: _filtersTotalCount is {0}", _filtersToApplyCount);
                 }
@@ -869,7 +869,7 @@ namespace Core
                 lock (_policyLock) {
                     if (newData)
                     {
-                        if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                        if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                         {
                             _logger.LogDebug("OPI - 1587: DownloadTunnelLists got newData ...  _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.FullListDownloaded);
                         }
@@ -892,7 +892,7 @@ namespace Core
                 {
                     _logger.LogWarn("failed to download ip list more than 5 times (v3), raising error; list is old.");
                     
-                    if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                    if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                     {
                         _logger.LogDebug("OPI - 1587: DownloadTunnelLists _iplDownloadFailureCount > 5 ...  _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.Error);
                     }
@@ -906,7 +906,7 @@ namespace Core
                 {
                     _logger.LogDebug("failed to download ip list more than twice (v3), raising warning");
                     
-                    if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                    if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                     {
                         _logger.LogDebug("OPI - 1587: DownloadTunnelLists _iplDownloadFailureCount > 2 ...  _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.Warning);
                     }
@@ -922,7 +922,7 @@ namespace Core
                 _failuresSinceLastSuccessfulAddresslistDownload = _iplDownloadFailureCount;
                 if (newData)
                 {
-                    if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                    if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                     {
                         _logger.LogDebug("OPI - 1587: DownloadTunnelListsV3 newData ...  _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.FullListDownloaded);
                     }
@@ -939,7 +939,7 @@ namespace Core
                 if (_iplDownloadFailureCount > 5)
                 {
                     _logger.LogWarn("failed to download ip list more than 5 times (v1), raising error; list is old.");
-                    if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                    if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                     {
                         _logger.LogDebug("OPI-1587: DownloadTunnelListsV3 _iplDownloadFailureCount > 5 ...  _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.Error);
                     }
@@ -950,7 +950,7 @@ namespace Core
                 else if (_iplDownloadFailureCount > 2)
                 {
                     _logger.LogDebug("failed to download ip list more than twice (v1), raising warning");
-                    if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                    if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                     {
                         _logger.LogDebug("OPI-1587: DownloadTunnelListsV3 (2) _iplDownloadFailureCount > 5 ...  _ipstatus - it is currently{0} - setting it to {1}", _iplStatus, ErcStatusData.IPProtectionStatus.Warning);
                     }
@@ -2884,7 +2884,7 @@ TryNextAlternateOnFail=1
 
             if ((int)filtersInFirewall != Int32.MaxValue)
             {
-                if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+                if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
                 {
                     _logger.LogError("OPI-1587: ScheduledFilterApplyMonitor setting _filtersToApplyCount from {0} to {1}", _filtersToApplyCount, filtersToApplyCount);
                 }
@@ -2901,7 +2901,7 @@ TryNextAlternateOnFail=1
 
             _rasDialVPNStatus = IpBlocking.GetUmbrellaRasDialVPNStatus(_context);
 
-            if (Flags.GetFlags(_logger).TunrOnIPLEVerboseOutput)
+            if (Flags.GetFlags(_logger).TurnOnIPLEVerboseOutput)
             {
                 _logger.LogInfo("OPI-1587: _rasDialVPNStatus {0}", _rasDialVPNStatus);
             }
