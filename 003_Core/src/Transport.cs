@@ -110,19 +110,17 @@ namespace Core
 
             // Check for dynamically added TLS Security Protocols > TLS 1.3, and add them.
             // Known ones will have already been added to the hashset
-            foreach (SecurityProtocolType i in Enum.GetValues(typeof(SecurityProtocolType)))
+            foreach (SecurityProtocolType protocol in Enum.GetValues(typeof(SecurityProtocolType)))
             {
-                int val_int = (int)i;
-
-                if (val_int != 0) // default
+                if ((int)protocol != 0) // default
                 {
-                    string name = i.ToString();
+                    string name = protocol.ToString();
 
                     // Is this new?
-                    if (!s_tlsLevelsHash.Contains(i))
+                    if (!s_tlsLevelsHash.Contains(protocol))
                     {
                         // Since it's new, it's likely a higher value than all existing ones, so put it first
-                        s_tlsLevels.Insert(0, new OurSecurityProtocols(name, i));
+                        s_tlsLevels.Insert(0, new OurSecurityProtocols(name, protocol));
                     }
                 }
             }
@@ -131,7 +129,7 @@ namespace Core
 
             SecurityProtocolType test_mask = SecurityProtocolType.SystemDefault;
             string test_maskhr = "";
-            int selected_count = 0, detected_index = -1;
+            int levelIndex = 0, detected_index = -1;
             int tls_maximum_level = 0;
 
             tls_maximum_level = Flags.GetFlags(TransportGlobals.transportLogger).TLSMaximumLevel;
@@ -141,16 +139,16 @@ namespace Core
                 try
                 {
                     // SSL 3 and TLS 1.0 are never added to the mask.
-                    if (tls_maximum_level >= (int)s_tlsLevels[selected_count].value && s_tlsLevels[selected_count].value > SecurityProtocolType.Tls)
+                    if (tls_maximum_level >= (int)s_tlsLevels[levelIndex].value && s_tlsLevels[levelIndex].value > SecurityProtocolType.Tls)
                     {
-                        ServicePointManager.SecurityProtocol = s_tlsLevels[selected_count].value;
-                        test_mask |= s_tlsLevels[selected_count].value;
+                        ServicePointManager.SecurityProtocol = s_tlsLevels[levelIndex].value;
+                        test_mask |= s_tlsLevels[levelIndex].value;
                         if (test_maskhr.Length > 0)
                         {
                             test_maskhr += ", ";
                         }
-                        test_maskhr += s_tlsLevels[selected_count].name;
-                        detected_index = selected_count;
+                        test_maskhr += s_tlsLevels[levelIndex].name;
+                        detected_index = levelIndex;
                     }
                 }
                 catch (NotSupportedException)
@@ -159,7 +157,7 @@ namespace Core
                 }
                 finally
                 {
-                    selected_count++;
+                    levelIndex++;
                 }
             }
 
@@ -360,8 +358,7 @@ namespace Core
                     }
 
                     req.Method = "POST";
-                    string str = sPostData;
-                    byte[] data = Encoding.UTF8.GetBytes(str);
+                    byte[] data = Encoding.UTF8.GetBytes(sPostData);
                     req.ContentType = "application/x-www-form-urlencoded";
                     req.ContentLength = data.Length;
 
