@@ -99,13 +99,13 @@ namespace Core
             UIntPtr okKey = UIntPtr.Zero;
             UIntPtr ourHive = new UIntPtr((uint)inHive);
 
-            Int32 grantedSam = ((int)in32or64Key | (int)RegSAM.QueryValue);
+            Int32 samDesired = ((int)in32or64Key | (int)RegSAM.QueryValue);
             if (forWriting)
             {
-                grantedSam |= (int)RegSAM.Write;
+                samDesired |= (int)RegSAM.Write;
             }
 
-            Int32 ret = RegOpenKeyEx(ourHive, subkey, 0, grantedSam, out okKey);
+            Int32 ret = RegOpenKeyEx(ourHive, subkey, 0, samDesired, out okKey);
             if (0 == ret)
             {
                 return okKey;
