@@ -142,8 +142,8 @@ namespace Core
 			// The checksum covers only the entry lines rejoined with '\n', not the two header
 			// lines.
 			var data = string.Join("\n", lines.ToArray());
-			var myData = GetMd5Hash(_myMD5, data);
-			if (newChecksum != myData)
+			var computedChecksum = GetMd5Hash(_myMD5, data);
+			if (newChecksum != computedChecksum)
 			{
 				_logger.LogError("{0}: failed to verify ipblock data", _label);
 				return null;
@@ -386,21 +386,19 @@ namespace Core
 						const string FileName = "IpTunnelListDownloader";
 						var ext = string.Format("-{0}.{1}", fileID, "log");
 						var name = string.Format("{0}{1}", FileName, ext);
-						var logFilePath1 = Path.Combine(_workingDirectory, name);
-						string[] sourceArray;
+						var dumpFilePath = Path.Combine(_workingDirectory, name);
 						var minimal = String.Format("{{ \"title\" : \"{0}\", ", "IpTunnelListDownloader");
 						minimal += String.Format(" \"sameAsLast\" : \"{0}\",", matchedHash ? "TRUE" : "FALSE");
 						minimal += String.Format(" \"responseMessage\" : {0}", JSONHandler.Serialize(result));
 						minimal += "\u007d";
-						sourceArray = new[] { minimal };
 
 						try
 						{
-							File.WriteAllLines(logFilePath1, sourceArray);
+							File.WriteAllLines(dumpFilePath, new[] { minimal });
 						}
 						catch (Exception ex)
 						{
-							_logger.LogError("{0}: error dumping response to {1}: {2}", _label, logFilePath1, ex);
+							_logger.LogError("{0}: error dumping response to {1}: {2}", _label, dumpFilePath, ex);
 						}
 					}
 				}

@@ -136,11 +136,11 @@ namespace Core
 			}
 			lines.RemoveRange(0, 2);
 			var data = string.Join("\n", lines.ToArray());
-			string myData;
+			string computedChecksum;
 			using (HashAlgorithm sha1Hash = new SHA1CryptoServiceProvider())
 			{
-				myData = ComputeHash(sha1Hash, data);
-				if (newChecksum != myData)
+				computedChecksum = ComputeHash(sha1Hash, data);
+				if (newChecksum != computedChecksum)
 				{
 					_logger.LogError("{0}: failed to verify ipblock data", _label);
 					return false;
@@ -439,21 +439,19 @@ namespace Core
 						const string FileName = "IpTunnelListV2Downloader";
 						var ext = string.Format("-{0}.{1}", fileID, "log");
 						var name = string.Format("{0}{1}", FileName, ext);
-						var logFilePath1 = Path.Combine(_workingDirectory, name);
-						string[] sourceArray;
+						var dumpFilePath = Path.Combine(_workingDirectory, name);
 						var minimal = String.Format("{{ \"title\" : \"{0}\", ", "IpTunnelListV2Downloader");
 						minimal += String.Format(" \"sameAsLast\" : \"{0}\",", matchedHash ? "TRUE" : "FALSE");
 						minimal += String.Format(" \"responseMessage\" : {0}", JSONHandler.Serialize(result));
 						minimal += "\u007d";
-						sourceArray = new[] { minimal };
 
 						try
 						{
-							File.WriteAllLines(logFilePath1, sourceArray);
+							File.WriteAllLines(dumpFilePath, new[] { minimal });
 						}
 						catch (Exception ex)
 						{
-							_logger.LogError("{0}: error dumping response to {1}: {2}", _label, logFilePath1, ex);
+							_logger.LogError("{0}: error dumping response to {1}: {2}", _label, dumpFilePath, ex);
 						}
 					}
 				}
