@@ -89,12 +89,12 @@ namespace Core
 			if(_wd == null || _bd == null || _cb == null || _anyConnectVersion == null ) {
 				return ErcError.NotInitialized;
 			}
-			var wd = Path.Combine(_wd, "data");
+			var dataDirectory = Path.Combine(_wd, "data");
 
 			// The org config may sit either in the working directory or in its data subfolder; the
 			// engine is handed the data subfolder, so the file is copied there when missing.
-			var oidConfigPath1 = Path.Combine(_wd, "OrgInfo.json");
-			var oidConfigPath2 = Path.Combine(wd, "OrgInfo.json");
+			var rootOrgInfoPath = Path.Combine(_wd, "OrgInfo.json");
+			var dataOrgInfoPath = Path.Combine(dataDirectory, "OrgInfo.json");
 
 		    lock (_lock)
 		    {
@@ -105,17 +105,17 @@ namespace Core
 
 		        // Checked under the lock and before any folder is created, so a missing config
 		        // leaves the disk untouched and _main still null.
-		        if (!File.Exists(oidConfigPath1) && !File.Exists(oidConfigPath2))
+		        if (!File.Exists(rootOrgInfoPath) && !File.Exists(dataOrgInfoPath))
 		        {
 		            return ErcError.ConfigurationNotFound;
 		        }
 		        
                 // Create missing work dir
-		        if (!Directory.Exists(wd))
+		        if (!Directory.Exists(dataDirectory))
 		        {
 		            try
 		            {
-		                Directory.CreateDirectory(wd);
+		                Directory.CreateDirectory(dataDirectory);
 		            }
 		            catch (Exception)
 		            {
@@ -124,13 +124,13 @@ namespace Core
 		        }
 
                 // Copy missing org info file
-		        if (!File.Exists(oidConfigPath2))
+		        if (!File.Exists(dataOrgInfoPath))
 		        {
 		            try
 		            {
 						// Reached only when the data copy is missing, so the existence check above
 						// guarantees the root copy exists.
-						File.Copy(oidConfigPath1, oidConfigPath2);
+						File.Copy(rootOrgInfoPath, dataOrgInfoPath);
 		            }
 		            catch (Exception)
 		            {
@@ -152,7 +152,7 @@ namespace Core
 				// _main is assigned before Init and Start. If either throws, _main stays set, so a
 				// later Start returns AlreadyStarted.
 				_main = new AnyConnectMain();
-				_main.Init(_bd, wd, _anyConnectVersion, _cb);
+				_main.Init(_bd, dataDirectory, _anyConnectVersion, _cb);
 				_main.Start();
 			}
 
