@@ -419,14 +419,13 @@ namespace Core
                     SimpleEDNSPacket tx = new SimpleEDNSPacket();
                     try
                     {
-                        var ep = new IPEndPoint(destinations[j], (int) destPorts[j]);
+                        var ep = new IPEndPoint(destinations[j], destPorts[j]);
                         tx.CreateDNSPacket(name[j], type[j], true);
                         txPacket[j] = tx;
                         sndr.Send(tx.GetPacket(), tx.GetPacket().Length, ep);
                         sender[j] = sndr;
 
-                        IAsyncResult r = sndr.BeginReceive(null, null);
-                        asyncResult[j] = r;
+                        asyncResult[j] = sndr.BeginReceive(null, null);
                     }
                     catch (Exception e)
                     {
@@ -439,8 +438,7 @@ namespace Core
                     }
                 }
 
-                DateTime dl = DateTime.Now;
-                var deadline = dl.AddSeconds(4);
+                var deadline = DateTime.Now.AddSeconds(4);
                 // The loop polls every 20 ms and leaves early once every started receive has been
                 // collected. A slot whose send failed has no async result and never holds up the
                 // loop.
@@ -542,8 +540,7 @@ namespace Core
                         sndr.Send(tx.GetPacket(), tx.GetPacket().Length, ep);
                         sender[j] = sndr;
 
-                        IAsyncResult r = sndr.BeginReceive(null, null);
-                        asyncResult[j] = r;
+                        asyncResult[j] = sndr.BeginReceive(null, null);
                         excepted[j] = false;
                     }
                     catch (Exception e)
@@ -558,8 +555,7 @@ namespace Core
                     }
                 }
 
-                DateTime dl = DateTime.Now;
-                var deadline = dl.AddSeconds(4);
+                var deadline = DateTime.Now.AddSeconds(4);
                 while ((deadline.Subtract(System.DateTime.Now).TotalMilliseconds > 0))
                 {
                     Thread.Sleep(20); // ms
@@ -641,16 +637,16 @@ namespace Core
 
             var dest = new List<IPAddress>();
             dest.AddRange(new List<System.Net.IPAddress> { resolverIp, resolverIp });
-            var port1 = new List<ushort>();
-            port1.AddRange(new List<ushort> { port, port });
+            var ports = new List<ushort>();
+            ports.AddRange(new List<ushort> { port, port });
             var questionToSendV4 = new List<string>();
             questionToSendV4.AddRange(new List<string> { ApiHostnameV4, ApiHostnameV4 });
             var rType = new List<byte>();
             // rtype 1 is A and 28 is AAAA. Slot order matters: reply 0 is read as the A answer and
             // reply 1 as the AAAA answer.
-            rType.Add(1);
-            rType.Add(28);
-            var netReply = SendParallelQueries(dest, port1, questionToSendV4, rType);
+            rType.Add(DNSPacket.PacketExplode.TypeA);
+            rType.Add(DNSPacket.PacketExplode.TypeAAAA);
+            var netReply = SendParallelQueries(dest, ports, questionToSendV4, rType);
 
             if (null == netReply)
             {
@@ -1145,7 +1141,7 @@ namespace Core
             INetworkInterface[] interfaces = _nicManager.GetAllNics(out interfacesRaw);
             INetworkInterface[] activeIPv4Interfaces = NicUtils.FilterForActiveNics(interfaces, AddressFamily.InterNetwork, false);
             o_hasIPv4Address = (0 != activeIPv4Interfaces.Length);
-            bool foundBadIPv4 = false;
+            bool foundUsableIPv4 = false;
             foreach (INetworkInterface adapter in activeIPv4Interfaces)
             {
                 IIPInterfaceProperties properties = adapter.GetIPProperties();
@@ -1167,7 +1163,7 @@ namespace Core
                 // The adapter count alone is not enough here. The IPv4 stack is reported only if
                 // some active adapter has a non-loopback address, and link-local addresses count
                 // only when the flag allows them.
-                foundBadIPv4 = foundBadIPv4 || foundIPv4AddressOnInterface;
+                foundUsableIPv4 = foundUsableIPv4 || foundIPv4AddressOnInterface;
                 if (foundIPv4AddressOnInterface)
                 {
                     var details = _nicManager.GetNicDefaults(AddressFamily.InterNetwork, adapter.Id);
@@ -1190,7 +1186,7 @@ namespace Core
                     }
                 }
             }
-            if (!foundBadIPv4)
+            if (!foundUsableIPv4)
             {
                 o_hasIPv4Address = false;
             }
@@ -1199,7 +1195,7 @@ namespace Core
             var activeIPv6Interfaces = NicUtils.FilterForActiveNics(interfaces, AddressFamily.InterNetworkV6, false);
             o_hasIPv6Address = (0 != activeIPv6Interfaces.Length);
 
-            bool foundBadIPv6 = false;
+            bool foundUsableIPv6 = false;
 
             // IPv6 link-local addresses are always accepted when vetting is on. Otherwise they are
             // excluded unless the IncludeLinkLocal6 flag is set.
@@ -1239,7 +1235,7 @@ namespace Core
                         }
                     }
                 }
-                foundBadIPv6 = foundBadIPv6 || foundIPv6AddressOnInterface;
+                foundUsableIPv6 = foundUsableIPv6 || foundIPv6AddressOnInterface;
                 if (foundIPv6AddressOnInterface)
                 {
                     var details = _nicManager.GetNicDefaults(AddressFamily.InterNetworkV6, adapter.Id);
@@ -1270,7 +1266,7 @@ namespace Core
                 }
             }
 
-            if (!foundBadIPv6)
+            if (!foundUsableIPv6)
             {
                 o_hasIPv6Address = false;
             }
@@ -1348,10 +1344,10 @@ namespace Core
                 bool foundIPv6 = false;
                 var destinationsAtTimeZero = new List<IPAddress>(resolversToProbe);
                 string questionToSend = "debug.pririren.com";
-                int nBytesReceived = 0;
+                int responseCount = 0;
                 byte[][] results = null;
-                bool vippScan = false;
-                bool vippReProbeFailed = false;
+                bool vettedScan = false;
+                bool vettedFullRescan = false;
 
                 var vettedProbeList = new List<IPAddress>(destinationsAtTimeZero);
                 if (!quickProtection)
@@ -1411,8 +1407,8 @@ namespace Core
                         if (forceVettedFullScan)
                         {
                             _logger.LogDebug("Using Vetted Logic - network adapter changed forcing full scan");
-                            vippScan = true;
-                            vippReProbeFailed = true;
+                            vettedScan = true;
+                            vettedFullRescan = true;
                         }
                         else
                         {
@@ -1438,8 +1434,8 @@ namespace Core
                                     if (pm == Flags.VettedProbeMethod.full)
                                     {
                                         _logger.LogVerbose("Using Vetted Logic -  check them all every time");
-                                        vippReProbeFailed = true;
-                                        vippScan = true;
+                                        vettedFullRescan = true;
+                                        vettedScan = true;
                                     }
                                     else if (pm == Flags.VettedProbeMethod.vetted)
                                     {
@@ -1454,8 +1450,8 @@ namespace Core
                                         else 
                                         {
                                             _logger.LogVerbose("Using Vetted Logic -  we are set tp Vetted reprobe but we have no valid resolvers so rescanning them all");
-                                            vippReProbeFailed = true;
-                                            vippScan = true;
+                                            vettedFullRescan = true;
+                                            vettedScan = true;
                                         }
                                     }
                                     else 
@@ -1466,10 +1462,10 @@ namespace Core
                                         _logger.LogVerbose("Using vettedProbes - timer expired rescanning failed resolvers");
                                         _logger.LogVerbose("We have {0} entries in the resolversToProbe", destinationsAtTimeZero.Count());
                                         _logger.LogVerbose("We have {0} entries in the _vettedResolvers", _vettedResolvers.Count());
-                                        vippScan = true;
-                                        var l = new List<IPAddress>(vettedProbeList);
+                                        vettedScan = true;
+                                        var candidates = new List<IPAddress>(vettedProbeList);
                                         vettedProbeList = new List<IPAddress>();
-                                        foreach (IPAddress ip in l)
+                                        foreach (IPAddress ip in candidates)
                                         {
                                             if (!_vettedResolvers.Contains(ip))
                                             {
@@ -1509,7 +1505,7 @@ namespace Core
 
                     // A full scan discards the vetted cache first, so the merge further down
                     // rebuilds it from this scan alone.
-                    if (vippReProbeFailed)
+                    if (vettedFullRescan)
                     {
                         _vettedResolvers = new List<IPAddress>();
                         _vettedResponsePackets = null;
@@ -1525,9 +1521,9 @@ namespace Core
                 if (quickProtection)
                 {
                     _logger.LogDebug("Using Quick Protection");
-                    nBytesReceived = destinationsAtTimeZero.Count();
-                    results = new byte[nBytesReceived][];
-                    for (int i = 0; i < nBytesReceived; i++)
+                    responseCount = destinationsAtTimeZero.Count();
+                    results = new byte[responseCount][];
+                    for (int i = 0; i < responseCount; i++)
                     {
                         results[i] = new byte[1];
 
@@ -1555,7 +1551,7 @@ namespace Core
 
                     bool[] sendParallelQueriesExceptionArray = new bool[destinationsAtTimeZero.Count];
                     bool[] sendParallelQueriesExceptionArray2nd = new bool[destinationsAtTimeZero.Count];
-                    int byteCount = 0;
+                    int failedQueryCount = 0;
 
                     byte[][] txtResults = null;
                     byte[][] aResults = null;
@@ -1563,31 +1559,31 @@ namespace Core
                     if ((vettedProbeList.Count > 0) && useTXT)
                     {
                         _logger.LogVerbose("sending parallel TXT DNS queries (rtype 16) for domain '{0}' to system resolvers [{1}]", questionToSend, string.Join(", ", allResolverStrings));
-                        byteCount = 0;
-                        txtResults = SendParallelQueries(vettedProbeList, 53, questionToSend, 16, out sendParallelQueriesExceptionArray);
+                        failedQueryCount = 0;
+                        txtResults = SendParallelQueries(vettedProbeList, 53, questionToSend, DNSPacket.PacketExplode.TypeTXT, out sendParallelQueriesExceptionArray);
                         _logger.LogVerbose("For TXT we sent {0} requests and received {1} responses", vettedProbeList == null ? "NULL" : vettedProbeList.Count().ToString(), txtResults == null ? "NULL" : txtResults.Length.ToString());
                         for (int i = 0; i < txtResults.Length; i++)
                         {
                             if (sendParallelQueriesExceptionArray[i] || txtResults[i] == null)
                             {
                                 _logger.LogVerbose("no TXT response for {0} we got {1} with an exception of {2}", vettedProbeList[i].ToString(), txtResults[i] == null ? "NULL" : txtResults[i].Length.ToString(), sendParallelQueriesExceptionArray[i] ? "TRUE" : "FALSE");
-                                byteCount++;
+                                failedQueryCount++;
                             }
                             else
                             {
-                                nBytesReceived++;
+                                responseCount++;
                             }
                         }
                     }
 
                     // The A pass runs when the TXT pass was skipped or got no replies, or when at
-                    // least one TXT query failed. byteCount holds the TXT failure count at this
+                    // least one TXT query failed. failedQueryCount holds the TXT failure count at this
                     // point.
-                    if ((vettedProbeList.Count > 0) && (nBytesReceived == 0 || byteCount > 0) && useA)
+                    if ((vettedProbeList.Count > 0) && (responseCount == 0 || failedQueryCount > 0) && useA)
                     {
                         _logger.LogVerbose("sending parallel A DNS queries (rtype 1) for domain '{0}' to system resolvers [{1}]", questionToSend, string.Join(", ", allResolverStrings));
-                        byteCount = 0;
-                        aResults = SendParallelQueries(vettedProbeList, 53, questionToSend, 1, out sendParallelQueriesExceptionArray2nd);
+                        failedQueryCount = 0;
+                        aResults = SendParallelQueries(vettedProbeList, 53, questionToSend, DNSPacket.PacketExplode.TypeA, out sendParallelQueriesExceptionArray2nd);
                         _logger.LogVerbose("For A we sent {0} requests and received {1} responses", vettedProbeList == null ? "NULL" : vettedProbeList.Count().ToString(), aResults == null ? "NULL" : aResults.Length.ToString());
 
                         for (int i = 0; i < aResults.Length; i++)
@@ -1595,11 +1591,11 @@ namespace Core
                             if (sendParallelQueriesExceptionArray2nd[i] || aResults[i] == null)
                             {
                                 _logger.LogVerbose("no A response for {0} we got {1} with an exception of {2}", vettedProbeList[i].ToString(), aResults[i] == null ? "NULL" : aResults[i].Length.ToString(), sendParallelQueriesExceptionArray2nd[i] ? "TRUE" : "FALSE");
-                                byteCount++;
+                                failedQueryCount++;
                             }
                             else
                             {
-                                nBytesReceived++;
+                                responseCount++;
                             }
                         }
                     }
@@ -1664,21 +1660,21 @@ namespace Core
                     o_hasIPv6Resolvers = o_hasIPv6Resolvers || (_vettedResolvers[i].AddressFamily == AddressFamily.InterNetworkV6);
                 }
 
-                if (vippScan)
+                if (vettedScan)
                 {
                     if (vettedProbeList.Count > 0)
                     {
-                        var l = new List<IPAddress>(_vettedResolvers);
+                        var mergedResolvers = new List<IPAddress>(_vettedResolvers);
                         // The cached packets array is sized for the existing vetted resolvers plus
                         // all new probes. Excepted probes are skipped, so the tail can stay null.
                         // New entries start at index rcount, which keeps _vettedResolvers[i]
                         // aligned with _vettedResponsePackets[i].
-                        var lp = new byte[vettedProbeList.Count + _vettedResolvers.Count][];
+                        var mergedPackets = new byte[vettedProbeList.Count + _vettedResolvers.Count][];
                         if (_vettedResponsePackets != null)
                         {
                             for (int i = 0; i < _vettedResponsePackets.Length; i++)
                             {
-                                lp[i] = _vettedResponsePackets[i];
+                                mergedPackets[i] = _vettedResponsePackets[i];
                             }
                         }
 
@@ -1696,24 +1692,24 @@ namespace Core
                             }
                             else
                             {
-                                l.Add(vettedProbeList[i]);
-                                lp[rcount] = results[i];
+                                mergedResolvers.Add(vettedProbeList[i]);
+                                mergedPackets[rcount] = results[i];
 
-                                string tmps = "NULL";
-                                if (lp[rcount] == null)
+                                string resultLengthText = "NULL";
+                                if (mergedPackets[rcount] == null)
                                 {
-                                    tmps = "NULL";
+                                    resultLengthText = "NULL";
                                 }
                                 else
                                 {
-                                    tmps = lp[rcount].Length.ToString();
+                                    resultLengthText = mergedPackets[rcount].Length.ToString();
                                 }
                                 rcount++;
-                                _logger.LogVerbose("Using vettedProbes - got results for {0} of {1} in {2}", vettedProbeList[i], tmps, i);
+                                _logger.LogVerbose("Using vettedProbes - got results for {0} of {1} in {2}", vettedProbeList[i], resultLengthText, i);
                             }
                         }
-                        _vettedResolvers = l;
-                        _vettedResponsePackets = lp;
+                        _vettedResolvers = mergedResolvers;
+                        _vettedResponsePackets = mergedPackets;
                     }
 
                     // set return values
@@ -1722,7 +1718,7 @@ namespace Core
                     vettedResolversValid = _vettedResolversValid;
                     // After a vetted scan, the received count is replaced by the number of vetted
                     // resolvers. If none survive vetting, this makes the return value false.
-                    nBytesReceived = _vettedResolvers.Count(); // back to original logic not true any more but keeps api same
+                    responseCount = _vettedResolvers.Count(); // back to original logic not true any more but keeps api same
                     _logger.LogDebug("Using vettedProbes - returnings results for {0}", string.Join(",", _vettedResolvers.ToArray().Select(ip => ip.ToString()).ToArray()));
                 }
 
@@ -1823,7 +1819,7 @@ namespace Core
                 }
 
                 // If we can't find any resolvers (which is weird), we don't know much, just forget it and don't cache anything
-                retVal = vettedProbeList.Count < 1 || (nBytesReceived > 0 && vettedProbeList.Count > 0);
+                retVal = vettedProbeList.Count < 1 || (responseCount > 0 && vettedProbeList.Count > 0);
                 if (!retVal)
                 {
                     _logger.LogDebug("either no system resolvers were found, or the discovered resolvers are not responding (across all network stacks)");
@@ -1871,10 +1867,10 @@ namespace Core
 
             var destinationsAtTimeZero = new List<IPAddress>(allResolvers);
             string[] destinationsAtTimeZeroStrings;
-            bool[] readyForDns64CheckExceptions;
+            bool[] dns64QueryExcepted;
 
             destinationsAtTimeZeroStrings = new string[destinationsAtTimeZero.Count];
-            readyForDns64CheckExceptions = new bool[destinationsAtTimeZero.Count];
+            dns64QueryExcepted = new bool[destinationsAtTimeZero.Count];
             for (int i = 0; i < destinationsAtTimeZeroStrings.Length; i++)
             {
                 destinationsAtTimeZeroStrings[i] = destinationsAtTimeZero[i].ToString();
@@ -1886,9 +1882,9 @@ namespace Core
             // This is an AAAA query (rtype 28) for the IPv4 API host. Any answer in a reply is
             // taken as a sign that the resolver synthesises IPv6 addresses, which marks DNS64 as
             // present.
-            results = SendParallelQueries(destinationsAtTimeZero, 53, ApiHostnameV4, 28, out readyForDns64CheckExceptions);
+            results = SendParallelQueries(destinationsAtTimeZero, 53, ApiHostnameV4, DNSPacket.PacketExplode.TypeAAAA, out dns64QueryExcepted);
 
-            int nBytesReceived = 0;
+            int responseCount = 0;
             for (int i = 0; i < results.Length; i++)
             {
                 if (null == results[i])
@@ -1897,14 +1893,13 @@ namespace Core
                 }
                 else
                 {
-                    nBytesReceived++;
+                    responseCount++;
                     // Once one resolver shows DNS64, the remaining replies are only counted and
                     // not parsed.
                     if (!o_dns64Detected)
                     {
                         DNSPacket.PacketExplode apx = new DNSPacket.PacketExplode(results[i]);
-                        int answerCount = apx.GetAnswerCount();
-                        o_dns64Detected = (o_dns64Detected || (0 < answerCount));
+                        o_dns64Detected = (o_dns64Detected || (0 < apx.GetAnswerCount()));
                         _logger.LogTrace("{0} is a DNS64-enabled resolver", destinationsAtTimeZero[i]);
                     }
                 }
@@ -1912,7 +1907,7 @@ namespace Core
 
             // Success needs at least one reply. No resolvers, or silence from all of them, returns
             // false so the caller does not cache the result.
-            bool detectFlag = ((0 < nBytesReceived) && (0 < destinationsAtTimeZero.Count));
+            bool detectFlag = ((0 < responseCount) && (0 < destinationsAtTimeZero.Count));
             // if we can't find any resolvers (which is weird), we don't know much, just forget it and don't cache anything
             if (!detectFlag)
             {
