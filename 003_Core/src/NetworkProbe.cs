@@ -284,18 +284,18 @@ namespace Core
                                         // non-Teredo address replaces a Teredo one.
                                         if (null != gatewayV6address)
                                         {
-                                            // this introduces a preference for the non-toredo (non teredo) address
-                                            // if a gateway is available that is not a toredo tunnel
-                                            if (NicUtils.IsToredoAddress(gatewayV6address) &&
-                                                !NicUtils.IsToredoAddress(preferredAddressV6) &&
-                                                NicUtils.IsToredoAddress(uipi.Address))
+                                            // this introduces a preference for the non-teredo address
+                                            // if a gateway is available that is not a teredo tunnel
+                                            if (NicUtils.IsTeredoAddress(gatewayV6address) &&
+                                                !NicUtils.IsTeredoAddress(preferredAddressV6) &&
+                                                NicUtils.IsTeredoAddress(uipi.Address))
                                             {
                                                 preferredAddressV6 = uipi.Address;
                                             }
 
-                                            if (!NicUtils.IsToredoAddress(gatewayV6address) &&
-                                                NicUtils.IsToredoAddress(preferredAddressV6) &&
-                                                !NicUtils.IsToredoAddress(uipi.Address))
+                                            if (!NicUtils.IsTeredoAddress(gatewayV6address) &&
+                                                NicUtils.IsTeredoAddress(preferredAddressV6) &&
+                                                !NicUtils.IsTeredoAddress(uipi.Address))
                                             {
                                                 preferredAddressV6 = uipi.Address;
                                             }

@@ -268,7 +268,7 @@ namespace Core
         /// <summary>
         /// Teredo addresses (2001::/32).
         /// </summary>
-        public static bool IsToredoAddress(IPAddress address)
+        public static bool IsTeredoAddress(IPAddress address)
         {
             return address.AddressFamily == AddressFamily.InterNetworkV6 && address.IsIPv6Teredo;
         }
