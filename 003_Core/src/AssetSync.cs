@@ -80,13 +80,13 @@ namespace Core
 
         private string  _workingDir;
         private OrgInfoData? _toOrgMigration = null;
-        private DeviceRegistration _devideRegistration;
+        private DeviceRegistration _deviceRegistration;
 
         public AssetSync(string workingDirectory, INicManager nicManager, Logging log,
             ITransport transport, TelemetryLogging telemetryLogging, IDeviceKeyProvider deviceKeyProvider,
             IServiceRecoveryModifier serviceStartModifier, OrgInfoData orgInfo,
             ConfigData config, string anyConnectVersion = "", bool supportIpProtection = false,
-            IServiceRestarter? restarter = null, DeviceRegistration? devideRegistration = null)
+            IServiceRestarter? restarter = null, DeviceRegistration? deviceRegistration = null)
         {
             _workingDir = workingDirectory;
             _orgInfo = orgInfo;
@@ -106,24 +106,23 @@ namespace Core
             _telemetryLogger = telemetryLogging;
             _serviceStartModifier = serviceStartModifier;
             _restarter = restarter;
-            _devideRegistration = devideRegistration; // test code may pass in null 
+            _deviceRegistration = deviceRegistration; // test code may pass in null 
 
             // The first interval is 30 seconds. After each sync it is replaced by the policy's
             // SyncInterval or by the flag override.
             _syncTimer = new ManagedTimer { AutoReset = true, Interval = 30000 };
             _syncTimer.Elapsed += (sender, arguments) => syncTimer_Elapsed(sender, arguments);
 
-            string dotNetFrameworkKeyName;
-            string dotNetFrameworkKeyValue;
+            string runtimeVersion;
+            string frameworkVersion;
 
-            DotNetVersionCheck.GetDotNetFrameworkVersion(out dotNetFrameworkKeyName, out dotNetFrameworkKeyValue);
+            DotNetVersionCheck.GetDotNetFrameworkVersion(out runtimeVersion, out frameworkVersion);
             var productVersion = VersionInfo.FullVersion;
             // The product name in the user agent depends on whether an AnyConnect version was
             // supplied.
             string productName = string.IsNullOrEmpty(_anyConnectVersion) ? "Win-ERC" : "Win-AnyConnect";
 
-            string userAgent = $"{productName}/{productVersion} (Windows) .Net/{dotNetFrameworkKeyValue}";
-            _userAgent = userAgent;
+            _userAgent = $"{productName}/{productVersion} (Windows) .Net/{frameworkVersion}";
         }
         
         // SYNC-TASK
@@ -538,7 +537,7 @@ namespace Core
             try
             {
                 string response = string.Empty;
-                bool newProfile = false;
+                bool jsonMessage = false;
 
                 var cachedSyncFile = string.Empty;
                 var useCached = false;
@@ -572,7 +571,7 @@ namespace Core
 
                 if (responseData == null)
                 {
-                    if (!transport.SendWebPOST(endpoint.Sync, true, true, serializedBody, _userAgent, out response, out newProfile))
+                    if (!transport.SendWebPOST(endpoint.Sync, true, true, serializedBody, _userAgent, out response, out jsonMessage))
                     {
                         _logger.LogError("POST to {0} failed: {1}", endpoint.SyncRoot, response);
                         return false;
@@ -587,7 +586,7 @@ namespace Core
                     {
                         // ContinueVerify the new org
 
-                        if (_devideRegistration._orgMigrationRegistrationCompleted)
+                        if (_deviceRegistration._orgMigrationRegistrationCompleted)
                         {
                             _logger.LogDebug("AssetSync: ContinueVerify successful for ORG Migration of {0} TO: {1}", endpoint.SyncRoot, response);
                             OrgMigrator.UnmarkMigrationOrgInfoNew(true, _logger, _workingDirectory);
@@ -602,7 +601,7 @@ namespace Core
 
                             _logger.LogDebug("AssetSync: Starting ContinueVerify for org move of {0} TO: {1}", endpoint.SyncRoot, response);
 
-                            _workthread.ScheduleTask(() => _devideRegistration.ContinueVerify(config, configFilePath, _toOrgMigration, true, out success, true), "ContinueVerify");
+                            _workthread.ScheduleTask(() => _deviceRegistration.ContinueVerify(config, configFilePath, _toOrgMigration, true, out success, true), "ContinueVerify");
                         }
                     }
 
@@ -767,8 +766,8 @@ namespace Core
 
                 // This holds true when telemetry writing was off before Reconfigure, so the
                 // "telemetry enabled" event is sent only on an off-to-on change.
-                bool oldTelemetryWriteEnabled = !_telemetryLogger.WriteEnabled;
-                bool logPolicyReceived = false; 
+                bool telemetryWasDisabled = !_telemetryLogger.WriteEnabled;
+                bool policyReceivedLogged = false; 
 
                 // When telemetry is disabled, the policy-received and telemetry-disabled events
                 // are logged before Reconfigure turns writing off.
@@ -782,19 +781,19 @@ namespace Core
                         // send TelemetryDisabledTelemetry
                         _telemetryLogger.Log(new TelemetryDisabledTelemetry().ToString());
 
-                        logPolicyReceived = true;                           
+                        policyReceivedLogged = true;                           
                     }
                 }                                
 
                 _telemetryLogger.Reconfigure(_lastTelemetryConfig);
 
                 // send PolicyReceivedTelemetry
-                if (!logPolicyReceived && _telemetryLogger != null)
+                if (!policyReceivedLogged && _telemetryLogger != null)
                 {
                     var policyTelemetry = new PolicyReceivedTelemetry(_orgInfo.OrganizationId, _config.DeviceId, responseData.BundleId);
                     _telemetryLogger.Log(policyTelemetry.ToString());
 
-                    if (oldTelemetryWriteEnabled)
+                    if (telemetryWasDisabled)
                     {
                         _telemetryLogger.Log(new TelemetryEnabledTelemetry(_dnsStatsProvider.GetStats4().runState).ToString());
 
@@ -1021,8 +1020,7 @@ namespace Core
 
                     // record the creation time in seconds since the Unix epoch
                     TimeSpan span = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
-                    ulong uspan = (ulong)span.TotalSeconds;
-                    resultData.CreationTime = uspan;
+                    resultData.CreationTime = (ulong)span.TotalSeconds;
                 }
                 
                 _roamingProfile = resultData;
@@ -1059,14 +1057,14 @@ namespace Core
                 originTypeName = "anyconnect";
             }
             
-            var strBuild = String.Format(
+            var requestBody = String.Format(
                 "{{\"deviceKey\":\"{0}\", \"platform\":\"Windows\",\"userId\":\"{1}\",\"fingerprint\":\"{2}\",\"deviceId\":\"{3}\", \"originTypeName\":\"{4}\"}}",
                 _deviceKeyProvider.GetDisplayName(_logger, _workingDir),
                 orgData.UserId, orgData.Fingerprint, _config.DeviceId,
                 originTypeName);
 
-            var isRequestSuccessful = false;
-            return _transport.SendWebPOST(requestUri, true, strBuild, out responseMessage, out isRequestSuccessful);
+            var jsonMessage = false;
+            return _transport.SendWebPOST(requestUri, true, requestBody, out responseMessage, out jsonMessage);
         }
     }
 }
