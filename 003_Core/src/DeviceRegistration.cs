@@ -15,7 +15,7 @@ namespace Core {
         private readonly string _configFilePath;
         private readonly FileSystemWatcher _fileSystemWatcher;
         private readonly string _anyConnectVersion;
-        private readonly string _deviceName;
+        private readonly string _deviceKey;
         private readonly OrgMigrator _orgMigrator;
 
         private readonly string _userAgent;
@@ -53,8 +53,8 @@ namespace Core {
             _deviceKeyProvider = deviceKeyProvider;
             _transport = transport;
             _registrationErrorCount = 0;
-            _deviceName = _deviceKeyProvider.GetDeviceKey(logger, workingDir);
-            _logger.LogInfo("Using device_name {0}", _deviceName);
+            _deviceKey = _deviceKeyProvider.GetDeviceKey(logger, workingDir);
+            _logger.LogInfo("Using device_name {0}", _deviceKey);
             _orgMigrator = migrator;
             _restarter = restarter;
             _fileSystemWatcher = new FileSystemWatcher(workingDir, "OrgInfo.json");
@@ -63,11 +63,9 @@ namespace Core {
             this._workthread = new WorkThread(_logger, "device registration thread");
             this._workthreadForRegistrationSucceeded = new WorkThread(_logger, "device registration Succeeded thread");
 
-            string safeNetVersion, actualNetVersion;
-            DotNetVersionCheck.GetDotNetFrameworkVersion(out safeNetVersion, out actualNetVersion);
-            string version = VersionInfo.FullVersion;
-            string userAgent = String.Format("Win-ERC/{0} (Windows) .Net/{1}", version, actualNetVersion);
-            _userAgent = userAgent;
+            string runtimeVersion, frameworkVersion;
+            DotNetVersionCheck.GetDotNetFrameworkVersion(out runtimeVersion, out frameworkVersion);
+            _userAgent = String.Format("Win-ERC/{0} (Windows) .Net/{1}", VersionInfo.FullVersion, frameworkVersion);
         }
 
         /// <summary>
@@ -129,11 +127,10 @@ namespace Core {
         }
 
         /// <summary>
-        /// The orgInfoFilePath parameter hides the field of the same name. With
-        /// orgMigrationRegistrationPending set, a failed verification is retried every 30000 ms on
+        /// With orgMigrationRegistrationPending set, a failed verification is retried every 30000 ms on
         /// the work thread until it succeeds, and success sets _orgMigrationRegistrationCompleted.
         /// </summary>
-        public void ContinueVerify(ConfigData config, string _orgInfoFilePath, OrgInfoData orgInfo, bool
+        public void ContinueVerify(ConfigData config, string configFilePath, OrgInfoData orgInfo, bool
                 restartOnSuccess, out bool success, bool orgMigrationRegistrationPending) {
             bool succeeded;
             success = false;
@@ -169,7 +166,7 @@ namespace Core {
                     _logger.LogDebug("Starting ContinueVerify for org move of {0} TO: {1}", _validatedOrgInfo.OrganizationId, orgInfo.OrganizationId);
                     succeeded = false;
                     _workthread.ScheduleTask(() => {
-                            this.ContinueVerify(config, _orgInfoFilePath, orgInfo, restartOnSuccess, out succeeded, orgMigrationRegistrationPending);
+                            this.ContinueVerify(config, configFilePath, orgInfo, restartOnSuccess, out succeeded, orgMigrationRegistrationPending);
                         }, "ContinueVerify", 30000);
 
                 }
@@ -498,7 +495,7 @@ namespace Core {
                     if (notFound) {
                         _logger.LogError(
                             "could not find device named {0} in org {1}",
-                            _deviceName,
+                            _deviceKey,
                             _validatedOrgInfo.OrganizationId);
                     }
                 } else {
@@ -595,10 +592,10 @@ namespace Core {
             jsonBuilder.Append("\"userId\":").Append(orgData.UserId);
             jsonBuilder.Append(",\"organizationId\":").Append(orgData.OrganizationId);
             jsonBuilder.Append(",\"fingerprint\":\"").Append(orgData.Fingerprint).Append("\"");
-            jsonBuilder.Append(",\"deviceKey\":\"").Append(_deviceName).Append("\"");
+            jsonBuilder.Append(",\"deviceKey\":\"").Append(_deviceKey).Append("\"");
             // The label is sent only when the display name is non-empty and differs from the
             // device key.
-            if (_deviceName != displayName && !String.IsNullOrEmpty(displayName)) {
+            if (_deviceKey != displayName && !String.IsNullOrEmpty(displayName)) {
                 jsonBuilder.Append(",\"label\":\"").Append(displayName).Append("\"");
             }
             jsonBuilder.Append(",\"platform\":\"Windows\"");
@@ -623,11 +620,11 @@ namespace Core {
             _logger.LogDebug("POST data: " + jsonString);
             String respString = null;
             bool jsonMessage = false;
-            bool message = transport.SendWebPOST(url, true, false,
+            bool posted = transport.SendWebPOST(url, true, false,
                 jsonString,
                 this._userAgent,
                 out respString, out jsonMessage);
-            _logger.LogWarn("SendWebPOST returned {0} with jsonMessage {1}", message ? "TRUE" : "FALSE", jsonMessage ? "TRUE" : "FALSE");
+            _logger.LogWarn("SendWebPOST returned {0} with jsonMessage {1}", posted ? "TRUE" : "FALSE", jsonMessage ? "TRUE" : "FALSE");
             if (String.IsNullOrEmpty(respString)) {
                 _logger.LogDebug("no or empty response received");
                 return null;
@@ -677,7 +674,7 @@ namespace Core {
             String url = Endpoint.ApiRoot + String.Format("organizations/{0}/roamingdevices/lookup?api-key={1}&deviceKey={2}&userId={3}&fingerprint={4}&platform=Windows",
                 Uri.EscapeDataString(orgInfo.OrganizationId),
                 Uri.EscapeDataString(ApiKey),
-                Uri.EscapeDataString(_deviceName),
+                Uri.EscapeDataString(_deviceKey),
                 Uri.EscapeDataString(orgInfo.UserId),
                 Uri.EscapeDataString(orgInfo.Fingerprint)
             );
@@ -701,20 +698,20 @@ namespace Core {
                         notFound = (404 == regResponse.Code);
                         if (!String.IsNullOrEmpty(regResponse.Error)) {
                             _logger.LogWarn("failed to lookup device id by device key ({0}).  Api error: {1} {2}: '{3}'",
-                                _deviceName,
+                                _deviceKey,
                                 regResponse.Code,
                                 regResponse.Error ?? String.Empty,
                                 regResponse.CodeText ?? String.Empty
                             );
                         } else {
                             _logger.LogWarn("failed to lookup device id by device key {0}",
-                                _deviceName
+                                _deviceKey
                             );
                         }
                     }
                 } catch (Exception e) {
                     _logger.LogWarn("Exception occurred while deserializing device lookup response (by key {0}); there was likely a problem with the communications channel.  Registration will be attempated again later.\n{1}",
-                        _deviceName,
+                        _deviceKey,
                         e);
                 }
             }
