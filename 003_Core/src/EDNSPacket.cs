@@ -20,9 +20,9 @@ namespace Core
                 int nTotalEdnsLength = 0;
                 nTotalEdnsLength += 10;
 
-                short sub_domain = 0x00;
+                short optionDataLength = 0x00;
 
-                nTotalEdnsLength += sub_domain + 1;
+                nTotalEdnsLength += optionDataLength + 1;
 
                 byte[] newPacket = new byte[GetPacketLen() + nTotalEdnsLength];
 
@@ -112,11 +112,11 @@ namespace Core
 
                 // Convert.ToInt16 throws OverflowException for option data longer than 32767
                 // bytes.
-                short sub_domain = Convert.ToInt16(m_bOPDATA.Length); 
+                short optionDataLength = Convert.ToInt16(m_bOPDATA.Length); 
 
                 // The appended size is 11 fixed bytes plus the option data. For example, 19 bytes
                 // of option data adds 30 bytes.
-                nTotalEdnsLength += sub_domain + 1;
+                nTotalEdnsLength += optionDataLength + 1;
 
                 byte[] newPacket = new byte[GetPacketLen() + nTotalEdnsLength];
 
@@ -137,17 +137,17 @@ namespace Core
                 newPacket[index++] = 0x00; // DO bit;
                 newPacket[index++] = 0x00; //Z bits are zero.
 
-                //payload length, based on the subdomain and other fields
-                byte[] arrayOut = GetBytesFromInt16(sub_domain);
+                //payload length, based on the option data and other fields
+                byte[] rdLengthBytes = GetBytesFromInt16(optionDataLength);
                 
                 // The allocation reserves exactly two bytes for RDLENGTH, so GetBytesFromInt16
                 // must return two bytes.
-                for (int i = 0; i <arrayOut.Length; i++)
+                for (int i = 0; i <rdLengthBytes.Length; i++)
                 {
-                    newPacket[index++] =  arrayOut[i];
+                    newPacket[index++] =  rdLengthBytes[i];
                 }
 
-                for (int i = 0; i < sub_domain; i++)
+                for (int i = 0; i < optionDataLength; i++)
                 {
                     newPacket[index++] = bOPDATA[i];
                 }
@@ -174,9 +174,9 @@ namespace Core
                 //add the total number of bytes of padding necessary ...
                 nTotalEdnsLength += 10;
 
-                short sub_domain = Convert.ToInt16(bOPDATA.Length);
+                short optionDataLength = Convert.ToInt16(bOPDATA.Length);
 
-                nTotalEdnsLength += sub_domain + 1;
+                nTotalEdnsLength += optionDataLength + 1;
               
                 byte[] newPacket = new byte[nLen + nTotalEdnsLength];
                 
@@ -200,14 +200,14 @@ namespace Core
                 newPacket[count++] = 0x00; // DNSSEC OK + Z
                 newPacket[count++] = 0x00;
 
-                //payload length, based on the subdomain and other fields
+                //payload length, based on the option data and other fields
 
-                byte[] arrayOut = GetBytesFromInt16(sub_domain);
+                byte[] rdLengthBytes = GetBytesFromInt16(optionDataLength);
 
-                for (int i = 0; i < arrayOut.Length; i++)
-                    newPacket[count++] = arrayOut[i];
+                for (int i = 0; i < rdLengthBytes.Length; i++)
+                    newPacket[count++] = rdLengthBytes[i];
      
-                for (int i = 0; i < sub_domain; i++)
+                for (int i = 0; i < optionDataLength; i++)
                     newPacket[count++] = bOPDATA[i];
 
                 m_bPacket = newPacket;
@@ -267,9 +267,9 @@ namespace Core
                 //add the total number of bytes of padding necessary ...
                 nTotalEdnsLength += 10;
 
-                short sub_domain = Convert.ToInt16(m_bOPDATA.Length);
+                short optionDataLength = Convert.ToInt16(m_bOPDATA.Length);
 
-                nTotalEdnsLength += sub_domain + 1;
+                nTotalEdnsLength += optionDataLength + 1;
 
                 byte[] newPacket = new byte[GetPacketLen() + nTotalEdnsLength];
 
@@ -288,15 +288,15 @@ namespace Core
                 newPacket[index++] = 0x00; // DO bit;
                 newPacket[index++] = 0x00; //Z bits are zero.
 
-                //payload length, based on the subdomain and other fields
-                byte[] arrayOut = GetBytesFromInt16(sub_domain);
+                //payload length, based on the option data and other fields
+                byte[] rdLengthBytes = GetBytesFromInt16(optionDataLength);
 
-                for (int i = 0; i < arrayOut.Length; i++)
+                for (int i = 0; i < rdLengthBytes.Length; i++)
                 {
-                    newPacket[index++] = arrayOut[i];
+                    newPacket[index++] = rdLengthBytes[i];
                 }
 
-                for (int i = 0; i < sub_domain; i++)
+                for (int i = 0; i < optionDataLength; i++)
                 {
                     newPacket[index++] = m_bOPDATA[i];
                 }
