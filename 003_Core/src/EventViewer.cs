@@ -29,20 +29,20 @@ namespace Core
         /// Creates an event source named after the log if one does not exist, then attaches the
         /// entry-written handler. The log name is used both as the log and as the source.
         /// </summary>
-        public void createandreferenceEventViewer(string sLogNameTrimmed)
+        public void createandreferenceEventViewer(string logName)
         {
             // create the source, if it does not already exist.
-            if (!System.Diagnostics.EventLog.SourceExists(sLogNameTrimmed))
+            if (!System.Diagnostics.EventLog.SourceExists(logName))
             {            
-                System.Diagnostics.EventLog.CreateEventSource(sLogNameTrimmed, sLogNameTrimmed);                
+                System.Diagnostics.EventLog.CreateEventSource(logName, logName);                
                 // Waits briefly after creating the source, before the log component is built on
                 // it.
                 Thread.Sleep(500);                
             }
 
             //create your event log component
-            _eventlog = new System.Diagnostics.EventLog(sLogNameTrimmed) as System.Diagnostics.EventLog;
-            _eventlog.Source = sLogNameTrimmed;
+            _eventlog = new System.Diagnostics.EventLog(logName);
+            _eventlog.Source = logName;
             _eventlog.EntryWritten += new System.Diagnostics.EntryWrittenEventHandler(this.WrittenEntryEventHandler);
             
            // EntryWritten is not raised until this is set, so it comes after the handler is
