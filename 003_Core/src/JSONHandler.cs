@@ -46,17 +46,17 @@ namespace Core
         /// </summary>
         public static String SecureSerialize<T>(T obj)
         {
-            dataValidityBlob cObj = null;
+            dataValidityBlob blobHolder = null;
             if (obj.GetType().IsSubclassOf(typeof(dataValidityBlob)))
             {
-                cObj = (dataValidityBlob)(object)obj;
+                blobHolder = (dataValidityBlob)(object)obj;
                 // This marker must equal the one SecureDeserialize puts back, or no blob will ever
                 // verify.
-                cObj.DataValidityBlob = "THIS IS A TEST";
+                blobHolder.DataValidityBlob = "THIS IS A TEST";
             }
 
             String result;
-            if (cObj != null)
+            if (blobHolder != null)
             {
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType());
                 using (MemoryStream memoryStream = new MemoryStream())
@@ -64,26 +64,26 @@ namespace Core
                     serializer.WriteObject(memoryStream, obj);
                     String json = Encoding.UTF8.GetString(memoryStream.ToArray());
 
-                    SimpleAES ssAES = new SimpleAES();
+                    SimpleAES aes = new SimpleAES();
                     try
                     {
                         // Verification recomputes this value, so EncryptToString must give the
                         // same output for the same input.
-                        String encValidityBlob = ssAES.EncryptToString(json);
+                        String encValidityBlob = aes.EncryptToString(json);
                         SHA256 sha256 = SHA256.Create();
                         byte[] data2hash = Encoding.UTF8.GetBytes(encValidityBlob);
                         byte[] dataHashed = sha256.ComputeHash(data2hash);
 
-                        json = ssAES.ByteArrToString(dataHashed);
+                        json = aes.ByteArrToString(dataHashed);
                     }
                     finally
                     {
-                        if (ssAES != null)
-                            ssAES.Dispose();
+                        if (aes != null)
+                            aes.Dispose();
                     }
   
                   
-                    cObj.DataValidityBlob = json;
+                    blobHolder.DataValidityBlob = json;
                 }
 
                 //second serialization.
@@ -126,13 +126,13 @@ namespace Core
             Type cls = deserializedObj.GetType();
             String dValidityBlob = null;
 
-            bool bIsBase = false;
+            bool isSubclass = false;
             if(cls.IsSubclassOf(typeof(dataValidityBlob)))
             {
-                bIsBase = true;
+                isSubclass = true;
             }
 
-            if (bIsBase)
+            if (isSubclass)
             {
                 using (MemoryStream memoryStream = new MemoryStream(Encoding.Unicode.GetBytes(json)))
                 {
@@ -155,14 +155,14 @@ namespace Core
 
                     byte[] data = Encoding.UTF8.GetBytes(newJson);
                     String encValidityBlob = String.Empty;
-                    using (SimpleAES ssAES = new SimpleAES())
+                    using (SimpleAES aes = new SimpleAES())
                     {
-                        encValidityBlob = ssAES.EncryptToString(newJson);
+                        encValidityBlob = aes.EncryptToString(newJson);
                         SHA256 sha256 = SHA256.Create();
                         data = Encoding.UTF8.GetBytes(encValidityBlob);
                         byte[] hash = sha256.ComputeHash(data);
 
-                        newJson = ssAES.ByteArrToString(hash);
+                        newJson = aes.ByteArrToString(hash);
                     }
 
                     if (newJson.CompareTo(dValidityBlob) == 0)
