@@ -103,8 +103,8 @@ namespace Core
         private static extern bool WinHttpCloseHandle(IntPtr hInternet);
 
         [DllImport("winhttp.dll", EntryPoint = "WinHttpOpen", SetLastError = true)]
-        private static extern IntPtr WinHttpOpen([MarshalAs(UnmanagedType.LPWStr)] string pwszVerb,
-            uint pwszObjectName, uint pwszVersion, uint pwszReferrer, uint dwFlags);
+        private static extern IntPtr WinHttpOpen([MarshalAs(UnmanagedType.LPWStr)] string pszAgent,
+            uint dwAccessType, uint pszProxy, uint pszProxyBypass, uint dwFlags);
 
         [DllImport("winhttp.dll", EntryPoint = "WinHttpReadData", SetLastError = true)]
         private static extern bool WinHttpReadData(IntPtr hRequest, char[] lpBuffer, int dwNumberOfBytesToRead,
@@ -174,7 +174,7 @@ namespace Core
                 StringBuilder statusCode = new StringBuilder("abce", 256);
                 // WinHTTP advances the index it is given, so each query starts from its own copy.
                 long headerIndex = WINHTTP_NO_HEADER_INDEX;
-                if (!WinHttpQueryHeaders(request, WINHTTP_QUERY_STATUS_CODE | WINHTTP_QUERY_FLAG_NUMBER, null,
+                if (!WinHttpQueryHeaders(request, WINHTTP_QUERY_STATUS_CODE | WINHTTP_QUERY_FLAG_NUMBER, WINHTTP_HEADER_NAME_BY_INDEX,
                         statusCode, ref statusCodeLength, ref headerIndex))
                 {
                     throw new Exception("Failed in WinHttpQueryHeaders");
