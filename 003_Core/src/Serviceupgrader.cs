@@ -270,8 +270,7 @@ namespace Core
             try
             {
                 // Get the installer files in our installer download directory
-                String searchTerm = "RoamingClient_WIN_*.msi";
-                String[] installerFiles = Directory.GetFiles(_upgradeDownloader.UpgradeDirectory, searchTerm);
+                String[] installerFiles = Directory.GetFiles(_upgradeDownloader.UpgradeDirectory, "RoamingClient_WIN_*.msi");
                 
                 if (0 == installerFiles.Length)
                 {
@@ -281,7 +280,7 @@ namespace Core
 
                 String currentInstallerName = "RoamingClient_WIN_" + Core.VersionInfo.FullVersion + ".msi";
                 String upgradeInstallerPath = null;
-                String downloadFilename = Path.GetFileName(currentInstallerName);
+                String currentInstallerFileName = Path.GetFileName(currentInstallerName);
 
                 foreach (String candidateInstaller in installerFiles)
                 {
@@ -290,15 +289,15 @@ namespace Core
                     if (candidateName.Equals(_manifest.DownloadFilename, StringComparison.InvariantCultureIgnoreCase))
                     {
                         _logger.LogVerbose("upgrade file matches our manifest filename" + candidateName);
-                        if (InstallerIsNewer(downloadFilename, candidateName))
+                        if (InstallerIsNewer(currentInstallerFileName, candidateName))
                         {
-                            _logger.LogVerbose("upgrade file is newer than our current installer file - upgrading" + downloadFilename + " - " + candidateName);
+                            _logger.LogVerbose("upgrade file is newer than our current installer file - upgrading" + currentInstallerFileName + " - " + candidateName);
                             upgradeInstallerPath = candidateInstaller;
                             break;
                         }
                         else
                         {
-                            _logger.LogVerbose("upgrade file is NOT newer than our current installer file - downgrading" + downloadFilename + " - " + candidateName);
+                            _logger.LogVerbose("upgrade file is NOT newer than our current installer file - downgrading" + currentInstallerFileName + " - " + candidateName);
                             upgradeInstallerPath = candidateInstaller;
                             break;
                         }
