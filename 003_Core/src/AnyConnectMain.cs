@@ -370,7 +370,7 @@ namespace Core
 
             _nicManager = new AnyConnectNicManager(_logging, _networkAbstraction,
                                                    _nicWatcher, _workingDirectory,
-                                                   true, true, 20000, 2, _callback);
+                                                   SupportIPv4, SupportIPv6, 20000, 2, _callback);
 
             // Log the proxy settings so we can tell the customer to check their network more quickly
             string apiRoot = Endpoint.ApiRoot;
@@ -384,9 +384,7 @@ namespace Core
                                Environment.UserName, apiRoot, actual);
             }
 
-            AnyConnectRestart cr = new AnyConnectRestart(_logging, this);
-
-            _registration = new DeviceRegistration(_logging, _workingDirectory, _transport, null, _deviceKeyProvider, _anyConnectVersion, cr);
+            _registration = new DeviceRegistration(_logging, _workingDirectory, _transport, null, _deviceKeyProvider, _anyConnectVersion, new AnyConnectRestart(_logging, this));
             _registration.deviceRegistrationCompleted += DeviceRegistrationCompleted;
             // This subscribes to a static system event. Stop removes the handler, which is needed
             // so the static event does not keep this instance referenced.
@@ -419,7 +417,7 @@ namespace Core
             _dnsTimeoutManager.Start();
 
             _dnsProtection = new DnsProtection(_workingDirectory, _logging, _telemetry, _nicWatcher, _nicManager, _transport,
-                                               _dnsTimeoutManager, new DnsProbe(), _assetSync, orgData, configData, true, true);
+                                               _dnsTimeoutManager, new DnsProbe(), _assetSync, orgData, configData, SupportIPv4, SupportIPv6);
 
             _dnsProtection.DnsProtectionStatsChangedEvent += DnsProtectionStatsChangedHandler;
 
