@@ -23,9 +23,9 @@ namespace Core
 
         private bool _supportIPv6;
 
-        private int v1;
+        private int _dnsConflictIntervalMillis;
 
-        private int v2;
+        private int _dnsConflictThreshold;
 
         private ILogging _logging;
 
@@ -87,16 +87,16 @@ namespace Core
         /// Both choices start at UseDefault, so the first start request is seen as a change and
         /// raises events.
         /// </summary>
-        public AnyConnectNicManager(ILogging _logging, INetworkAbstraction networkAbstraction, NicWatcher nicWatcher, string workingDirectory, bool supportIPv4, bool supportIPv6, int v1, int v2, IAnyConnectAPICallback callback)
+        public AnyConnectNicManager(ILogging logging, INetworkAbstraction networkAbstraction, NicWatcher nicWatcher, string workingDirectory, bool supportIPv4, bool supportIPv6, int dnsConflictIntervalMillis, int dnsConflictThreshold, IAnyConnectAPICallback callback)
         {
-            this._logging = new LogWrapper(_logging, "Nic Manager: ");
+            this._logging = new LogWrapper(logging, "Nic Manager: ");
             this._net = networkAbstraction;
             this._nicWatcher = nicWatcher;
             this._workingDirectory = workingDirectory;
             this._supportIPv4 = supportIPv4;
             this._supportIPv6 = supportIPv6;
-            this.v1 = v1;
-            this.v2 = v2;
+            this._dnsConflictIntervalMillis = dnsConflictIntervalMillis;
+            this._dnsConflictThreshold = dnsConflictThreshold;
             this._callback = callback;
 
             this._choiceV4 = DnsRedirectionChoice.UseDefault;
@@ -136,11 +136,10 @@ namespace Core
         /// </summary>
         public List<NicInfo> BuildActiveNicInfos(AddressFamily af, out bool someNicsWereIgnored)
         {
-            INetworkInterface[] array2;
-            INetworkInterface[] allNics = this._nicWatcher.GetNics(out array2);
-            someNicsWereIgnored = (array2 != null && array2.Length != 0);
-            List<NicInfo> infos = this.BuildNicInfos(allNics, af);
-            return infos;
+            INetworkInterface[] ignoredNics;
+            INetworkInterface[] allNics = this._nicWatcher.GetNics(out ignoredNics);
+            someNicsWereIgnored = (ignoredNics != null && ignoredNics.Length != 0);
+            return this.BuildNicInfos(allNics, af);
         }
 
         /// <summary>
@@ -149,12 +148,11 @@ namespace Core
         /// </summary>
         public List<NicInfo> BuildNicInfos(INetworkInterface[] nics, AddressFamily af)
         {
-            INetworkInterface[] array = NicUtils.FilterForActiveNics(nics, AddressFamily.InterNetwork, false);
-            List<NicInfo> list = new List<NicInfo>(array.Length);
-            INetworkInterface[] array2 = array;
-            for (int i = 0; i < array2.Length; i++)
+            INetworkInterface[] activeNics = NicUtils.FilterForActiveNics(nics, AddressFamily.InterNetwork, false);
+            List<NicInfo> list = new List<NicInfo>(activeNics.Length);
+            for (int i = 0; i < activeNics.Length; i++)
             {
-                INetworkInterface nic = array2[i];
+                INetworkInterface nic = activeNics[i];
                 NicInfo item = new NicInfo
                 {
                     details = new NicDetails(this._logging, this._net, nic, AddressFamily.InterNetwork),
@@ -183,13 +181,12 @@ namespace Core
                     || this.RedirectionChangeFailedEvent != null
                     )
                 {
-                    INetworkInterface[] weirdNics;
-                    INetworkInterface[] array = NicUtils.FilterForActiveNics(this._nicWatcher.GetNics(out weirdNics), af, false);
-                    List<NicDetails> list = new List<NicDetails>(array.Length);
-                    INetworkInterface[] array2 = array;
-                    for (int i = 0; i < array2.Length; i++)
+                    INetworkInterface[] ignoredNics;
+                    INetworkInterface[] activeNics = NicUtils.FilterForActiveNics(this._nicWatcher.GetNics(out ignoredNics), af, false);
+                    List<NicDetails> list = new List<NicDetails>(activeNics.Length);
+                    for (int i = 0; i < activeNics.Length; i++)
                     {
-                        INetworkInterface nic = array2[i];
+                        INetworkInterface nic = activeNics[i];
                         // Adapters with no stored defaults are left out, so the array can be
                         // shorter than the active list or empty.
                         NicDetails nicDefaults = this.GetNicDefaults(af, nic.Id);
@@ -232,13 +229,13 @@ namespace Core
                     this._choiceV6 = choice;
                 }
 
-                fromChoice = this.GetCurrentRedirectionChoice(af);
+                DnsRedirectionChoice newChoice = this.GetCurrentRedirectionChoice(af);
 
                 if (this.RedirectionChangeAppliedEvent != null)
                 {
                     // targetNicDetails stays null when the choice did not change or nobody
                     // subscribed before the change.
-                    this.RedirectionChangeAppliedEvent(af, oldChoice, fromChoice, targetNicDetails);
+                    this.RedirectionChangeAppliedEvent(af, oldChoice, newChoice, targetNicDetails);
                 }
             }
             else if (this.RedirectionChangeFailedEvent != null)
@@ -255,22 +252,20 @@ namespace Core
         /// </summary>
         public List<string> GetActiveNicIds(AddressFamily af, out List<string> activeIgnoredNics)
         {
-            INetworkInterface[] array2;
-            INetworkInterface[] array = NicUtils.FilterForActiveNics(this.GetAllNics(out array2), af, false);
-            array2 = NicUtils.FilterForActiveNics(array2, af, false);
-            List<string> list = new List<string>(array.Length);
-            INetworkInterface[] array3 = array;
-            for (int i = 0; i < array3.Length; i++)
+            INetworkInterface[] ignoredNics;
+            INetworkInterface[] activeNics = NicUtils.FilterForActiveNics(this.GetAllNics(out ignoredNics), af, false);
+            ignoredNics = NicUtils.FilterForActiveNics(ignoredNics, af, false);
+            List<string> list = new List<string>(activeNics.Length);
+            for (int i = 0; i < activeNics.Length; i++)
             {
-                INetworkInterface networkInterface = array3[i];
-                list.Add(networkInterface.Id);
+                INetworkInterface nic = activeNics[i];
+                list.Add(nic.Id);
             }
-            activeIgnoredNics = new List<string>(array2.Length);
-            array = array2;
-            for (int i = 0; i < array.Length; i++)
+            activeIgnoredNics = new List<string>(ignoredNics.Length);
+            for (int i = 0; i < ignoredNics.Length; i++)
             {
-                INetworkInterface networkInterface2 = array[i];
-                activeIgnoredNics.Add(networkInterface2.Id);
+                INetworkInterface nic = ignoredNics[i];
+                activeIgnoredNics.Add(nic.Id);
             }
             return list;
         }
@@ -325,13 +320,12 @@ namespace Core
                    || this.RedirectionChangeFailedEvent != null
                    )
                 {
-                    INetworkInterface[] weirdNics;
-                    INetworkInterface[] array = NicUtils.FilterForActiveNics(this._nicWatcher.GetNics(out weirdNics), af, false);
-                    List<NicDetails> list = new List<NicDetails>(array.Length);
-                    INetworkInterface[] array2 = array;
-                    for (int i = 0; i < array2.Length; i++)
+                    INetworkInterface[] ignoredNics;
+                    INetworkInterface[] activeNics = NicUtils.FilterForActiveNics(this._nicWatcher.GetNics(out ignoredNics), af, false);
+                    List<NicDetails> list = new List<NicDetails>(activeNics.Length);
+                    for (int i = 0; i < activeNics.Length; i++)
                     {
-                        INetworkInterface nic = array2[i];
+                        INetworkInterface nic = activeNics[i];
                         NicDetails nicDefaults = this.GetNicDefaults(af, nic.Id);
                         if (nicDefaults != null)
                         {
