@@ -375,8 +375,8 @@ namespace Core {
           case DnsRedirectionChoice.UseLocalhost:
             bool changed;
             var nd = _defaultsStore.GetNicDefaultsV6(nicId);
-            string gateway4 = string.Empty, gateway6 = string.Empty;
-            var gatewayList = _net.GetGatewayAddresses(_log, nicId, AddressFamily.InterNetworkV6, out gateway4, out gateway6);
+            string nicDescription = string.Empty, nicName = string.Empty;
+            var gatewayList = _net.GetGatewayAddresses(_log, nicId, AddressFamily.InterNetworkV6, out nicDescription, out nicName);
             SetDns6(nicId, nd.name, new[] { "::1" }, nd.separator, false, out changed, gatewayList);
             break;
         }
@@ -393,11 +393,8 @@ namespace Core {
             RestoreNicDefaults4(nicId, force);
             break;
           case DnsRedirectionChoice.UseLocalhost:
-            string gateway4 = string.Empty, gateway6 = string.Empty;
-            // GetGatewayAddresses is called with its two out parameters in the opposite order from
-            // the IPv6 path. The strings are not used afterwards; only the returned list is passed
-            // on.
-            var gatewayList = _net.GetGatewayAddresses(_log, nicId, AddressFamily.InterNetwork, out gateway6, out gateway4);
+            string nicDescription = string.Empty, nicName = string.Empty;
+            var gatewayList = _net.GetGatewayAddresses(_log, nicId, AddressFamily.InterNetwork, out nicDescription, out nicName);
             bool changed;
             var nd = _defaultsStore.GetNicDefaultsV4(nicId);
             // When the choice is not forced, the abstraction may skip the write if the adapter
@@ -473,12 +470,11 @@ namespace Core {
       }
 
       // now change DNS settings
-      var defaultGateway = string.Empty;
-      // The adapter's name is overwritten from the gateway lookup, and the other out value is
-      // passed to SetDns4 where the description goes.
-      var gatewayAddresses = _net.GetGatewayAddresses(_log, nicId, AddressFamily.InterNetwork, out defaultGateway, out nicName);
+      var nicDescription = string.Empty;
+      // The adapter's name is overwritten from the gateway lookup.
+      var gatewayAddresses = _net.GetGatewayAddresses(_log, nicId, AddressFamily.InterNetwork, out nicDescription, out nicName);
       bool changed;
-      _net.SetDns4(_log, nicId, nicName, defaultGateway, ipv4Entries, ',', true, out changed, gatewayAddresses);
+      _net.SetDns4(_log, nicId, nicName, nicDescription, ipv4Entries, ',', true, out changed, gatewayAddresses);
       if (changed) {
         _log.LogDebug("restored nic {0} dns addresses to [{1}]", nicId, string.Join(", ", ipv4Entries));
       }
@@ -514,9 +510,9 @@ namespace Core {
       }
 
       // Remove IP address from DNS entries
-      var freshNicses = this.GetAllNics(out INetworkInterface[] tstIgnored);
+      var freshNics = this.GetAllNics(out INetworkInterface[] ignoredNics);
       HashSet<string> ipSet = new HashSet<string>(); // track ip addresses that conflict with DNS 
-      foreach (var freshNic in freshNicses)
+      foreach (var freshNic in freshNics)
       {
         if (freshNic.Id == nicId)
         {
@@ -640,9 +636,9 @@ namespace Core {
       }
 
       // Remove IP address from DNS entries
-      var freshNicses = this.GetAllNics(out INetworkInterface[] tstIgnored);
+      var freshNics = this.GetAllNics(out INetworkInterface[] ignoredNics);
       HashSet<string> ipSet = new HashSet<string>(); // track ip addresses that conflict with DNS 
-      foreach (var freshNic in freshNicses)
+      foreach (var freshNic in freshNics)
       {
         if (freshNic.Id == nicId)
         {
