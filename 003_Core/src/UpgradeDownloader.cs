@@ -106,11 +106,11 @@ namespace Core
             }
 
             //Ensure that if the user is required to upgrade they can never be *more* stuck than they already were...
-            DateTime uby = DateTime.Now.AddMilliseconds(newInterval);
-            TimeSpan ts = _upgradeBlockedUntil.Subtract(uby);
+            DateTime newBlockedUntil = DateTime.Now.AddMilliseconds(newInterval);
+            TimeSpan ts = _upgradeBlockedUntil.Subtract(newBlockedUntil);
             if (ts.TotalMilliseconds > 0)
             {
-                _upgradeBlockedUntil = uby;
+                _upgradeBlockedUntil = newBlockedUntil;
             }
 
             if (newInterval != oldInterval)
@@ -230,14 +230,14 @@ namespace Core
             {
                 return JitterBase/30;
             }
-            var byteArray = new MemoryStream(Encoding.UTF8.GetBytes(deviceId));
+            var stream = new MemoryStream(Encoding.UTF8.GetBytes(deviceId));
             var myMd5 = new MyMD5();
-            byte[] hash = myMd5.ComputeHash(byteArray);
+            byte[] hash = myMd5.ComputeHash(stream);
             double seedShort = 0;
             if (hash.Length > 4)
             {
                 seedShort = (ushort) (hash[hash.Length - 1] | (hash[0] << 8));
-                seedShort = (seedShort/((double) ushort.MaxValue))*JitterMax;
+                seedShort = (seedShort/ushort.MaxValue)*JitterMax;
             }
             return (int) seedShort + JitterBase;
         }
@@ -467,7 +467,7 @@ namespace Core
             try
             {
                 var handler = new ManifestHandler(manifest);
-                bool downloadInstlrAlreadyExists = false;
+                bool downloadInstallerAlreadyExists = false;
                 bool isNewVersionAvailable = false;
                 string lowerManifestUrl = manifestUrl.ToLower();
                 switch (handler.CompareCurrentVersionToManifest(VersionInfo.FullVersion))
@@ -502,22 +502,22 @@ namespace Core
 
                 lock (_upgradeLock)
                 {
-                    string upgradeFile, downloadLocation, checksum;
-                    if (handler.GetUpdateForVersion(VersionInfo.FullVersion, out upgradeFile, out downloadLocation,
+                    string nextVersion, fileToDownload, checksum;
+                    if (handler.GetUpdateForVersion(VersionInfo.FullVersion, out nextVersion, out fileToDownload,
                         out checksum))
                         //cleanup any old files off and remove them
                     {
                         foreach (string path in Directory.GetFiles(_upgradeDir, "*.msi"))
                         {
-                            downloadInstlrAlreadyExists = Path.GetFileName(path)
-                                .Equals(downloadLocation, StringComparison.InvariantCultureIgnoreCase);
-                            if (!isNewVersionAvailable || !downloadInstlrAlreadyExists)
+                            downloadInstallerAlreadyExists = Path.GetFileName(path)
+                                .Equals(fileToDownload, StringComparison.InvariantCultureIgnoreCase);
+                            if (!isNewVersionAvailable || !downloadInstallerAlreadyExists)
                             {
                                 try
                                 {
                                     _logger.LogInfo("Removing old installer {0}", path);
                                     File.Delete(path);
-                                    downloadInstlrAlreadyExists = false;
+                                    downloadInstallerAlreadyExists = false;
                                 }
                                 catch (Exception ex)
                                 {
@@ -528,7 +528,7 @@ namespace Core
                         }
                     }
 
-                    if (isNewVersionAvailable && !downloadInstlrAlreadyExists)
+                    if (isNewVersionAvailable && !downloadInstallerAlreadyExists)
                     {
                         if (Flags.GetFlags(_logger).SkipUpgradesIsSet)
                         {
@@ -559,37 +559,36 @@ namespace Core
         {
             try
             {
-                string upgradeFile, downloadLocation, checksum;
-                if (!manifest.GetUpdateForVersion(VersionInfo.FullVersion, out upgradeFile, out downloadLocation,
+                string nextVersion, fileToDownload, checksum;
+                if (!manifest.GetUpdateForVersion(VersionInfo.FullVersion, out nextVersion, out fileToDownload,
                     out checksum))
                 {
                     sNewPath = string.Empty;
                     return true;
                 }
 
-                string downloadFilename = downloadLocation;
-                if (string.IsNullOrEmpty(downloadFilename) ||
-                    !string.Equals(downloadFilename, Path.GetFileName(downloadFilename), StringComparison.Ordinal) ||
-                    downloadFilename == "." || downloadFilename == "..")
+                if (string.IsNullOrEmpty(fileToDownload) ||
+                    !string.Equals(fileToDownload, Path.GetFileName(fileToDownload), StringComparison.Ordinal) ||
+                    fileToDownload == "." || fileToDownload == "..")
                 {
-                    _logger.LogError("Invalid installer file name in manifest: {0}", downloadLocation);
+                    _logger.LogError("Invalid installer file name in manifest: {0}", fileToDownload);
                     return false;
                 }
-                string tempPath = Path.Combine(_workingDirectory, downloadFilename);
+                string tempPath = Path.Combine(_workingDirectory, fileToDownload);
 
-                sNewPath = Path.Combine(_upgradeDir, downloadFilename);
+                sNewPath = Path.Combine(_upgradeDir, fileToDownload);
                 if (File.Exists(sNewPath))
                 {
-                    _logger.LogDebug("Already downloaded {0}, skipping...", downloadFilename);
+                    _logger.LogDebug("Already downloaded {0}, skipping...", fileToDownload);
                     return true;
                 }
 
-                string binaryFileUriString = downloadPathUrl + downloadFilename;
+                string binaryFileUriString = downloadPathUrl + fileToDownload;
                 _logger.LogDebug("Downloading: {0}", binaryFileUriString);
 
                 if (!Transport.RetrieveFile(binaryFileUriString, tempPath))
                 {
-                    _logger.LogError("Problem downloading file: {0}", downloadLocation);
+                    _logger.LogError("Problem downloading file: {0}", fileToDownload);
                     return false;
                 }
 
