@@ -6,9 +6,6 @@ namespace Core
    public class ManifestHandler
    {
       public const string ManifestFilename = "manifest.json";
-      /// <summary>
-      /// Not read by any of the code shown here.
-      /// </summary>
       public string rawText;
 
       public enum IsNewer
@@ -117,27 +114,27 @@ namespace Core
       /// </summary>
       public IsNewer CompareCurrentVersionToManifest(string currentVersion)
       {
-         uint[] thisVersion, otherVersion;
+         uint[] currentVersionParts, manifestVersion;
          try
          {
             // The manifest version must have exactly three dotted numeric parts. A null
             // NextVersion or a non-numeric part lands in the catch below.
-            string[] thisParsed = _manifest.NextVersion.Split(new char[] { '.' });
-            if (thisParsed.Length != 3)
+            string[] manifestParsed = _manifest.NextVersion.Split(new char[] { '.' });
+            if (manifestParsed.Length != 3)
                return IsNewer.Error;
 
             // convert to ints
-            otherVersion = new uint[] { uint.Parse(thisParsed[0]), uint.Parse(thisParsed[1]), uint.Parse(thisParsed[2]) };
+            manifestVersion = new uint[] { uint.Parse(manifestParsed[0]), uint.Parse(manifestParsed[1]), uint.Parse(manifestParsed[2]) };
 
-            // for other, allow more than three parts.  we might have a 'SP' part
-            string[] otherParsed = currentVersion.Split(new char[] { '.' });
-            if (otherParsed.Length < 3)
+            // for the current version, allow more than three parts.  we might have a 'SP' part
+            string[] currentParsed = currentVersion.Split(new char[] { '.' });
+            if (currentParsed.Length < 3)
                return IsNewer.Error;
 
             // first the version
-            thisVersion = new uint[]{
-                                        uint.Parse(otherParsed[0]), uint.Parse(otherParsed[1]),
-                                        uint.Parse(otherParsed[2]) };
+            currentVersionParts = new uint[]{
+                                        uint.Parse(currentParsed[0]), uint.Parse(currentParsed[1]),
+                                        uint.Parse(currentParsed[2]) };
          }
          catch (Exception)
          {
@@ -150,7 +147,7 @@ namespace Core
          // The manifest version is passed first, so FirstVersionGreater means the manifest is
          // ahead and the running version is OlderThanManifest. For example, manifest "2.0.0"
          // against current "1.9.9" gives OlderThanManifest.
-         versionCompare vc = IsFirstGreaterThanSecond(otherVersion, thisVersion);
+         versionCompare vc = IsFirstGreaterThanSecond(manifestVersion, currentVersionParts);
          IsNewer retval = IsNewer.Error;
          switch (vc)
          {
