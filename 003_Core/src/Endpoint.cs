@@ -92,8 +92,8 @@ namespace Core
             get
             {
                 // This report has no device ID in its path.
-                string adminActionUri = string.Format("organizations/{0}/roamingdevices/unregistered/messages?api-key={1}", _organizationId, _apiKey);
-                return Endpoint.APIRoot + adminActionUri;
+                string relativeUri = string.Format("organizations/{0}/roamingdevices/unregistered/messages?api-key={1}", _organizationId, _apiKey);
+                return Endpoint.APIRoot + relativeUri;
             }
         }
 
@@ -103,8 +103,8 @@ namespace Core
             {
                 // Only the four-argument constructor sets fingerprint and userId. Otherwise the
                 // null values format as empty strings.
-                string adminActionUri = string.Format("organizations/{0}/onpremlogentry?api-key={1}&fingerprint={2}&userId={3}", _organizationId, _apiKey, _orgFingerprint, _userId);
-                return Endpoint.APIRoot + adminActionUri;
+                string relativeUri = string.Format("organizations/{0}/onpremlogentry?api-key={1}&fingerprint={2}&userId={3}", _organizationId, _apiKey, _orgFingerprint, _userId);
+                return Endpoint.APIRoot + relativeUri;
             }
         }
     }
