@@ -160,7 +160,7 @@ namespace Core
         { 
             EnabledDns4 = true; 
             EnabledDns6 = true; 
-            VettedProbeTimeBetweenProbes = 60;
+            VettedProbeTimeBetweenProbes = Flags.DefaultVettedProbeTimeBetweenProbes;
         }
     }
 }
