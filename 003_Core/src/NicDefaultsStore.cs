@@ -200,7 +200,7 @@ namespace Core
         /// Deletes the main file and then the mirror. Each has its own try, so a failure on one
         /// still lets the other be deleted. Any error is only logged, never thrown.
         /// </summary>
-        public void DestroyOldPresistantFile(ILogging logger)
+        public void DestroyOldPersistentFile(ILogging logger)
         {
             try
             {
@@ -696,10 +696,10 @@ namespace Core
 
                     // Pulse adapters are handled along with the normal ones, so their details land
                     // in the same cache.
-                    var temp1 = new List<INetworkInterface>();
-                    temp1.AddRange(normalNics);
-                    temp1.AddRange(pulseNics);
-                    normalNics = temp1.ToArray();
+                    var allNics = new List<INetworkInterface>();
+                    allNics.AddRange(normalNics);
+                    allNics.AddRange(pulseNics);
+                    normalNics = allNics.ToArray();
 
 
                     List<NicDetails> ipv4NicList;
@@ -1095,14 +1095,13 @@ namespace Core
         }
 
         /// <summary>
-        /// Saves the standard cache, never the pulse cache, and only while pulse is inactive. The
-        /// logger argument hides the field inside this method.
+        /// Saves the standard cache, never the pulse cache, and only while pulse is inactive.
         /// </summary>
-        public void UpdateNicDefaultsOnDisk(ILogging _logger)
+        public void UpdateNicDefaultsOnDisk(ILogging logger)
         {
             if (_nicWatcher.PulseIsActive(AddressFamily.Unspecified))
             {
-                _logger.LogDebug("UpdateNicDefaultsOnDisk - not updating because PulseIsActive");
+                logger.LogDebug("UpdateNicDefaultsOnDisk - not updating because PulseIsActive");
                 return;
             }
 
@@ -1142,7 +1141,7 @@ namespace Core
             }
 
             // write the pending updates out
-            WritePendingChanges(_logger);
+            WritePendingChanges(logger);
         }
 
         /// <summary>
@@ -1150,7 +1149,7 @@ namespace Core
         /// calls. The mirror is written first and the main file second, so a crash during one write
         /// leaves the other readable for the constructor's recovery.
         /// </summary>
-        private void WritePendingChanges(ILogging _logger)
+        private void WritePendingChanges(ILogging logger)
         {
             try
             {
@@ -1159,8 +1158,8 @@ namespace Core
                     if (_pendingWritesToDisk.Any())
                     {
                         string json = JSONHandler.Serialize(_pendingWritesToDisk.Dequeue());
-                        _logger.LogInfo("nic defaults settings changed");
-                        _logger.LogDebug("persisted nic details updated to {0}", json);
+                        logger.LogInfo("nic defaults settings changed");
+                        logger.LogDebug("persisted nic details updated to {0}", json);
 
 
 
@@ -1169,43 +1168,42 @@ namespace Core
                         // overwrites it.
                         if (System.IO.File.Exists(_persistedNicFilePath))
                         {
-                            _logger.LogDebug("WritePendingChanges {0} exists", _persistedNicFilePath);
+                            logger.LogDebug("WritePendingChanges {0} exists", _persistedNicFilePath);
                         }
                         // CreateNew fails if the file already exists, so the old mirror must be
                         // deleted first.
                         if (System.IO.File.Exists(persistedNicFilePathMirror))
                         {
-                            _logger.LogDebug("WritePendingChanges {0} exists", persistedNicFilePathMirror);
+                            logger.LogDebug("WritePendingChanges {0} exists", persistedNicFilePathMirror);
                             try
                             {
                                 System.IO.File.Delete(persistedNicFilePathMirror);
-                                _logger.LogDebug("WritePendingChanges {0} deleted", persistedNicFilePathMirror);
+                                logger.LogDebug("WritePendingChanges {0} deleted", persistedNicFilePathMirror);
                             }
                             catch (System.Exception ex)
                             {
-                                _logger.LogError("WritePendingChanges unable to delete to {0} error {1}", persistedNicFilePathMirror, ex.Message);
+                                logger.LogError("WritePendingChanges unable to delete to {0} error {1}", persistedNicFilePathMirror, ex.Message);
                             }
                         }
 
                         IntPtr fh = new IntPtr(0);
                         try
                         {
-                            IntPtr nulll = new IntPtr(0);
                             // Write-through asks the system to put the mirror on disk without
                             // holding it in cache, so the copy survives a sudden stop.
-                            fh = Win32.CreateFile(persistedNicFilePathMirror, FileAccess.Write, FileShare.None, nulll, FileMode.CreateNew, Win32.EFileAttributes.Normal | Win32.EFileAttributes.Write_Through, nulll);
+                            fh = Win32.CreateFile(persistedNicFilePathMirror, FileAccess.Write, FileShare.None, IntPtr.Zero, FileMode.CreateNew, Win32.EFileAttributes.Normal | Win32.EFileAttributes.Write_Through, IntPtr.Zero);
                             char[] charArray = json.ToCharArray();
                             byte[] raw = Encoding.GetEncoding("UTF-8").GetBytes(charArray);
                             uint bytesWritten;
                             UInt32 len = (UInt32)raw.Length;
-                            Win32.WriteFile(fh, raw, len, out bytesWritten, nulll);
+                            Win32.WriteFile(fh, raw, len, out bytesWritten, IntPtr.Zero);
                             var ec = Win32.GetLastError();
 
-                            _logger.LogDebug("WritePendingChanges {0} written with {1}", persistedNicFilePathMirror, json);
+                            logger.LogDebug("WritePendingChanges {0} written with {1}", persistedNicFilePathMirror, json);
                         }
                         catch (System.Exception ex)
                         {
-                            _logger.LogError("WritePendingChanges {0} unable to write {1}", persistedNicFilePathMirror, ex.Message);
+                            logger.LogError("WritePendingChanges {0} unable to write {1}", persistedNicFilePathMirror, ex.Message);
                         }
                         finally
                         {
@@ -1215,13 +1213,13 @@ namespace Core
                         // An error here is caught by the outer handler, and the snapshot has
                         // already been dequeued.
                         File.WriteAllText(_persistedNicFilePath, json);
-                        _logger.LogDebug("WritePendingChanges {0} written with {1}", _persistedNicFilePath, json);
+                        logger.LogDebug("WritePendingChanges {0} written with {1}", _persistedNicFilePath, json);
                     }
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError("Exception while persisting nic defaults: {0}", ex);
+                logger.LogError("Exception while persisting nic defaults: {0}", ex);
             }
         }
 
@@ -1237,10 +1235,10 @@ namespace Core
 
             Dictionary<string, NicDetails> restoredDetails4 = new Dictionary<string, NicDetails>();
             Dictionary<string, NicDetails> restoredDetails6 = new Dictionary<string, NicDetails>();
-            HashSet<string> sink5 = new HashSet<string>();
+            HashSet<string> discardedTransient6 = new HashSet<string>();
             System.DateTime tstamp = new System.DateTime(System.DateTime.MinValue.Ticks);
             string rawContents = string.Empty;
-            ReadNicDetailsFromDisk(persistedDefaultsFilePath, ref transientDnsAddresses, ref sink5, ref restoredDetails4, ref restoredDetails6, null, ref tstamp, ref rawContents);
+            ReadNicDetailsFromDisk(persistedDefaultsFilePath, ref transientDnsAddresses, ref discardedTransient6, ref restoredDetails4, ref restoredDetails6, null, ref tstamp, ref rawContents);
             return restoredDetails4;
         }
 
@@ -1255,10 +1253,10 @@ namespace Core
 
             Dictionary<string, NicDetails> restoredDetails4 = new Dictionary<string, NicDetails>();
             Dictionary<string, NicDetails> restoredDetails6 = new Dictionary<string, NicDetails>();
-            HashSet<string> sink5 = new HashSet<string>();
+            HashSet<string> discardedTransient4 = new HashSet<string>();
             System.DateTime tstamp = new System.DateTime(System.DateTime.MinValue.Ticks);
             string rawContents = string.Empty;
-            ReadNicDetailsFromDisk(persistedDefaultsFilePath, ref sink5, ref transientDnsAddresses, ref restoredDetails4, ref restoredDetails6, null, ref tstamp, ref rawContents);
+            ReadNicDetailsFromDisk(persistedDefaultsFilePath, ref discardedTransient4, ref transientDnsAddresses, ref restoredDetails4, ref restoredDetails6, null, ref tstamp, ref rawContents);
             return restoredDetails6;
         }
 
@@ -1355,11 +1353,11 @@ namespace Core
                         {
                             _logger.LogDebug("restoring pre-pulse IPv4 dns configuration to network interface {0} ({1})", ipv4.id, ipv4.name);
 
-                            string ignore, currentDns;
-                            var gateways = _net.GetGatewayAddresses(_logger, nic.Id, AddressFamily.InterNetwork, out ignore, out currentDns);
+                            string nicDescription, nicName;
+                            var gateways = _net.GetGatewayAddresses(_logger, nic.Id, AddressFamily.InterNetwork, out nicDescription, out nicName);
                             // The out parameter and the return value both feed result. A
                             // successful call always leaves it true.
-                            if (_net.SetDns4(_logger, nic.Id, nic.Name, ignore, ipv4.dnsReg.ToArray(), ipv4.separator, true, out result, gateways))
+                            if (_net.SetDns4(_logger, nic.Id, nic.Name, nicDescription, ipv4.dnsReg.ToArray(), ipv4.separator, true, out result, gateways))
                             {
                                 result = true;
                             }
@@ -1369,11 +1367,11 @@ namespace Core
                         {
                             _logger.LogTrace("restoring pre-pulse IPv6 dns configuration to network interface {0} ({1})", ipv6.id, ipv6.name);
 
-                            string ignore, currentDns;
-                            var gateways = _net.GetGatewayAddresses(_logger, nic.Id, AddressFamily.InterNetworkV6, out ignore, out currentDns);
+                            string nicDescription, nicName;
+                            var gateways = _net.GetGatewayAddresses(_logger, nic.Id, AddressFamily.InterNetworkV6, out nicDescription, out nicName);
 
-                            _logger.LogTrace("RestoreNonPulseDefaultsIfNecessary, calling SetDns6 {0} ({1}) {2} {3}", nic.Id, currentDns, string.Join(",", ipv6.dnsReg.ToArray()), string.Join(",", gateways.ToArray()));
-                            if (_net.SetDns6(_logger, nic.Id, nic.Name, ignore, ipv6.dnsReg.ToArray(), ipv6.separator, true, out result, gateways))
+                            _logger.LogTrace("RestoreNonPulseDefaultsIfNecessary, calling SetDns6 {0} ({1}) {2} {3}", nic.Id, nicName, string.Join(",", ipv6.dnsReg.ToArray()), string.Join(",", gateways.ToArray()));
+                            if (_net.SetDns6(_logger, nic.Id, nic.Name, nicDescription, ipv6.dnsReg.ToArray(), ipv6.separator, true, out result, gateways))
                             {
                                 result = true;
                             }
