@@ -398,7 +398,7 @@ namespace Core
         {
             using (new ContextLog(_logger, "NicWatcher.CallbackHelper"))
             {
-                bool changeOccured = false;
+                bool changeOccurred = false;
                 lock (NicStateSyncObject)
                 {
                     // trigger a refresh on the next call to GetNics()
@@ -434,12 +434,12 @@ namespace Core
                     // transition window.
                     GetNics(out unused, out unused1, out unused2, out inTransition);
                     // notify if the change state has changed
-                    changeOccured = !wasInTransition && inTransition;
+                    changeOccurred = !wasInTransition && inTransition;
                 }
 
                 lock (_notifyLock)
                 {
-                    if (changeOccured)
+                    if (changeOccurred)
                     {
                         try
                         {
@@ -459,7 +459,7 @@ namespace Core
                                             // Polls every 100 ms while holding NicStateSyncObject
                                             // between waits. It stops when the window has closed
                                             // or the watcher is stopping.
-                                            Monitor.Wait(NicWatcher.NicStateSyncObject, (int)100);
+                                            Monitor.Wait(NicWatcher.NicStateSyncObject, 100);
                                             proceed = !PulseInTransition();
                                             if (proceed)
                                             {
@@ -543,12 +543,12 @@ namespace Core
                     {
                         try
                         {
-                            bool pulseIntalled = S_PulseIsInstalled();
+                            bool pulseInstalled = S_PulseIsInstalled();
                             DateTime now = DateTime.Now;
                             nics = _netAbstraction.GetAllNetworkInterfaces();
                             List<INetworkInterface> nicList = new List<INetworkInterface>(nics.Length);
                             List<INetworkInterface> ignoredList = new List<INetworkInterface>(nics.Length);
-                            if (pulseIntalled)
+                            if (pulseInstalled)
                             {
                                 // Checks IPv4 first and then IPv6 for each adapter, stopping at
                                 // the first adapter that has the value.
@@ -556,14 +556,14 @@ namespace Core
                                 {
                                     bool queryIPv6 = false;
                                     string regKeyRoot = string.Format("{0}{1}\\", IPv4InterfacesRegKeyPath, nic.Id);
-                                    string espKey = RegistryReader.GetRegString(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, regKeyRoot, "NameServerBackup");
-                                    if (null == espKey)
+                                    string nameServerBackup = RegistryReader.GetRegString(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, regKeyRoot, "NameServerBackup");
+                                    if (null == nameServerBackup)
                                     {
                                         queryIPv6 = true;
                                         regKeyRoot = string.Format("{0}{1}\\", IPv6InterfacesRegKeyPath, nic.Id);
-                                        espKey = RegistryReader.GetRegString(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, regKeyRoot, "NameServerBackup");
+                                        nameServerBackup = RegistryReader.GetRegString(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, regKeyRoot, "NameServerBackup");
                                     }
-                                    if (null != espKey)
+                                    if (null != nameServerBackup)
                                     {
                                         if (queryIPv6)
                                         {
@@ -592,7 +592,7 @@ namespace Core
 
                             // So, the intent here is to detect a NIC that contains a special registry key that indicates it was 
                             // modified by Pulse VPN.  On vanilla machines, this key isn't present so these code paths are unused.
-                            if (pulseIntalled)
+                            if (pulseInstalled)
                             {
                                 // Each adapter is checked under the IPv4 key first, then under the
                                 // IPv6 key, stopping at the first match.
@@ -600,14 +600,14 @@ namespace Core
                                 {
                                     bool foundOnIPv4 = true;
                                     string regKeyRoot = string.Format("{0}{1}\\", IPv4InterfacesRegKeyPath, nic.Id);
-                                    string espKey = RegistryReader.GetRegString(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, regKeyRoot, "NameServerBackup");
-                                    if (null == espKey)
+                                    string nameServerBackup = RegistryReader.GetRegString(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, regKeyRoot, "NameServerBackup");
+                                    if (null == nameServerBackup)
                                     {
                                         foundOnIPv4 = false;
                                         regKeyRoot = string.Format("{0}{1}\\", IPv6InterfacesRegKeyPath, nic.Id);
-                                        espKey = RegistryReader.GetRegString(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, regKeyRoot, "NameServerBackup");
+                                        nameServerBackup = RegistryReader.GetRegString(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, regKeyRoot, "NameServerBackup");
                                     }
-                                    if (null != espKey)
+                                    if (null != nameServerBackup)
                                     {
                                         if (foundOnIPv4)
                                         {
@@ -969,16 +969,16 @@ namespace Core
         {
             // Tries the 32-bit registry view and then the 64-bit view. Any handle that opens is
             // closed at once, since only its existence matters.
-            UIntPtr reg32 = RegistryReader.OpenRegKey32(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, @"SOFTWARE\Pulse Secure", false);
-            if (UIntPtr.Zero == reg32)
+            UIntPtr pulseKey = RegistryReader.OpenRegKey32(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, @"SOFTWARE\Pulse Secure", false);
+            if (UIntPtr.Zero == pulseKey)
             {
-                reg32 = RegistryReader.OpenRegKey64(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, @"SOFTWARE\Pulse Secure", false);
+                pulseKey = RegistryReader.OpenRegKey64(RegistryReader.RegHive.HKEY_LOCAL_MACHINE, @"SOFTWARE\Pulse Secure", false);
             }
-            if (UIntPtr.Zero != reg32)
+            if (UIntPtr.Zero != pulseKey)
             {
-                RegistryReader.RegCloseKey(reg32);
+                RegistryReader.RegCloseKey(pulseKey);
             }
-            return UIntPtr.Zero != reg32;
+            return UIntPtr.Zero != pulseKey;
         }
     }
 }
