@@ -30,7 +30,7 @@ namespace Core
         /// Time of the last DNS suffix list check per address family.
         /// </summary>
         private Dictionary<AddressFamily, DateTime> _lastDnsSuffixListCheck = new Dictionary<AddressFamily, DateTime>();
-        private double _dnsSuffixListCheckCheckIntervalMilli = 10000;
+        private double _dnsSuffixListCheckIntervalMilli = 10000;
 
         /// <summary>
         /// Saved DNS suffix list.
@@ -47,7 +47,7 @@ namespace Core
             // A configured interval of zero falls back to 10 seconds. The value is read in whole
             // seconds and converted to milliseconds below.
             int checkInterval = (Flags.GetFlags(logger).DnsSuffixListCheckInterval==0 ? 10 : Flags.GetFlags(logger).DnsSuffixListCheckInterval);
-            this._dnsSuffixListCheckCheckIntervalMilli = (checkInterval * 1000);		// default is to check every 10,000 milliseconds (10 seconds)
+            this._dnsSuffixListCheckIntervalMilli = (checkInterval * 1000);		// default is to check every 10,000 milliseconds (10 seconds)
             // This subscribes to a static event, which holds a reference to this instance until
             // Dispose unsubscribes it.
             NetworkChange.NetworkAddressChanged += this.NetworkAddressChangedEventHandler;
@@ -85,7 +85,7 @@ namespace Core
         #endregion
 
         /// <inheritdoc/>
-        public bool SetDns4(ILogging logger, string nicId, string nicName, string nicDesc, string[] dnsAddresses, char separator, bool force, out bool changed, List<string> gatwayList)
+        public bool SetDns4(ILogging logger, string nicId, string nicName, string nicDesc, string[] dnsAddresses, char separator, bool force, out bool changed, List<string> gatewayList)
         {
             INetworkInterface[] eths = GetAllNetworkInterfaces();
             List<string> setNics = new List<string>();
@@ -105,7 +105,7 @@ namespace Core
         }
 
         /// <inheritdoc/>
-        public bool SetDns6(ILogging logger, string nicId, string nicName, string nicDesc, string[] dnsAddresses, char separator, bool force, out bool changed, List<string> gatwayList)
+        public bool SetDns6(ILogging logger, string nicId, string nicName, string nicDesc, string[] dnsAddresses, char separator, bool force, out bool changed, List<string> gatewayList)
         {
             logger.LogTrace("SetDns6 ENTERED");
             logger.LogVerbose("SetDns6: before changing IPv6 DNS for '{0}' called with dnsaddresses of ", string.IsNullOrEmpty(nicName)?"NULLorEMPTY":nicName);
@@ -132,7 +132,7 @@ namespace Core
         }
 
         /// <inheritdoc/>
-        public List<string> GetUnifiedDnsSuffixList_new(ILogging log, IEnumerable<INetworkInterface> nics, AddressFamily af)
+        public List<string> GetDnsSuffixListFromRegistry(ILogging log, IEnumerable<INetworkInterface> nics, AddressFamily af)
         {
             List<string> dnsSuffixList = new List<string>();
 
@@ -174,7 +174,7 @@ namespace Core
 			// A cached list is returned until the interval has passed since the last refresh. The
 			// entry for af must already exist, because an unseeded family makes this indexer
 			// throw. The constructor seeds InterNetwork, InterNetworkV6 and Unknown.
-			DateTime nextCheck = _lastDnsSuffixListCheck[af].AddMilliseconds(this._dnsSuffixListCheckCheckIntervalMilli);
+			DateTime nextCheck = _lastDnsSuffixListCheck[af].AddMilliseconds(this._dnsSuffixListCheckIntervalMilli);
 			int result = DateTime.Now.CompareTo(nextCheck);
             // A result of zero or less means now is at or before nextCheck. For example, with a
             // 10-second interval and a last check at 12:00:00, calls up to 12:00:10 return the
@@ -185,10 +185,10 @@ namespace Core
 			// next attempt for a full interval. In that case the list stays empty, because it was
 			// reset below.
 			this._lastDnsSuffixListCheck[af] = DateTime.Now;	// only updating the 'last checked' data when the list is actually refreshed
-			var masterSetOfNetworkInterfaceNames = new HashSet<String>();
+			var nicIds = new HashSet<String>();
 			foreach (INetworkInterface nic in nics)
 			{
-				masterSetOfNetworkInterfaceNames.Add(nic.Id);
+				nicIds.Add(nic.Id);
 			}
 
 			var uniqueEntries = new HashSet<String>();
@@ -212,7 +212,7 @@ namespace Core
 									string settingId = (string)managementObject["SettingID"];
 									// Only adapters whose Id appears in nics contribute. An empty
 									// nics collection therefore always yields an empty list.
-									if (!masterSetOfNetworkInterfaceNames.Contains(settingId))
+									if (!nicIds.Contains(settingId))
 									{
 										continue;	// next managementObject - don't let nics that we're no longer interested in contribute their bad dns entries
 									}
