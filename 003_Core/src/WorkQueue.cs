@@ -734,7 +734,6 @@ namespace Core
 		string taskName,
 		int delayMillis, bool onlyScheduleIfNoneAlreadyInQueues)
 		{
-			WorkThread self = this;
 			System.Action backgroundTask = () =>
 			{      
                  
@@ -761,7 +760,7 @@ namespace Core
 							System.Threading.Thread.CurrentThread;
 
 						   // run on the same worker thread as task that spawned us
-						   self.ScheduleTask(() =>
+						   this.ScheduleTask(() =>
 							 {
 								 if (_backgroundThreads.Contains(backgroundThread))
 								 {
@@ -1125,12 +1124,12 @@ namespace Core
 				json = json + "\"Thread (" + threadId + ")\" : ";
 				json = json + "{ \"TaskQueue\" : [ ";
 
-				bool first2 = true;
+				bool firstItem = true;
 				
 				foreach (WorkItem item in pairs.Value.taskQueue)
 				{
-					if (first2)
-						first2 = false;
+					if (firstItem)
+						firstItem = false;
 					else
 						json += ", ";
 
@@ -1144,12 +1143,12 @@ namespace Core
 					json += "\"}";
 				}
 				json += "], \"actions\" : [ ";
-				first2 = true;
+				firstItem = true;
 
 				foreach (WorkItem item in pairs.Value.actions)
 				{
-					if (first2)
-						first2 = false;
+					if (firstItem)
+						firstItem = false;
 					else
 						json += ", ";
 
@@ -1217,11 +1216,11 @@ namespace Core
 			WorkThread.breakOnExit = set;
 		}
 
-		public void SetForceOuputAllThread(bool state)
+		public void SetForceOutputAllThreads(bool state)
 		{
 			WorkThread.forceOutputAllThreads = state;
 		}
-		public void SetForceOuput(bool state)
+		public void SetForceOutput(bool state)
 		{
 			WorkThread.forceOutput = state;
 		}
