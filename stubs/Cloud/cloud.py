@@ -444,7 +444,7 @@ def dns_name(msg, off):
 
 class Resolver:
     """The cloud resolver. A TXT query for debug.<zone> or a name under it is answered in the layout
-    003_Core/src/DnsProbe.cs defines: one TXT record per "key=value" - server (this server's id),
+    Core/src/DnsProbe.cs defines: one TXT record per "key=value" - server (this server's id),
     egress (the query's source address), orgid/originid/bundleid (of the device named by the query's
     EDNS0 option 4, from devices.json and its org's policy; "", "0", "" when unknown), deviceid (that
     option's 8-byte id as upper hex, only when present), va (1 with --dns-va: answering as an on-site

@@ -1,4 +1,4 @@
-/* Stands in for ipblocking.dll, the IP-blocking driver's library that 003_Core/src/IpBlocking.cs
+/* Stands in for ipblocking.dll, the IP-blocking driver's library that Core/src/IpBlocking.cs
    P/Invokes. Nothing is filtered on this machine: it keeps what it is given (address lists, enable
    state, forwarding interfaces, layer/sublayer, VPN dial) in memory, answers the status calls from
    that, and after every change writes it all to the text file named by IPBLOCKING_STATE_FILE (if set).
