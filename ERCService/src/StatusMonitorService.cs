@@ -37,13 +37,13 @@ namespace ERCService
             if (checkStopKey)
             {
                 Exception e;
-                string req = "";
+                string requiredKey = "";
                 if(usingUninstallKeyForStop)
-                    req = Flags.GetFlags(ERCService._logger).CannotUninstallServiceWithoutKey;
+                    requiredKey = Flags.GetFlags(ERCService._logger).CannotUninstallServiceWithoutKey;
                 else
-                    req = Flags.GetFlags(ERCService._logger).CannotStopServiceWithoutKey;
+                    requiredKey = Flags.GetFlags(ERCService._logger).CannotStopServiceWithoutKey;
  
-                if ((Validate.verifyUninstallCodeValid(stopKey, ret.deviceID, ret.orgID, req, out e) & restrictToMask) != 0)
+                if ((Validate.verifyUninstallCodeValid(stopKey, ret.deviceID, ret.orgID, requiredKey, out e) & restrictToMask) != 0)
                 {
                     ret.stopKeyValidated = true;
                     if (usingUninstallKeyForStop)
