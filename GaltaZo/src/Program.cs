@@ -27,7 +27,7 @@ namespace GaltaZo
         [STAThread]
         static void Main(string[] args)
         {
-            bool DumpFlag = false;
+            bool dumpFlag = false;
             bool doNotAllowExitFromUIFlag = false;
             if (args.Length > 0)
             {
@@ -44,7 +44,7 @@ namespace GaltaZo
                     }
                     if (arg.ToUpper().CompareTo("--DUMP") == 0)
                     {
-                        DumpFlag = true;
+                        dumpFlag = true;
                         goodArg = true;
                     }
                     if (!goodArg)
@@ -134,7 +134,7 @@ namespace GaltaZo
 
             Parameters parameters = new Parameters();
             parameters.log = s_log;
-            parameters.dump = DumpFlag;
+            parameters.dump = dumpFlag;
             parameters.doNotAllowExitFromUI = doNotAllowExitFromUIFlag;
             // Run the UI
             Application.Run(new ERCInterface(parameters));
