@@ -439,7 +439,7 @@ namespace Core
             }
         }
 
-        public DateTime GetTimeOfLastSuccessfulAddressListDownload()
+        public DateTime GetTimeOfLastSuccessfulAddresslistDownload()
         {
             lock (_policyLock)
             {
