@@ -6,10 +6,9 @@ dotnet build ERC.sln -nologo -v q && sh stubs/build.sh || exit 1
 # Unloading the test domain aborts its threads; Mono's timer thread, caught sorting its list, then
 # dies of an unhandled exception and the runner hangs. A copy of the runner whose config sets the
 # legacy policy, under which such a thread just ends, runs the tests.
-runner=$(mktemp -d)
-cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/* "$runner"/
-sed -i 's|<runtime>|&<legacyUnhandledExceptionPolicy enabled="1" />|' "$runner/xunit.console.exe.config"
-runner="$runner/xunit.console.exe"
+runner=$(mktemp -d)/xunit.console.exe
+cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/* "$(dirname "$runner")"/
+sed -i 's|<runtime>|&<legacyUnhandledExceptionPolicy enabled="1" />|' "$runner.config"
 out=$(mktemp)
 # The tests run in a network namespace of their own whose /etc/hosts sends the API host names to
 # the cloud stand-in the tests start on 127.0.0.1, and whose /etc/resolv.conf names 127.0.0.53 (the
